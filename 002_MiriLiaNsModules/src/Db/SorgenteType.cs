@@ -1,0 +1,11 @@
+using Newtonsoft.Json.Converters;
+
+namespace MiriLia.NsModules.Db
+{
+    public enum SorgenteType
+    {
+        Standard,
+        Statutaria,
+        Temporale,
+    }
+}

@@ -1,0 +1,10 @@
+namespace MiriLia.NsModules
+{
+    /// <summary>
+    /// Building element keyed by an integer Id.
+    /// </summary>
+    public interface IBuildingElementIntId : IBuildingElement
+    {
+        int Id { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace MiriLia.NsModules
+{
+    /// <summary>
+    /// Every measure value carries a timestamp held as a long.
+    /// </summary>
+    public interface IMeasureValue
+    {
+        long timestamp { get; set; }
+    }
+}
