@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MiriLia.NsUtility;
-using MiriLia.NsLegacy;
 using System.Linq;
 using System.Collections;
 using NodaTime;

@@ -1,0 +1,22 @@
+namespace MiriLia.NsUtility
+{
+    /// <summary>
+    /// A span of time from Start to End.
+    /// </summary>
+    public class IntervalloDateTime
+    {
+        public IntervalloDateTime()
+        {
+        }
+
+        public IntervalloDateTime(DateTime start, DateTime end)
+        {
+            Start = start;
+            End = end;
+        }
+
+        public DateTime Start { get; set; }
+        public DateTime End { get; set; }
+        public TimeSpan Durata => End - Start;
+    }
+}
