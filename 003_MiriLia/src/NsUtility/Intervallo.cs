@@ -3,7 +3,7 @@ namespace MiriLia.NsUtility
     /// <summary>
     /// A range from Start to End of any value type.
     /// </summary>
-    public class Intervallo<T>
+    public partial class Intervallo<T>
     {
         public T Start { get; set; }
         public T End { get; set; }

@@ -3,7 +3,7 @@ namespace MiriLia.NsUtility
     /// <summary>
     /// A span of time from Start to End.
     /// </summary>
-    public class IntervalloDateTime
+    public partial class IntervalloDateTime
     {
         public IntervalloDateTime()
         {

@@ -4,7 +4,7 @@ namespace MiriLia.NsUtility
     /// A measured level history: one timestamp per row and, per row, one value per band.
     /// Period is the sampling period in milliseconds.
     /// </summary>
-    public class TimeHistory
+    public partial class TimeHistory
     {
         public TimeHistory()
         {
