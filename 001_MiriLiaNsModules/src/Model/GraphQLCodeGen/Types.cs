@@ -11,7 +11,7 @@ namespace MiriLia.NsModules.Model.GraphQLCodeGen
 	/// <summary>
 	/// C# types generated from the GraphQL schema.
 	/// </summary>
-	public partial class Types
+	namespace Types
 	{
 		/// <summary>
 		/// Query root. Start any graph traversal here. All requests will be child fields of Query.
