@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | store <name>");
     return 1;
 }
 switch (args[0])
@@ -18,6 +18,14 @@ switch (args[0])
         var buffer = new byte[2];
         Utility.Set2ByteValue(double.Parse(args[1], culture), buffer, 0);
         Console.WriteLine(Convert.ToHexString(buffer));
+        break;
+    case "store":
+        // In-process document store; the url setting points at this machine.
+        var store = MiriLia.NsModules.DocumentStoreHolder.CreateStore(Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080");
+        var doc = new Dictionary<string, string> { ["Name"] = args[1] };
+        string id;
+        using (var s = store.OpenSession()) { s.Store(doc, "docs/1"); s.SaveChanges(); id = "docs/1"; }
+        using (var s = store.OpenSession()) Console.WriteLine($"{id}: {s.Load<Dictionary<string, string>>(id)["Name"]}");
         break;
     default:
         Console.WriteLine($"unknown command {args[0]}");
