@@ -118,7 +118,7 @@ namespace MiriLia.RavenDb.Entities
     /// <summary>
     /// One instrument of the measurement chain with its model and serial number.
     /// </summary>
-    public class StrumentoMisurazione
+    public partial class StrumentoMisurazione
     {
         public MiriLia.NsModules.Ns1.StrumentazioneEnum Strumento { get; set; }
         public string? Model { get; set; }

@@ -1,0 +1,7 @@
+// The tonal components found in a measure or source.
+namespace MiriLia.NsUtility
+{
+    public class ComponentiTonali
+    {
+    }
+}

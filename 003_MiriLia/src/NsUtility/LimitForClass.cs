@@ -1,0 +1,7 @@
+// Limit of a building index for a class.
+namespace MiriLia.NsUtility
+{
+    public class LimitForClass
+    {
+    }
+}

@@ -1,0 +1,7 @@
+// One tonal component of an environmental level summary.
+namespace MiriLia.NsUtility
+{
+    public class SingolaTonale
+    {
+    }
+}
