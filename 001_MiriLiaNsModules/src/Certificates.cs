@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using MiriLia.NsModules.Legacy;
 using MiriLia.NsUtility.Config;
+using MiriLia.RavenDb.Entities;
  
  
 
