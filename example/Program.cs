@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | store <name>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name>");
     return 1;
 }
 switch (args[0])
@@ -18,6 +18,27 @@ switch (args[0])
         var buffer = new byte[2];
         Utility.Set2ByteValue(double.Parse(args[1], culture), buffer, 0);
         Console.WriteLine(Convert.ToHexString(buffer));
+        break;
+    case "percentile":
+        var values = args.Skip(2).Select(v => double.Parse(v, culture)).ToArray();
+        Console.WriteLine(FunzioniMatematiche.Percentile(values, double.Parse(args[1], culture)).ToString(culture));
+        break;
+    case "dbsum":
+        Console.WriteLine(FunzioniMatematiche.SommaLogaritmica(double.Parse(args[1], culture), double.Parse(args[2], culture)).ToString("0.0", culture));
+        break;
+    case "unixtime":
+        Console.WriteLine(DateTimeExtension.UnixTimeStampToDateTime(long.Parse(args[1], culture), args.Length > 2 ? args[2] : "").ToString("s", culture));
+        break;
+    case "colour":
+        // A 4x4 bitmap whose top half is filled with the nearest free colour, appended below a copy of itself.
+        using (var bmp = new System.Drawing.Bitmap(4, 4))
+        {
+            var colour = new ColorManager(0).NextColour();
+            using var filled = Images.ColoraArea(bmp, new System.Drawing.Point(0, 0), colour);
+            using var joined = Images.Append(filled, filled);
+            joined.Save(args[1]);
+            Console.WriteLine($"{args[1]}: {joined.Width}x{joined.Height}, colour {System.Drawing.ColorTranslator.ToHtml(colour)}, contrast {System.Drawing.ColorTranslator.ToHtml(ColorManager.GetMaxContrast(colour))}");
+        }
         break;
     case "store":
         // In-process document store; the url setting points at this machine.

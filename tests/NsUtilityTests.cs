@@ -39,6 +39,16 @@ public class NsUtilityTests
     }
 
     [Fact]
+    public void PercentileInterpolatesRanksAndDecibelsAddAsEnergy()
+    {
+        Assert.Equal(4.6, FunzioniMatematiche.Percentile(new double[] { 5, 1, 4, 2, 3 }, 0.9), 6);
+        Assert.Equal(1, FunzioniMatematiche.Percentile(new double[] { 3, 1 }, 0));
+        Assert.Equal(93.0, FunzioniMatematiche.SommaLogaritmica(90, 90), 1);
+        Assert.Equal(97.4, FunzioniMatematiche.MediadB(new double[] { 90, 100 }), 1);
+        Assert.Equal(0, FunzioniMatematiche.MediadB(new double[0]));
+    }
+
+    [Fact]
     public void UnixTimeStampsConvertBothWays()
     {
         var utc = DateTimeExtension.UnixTimeStampToDateTime(1_700_000_000_000);
