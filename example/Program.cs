@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | store <name>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | store <name> | graphql <url> <query> [token]");
     return 1;
 }
 switch (args[0])
@@ -26,6 +26,11 @@ switch (args[0])
         string id;
         using (var s = store.OpenSession()) { s.Store(doc, "docs/1"); s.SaveChanges(); id = "docs/1"; }
         using (var s = store.OpenSession()) Console.WriteLine($"{id}: {s.Load<Dictionary<string, string>>(id)["Name"]}");
+        break;
+    case "graphql":
+        // Sends the query with the library's GraphQL helper and prints the response data as JSON.
+        var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
+        Console.WriteLine(gql.Data);
         break;
     default:
         Console.WriteLine($"unknown command {args[0]}");

@@ -27,5 +27,8 @@ namespace Galdetix.Ns1.Dodl2Dl5
         }
 
         public ILog Log { get; }
+
+        /// <summary>Shared logger the MiriLia classes write to, from static members too.</summary>
+        public static readonly ILog log = LogManager.GetLogger(typeof(BaseLogged));
     }
 }

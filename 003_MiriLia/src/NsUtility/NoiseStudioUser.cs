@@ -1,5 +1,4 @@
 using MiriLia.NsUtility;
-using MiriLia.NsUtility.Generic.Constants;
 using MathNet.Numerics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -34,10 +33,13 @@ public class NoiseStudioUser : BaseLogged
         {
             Id = id;
             Secret = secret;
-            Url = url;
-            UrlLogin = urlLogin;
-            UrlLicense = urlLicense;
+            Url = Local(url);
+            UrlLogin = Local(urlLogin);
+            UrlLicense = Local(urlLicense);
         }
+        // The cloud host is the MIRILIA_CLOUD_URL setting (default: this machine); the path is kept.
+        private static string Local(string url) => string.IsNullOrEmpty(url) ? url :
+            (Environment.GetEnvironmentVariable("MIRILIA_CLOUD_URL") ?? "http://127.0.0.1:8765").TrimEnd('/') + new Uri(url).AbsolutePath;
     }
     public ClientConstants Client { get; set; }
 
