@@ -45,7 +45,7 @@ namespace GraphQL.Client.Http
         public Uri EndPoint { get; set; }
     }
 
-    public class GraphQLHttpClient : IDisposable
+    public class GraphQLHttpClient
     {
         private readonly GraphQLHttpClientOptions options;
         private readonly IGraphQLJsonSerializer serializer;
@@ -78,7 +78,5 @@ namespace GraphQL.Client.Http
             using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
             return await serializer.DeserializeFromUtf8StreamAsync<T>(stream, cancellationToken);
         }
-
-        public void Dispose() => HttpClient.Dispose();
     }
 }

@@ -4,11 +4,11 @@ namespace MiriLia.NsUtility
 {
     public class Encrypt
     {
-        public string Path { get; }
+        private readonly string path;
 
         public Encrypt(string path)
         {
-            Path = path;
+            this.path = path;
         }
 
         public string? GetDecryptedValue(string key, string? defaultValue) => defaultValue;
