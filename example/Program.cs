@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token]");
     return 1;
 }
 switch (args[0])
@@ -65,6 +65,11 @@ switch (args[0])
         var copy = (TemplateKeywordsField)source.CreateInstance();
         copy.CopyPropertiesFrom(source);
         Console.WriteLine($"copy code: {copy.Code} result: {copy.Result}");
+        break;
+    case "graphql":
+        // Sends the query with the library's GraphQL helper and prints the response data as JSON.
+        var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
+        Console.WriteLine(gql.Data);
         break;
     default:
         Console.WriteLine($"unknown command {args[0]}");
