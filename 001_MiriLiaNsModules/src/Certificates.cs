@@ -84,7 +84,7 @@ namespace MiriLia.NsModules
             if (settings.FirstNotificationTime > 0
                 && settings.EarlyNotificationEnabled
                 && start < scadenza
-                && scadenza < DateTime.Now)
+                && start < DateTime.Now && DateTime.Now < scadenza)
             {
                 // Same rule as the expiry check, using the early timestamps and
                 // EarlyReNotificationPeriod.

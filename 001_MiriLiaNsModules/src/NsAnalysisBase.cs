@@ -1,8 +1,5 @@
 using MiriLia.NsModules.Db;
-using MiriLia.NsModules.Enumerable;
 using MiriLia.NsModules.Model;
-using MiriLia.NsModules.Model.GraphQLCodeGen.Enums;
-using MiriLia.NsModules.PDF.P1_IndependentPDF.Utilità;
 using MiriLia.NsUtility;
 using System;
 using System.Collections.Concurrent;

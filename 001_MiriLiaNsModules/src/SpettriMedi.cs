@@ -574,7 +574,7 @@ namespace MiriLia.NsModules
 
             // All four sums are replaced by their log10; a zero sum gives negative infinity and a
             // negative one NaN. Example: 0.2 + 0.3 gives log10(0.5) ≈ −0.301.
-            if (sg == ScalaGrafica.ScalaLineare)
+            if (sg == ScalaGrafica.Lin)
             {
                 ret.A = Math.Log10(ret.A);
                 ret.C = Math.Log10(ret.C);

@@ -18,8 +18,8 @@ namespace MiriLia.NsUtility
 
         public string Name { get; set; }
         public double Period { get; set; }
-        public DateTime[] Timestamps { get; set; }
-        public double[][] Values { get; set; }
+        public DateTime[] Timestamps;
+        public double[][] Values;
         public int Count => Timestamps?.Length ?? 0;
 
         /// <summary>The whole span of the history, from its first to its last timestamp.</summary>
