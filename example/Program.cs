@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token]");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>...");
     return 1;
 }
 switch (args[0])
@@ -70,6 +70,20 @@ switch (args[0])
         // Sends the query with the library's GraphQL helper and prints the response data as JSON.
         var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
         Console.WriteLine(gql.Data);
+        break;
+    case "fascia":
+        // The time band (name=start-end hours) holding the instant, and that band's start and end for its day.
+        var fasce = args.Skip(2).Select(a => a.Split('=', '-')).Select(p => new FasciaOraria { Name = p[0], Inizio = TimeSpan.FromHours(int.Parse(p[1], culture)), Fine = TimeSpan.FromHours(int.Parse(p[2], culture)) }).ToList();
+        var istante = DateTime.Parse(args[1], culture);
+        var fascia = FasciaOraria.GetFasciaOraria(istante, fasce);
+        Console.WriteLine(fascia == null ? "no band" : $"{fascia.Name}: {fascia.DayStart(istante):s} - {fascia.DayEnd(istante):s}");
+        break;
+    case "certificates":
+        // One instrument per argument, its one-year certificate expiring in that many days; 30-day early warning.
+        var strumenti = args.Skip(1).Select(d => new MiriLia.RavenDb.Entities.StrumentoMisurazione { SerialNumber = d, CertificatoTaratura = "cert-" + d, DataCertificatoTaratura = DateTime.Now.AddDays(int.Parse(d, culture) - 365), DurataCertificatoTimeSpan = TimeSpan.FromDays(365) }).ToList();
+        var avvisi = new MiriLia.NsUtility.Config.NotificationsSettings { EarlyNotificationEnabled = true, FirstNotificationTime = 30, ReNotificationPeriod = 7, EarlyReNotificationPeriod = 7 };
+        var (inScadenza, scaduti) = MiriLia.NsModules.Certificates.CheckCertificateExpiration(avvisi, new List<MiriLia.NsModules.Legacy.SistemiDiMisura> { new() { StrumentiMisurazione = strumenti } });
+        Console.WriteLine($"expiring: [{string.Join(", ", inScadenza.Select(x => x.SerialNumber))}] expired: [{string.Join(", ", scaduti.Select(x => x.SerialNumber))}]");
         break;
     default:
         Console.WriteLine($"unknown command {args[0]}");
