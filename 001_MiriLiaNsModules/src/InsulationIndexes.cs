@@ -1,6 +1,6 @@
 using MiriLia.NsModules.Interfaces;
 using MiriLia.NsUtility;
-using MiriLia.NsUtility.Config;
+using MiriLia.NsModules.Db;
 using MathNet.Numerics;
 using NodaTime;
 using System;

@@ -3,7 +3,6 @@
  * The second is the Pass, Fail or Doubt outcome of a measurement.
  */
 using MiriLia.NsUtility;
-using MiriLia.NsModuleDAO;
 
 namespace MiriLia.NsModules
 {

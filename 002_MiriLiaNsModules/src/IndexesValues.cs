@@ -10,6 +10,7 @@
 namespace MiriLia.NsModules;
 
 using MiriLia.NsUtility;
+using MiriLia.NsModules.Db;
 using System;
 using System.Collections.Generic;
 using System.Linq;
