@@ -54,7 +54,7 @@ namespace MiriLia.NsModules
             {
                 // Snapshot taken before the values are overwritten, so the status below can tell
                 // whether recalculation changed anything.
-                var oldValues = container.Indexes.Copy();
+                var oldValues = new IndexesValues(container.Indexes);
 
                 container.Indexes.AddValue(IndexEnum.R, analisi.R(Lemittente, Lricevente, Lfondo, tempiDiRiverbero));
                 container.Indexes.AddValue(IndexEnum.Rprimo, analisi.Rprimo(Lemittente, Lricevente, Lfondo, tempiDiRiverbero, partition));

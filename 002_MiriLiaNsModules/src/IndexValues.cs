@@ -150,7 +150,7 @@ public class IndexValues : BaseLogged
         }
         catch (Exception ex)
         {
-            log.Error(ex);
+            Log.Error(ex);
         }
 
         return result;
@@ -174,11 +174,11 @@ public class IndexValues : BaseLogged
             NoiseType noiseType = Id.ToNoiseType();
             if (Value > Limit + 1 & Limit is not null)
             {
-                Compliance = noiseType == NoiseType.Impact ? PassFailEnum.Failed : PassFailEnum.Pass;
+                Compliance = noiseType == NoiseType.Impact ? PassFailEnum.Fail : PassFailEnum.Pass;
             }
             else if (Value < Limit & Limit is not null)
             {
-                Compliance = noiseType == NoiseType.Impact ? PassFailEnum.Pass : PassFailEnum.Failed;
+                Compliance = noiseType == NoiseType.Impact ? PassFailEnum.Pass : PassFailEnum.Fail;
             }
             else
             {
