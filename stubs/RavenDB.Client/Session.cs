@@ -15,7 +15,10 @@ namespace Raven.Client.Documents.Session
         public string Database { get; set; }
         public bool NoTracking { get; set; }
         public bool NoCaching { get; set; }
+        public TransactionMode TransactionMode { get; set; }
     }
+
+    public enum TransactionMode { SingleNode, ClusterWide }
 
     public interface IDocumentSession : IDisposable
     {
@@ -23,6 +26,7 @@ namespace Raven.Client.Documents.Session
         void Store(object entity);
         void Store(object entity, string id);
         T Load<T>(string id);
+        Dictionary<string, T> Load<T>(IEnumerable<string> ids);
         void Delete(string id);
         void Delete<T>(T entity);
         void SaveChanges();
@@ -38,6 +42,8 @@ namespace Raven.Client.Documents.Session
         List<string> GetTimeSeriesFor<T>(T instance);
         IRawDocumentQuery<T> RawQuery<T>(string query);
         string GetDocumentId(object entity);
+        Raven.Client.Http.RequestExecutor RequestExecutor { get; }
+        Sparrow.Json.JsonOperationContext Context { get; }
     }
 
     public interface IAdvancedDocumentSessionOperations : IAdvancedSessionOperations { }
@@ -54,6 +60,7 @@ namespace Raven.Client.Documents.Session
         TimeSeriesEntry[] Get(DateTime? from = null, DateTime? to = null, int start = 0, int pageSize = int.MaxValue);
         void Delete(DateTime? from = null, DateTime? to = null);
         void Delete(DateTime at);
+        IEnumerator<TimeSeriesEntry> Stream(DateTime? from = null, DateTime? to = null, TimeSpan? offset = null);
     }
 
     public interface IAttachmentsSessionOperations
@@ -127,6 +134,16 @@ namespace Raven.Client.Documents.Session
             if (obj != null) { byId[id] = obj; ids[obj] = id; }
             return obj;
         }
+
+        public Dictionary<string, T> Load<T>(IEnumerable<string> ids)
+        {
+            var r = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
+            foreach (var id in ids) r[id] = Load<T>(id);
+            return r;
+        }
+
+        public Raven.Client.Http.RequestExecutor RequestExecutor => new Raven.Client.Http.RequestExecutor(db);
+        public Sparrow.Json.JsonOperationContext Context { get; } = new Sparrow.Json.JsonOperationContext();
 
         public void Delete(string id)
         {
@@ -213,6 +230,13 @@ namespace Raven.Client.Documents.Session
             });
 
             public void Delete(DateTime at) => Delete(at, at);
+
+            public IEnumerator<TimeSeriesEntry> Stream(DateTime? from = null, DateTime? to = null, TimeSpan? offset = null)
+            {
+                s.Request();
+                return ((IEnumerable<TimeSeriesEntry>)s.db.Range(id, name, from, to)
+                    .Select(e => { if (offset != null) e.Timestamp += offset.Value; return e; }).ToArray()).GetEnumerator();
+            }
         }
 
         // Attachments: stored when SaveChanges runs, read from what is saved.

@@ -12,7 +12,7 @@ using Raven.Client.Documents.Session.TimeSeries;
 
 namespace Raven.Client.Http
 {
-    public class RequestExecutor
+    public partial class RequestExecutor
     {
         /// <summary>Kept for callers; no network is used by this stand-in.</summary>
         public static event RemoteCertificateValidationCallback RemoteCertificateValidationCallback;
@@ -54,6 +54,8 @@ namespace Raven.Client.Documents
         internal readonly Dictionary<string, Dictionary<string, SortedDictionary<DateTime, TimeSeriesEntry>>> Series = new(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<string, Dictionary<string, (byte[] Data, string ContentType)>> Attachments = new(StringComparer.OrdinalIgnoreCase);
         internal readonly Dictionary<string, long> Counters = new(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, string> Settings = new();
+        internal long RecordEtag;
 
         internal SortedDictionary<DateTime, TimeSeriesEntry> GetSeries(string docId, string name, bool create)
         {
@@ -92,9 +94,10 @@ namespace Raven.Client.Documents
         IDocumentSession OpenSession(SessionOptions options);
         OperationExecutor Operations { get; }
         MaintenanceOperationExecutor Maintenance { get; }
+        Raven.Client.Documents.BulkInsert.BulkInsertOperation BulkInsert(string database = null);
     }
 
-    public class DocumentStore : IDocumentStore
+    public partial class DocumentStore : IDocumentStore
     {
         private readonly Dictionary<string, MemoryDatabase> databases = new(StringComparer.OrdinalIgnoreCase);
         private bool initialized;
