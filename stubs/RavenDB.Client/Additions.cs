@@ -155,3 +155,12 @@ namespace Raven.Client.Http
         public void Execute(Documents.Commands.IRavenCommand command, JsonOperationContext context) => command.Execute(db);
     }
 }
+
+namespace Raven.Client
+{
+    public static class Constants
+    {
+        /// <summary>Index constants; imported by the library with no member read.</summary>
+        public static class Indexing { }
+    }
+}

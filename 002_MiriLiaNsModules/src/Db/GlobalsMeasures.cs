@@ -1,5 +1,4 @@
 using MiriLia.NsUtility;
-using MiriLia.NsUtility.Extensions;
 using Newtonsoft.Json;
 using System;
 using System.Runtime.Intrinsics.X86;

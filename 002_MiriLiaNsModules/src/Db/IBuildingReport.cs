@@ -4,7 +4,6 @@
  * the list of source positions.
  */
 using System.Collections.Generic;
-using MiriLia.NsModuleDAO;
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 

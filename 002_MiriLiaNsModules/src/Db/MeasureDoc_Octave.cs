@@ -510,6 +510,8 @@ public class StatisticsTimeMeasureDoc : MeasureDoc
 	}
 }
 
+// CursorPosition, Cursor*, AnalisiStatistica, EventValue..GlobalValue, GraphicLabel, ComponentiImpulsive: built from CursorPosition.cs, Cursors.cs (fuller), GlobalsMeasures.cs, Impulsivo.cs.
+#if REPEATED_COPY
 /// <summary>
 /// Equality and hashing use ParameterName only, so two positions with the same name and different
 /// values count as equal in sets and dictionaries.
@@ -1278,3 +1280,4 @@ public class ComponentiImpulsive
 
 	public string Normativa { get; set; } = string.Empty;
 }
+#endif

@@ -684,6 +684,8 @@ namespace MiriLia.NsModules.Db
     }
 
 
+// OctaveMeasureDoc, OctaveEventMeasureDoc, StatisticsMeasureDoc, StatisticsTimeMeasureDoc: built from the fuller copy in MeasureDoc_Octave.cs.
+#if REPEATED_COPY
     [DebuggerDisplay("{Label2}")]
     public class OctaveMeasureDoc : MeasureDoc
     {
@@ -978,4 +980,5 @@ namespace MiriLia.NsModules.Db
         }
     }
 
+#endif
 }

@@ -77,7 +77,7 @@ namespace MiriLia.NsModules.Db
         public string? DefaultTemplateStd { get; set; }
         public bool UseStandardTemplate { get; set; }
         public string? SistemaDiMisura { get; set; }
-        public List<NsModules.Legacy.StrumentoMisurazione>? Strumentazione { get; set; }
+        public List<MiriLia.RavenDb.Entities.StrumentoMisurazione>? Strumentazione { get; set; }
         public string? Località { get; set; }
         public DateTime MeasurementsDate { get; set; } = DateTime.MinValue;
     }

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using static MiriLia.NsModules.Model.ReportTemplateBase;
 
 namespace MiriLia.NsModules.Db;
 

@@ -1,7 +1,4 @@
 using MiriLia.NsModules.Model;
-using MiriLia.NsModules.Model.Identity;
-using MiriLia.NsModules.Parsers;
-using MiriLia.NsModules.Parsers.Autocalc;
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Raven.Client.Exceptions;

@@ -16,7 +16,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MiriLia.NsModules.Db;
 using MiriLia.NsModules.Legacy;
-using MiriLia.NsModules.Ref;
+using MiriLia.RavenDb.Entities;
 using MiriLia.NsUtility;
 using Raven.Client.Documents;
 using Raven.Client.Documents.BulkInsert;

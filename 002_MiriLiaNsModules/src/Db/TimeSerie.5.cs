@@ -8,7 +8,6 @@
  * in nuoviId can be rewritten into the project JSON. Files found for each entity are gathered in
  * tsFiles for ImportTimeSerie.
  */
-using MiriLia.NsCommonShared.Models;
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Raven.Client.Documents;

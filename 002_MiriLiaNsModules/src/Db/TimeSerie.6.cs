@@ -10,7 +10,6 @@ using MiriLia.RavenDb;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using NodaTime;
-using NsLegacy;
 using Raven.Client;
 using Raven.Client.Documents;
 using Raven.Client.Documents.Attachments;

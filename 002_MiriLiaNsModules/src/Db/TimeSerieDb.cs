@@ -36,8 +36,6 @@ using Newtonsoft.Json;
 using Raven.Client.Documents.Linq;
 
 namespace MiriLia.NsModules.Db {
-    using NsDb;
-    using NsLegacy;
     using MiriLia.NsUtility;
 
     public partial class TimeSerie : SessionBase
