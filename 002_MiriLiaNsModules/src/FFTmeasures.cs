@@ -1,8 +1,6 @@
 /*
  * Declares FFT spectrum measurements reusing the octave configuration and value types.
  */
-using MiriLia.NsOmnia;
-using MiriLia.NsPond;
 using Raven.Client.Documents;
 
 namespace MiriLia.NsModules

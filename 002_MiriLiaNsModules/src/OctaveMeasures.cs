@@ -7,9 +7,6 @@
  * configurations as the same when their measureId strings match, so sets and Distinct calls keep
  * one configuration per measure.
  */
-using MiriLia.NsExceptions;
-using MiriLia.NsOmnia;
-using MiriLia.NsPond;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Raven.Client.Documents;

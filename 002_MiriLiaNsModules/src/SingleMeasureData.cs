@@ -3,7 +3,6 @@
  * identifier, plus status, marker and overload fields. Two of the values pass through
  * Pascal2dBConverter when read or written by Newtonsoft.Json; the rest bind as plain numbers.
  */
-using MiriLia.NsOmnia;
 using Newtonsoft.Json;
 using NodaTime;
 

@@ -3,7 +3,6 @@ using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Raven.Client.Documents.Indexes;
 using System.Reflection.PortableExecutable;
-using static MiriLia.NsUtility.Enums;
 
 namespace MiriLia.NsModules
 {

@@ -24,7 +24,7 @@ namespace MiriLia.NsModules
     /// <summary>
     /// A time series: one config per measure and one value per timestamp.
     /// </summary>
-    public class TimeMeasureBase<TConfig, TValue> where TConfig : IMeasureConfig where TValue : IMeasureValue
+    public class TimeMeasureBase<TConfig, TValue> where TConfig : IMeasureConfig
     {
         public TConfig[] config { get; set; } = [];
         public TValue[] values { get; set; } = [];
