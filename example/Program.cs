@@ -6,7 +6,7 @@ using MiriLia.NsUtility;
 var culture = CultureInfo.InvariantCulture;
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | store <name>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>...");
     return 1;
 }
 switch (args[0])
@@ -19,6 +19,27 @@ switch (args[0])
         Utility.Set2ByteValue(double.Parse(args[1], culture), buffer, 0);
         Console.WriteLine(Convert.ToHexString(buffer));
         break;
+    case "percentile":
+        var values = args.Skip(2).Select(v => double.Parse(v, culture)).ToArray();
+        Console.WriteLine(FunzioniMatematiche.Percentile(values, double.Parse(args[1], culture)).ToString(culture));
+        break;
+    case "dbsum":
+        Console.WriteLine(FunzioniMatematiche.SommaLogaritmica(double.Parse(args[1], culture), double.Parse(args[2], culture)).ToString("0.0", culture));
+        break;
+    case "unixtime":
+        Console.WriteLine(DateTimeExtension.UnixTimeStampToDateTime(long.Parse(args[1], culture), args.Length > 2 ? args[2] : "").ToString("s", culture));
+        break;
+    case "colour":
+        // A 4x4 bitmap whose top half is filled with the nearest free colour, appended below a copy of itself.
+        using (var bmp = new System.Drawing.Bitmap(4, 4))
+        {
+            var colour = new ColorManager(0).NextColour();
+            using var filled = Images.ColoraArea(bmp, new System.Drawing.Point(0, 0), colour);
+            using var joined = Images.Append(filled, filled);
+            joined.Save(args[1]);
+            Console.WriteLine($"{args[1]}: {joined.Width}x{joined.Height}, colour {System.Drawing.ColorTranslator.ToHtml(colour)}, contrast {System.Drawing.ColorTranslator.ToHtml(ColorManager.GetMaxContrast(colour))}");
+        }
+        break;
     case "store":
         // In-process document store; the url setting points at this machine.
         var store = MiriLia.NsModules.DocumentStoreHolder.CreateStore(Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080");
@@ -26,6 +47,43 @@ switch (args[0])
         string id;
         using (var s = store.OpenSession()) { s.Store(doc, "docs/1"); s.SaveChanges(); id = "docs/1"; }
         using (var s = store.OpenSession()) Console.WriteLine($"{id}: {s.Load<Dictionary<string, string>>(id)["Name"]}");
+        break;
+    case "field":
+        // An RTF keywords tag read into a report template field; prints the tag for it again.
+        var tagField = new TemplateKeywordsField();
+        tagField.InitFromRtf(args[1]);
+        Console.WriteLine($"code: {tagField.Code ?? "(none)"} result: {tagField.Result ?? "(none)"}");
+        if (tagField.Code != null) Console.WriteLine(TemplateKeywordsField.GetRtfTag(tagField.Code));
+        break;
+    case "fieldtype":
+        TemplateKeywordsField.RegisterType();
+        var created = Telerik.Windows.Documents.Model.Fields.CodeBasedFieldFactory.CreateField(args[1]);
+        Console.WriteLine(created == null ? $"no field type {args[1]}" : $"{created.GetType().Name} ({created.FieldTypeName}, {created.DisplayMode})");
+        break;
+    case "fieldcopy":
+        var source = new TemplateKeywordsField { Code = args[1], Result = args[1] };
+        var copy = (TemplateKeywordsField)source.CreateInstance();
+        copy.CopyPropertiesFrom(source);
+        Console.WriteLine($"copy code: {copy.Code} result: {copy.Result}");
+        break;
+    case "graphql":
+        // Sends the query with the library's GraphQL helper and prints the response data as JSON.
+        var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
+        Console.WriteLine(gql.Data);
+        break;
+    case "fascia":
+        // The time band (name=start-end hours) holding the instant, and that band's start and end for its day.
+        var fasce = args.Skip(2).Select(a => a.Split('=', '-')).Select(p => new FasciaOraria { Name = p[0], Inizio = TimeSpan.FromHours(int.Parse(p[1], culture)), Fine = TimeSpan.FromHours(int.Parse(p[2], culture)) }).ToList();
+        var istante = DateTime.Parse(args[1], culture);
+        var fascia = FasciaOraria.GetFasciaOraria(istante, fasce);
+        Console.WriteLine(fascia == null ? "no band" : $"{fascia.Name}: {fascia.DayStart(istante):s} - {fascia.DayEnd(istante):s}");
+        break;
+    case "certificates":
+        // One instrument per argument, its one-year certificate expiring in that many days; 30-day early warning.
+        var strumenti = args.Skip(1).Select(d => new MiriLia.RavenDb.Entities.StrumentoMisurazione { SerialNumber = d, CertificatoTaratura = "cert-" + d, DataCertificatoTaratura = DateTime.Now.AddDays(int.Parse(d, culture) - 365), DurataCertificatoTimeSpan = TimeSpan.FromDays(365) }).ToList();
+        var avvisi = new MiriLia.NsUtility.Config.NotificationsSettings { EarlyNotificationEnabled = true, FirstNotificationTime = 30, ReNotificationPeriod = 7, EarlyReNotificationPeriod = 7 };
+        var (inScadenza, scaduti) = MiriLia.NsModules.Certificates.CheckCertificateExpiration(avvisi, new List<MiriLia.NsModules.Legacy.SistemiDiMisura> { new() { StrumentiMisurazione = strumenti } });
+        Console.WriteLine($"expiring: [{string.Join(", ", inScadenza.Select(x => x.SerialNumber))}] expired: [{string.Join(", ", scaduti.Select(x => x.SerialNumber))}]");
         break;
     default:
         Console.WriteLine($"unknown command {args[0]}");

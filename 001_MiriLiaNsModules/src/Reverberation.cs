@@ -16,7 +16,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using static MiriLia.NsModules.Db;
+using MiriLia.NsModules.Db;
 using static MiriLia.NsUtility.FunzioniMatematiche;
 
 namespace MiriLia.NsModules
