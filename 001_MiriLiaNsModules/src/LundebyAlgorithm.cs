@@ -348,7 +348,7 @@ namespace MiriLia.NsModules
                 // The preliminary line runs from the first averaged sample to the first point 5 dB
                 // above the noise estimate.
                 var fv = _avgSquared.GetFirstTimestampFromValue(_noiseLevel + 5.0);
-                _rd = RettaDiDecadimento.FromDinamicaRect(_left, _top, fv.timestamp.ToOADate(), _avgSquared.Values[fv.index][0]);
+                _rd = RettaDiDecadimento.FromDinamicaRect(_left, _top, fv.timestamp.ToOADate(), _avgSquared.Values[fv.index][0], _top - 60.0);
                 _crossPoint = _rd.X(_noiseLevel);
                 if (!double.IsNaN(_crossPoint))
                     _plot?.DrawDecayLine(_rd, (_left, _avgSquared.LastTimestamp().ToOADate()), _crossPoint, _noiseLevel);
@@ -424,7 +424,7 @@ namespace MiriLia.NsModules
                 var fv = _avgSquared.GetFirstTimestampFromValue(_noiseLevel + 5.0);
                 // The line stays anchored at the first averaged sample. Its second point is where
                 // the curve first reaches 5 dB above the current noise level.
-                _rd = RettaDiDecadimento.FromDinamicaRect(_left, _top, fv.timestamp.ToOADate(), _noiseLevel + 5.0);
+                _rd = RettaDiDecadimento.FromDinamicaRect(_left, _top, fv.timestamp.ToOADate(), _noiseLevel + 5.0, _top - 60.0);
                 _crossPoint = _rd.X(_noiseLevel);
                 if (!double.IsNaN(_crossPoint))
                     _plot?.DrawDecayLine(_rd, (_left, _avgSquared.LastTimestamp().ToOADate()), _crossPoint, _noiseLevel);

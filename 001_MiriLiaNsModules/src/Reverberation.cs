@@ -75,11 +75,11 @@ namespace MiriLia.NsModules
         /// <returns>lista dei decadimenti trovati, vuota se non ce ne sono</returns>
         public List<Decadimento> GetDecayIntervals(TimeHistory signal, List<double> bands, DecayType decayType, int firstBandIndex, ReverberationSettings revSettings, SettoriDecadimento dinamica = default)
         {
-            log.Debug("Begin");
+            Log.Debug("Begin");
             // Seed value: the first band result whose type differs from IMPULSE fixes the type
             // shared by all bands. For example, per-band types IMPULSE, SINGLE, IMPULSE all become
             // SINGLE; if every band is IMPULSE, all stay IMPULSE.
-            var decayTypeReduced = DecayType.IMPULSE;
+            var decayTypeReduced = DecayType.Impulse;
             var res = new List<Decadimento>();
             try
             {
@@ -96,7 +96,7 @@ namespace MiriLia.NsModules
                         if(result?.Intervallo!=null)
                         {
                             res.Add(result);
-                            if (decayTypeReduced == DecayType.IMPULSE)
+                            if (decayTypeReduced == DecayType.Impulse)
                             {
                                 decayTypeReduced = result.DecayType;
                             }
@@ -114,9 +114,9 @@ namespace MiriLia.NsModules
             catch (Exception ex)
             {
                 // On an exception the results gathered so far are still returned.
-                log.Error(ex);
+                Log.Error(ex);
             }
-            log.Debug("End");
+            Log.Debug("End");
             return res;
         }
 
@@ -159,13 +159,13 @@ namespace MiriLia.NsModules
                             res.Valori.DinamicaMax = d.massimo;
                             // Dictionary.Add throws on a duplicate key, so any earlier
                             // DINAMICAMASSIMA sector is removed before the new one is added.
-                            if (res.Valori.Settori.ContainsKey(SettoriDecadimento.DINAMICAMASSIMA))
+                            if (res.Valori.Settori.ContainsKey(SettoriDecadimento.Tmax))
                             {
-                                res.Valori.Settori.Remove(SettoriDecadimento.DINAMICAMASSIMA);
+                                res.Valori.Settori.Remove(SettoriDecadimento.Tmax);
                             }
-                            res.Valori.Settori.Add(SettoriDecadimento.DINAMICAMASSIMA, d.intervallo);
+                            res.Valori.Settori.Add(SettoriDecadimento.Tmax, d.intervallo);
                             // With no sector requested, the regression uses T10.
-                            if(dinamica == SettoriDecadimento.NONE)
+                            if(dinamica == SettoriDecadimento.None)
                             {
                                 dinamica = SettoriDecadimento.T10;
                             }
@@ -212,14 +212,14 @@ namespace MiriLia.NsModules
                     // The second background search starts from the index found by the first, so
                     // FONDO2 lies after FONDO1.
                     var findFondo = LundebyAlgorithm.GetFondoInterval(signal, 0);
-                    if (findFondo.index >= 0)
+                    if (findFondo.fineIndex >= 0)
                     {
-                        res.Valori.Settori.Add(SettoriDecadimento.FONDO1, findFondo.Item1);
+                        res.Valori.Settori.Add(SettoriDecadimento.Fondo, findFondo.Item1);
                     }
-                    var findFondo2 = LundebyAlgorithm.GetFondoInterval(signal, findFondo.index);
-                    if (findFondo2.index >= 0)
+                    var findFondo2 = LundebyAlgorithm.GetFondoInterval(signal, findFondo.fineIndex);
+                    if (findFondo2.fineIndex >= 0)
                     {
-                        res.Valori.Settori.Add(SettoriDecadimento.FONDO2, findFondo2.Item1);
+                        res.Valori.Settori.Add(SettoriDecadimento.Fondo2, findFondo2.Item1);
                     }
                     var maxValue = signal.FirstValues.Max();
                     var maxValueIndex = signal.FirstValues.IndexOf(maxValue);
@@ -227,7 +227,7 @@ namespace MiriLia.NsModules
                     // the maximum, the search runs on the AvgSquared series (span 4). For example,
                     // maximum at index 100 and second background at 200 gives 100 > 50, so the
                     // smoothed series is used.
-                    var th = (decayType == DecayType.SINGLE && (findFondo2.index - maxValueIndex > 50)) ? signal.AvgSquared(span: 4) : signal;
+                    var th = (decayType == DecayType.Source && (findFondo2.fineIndex - maxValueIndex > 50)) ? signal.AvgSquared(span: 4) : signal;
                     if (th != null)
                     {
                         // The search window is the first sample after the first background ends to
@@ -245,19 +245,19 @@ namespace MiriLia.NsModules
                         {
                             res.Valori.Start = settori.valori.Start;
                             res.Valori.Max = settori.valori.Max;
-                            var intervalloF = signal.Timestamps[findFondo.index];
+                            var intervalloF = signal.Timestamps[findFondo.fineIndex];
                             foreach (var set in settori.valori.Settori)
                             {
                                 res.Valori.Settori.Add(set.Key, set.Value);
                             }
                             // FONDO3 runs from the first background's index timestamp up to the
                             // decay start.
-                            res.Valori.Settori.Add(SettoriDecadimento.FONDO3, new IntervalloDateTime { Start = intervalloF, End = settori.decIntervallo.Start });
+                            res.Valori.Settori.Add(SettoriDecadimento.Plateau, new IntervalloDateTime { Start = intervalloF, End = settori.decIntervallo.Start });
                             // A decay is SINGLE if the new Decadimento already has that type, or
                             // if at least 500 ms pass between the first background index and the
                             // decay start. Otherwise it is IMPULSE. For example, a 0.3 s gap gives
                             // IMPULSE unless the constructor set SINGLE.
-                            res.DecayType = (res.DecayType == DecayType.SINGLE || settori.decIntervallo.Start - intervalloF >= new TimeSpan(TimeSpan.TicksPerMillisecond * 500)) ? DecayType.SINGLE : DecayType.IMPULSE;
+                            res.DecayType = (res.DecayType == DecayType.Source || settori.decIntervallo.Start - intervalloF >= new TimeSpan(TimeSpan.TicksPerMillisecond * 500)) ? DecayType.Source : DecayType.Impulse;
                             res.Intervallo = settori.decIntervallo;
                         }
                     }
@@ -306,9 +306,9 @@ namespace MiriLia.NsModules
                         if(0 <= dinamica && dinamica < fine)
                         {
                             res = new Decadimento(Scarto);
-                            res.DecayType = DecayType.IMPULSE;
+                            res.DecayType = DecayType.Impulse;
                             // FONDO1 and FONDO2 are copied from source only when present.
-                            var candidates = new SettoriDecadimento[] { SettoriDecadimento.FONDO1, SettoriDecadimento.FONDO2 };
+                            var candidates = new SettoriDecadimento[] { SettoriDecadimento.Fondo, SettoriDecadimento.Fondo2 };
                             foreach (var candidate in candidates)
                             {
                                 if(source.Valori.Settori.TryGetValue(candidate, out var setF))
@@ -357,7 +357,7 @@ namespace MiriLia.NsModules
                                 // FONDO3 covers the series from its first sample to the decay
                                 // start. The decay interval ends at the last positive sample, and
                                 // a search that never found a start gives null.
-                                res.Valori.Settori[SettoriDecadimento.FONDO3] = new IntervalloDateTime(signal.Timestamps[0], inizio);
+                                res.Valori.Settori[SettoriDecadimento.Plateau] = new IntervalloDateTime(signal.Timestamps[0], inizio);
                                 res.Intervallo = new IntervalloDateTime(inizio, signal.Timestamps[fine]);
                             }
                             else
@@ -436,9 +436,9 @@ namespace MiriLia.NsModules
             }
             catch (Exception ex)
             {
-                log.Error(ex);
+                Log.Error(ex);
             }
-            log.Debug("End");
+            Log.Debug("End");
             return res;
         }
 
@@ -481,7 +481,7 @@ namespace MiriLia.NsModules
                 // The start level becomes the line's value at the decay start time, not the
                 // measured sample.
                 decadimento.Valori.Start = retta[band].Y(decadimento.Intervallo.Start.ToOADate());
-                if (decadimento.Valori.DinamicaValue.ContainsKey(SettoriDecadimento.DINAMICAMASSIMA))
+                if (decadimento.Valori.DinamicaValue.ContainsKey(SettoriDecadimento.Tmax))
                 {
                     // The dynamic range is recomputed from the fitted start, for example Start 82
                     // and Tmax 30 give 52.
@@ -496,8 +496,8 @@ namespace MiriLia.NsModules
         /// </summary>
         public DecayType IdentifyTypeDecay(TimeHistory th, double[] bands)
         {
-            log.Debug("Begin");
-            DecayType res = DecayType.NONE;
+            Log.Debug("Begin");
+            DecayType res = DecayType.None;
             try
             {
                 if (th?.Count > 0)
@@ -521,7 +521,7 @@ namespace MiriLia.NsModules
                             // gives IMPULSE, while 80 gives SINGLE.
                             DateTime ts = Tlast.AddSeconds(-1);
                             double[] f = th2[ts];
-                            res = (ValoreMax - f[0] > 25) ? DecayType.IMPULSE : DecayType.SINGLE;
+                            res = (ValoreMax - f[0] > 25) ? DecayType.Impulse : DecayType.Source;
                         }
                     }
                 }
@@ -529,9 +529,9 @@ namespace MiriLia.NsModules
             catch (Exception ex)
             {
                 // On an exception the result stays NONE.
-                log.Error(ex);
+                Log.Error(ex);
             }
-            log.Debug("End");
+            Log.Debug("End");
             return res;
         }
 
@@ -547,7 +547,7 @@ namespace MiriLia.NsModules
         {
             // Looks up the dictionary picked by decay type, then the entry by series name and
             // sector; null if either level is missing.
-            var dec = decayType == DecayType.IMPULSE ? DecadimentiPerThPerDinamicaImpulse.GetValueOrDefault(signal.Name) : DecadimentiPerThPerDinamica.GetValueOrDefault(signal.Name);
+            var dec = decayType == DecayType.Impulse ? DecadimentiPerThPerDinamicaImpulse.GetValueOrDefault(signal.Name) : DecadimentiPerThPerDinamica.GetValueOrDefault(signal.Name);
             Decadimento res = null;
             if (dec != null)
             {
@@ -564,14 +564,14 @@ namespace MiriLia.NsModules
         /// <param name="decayType">tipologia del decadimento</param>
         private Decadimento CacheDecadimento(TimeHistory signal, SettoriDecadimento dinamica, DecayType decayType)
         {
-            log.Debug("Begin");
+            Log.Debug("Begin");
             Decadimento res;
             try
             {
                 // The decay is always computed afresh here, and only results with an interval are
                 // stored.
                 res = GetSingleDecayIntervals(signal, decayType);
-                var par = decayType == DecayType.IMPULSE ? DecadimentiPerThPerDinamicaImpulse : DecadimentiPerThPerDinamica;
+                var par = decayType == DecayType.Impulse ? DecadimentiPerThPerDinamicaImpulse : DecadimentiPerThPerDinamica;
                 if (res?.Intervallo != null)
                 {
                     // Entries are keyed by signal.Name, so two series with the same name share one
@@ -596,13 +596,13 @@ namespace MiriLia.NsModules
             }
             catch (Exception ex)
             {
-                log.Error(ex);
+                Log.Error(ex);
                 // A failure returns null and leaves the dictionaries as they were before the
                 // failing step.
                 res = null;
             }
 
-            log.Debug("End");
+            Log.Debug("End");
             return res;
         }
 
@@ -786,7 +786,7 @@ namespace MiriLia.NsModules
             }
             catch (Exception ex)
             {
-                log.Error(ex);
+                Log.Error(ex);
             }
             Log.Debug($"End: {res:F1}");
             return res;
@@ -805,7 +805,7 @@ namespace MiriLia.NsModules
             {
                 // For impulse decays, samples after the last positive level are cut off first, so
                 // trailing non-positive samples do not enter the windows.
-                if(decayType == DecayType.IMPULSE)
+                if(decayType == DecayType.Impulse)
                 {
                     var limitTime = th.FirstValues.LastIndexOf(th.FirstValues.LastOrDefault(v => v > 0));
                     th = th.Filtra(0, limitTime + 1, true);
@@ -880,7 +880,7 @@ namespace MiriLia.NsModules
             }
             catch (Exception ex)
             {
-                log.Error(ex);
+                Log.Error(ex);
             }
             this.Log.Debug($"End: {res:F1}");
             return res;
@@ -903,7 +903,7 @@ namespace MiriLia.NsModules
             }
             catch (Exception ex)
             {
-                log.Error(ex);
+                Log.Error(ex);
             }
             this.Log.Debug($"End: {res.massimo:F1}");
             return res;

@@ -211,7 +211,7 @@ namespace MiriLia.NsUtility
         /// </summary>
         /// <param name="values">valori di cui calcolare la media in scala logaritmica, espressi in dB</param>
         /// <returns>valore calcolato nella media logaritmica in dB</returns>
-        public static double MediadB(double[] values)
+        public static double MediadB(this double[] values)
         {
             int imax = values.Length;
             double result = 0;
