@@ -4,6 +4,8 @@ using Galdetix.Ns1.Dodl2Dl5;
 using MiriLia.NsUtility;
 
 var culture = CultureInfo.InvariantCulture;
+// A wrong or empty argument prints the error the library's own code gives.
+AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
     Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>...");
