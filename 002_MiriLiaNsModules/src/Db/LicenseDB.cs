@@ -1,7 +1,6 @@
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NsLegacy;
 using Raven.Client.Documents;
 using Raven.Client.Documents.Commands;
 using Raven.Client.Documents.Session;
