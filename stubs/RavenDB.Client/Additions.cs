@@ -118,6 +118,32 @@ namespace Sparrow.Json
 
 namespace Raven.Client.Documents.Commands
 {
+    /// <summary>Writes one document at once (no SaveChanges); an id ending in "/" gets the next number of that prefix.</summary>
+    public class PutDocumentCommand : IRavenCommand
+    {
+        private readonly string id;
+        private readonly BlittableJsonReaderObject document;
+        public PutDocumentCommand(Conventions.DocumentConventions conventions, string id, string changeVector, BlittableJsonReaderObject document)
+        { this.id = id; this.document = document ?? throw new ArgumentNullException(nameof(document)); }
+        public string Result { get; private set; }
+
+        void IRavenCommand.Execute(MemoryDatabase db)
+        {
+            var o = Newtonsoft.Json.Linq.JObject.Parse(document.ToString());
+            string coll = (o["@metadata"]?["@collection"]?.ToString()) ?? "@empty";
+            o.Remove("@metadata");
+            lock (db.Lock) {
+                string docId = id;
+                if (string.IsNullOrEmpty(docId) || docId.EndsWith("/")) {
+                    string prefix = string.IsNullOrEmpty(docId) ? coll.ToLowerInvariant() + "/" : docId;
+                    db.Counters.TryGetValue(prefix, out long n); db.Counters[prefix] = ++n; docId = prefix + n + "-A";
+                }
+                db.Docs[docId] = (coll, o.ToString(Formatting.None));
+                Result = docId;
+            }
+        }
+    }
+
     public class GetDocumentsResult
     {
         public BlittableJsonReaderArray Results { get; set; }

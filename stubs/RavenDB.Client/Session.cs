@@ -30,7 +30,7 @@ namespace Raven.Client.Documents.Session
         void Delete(string id);
         void Delete<T>(T entity);
         void SaveChanges();
-        IQueryable<T> Query<T>();
+        IQueryable<T> Query<T>(string indexName = null, string collectionName = null, bool isMapReduce = false);
         ISessionDocumentTimeSeries TimeSeriesFor(string documentId, string name);
         ISessionDocumentTimeSeries TimeSeriesFor(object entity, string name);
     }
@@ -44,6 +44,19 @@ namespace Raven.Client.Documents.Session
         string GetDocumentId(object entity);
         Raven.Client.Http.RequestExecutor RequestExecutor { get; }
         Sparrow.Json.JsonOperationContext Context { get; }
+        IJsonConverter JsonConverter { get; }
+    }
+
+    /// <summary>Where a hand-built document goes: its collection.</summary>
+    public class DocumentInfo
+    {
+        public string Id { get; set; }
+        public string Collection { get; set; }
+    }
+
+    public interface IJsonConverter
+    {
+        Sparrow.Json.BlittableJsonReaderObject ToBlittable(object entity, DocumentInfo documentInfo);
     }
 
     public interface IAdvancedDocumentSessionOperations : IAdvancedSessionOperations { }
@@ -144,6 +157,18 @@ namespace Raven.Client.Documents.Session
 
         public Raven.Client.Http.RequestExecutor RequestExecutor => new Raven.Client.Http.RequestExecutor(db);
         public Sparrow.Json.JsonOperationContext Context { get; } = new Sparrow.Json.JsonOperationContext();
+        public IJsonConverter JsonConverter => new EntityToJson();
+
+        private sealed class EntityToJson : IJsonConverter
+        {
+            // The entity as JSON with its @metadata @collection, ready for a PutDocumentCommand.
+            public Sparrow.Json.BlittableJsonReaderObject ToBlittable(object entity, DocumentInfo documentInfo)
+            {
+                var o = Newtonsoft.Json.Linq.JObject.FromObject(entity);
+                o["@metadata"] = new Newtonsoft.Json.Linq.JObject { ["@collection"] = documentInfo?.Collection ?? DocumentConventions.DefaultGetCollectionName(entity.GetType()) };
+                return new Sparrow.Json.BlittableJsonReaderObject(o.ToString(Formatting.None));
+            }
+        }
 
         public void Delete(string id)
         {
@@ -164,17 +189,18 @@ namespace Raven.Client.Documents.Session
             lock (db.Lock) {
                 foreach (var id in deletes) { db.Docs.Remove(id); db.Series.Remove(id); db.Attachments.Remove(id); }
                 foreach (var kv in byId)
-                    db.Docs[kv.Key] = (DocumentConventions.DefaultGetCollectionName(kv.Value.GetType()), JsonConvert.SerializeObject(kv.Value, Json));
+                    db.Docs[kv.Key] = (kv.Value is Newtonsoft.Json.Linq.JObject && db.Docs.TryGetValue(kv.Key, out var old) ? old.Collection
+                        : DocumentConventions.DefaultGetCollectionName(kv.Value.GetType()), JsonConvert.SerializeObject(kv.Value, Json));
                 foreach (var a in pending) a();
             }
             deletes.Clear();
             pending.Clear();
         }
 
-        public IQueryable<T> Query<T>()
+        public IQueryable<T> Query<T>(string indexName = null, string collectionName = null, bool isMapReduce = false)
         {
             Request();
-            string coll = DocumentConventions.DefaultGetCollectionName(typeof(T));
+            string coll = collectionName ?? DocumentConventions.DefaultGetCollectionName(typeof(T));
             List<KeyValuePair<string, string>> docs;
             lock (db.Lock) docs = db.Docs.Where(d => d.Value.Collection.Equals(coll, StringComparison.OrdinalIgnoreCase))
                 .Select(d => new KeyValuePair<string, string>(d.Key, d.Value.Json)).ToList();
