@@ -26,6 +26,17 @@ switch (args[0])
     case "dbsum":
         Console.WriteLine(FunzioniMatematiche.SommaLogaritmica(double.Parse(args[1], culture), double.Parse(args[2], culture)).ToString("0.0", culture));
         break;
+    case "license":
+    {
+        // license <user> [module]: saves the user's licence record and reads it back; without a valid licence key it is refused.
+        MiriLia.NsModules.Db.SessionBase.DbUrl = Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+        MiriLia.NsModules.Db.SessionBase.DbName = "MiriLia";
+        var lic = new MiriLia.NsModules.Db.LicenseDB { Login = args[1] };
+        MiriLia.NsModules.Db.LicenseDB.SaveLicense(lic);
+        var found = MiriLia.NsModules.Db.LicenseDB.ReadLicense(args[1], lic.MachineId, args.Length > 2 ? args[2] : "MiriLia").Count();
+        Console.WriteLine($"machine {lic.MachineId[..12]}... licences found: {found} -> {(found > 0 ? "licensed" : "refused")}");
+        break;
+    }
     case "unixtime":
         Console.WriteLine(DateTimeExtension.UnixTimeStampToDateTime(long.Parse(args[1], culture), args.Length > 2 ? args[2] : "").ToString("s", culture));
         break;
