@@ -31,7 +31,6 @@ using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json.Serialization;
-using MiriLia.NsModules.Db.Tabelle;
 using System.Numerics;
 
 namespace MiriLia.NsModules.Db
