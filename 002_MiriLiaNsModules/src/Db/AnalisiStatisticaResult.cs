@@ -2,7 +2,6 @@ using MiriLia.NsUtility;
 using log4net;
 using NodaTime;
 using Newtonsoft.Json;
-using static MiriLia.NsUtility.Enums;
 using DateTime = System.DateTime;
 using System;
 using System.Collections.Generic;

@@ -94,7 +94,7 @@ namespace MiriLia.NsModules.Db
 		public MeasureRef RipetizioniRef { get; set; }
 
 		[JsonIgnore]
-		public ImpulsiErrorCode ErrorCode { get; set; } = ImpulsiErrorCode.NoError;
+		public ImpulsiErrorCode ErrorCode { get; set; } = ImpulsiErrorCode.None;
 
 		/// <summary>
 		/// Limiti di riferimento e penalità da applicare

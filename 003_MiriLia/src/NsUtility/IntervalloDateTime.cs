@@ -15,8 +15,8 @@ namespace MiriLia.NsUtility
             End = end;
         }
 
-        public DateTime Start { get; set; }
-        public DateTime End { get; set; }
+        public DateTime Start { get; set { field = value; OnPropertyChanged(); } }
+        public DateTime End { get; set { field = value; OnPropertyChanged(); } }
         public TimeSpan Durata => End - Start;
     }
 }
