@@ -1,6 +1,5 @@
 using MiriLia.RavenDb.Entities;
 using MiriLia.NsModules;
-using MiriLia.NsModules.Api;
 using MiriLia.NsUtility;
 using System.Diagnostics;
 using System.Reflection;
