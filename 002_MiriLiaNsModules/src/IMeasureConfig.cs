@@ -9,6 +9,7 @@ namespace MiriLia.NsModules
 {
     public interface IMeasureConfig 
     {
+        string measureId { get; set; }
         string label { get; set; }
         string pond { get; set; }
         string category { get; set; }

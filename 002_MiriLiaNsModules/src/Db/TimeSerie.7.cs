@@ -19,8 +19,6 @@ using System.Threading.Tasks;
 using Raven.Client.Documents.Commands.Batches;
 using Raven.Client.Documents.Subscriptions;
 using System.Reflection;
-using PutIndexesOperation = Raven.Client.Documents.Operations.Indexes.PutIndexesOperation;
-using IndexDefinition = Raven.Client.Documents.Indexes.IndexDefinition;
 using Raven.Client.Documents;
 using Raven;
 using Raven.Client.Documents.Linq;

@@ -20,8 +20,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using Raven.Client.Documents.Commands.Batches;
 using Raven.Client.Documents.Subscriptions;
-using PutIndexesOperation = Raven.Client.Documents.Operations.Indexes.PutIndexesOperation;
-using IndexDefinition = Raven.Client.Documents.Indexes.IndexDefinition;
 using Raven.Client.Documents;
 using Raven;
 using Raven.Client.Documents.Linq;

@@ -17,8 +17,28 @@ namespace MiriLia.NsModules
         public List<StrumentoMisurazione> StrumentiMisurazione { get; set; } = new();
         public MiriLia.NsModules.Model.Dl5.Config? config { get; set; }
         public Singlemeasures? singleMeasures { get; set; }
-        public TimeMeasureBase<IMeasureConfig, IMeasureMultipleValue>? octaveMeasures { get; set; }
-        public TimeMeasureBase<IMeasureConfig, IMeasureMultipleValue>? thirdOctaveMeasures { get; set; }
+        public Octavemeasures? octaveMeasures { get; set; }
+        public Octavemeasures? thirdOctaveMeasures { get; set; }
+        public FFTmeasures? FFTMeasures { get; set; }
+        /// <summary>Global and report values of the session, one value each.</summary>
+        public Singlemeasures? globalMeasures { get; set; }
+        public Singlemeasures? reportMeasures { get; set; }
+        public SoundSingleMeasureEvent? Events { get; set; }
+        public Dictionary<string, SoundThirdOctaveMeasureEvent>? ThirdOctaveEvents { get; set; }
+        public Dictionary<string, StatisticsEvent>? StatisticsEvents { get; set; }
+        public Dictionary<string, StatisticsTime>? StatisticsTime { get; set; }
+        /// <summary>Audio and marker series of the session.</summary>
+        public List<Dl5SoundTimeSerie> SoundTimeSeries { get; set; } = new();
+        public List<SoundSessionAttachment> Attachments { get; set; } = new();
+        /// <summary>Cloud session id and workspace; empty for a local file.</summary>
+        public string? id { get; set; }
+        public string? WorkspaceId { get; set; }
+        /// <summary>The file the session was read from.</summary>
+        public string? File { get; set; }
+        public string Application { get; set; } = string.Empty;
+        public MiriLia.NsUtility.MeasureType MeasureType { get; set; }
+        public string SourcePosition { get; set; } = string.Empty;
+        public string Notes { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -45,6 +65,12 @@ namespace MiriLia.NsModules
         public string integration { get; set; } = string.Empty;
         public string parameterClass { get; set; } = string.Empty;
         public string type { get; set; } = string.Empty;
+        public string attribute { get; set; } = string.Empty;
+        public string classe { get; set; } = string.Empty;
+        public int format { get; set; }
+        public int size { get; set; }
+        public string MeasurementType { get; set; } = string.Empty;
+        public string MeasurementStep { get; set; } = string.Empty;
 
         public void FromJObject(JObject src)
         {

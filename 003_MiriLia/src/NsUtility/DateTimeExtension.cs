@@ -12,7 +12,7 @@ namespace MiriLia.NsUtility
         /// zone's wall-clock time with Kind Unspecified, and an unknown id falls back to the system
         /// zone.
         /// </summary>
-        public static DateTime UnixTimeStampToDateTime(long unixTimeStamp, string zoneId = "")
+        public static DateTime UnixTimeStampToDateTime(this long unixTimeStamp, string zoneId = "")
         {
 
             Ext.Instant instant = Ext.Instant.FromUnixTimeMilliseconds(unixTimeStamp);

@@ -7,5 +7,8 @@ namespace MiriLia.NsUtility
     {
         public T Start { get; set; }
         public T End { get; set; }
+
+        /// <summary>A copy of the range (the bounds are copied as they are).</summary>
+        public object Clone() => MemberwiseClone();
     }
 }
