@@ -91,6 +91,23 @@ switch (args[0])
         var fascia = FasciaOraria.GetFasciaOraria(istante, fasce);
         Console.WriteLine(fascia == null ? "no band" : $"{fascia.Name}: {fascia.DayStart(istante):s} - {fascia.DayEnd(istante):s}");
         break;
+    case "building":
+        // Indexes to review for a building class (args[1]) under a standard with limits for classes A and B:
+        // a measured DnT (51.5 dB) checked against that class's limits (Apartment.InitIndexes' class filter).
+        var normativa = new MiriLia.NsModules.NormativaBuilding { Name = "DPCM 5/12/97", Indexes = [
+            new() { Key = IndexEnum.DNT, Limits = [new() { ClassId = "A", Value = 50 }, new() { ClassId = "B", Value = 55 }] },
+            new() { Key = IndexEnum.LprimoNT, Limits = [new() { ClassId = "A", Value = 63 }] }] };
+        var parete = new MiriLia.NsModules.IndexesContainerBase();
+        parete.Indexes.Bands = [500, 1000];
+        parete.Indexes.AddValue(IndexEnum.DNT, [48, 52]);
+        parete.Indexes.Values[IndexEnum.DNT].Value = 51.5;
+        var limitiClasse = normativa.Indexes.SelectMany(i => i.Limits, (i, l) => (i.Key, l)).Where(x => x.l.ClassId == args[1]);
+        parete.InitIndexList(new() { { IndexEnum.DNT, "DnT,w" } }, new() { { 500, 52 }, { 1000, 55 } }, [], limitiClasse);
+        foreach (var r in parete.IndexesReview)
+        {
+            Console.WriteLine($"{r.Description}: value {(r.Values.Length > 0 ? r.Value.ToString(culture) : "-")} limit {r.Limit?.ToString(culture)} {r.Compliance?.ToString() ?? "not measured"}");
+        }
+        break;
     case "certificates":
         // One instrument per argument, its one-year certificate expiring in that many days; 30-day early warning.
         var strumenti = args.Skip(1).Select(d => new MiriLia.RavenDb.Entities.StrumentoMisurazione { SerialNumber = d, CertificatoTaratura = "cert-" + d, DataCertificatoTaratura = DateTime.Now.AddDays(int.Parse(d, culture) - 365), DurataCertificatoTimeSpan = TimeSpan.FromDays(365) }).ToList();
