@@ -37,4 +37,52 @@ public class BuildingTests
         Assert.Equal(IndexEnum.DNT, Assert.Single(container.IndexesReview).Id);
         Assert.Null(container.IndexesReview[0].Limit);
     }
+
+#if BUILDING_MODEL // with Room, Apartment, Building, SourcePosition, BuildingPartition, BuildingEquipment (see BuildingPartition.cs)
+    private static readonly NormativaBuilding Normativa = new()
+    {
+        Indexes =
+        [
+            new() { Key = IndexEnum.DNT, Limits = [new() { ClassId = "A", Value = 50 }, new() { ClassId = "B", Value = 55 }] },
+            new() { Key = IndexEnum.LprimoNT, Limits = [new() { ClassId = "B", Value = 58 }] },
+        ]
+    };
+
+    [Fact]
+    public void ApartmentInitIndexesKeepsOnlyTheLimitsOfItsClass()
+    {
+        var partition = new BuildingPartition { Name = "Parete", NoiseType = NoiseType.Airborne };
+        partition.Posizioni.Add(new SourcePosition("P1", partition));
+        var apartment = new Apartment { Name = "A1", ClasseEdificioId = "A", Rooms = [new Room { Name = "Soggiorno", Partitions = [partition] }] };
+
+        apartment.InitIndexes([], [], [], Normativa);
+
+        Assert.Equal(50, Assert.Single(partition.IndexesReview).Limit);
+        Assert.Equal(IndexEnum.DNT, Assert.Single(partition.Posizioni[0].IndexesReview).Id);
+    }
+
+    [Fact]
+    public void BuildingGathersPartitionsAndEquipmentsOfAllApartmentsByRoomName()
+    {
+        var apartments = new[]
+        {
+            new Apartment { Rooms = [new Room { Name = "Zeta", Partitions = [new BuildingPartition { Name = "P-Z" }] }] },
+            new Apartment { Rooms = [new Room { Name = "Alfa", Partitions = [new BuildingPartition { Name = "P-A1" }, new BuildingPartition { Name = "P-A2" }], Impianti = [new BuildingEquipment { Name = "Ascensore" }] }, new Room { Name = "Beta" }] },
+        };
+
+        Assert.Equal(["P-A1", "P-A2", "P-Z"], Building.GetAllPartitions(apartments).Select(p => p.Name));
+        Assert.Equal("Ascensore", Assert.Single(Building.GetAllEquipments(apartments)).Name);
+    }
+
+    [Fact]
+    public void SourcePositionDropsIndexesOfAnotherNoiseTypeThanItsPartition()
+    {
+        var partition = new BuildingPartition { NoiseType = NoiseType.Impact };
+        var position = new SourcePosition("P1", partition);
+
+        position.InitIndexList([], [], [], [(IndexEnum.DNT, new LimitForClass { Value = 50 }), (IndexEnum.LprimoNT, new LimitForClass { Value = 58 })]);
+
+        Assert.Equal(IndexEnum.LprimoNT, Assert.Single(position.IndexesReview).Id);
+    }
+#endif
 }
