@@ -286,5 +286,8 @@ namespace MiriLia.NsModules
         {
             OnPropertyChanged(propname);
         }
+
+        private static log4net.ILog log => BaseLogged.log;
+        private static log4net.ILog Log => BaseLogged.log;
     }
 }
