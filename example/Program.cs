@@ -8,7 +8,7 @@ var culture = CultureInfo.InvariantCulture;
 AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module]");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class>");
     return 1;
 }
 switch (args[0])
@@ -84,6 +84,28 @@ switch (args[0])
         var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
         Console.WriteLine(gql.Data);
         break;
+    case "project":
+    {
+        // project <name> <LAeq dB>...: a session of one value a second stored in a new project, then read back.
+        MiriLia.NsModules.Db.SessionBase.DbUrl = Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+        MiriLia.NsModules.Db.SessionBase.DbName = "MiriLia";
+        long t0 = 1704103200000;
+        var sessione = new MiriLia.NsModules.Dl5
+        {
+            name = "misura", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0 + 1000 * (args.Length - 3)),
+            singleMeasures = new MiriLia.NsModules.Singlemeasures
+            {
+                config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
+                values = args.Skip(2).Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = t0 + 1000 * i, data = new() { ["m1"] = double.Parse(v, culture) } }).ToArray(),
+            },
+        };
+        var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[1] }, new List<MiriLia.NsModules.Dl5> { sessione });
+        var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();
+        var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, "LAeq", 1000);
+        var running = MiriLia.NsModules.NsAnalysisBase.CalcolaRunningLeq(serie, new List<IntervalloDateTime>());
+        Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}; running Leq {running.Values[serie.Count - 1][0].ToString("0.0", culture)}");
+        break;
+    }
     case "fascia":
         // The time band (name=start-end hours) holding the instant, and that band's start and end for its day.
         var fasce = args.Skip(2).Select(a => a.Split('=', '-')).Select(p => new FasciaOraria { Name = p[0], Inizio = TimeSpan.FromHours(int.Parse(p[1], culture)), Fine = TimeSpan.FromHours(int.Parse(p[2], culture)) }).ToList();
@@ -92,17 +114,17 @@ switch (args[0])
         Console.WriteLine(fascia == null ? "no band" : $"{fascia.Name}: {fascia.DayStart(istante):s} - {fascia.DayEnd(istante):s}");
         break;
     case "building":
-        // Indexes to review for a building class (args[1]) under a standard with limits for classes A and B:
-        // a measured DnT (51.5 dB) checked against that class's limits (Apartment.InitIndexes' class filter).
+        // Indexes to review for the partition of an apartment of building class args[1], under a standard with
+        // limits for classes A and B: the measured DnT (51.5 dB) checked against that class's limits.
         var normativa = new MiriLia.NsModules.NormativaBuilding { Name = "DPCM 5/12/97", Indexes = [
             new() { Key = IndexEnum.DNT, Limits = [new() { ClassId = "A", Value = 50 }, new() { ClassId = "B", Value = 55 }] },
             new() { Key = IndexEnum.LprimoNT, Limits = [new() { ClassId = "A", Value = 63 }] }] };
-        var parete = new MiriLia.NsModules.IndexesContainerBase();
+        var parete = new MiriLia.NsModules.BuildingPartition { Name = "P1" };
         parete.Indexes.Bands = [500, 1000];
         parete.Indexes.AddValue(IndexEnum.DNT, [48, 52]);
         parete.Indexes.Values[IndexEnum.DNT].Value = 51.5;
-        var limitiClasse = normativa.Indexes.SelectMany(i => i.Limits, (i, l) => (i.Key, l)).Where(x => x.l.ClassId == args[1]);
-        parete.InitIndexList(new() { { IndexEnum.DNT, "DnT,w" } }, new() { { 500, 52 }, { 1000, 55 } }, [], limitiClasse);
+        var appartamento = new MiriLia.NsModules.Apartment { Name = "A1", ClasseEdificioId = args[1], Rooms = [new MiriLia.NsModules.Room { Name = "R1", Partitions = [parete] }] };
+        appartamento.InitIndexes(new() { { IndexEnum.DNT, "DnT,w" } }, new() { { 500, 52 }, { 1000, 55 } }, [], normativa);
         foreach (var r in parete.IndexesReview)
         {
             Console.WriteLine($"{r.Description}: value {(r.Values.Length > 0 ? r.Value.ToString(culture) : "-")} limit {r.Limit?.ToString(culture)} {r.Compliance?.ToString() ?? "not measured"}");

@@ -38,7 +38,6 @@ public class BuildingTests
         Assert.Null(container.IndexesReview[0].Limit);
     }
 
-#if BUILDING_MODEL // with Room, Apartment, Building, SourcePosition, BuildingPartition, BuildingEquipment (see BuildingPartition.cs)
     private static readonly NormativaBuilding Normativa = new()
     {
         Indexes =
@@ -84,5 +83,4 @@ public class BuildingTests
 
         Assert.Equal(IndexEnum.LprimoNT, Assert.Single(position.IndexesReview).Id);
     }
-#endif
 }

@@ -37,8 +37,8 @@ namespace MiriLia.NsModules
         /// </summary>
         public void InitFromSourceLevels(Sorgente s, string parameterName, long durataTicks, bool spalmato)
         {
-            var globalIndex = spalmato ? LivelliSorgente.Spalmato : LivelliSorgente.Globale;
-            var globalIndexLAE = spalmato ? LivelliSorgente.SpalmatoLAE : LivelliSorgente.GlobaleLAE;
+            var globalIndex = spalmato ? LivelliSorgente.LeqSpalmato : LivelliSorgente.Leq;
+            var globalIndexLAE = spalmato ? LivelliSorgente.SelSpalmato : LivelliSorgente.Sel;
            
             if (s.Livelli.ContainsKey(parameterName) && s.Livelli[parameterName].ContainsKey(globalIndex))
             {

@@ -1,7 +1,4 @@
-using Core;
 using MiriLia.NsModules.Db;
-using MiriLia.NsModules.Emergent;
-using MiriLia.NsModules.PDF.P1_IndependentPDF.Utilità;
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Raven.Client.Documents.Operations.TimeSeries;

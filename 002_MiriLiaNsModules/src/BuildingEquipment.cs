@@ -1,4 +1,3 @@
-#if BUILDING_MODEL // in the build once Db/Project.cs (MeasureDoc, OctaveMeasureDoc, Document, MeasureRef) compiles, with Room, SourcePosition, MisurePosizione
 /*
  * A building plant (equipment) in a room: its measure groups (the third one holds the
  * reverberation measures a fictitious position is built from), reverberation times and confirmed
@@ -23,4 +22,3 @@ public class BuildingEquipment : IndexesContainerBase
     /// <summary>The equipment standard can be chosen only while no measure is attached to it.</summary>
     public bool CanSelectEquipmentNorm() => Misure.All(m => m is null || m.Misure.Count == 0);
 }
-#endif

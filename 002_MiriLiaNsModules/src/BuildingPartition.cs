@@ -1,4 +1,3 @@
-#if BUILDING_MODEL // in the build once Db/Project.cs (MeasureDoc, OctaveMeasureDoc, Document, MeasureRef) compiles, with Room, SourcePosition, MisurePosizione
 /*
  * A partition (wall, floor, facade) between two rooms: R1 the receiving room, R2 the source room
  * (the outdoor room for a facade). It holds the measuring positions and, as an indexes container,
@@ -77,4 +76,3 @@ public class BuildingPartition : IndexesContainerBase, IBuildingElementStringId
 
     void IBuildingElement.OnPropertyChanged(string propname) => OnPropertyChanged(propname);
 }
-#endif

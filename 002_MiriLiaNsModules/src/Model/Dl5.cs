@@ -24,15 +24,17 @@ namespace MiriLia.NsModules
         public Singlemeasures? globalMeasures { get; set; }
         public Singlemeasures? reportMeasures { get; set; }
         public SoundSingleMeasureEvent? Events { get; set; }
-        public Dictionary<string, SoundThirdOctaveMeasureEvent>? ThirdOctaveEvents { get; set; }
-        public Dictionary<string, StatisticsEvent>? StatisticsEvents { get; set; }
-        public Dictionary<string, StatisticsTime>? StatisticsTime { get; set; }
+        public Dictionary<string, SoundThirdOctaveMeasureEvent> ThirdOctaveEvents { get; set; } = new();
+        public Dictionary<string, StatisticsEvent> StatisticsEvents { get; set; } = new();
+        public Dictionary<string, StatisticsTime> StatisticsTime { get; set; } = new();
         /// <summary>Audio and marker series of the session.</summary>
         public List<Dl5SoundTimeSerie> SoundTimeSeries { get; set; } = new();
         public List<SoundSessionAttachment> Attachments { get; set; } = new();
         /// <summary>Cloud session id and workspace; empty for a local file.</summary>
         public string? id { get; set; }
         public string? WorkspaceId { get; set; }
+        /// <summary>Name of the session, under which its measures are stored.</summary>
+        public string? name { get; set; }
         /// <summary>The file the session was read from.</summary>
         public string? File { get; set; }
         public string Application { get; set; } = string.Empty;

@@ -11,6 +11,9 @@ namespace MiriLia.NsUtility
         /// <summary>Time of day the band closes; not after Inizio means the band crosses midnight.</summary>
         public TimeSpan Fine { get; set; }
 
+        /// <summary>dB added to the band's level for Lden (e.g. +5 evening, +10 night).</summary>
+        public double LdenModifier { get; set; }
+
         private TimeSpan Durata => Fine > Inizio ? Fine - Inizio : Fine - Inizio + TimeSpan.FromDays(1);
 
         /// <summary>

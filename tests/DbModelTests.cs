@@ -1,0 +1,84 @@
+using MiriLia.NsModules;
+using MiriLia.NsModules.Db;
+using MiriLia.NsUtility;
+using Xunit;
+
+public class DbModelTests
+{
+    static DbModelTests()
+    {
+        // Store url setting: this machine only (the store runs in-process).
+        SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+        SessionBase.DbName ??= "MiriLiaTests";
+    }
+
+    [Fact]
+    public void Regressione_DecayOf120dBPerSecond_GivesT60Of500ms()
+    {
+        double start = new DateTime(2024, 1, 1, 10, 0, 0).ToOADate();
+        double[] t = { 0, 0.1, 0.2, 0.3 };
+        double[] x = t.Select(s => start + s / 86400).ToArray();
+        double[] y = t.Select(s => 80 - 120 * s).ToArray();
+        double t60val = 0;
+        var retta = RettaDiDecadimento.Regressione(x, y, x[0], ref t60val);
+        Assert.InRange(t60val, 19.99, 20.01);
+        Assert.InRange(retta.TempoDiRiverbero, 499, 501);
+    }
+
+    [Fact]
+    public void NewProject_StoresTheSessionsSingleMeasureSeries_ReadBackByMeasureDocument()
+    {
+        var project = new Project { Name = "dbmodel-" + Guid.NewGuid().ToString("N") };
+        long t0 = new DateTimeOffset(2024, 1, 1, 10, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
+        var dl5 = new Dl5
+        {
+            name = "misura1",
+            createdAt = DateTime.UtcNow, minTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0 + 2000),
+            singleMeasures = new Singlemeasures
+            {
+                config = new[] { new SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
+                values = Enumerable.Range(0, 3).Select(i => new SingleMeasureValue { timestamp = t0 + 1000 * i, data = new() { ["m1"] = 60 + i } }).ToArray(),
+            },
+        };
+        string projectId = ProjectManager.NewProject(project, new List<Dl5> { dl5 });
+        var doc = Assert.Single(ProjectManager.LoadProject(projectId).Documents);
+        var measure = Assert.Single(doc.SingleMeasures);
+        var th = TimeSerie.GetTimeHistoryByDocId4(measure.Id, "LAeq", 1000);
+        Assert.Equal(new[] { 60.0, 61.0, 62.0 }, th.Values.Select(v => v[0]));
+        Assert.Equal(DateTime.UnixEpoch.AddMilliseconds(t0 + 1000), th.Timestamps[1]);
+    }
+}
+
+public class RunningLeqTests
+{
+    [Fact]
+    public void CalcolaRunningLeq_AccumulatesEnergy_AndAMaskedPointCarriesTheLevelForward()
+    {
+        var t0 = new DateTime(2024, 1, 1, 10, 0, 0);
+        var th = new TimeHistory(4) { Period = 1000 };
+        double[] livelli = { 60, 70, 60, 90 };
+        for (int i = 0; i < 4; i++) { th.Timestamps[i] = t0.AddSeconds(i); th.Values[i] = new[] { livelli[i] }; }
+        var maschera = new List<IntervalloDateTime> { new IntervalloDateTime(t0.AddSeconds(3), t0.AddSeconds(3)) };
+        var leq = NsAnalysisBase.CalcolaRunningLeq(th, maschera);
+        Assert.Equal(new[] { 60.0, 67.40, 66.02, 66.02 }, leq.Values.Take(4).Select(v => Math.Round(v[0], 2)));
+    }
+}
+
+public class ReverberationTests
+{
+    [Fact]
+    public void GetSingleDecayIntervals_FindsTheDecayBetweenTheTwoBackgrounds()
+    {
+        // 10 ms samples: 1 s of 30 dB background, 1 s of 90 dB source, a 60 dB decay over 0.5 s, 1 s of background.
+        var t0 = new DateTime(2024, 1, 1, 10, 0, 0);
+        var livelli = Enumerable.Repeat(30.0, 100).Concat(Enumerable.Repeat(90.0, 100))
+            .Concat(Enumerable.Range(0, 50).Select(i => 90 - 1.2 * i)).Concat(Enumerable.Repeat(30.0, 100)).ToArray();
+        var th = new TimeHistory(livelli.Length) { Period = 10 };
+        for (int i = 0; i < livelli.Length; i++) { th.Timestamps[i] = t0.AddMilliseconds(10 * i); th.Values[i] = new[] { livelli[i] }; }
+        var dec = new Reverberation(0.5).GetSingleDecayIntervals(th, DecayType.Source);
+        Assert.Equal(DecayType.Source, dec.DecayType);
+        Assert.InRange(dec.Intervallo.Start, t0.AddSeconds(2), t0.AddSeconds(2.1));
+        Assert.InRange(dec.Intervallo.End, t0.AddSeconds(2.3), t0.AddSeconds(2.5));
+        Assert.Contains(SettoriDecadimento.T30, dec.Valori.Settori.Keys);
+    }
+}
