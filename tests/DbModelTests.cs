@@ -82,3 +82,31 @@ public class ReverberationTests
         Assert.Contains(SettoriDecadimento.T30, dec.Valori.Settori.Keys);
     }
 }
+
+public class SorgenteTests
+{
+    [Fact]
+    public void Sorgente_ContainsAnEndInside_FiltraClipsToTheFilter_AndBandsJoinAcrossDays()
+    {
+        var d = new DateTime(2024, 1, 1);
+        var s = new Sorgente { Intervalli = [new IntervalloDateTime(d.AddHours(10), d.AddHours(12)), new IntervalloDateTime(d.AddHours(21), d.AddHours(23))] };
+        Assert.True(s.Contains(new IntervalloDateTime(d.AddHours(11), d.AddHours(13))));
+        Assert.False(s.Contains(new IntervalloDateTime(d.AddHours(9), d.AddHours(13))));
+        Assert.True(s.Contains(d.AddHours(22)));
+        var filtrati = s.FiltraIntervalli(new IntervalloDateTime(d.AddHours(11), d.AddHours(22)));
+        Assert.Equal(new[] { (d.AddHours(11), d.AddHours(12)), (d.AddHours(21), d.AddHours(22)) }, filtrati.Select(i => (i.Start, i.End)));
+    }
+}
+
+public class OctaveMeasureDocTests
+{
+    [Fact]
+    public void ThirdOctaveIndexes_AndLabels_FollowTheBandTable()
+    {
+        Assert.Equal(new[] { 3, 6, -1 }, OctaveMeasureDoc.IndexOfThirOctaveBands([31.5, 63, 64]));
+        Assert.All(OctaveMeasureDoc.IndexOfThirOctaveBands(OctaveMeasureDoc.GetOctaveBands()), i => Assert.True(i >= 0));
+        Assert.Equal("LATOeq,T", OctaveMeasureDoc.SetLabel("A", true, "LIN", "AVG"));
+        Assert.Equal("LZOFp,Mx", OctaveMeasureDoc.SetLabel("Z", false, "FAST", "MAX"));
+        Assert.Equal("2k  125ms", new OctaveMeasureDoc { period = 125 }.GetLabel("2000"));
+    }
+}
