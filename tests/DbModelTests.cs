@@ -110,3 +110,21 @@ public class OctaveMeasureDocTests
         Assert.Equal("2k  125ms", new OctaveMeasureDoc { period = 125 }.GetLabel("2000"));
     }
 }
+
+public class LeqPerPeriodoTests
+{
+    [Fact]
+    public void GetLeqPerPeriodo_HourlyLeqInsideTheDayBand_AndEnergySumPerBand()
+    {
+        // One row a minute from 20:00 to 23:59: 60 dB in the first hour, 70 dB after; the day band ends at 22:00.
+        var t0 = new DateTime(2024, 1, 1, 20, 0, 0);
+        var th = new TimeHistory(240) { Period = 60000 };
+        for (int i = 0; i < 240; i++) { th.Timestamps[i] = t0.AddMinutes(i); th.Values[i] = new[] { i < 60 ? 60.0 : 70.0, 50.0 }; }
+        var giorno = new FasciaOraria { Name = "giorno", Inizio = TimeSpan.FromHours(6), Fine = TimeSpan.FromHours(22) };
+        var perPeriodo = Assert.Single(NsAnalysisBase.GetLeqPerPeriodo(th, 3600, 3600000, new IntervalloDateTime(t0, t0.AddHours(4)), giorno, new List<IntervalloDateTime>()));
+        Assert.Equal(new[] { (t0.AddHours(1), 60.0), (t0.AddMinutes(119), 70.0) }, perPeriodo.TimeHistory.Timestamps.Zip(perPeriodo.TimeHistory.Values, (t, v) => (t, Math.Round(v[0], 2))));
+        Assert.Equal(70, perPeriodo.MaxRumore, 2);
+        var somma = NsAnalysisBase.SommaLogaritmica(th, new List<double>(), [500, 1000], [new IntervalloDateTime(t0.AddHours(1), t0.AddHours(4))]);
+        Assert.Equal(new[] { 60 * 1e6, 60 * 1e5 }, somma.Select(s => Math.Round(s)));
+    }
+}
