@@ -83,6 +83,29 @@ public class ReverberationTests
     }
 }
 
+public class DecayTypeTests
+{
+    static TimeHistory Segnale(double[] livelli)
+    {
+        var th = new TimeHistory(livelli.Length) { Period = 10 };
+        for (int i = 0; i < livelli.Length; i++) { th.Timestamps[i] = new DateTime(2024, 1, 1).AddMilliseconds(10 * i); th.Values[i] = new[] { livelli[i] }; }
+        return th;
+    }
+
+    [Fact]
+    public void IdentifyTypeDecay_SourceAfterASteadyLevel_ImpulseAfterQuiet_NoneWithoutA25dBDrop()
+    {
+        var decadimento = Enumerable.Range(0, 50).Select(i => 90 - 1.2 * i);
+        var sorgente = Segnale(Enumerable.Repeat(30.0, 100).Concat(Enumerable.Repeat(90.0, 150)).Concat(decadimento).Concat(Enumerable.Repeat(30.0, 100)).ToArray());
+        var impulso = Segnale(Enumerable.Repeat(30.0, 150).Concat(decadimento).Concat(Enumerable.Repeat(30.0, 100)).ToArray());
+        var piatto = Segnale(Enumerable.Repeat(70.0, 300).ToArray());
+        var rev = new Reverberation(0.5);
+        Assert.Equal(DecayType.Source, rev.IdentifyTypeDecay(sorgente, [1000]));
+        Assert.Equal(DecayType.Impulse, rev.IdentifyTypeDecay(impulso, [1000]));
+        Assert.Equal(DecayType.None, rev.IdentifyTypeDecay(piatto, [1000]));
+    }
+}
+
 public class SorgenteTests
 {
     [Fact]
