@@ -8,7 +8,7 @@ var culture = CultureInfo.InvariantCulture;
 AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>...");
     return 1;
 }
 switch (args[0])
@@ -106,6 +106,12 @@ switch (args[0])
         Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}; running Leq {running.Values[serie.Count - 1][0].ToString("0.0", culture)}");
         break;
     }
+    case "views":
+        // views <name>...: the project's views cloned and put in alphanumeric order (numbers by value).
+        var viste = args.Skip(1).Select(n => (MiriLia.NsModules.Db.Vista)new MiriLia.NsModules.Db.Vista { Name = n }.Clone()).ToList<IAlphaNumericComparer>();
+        viste.Sort(new AlphaNumericComparer());
+        Console.WriteLine(string.Join(" ", viste.Select(v => v.Name)));
+        break;
     case "fascia":
         // The time band (name=start-end hours) holding the instant, and that band's start and end for its day.
         var fasce = args.Skip(2).Select(a => a.Split('=', '-')).Select(p => new FasciaOraria { Name = p[0], Inizio = TimeSpan.FromHours(int.Parse(p[1], culture)), Fine = TimeSpan.FromHours(int.Parse(p[2], culture)) }).ToList();

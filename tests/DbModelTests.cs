@@ -106,6 +106,23 @@ public class DecayTypeTests
     }
 }
 
+public class VistaTests
+{
+    [Fact]
+    public void VistaClone_CopiesListsAndRanges_AndViewsSortAlphanumerically()
+    {
+        var vista = new Vista { Name = "Vista 10", Labels = [new GraphicLabel()], RangeAmplitude = new Intervallo<double> { Start = 20, End = 90 } };
+        var copia = (Vista)vista.Clone();
+        copia.Labels.Add(new GraphicLabel());
+        copia.RangeAmplitude.End = 100;
+        Assert.Single(vista.Labels);
+        Assert.Equal(90, vista.RangeAmplitude.End);
+        var viste = new List<IAlphaNumericComparer> { vista, new Vista { Name = "Vista 9" }, new Vista { Name = "Panoramica" } };
+        viste.Sort(new AlphaNumericComparer());
+        Assert.Equal(["Panoramica", "Vista 9", "Vista 10"], viste.Select(v => v.Name));
+    }
+}
+
 public class SorgenteTests
 {
     [Fact]
