@@ -11,6 +11,9 @@ if (args.Length == 0)
     Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>...");
     return 1;
 }
+// The measurement store the Db commands use: its url setting points at this machine (the store runs in-process).
+MiriLia.NsModules.Db.SessionBase.DbUrl = Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+MiriLia.NsModules.Db.SessionBase.DbName = "MiriLia";
 switch (args[0])
 {
     case "pattern":
@@ -31,8 +34,6 @@ switch (args[0])
     case "license":
     {
         // license <user> [module]: saves the user's licence record and reads it back; without a valid licence key it is refused.
-        MiriLia.NsModules.Db.SessionBase.DbUrl = Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        MiriLia.NsModules.Db.SessionBase.DbName = "MiriLia";
         var lic = new MiriLia.NsModules.Db.LicenseDB { Login = args[1] };
         MiriLia.NsModules.Db.LicenseDB.SaveLicense(lic);
         var found = MiriLia.NsModules.Db.LicenseDB.ReadLicense(args[1], lic.MachineId, args.Length > 2 ? args[2] : "MiriLia").Count();
@@ -87,8 +88,6 @@ switch (args[0])
     case "project":
     {
         // project <name> <LAeq dB>...: a session of one value a second stored in a new project, then read back.
-        MiriLia.NsModules.Db.SessionBase.DbUrl = Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        MiriLia.NsModules.Db.SessionBase.DbName = "MiriLia";
         long t0 = 1704103200000;
         var sessione = new MiriLia.NsModules.Dl5
         {

@@ -136,7 +136,7 @@ namespace Raven.Client.Documents.Commands
                 string docId = id;
                 if (string.IsNullOrEmpty(docId) || docId.EndsWith("/")) {
                     string prefix = string.IsNullOrEmpty(docId) ? coll.ToLowerInvariant() + "/" : docId;
-                    db.Counters.TryGetValue(prefix, out long n); db.Counters[prefix] = ++n; docId = prefix + n + "-A";
+                    docId = db.NextId(prefix, "-A");
                 }
                 db.Docs[docId] = (coll, o.ToString(Formatting.None));
                 Result = docId;

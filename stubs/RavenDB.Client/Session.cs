@@ -128,7 +128,7 @@ namespace Raven.Client.Documents.Session
             id ??= p?.GetValue(entity) as string;
             if (string.IsNullOrEmpty(id) || id.EndsWith("/") || id.EndsWith("|")) {
                 string prefix = string.IsNullOrEmpty(id) ? DocumentConventions.DefaultGetCollectionName(entity.GetType()).ToLowerInvariant() + "/" : id.TrimEnd('|');
-                lock (db.Lock) { db.Counters.TryGetValue(prefix, out long n); db.Counters[prefix] = ++n; id = prefix + n + (prefix == id ? "" : "-A"); }
+                id = db.NextId(prefix, prefix == id ? "" : "-A");
             }
             if (p != null && p.CanWrite && p.PropertyType == typeof(string)) p.SetValue(entity, id);
             byId[id] = entity;

@@ -57,6 +57,12 @@ namespace Raven.Client.Documents
         internal readonly Dictionary<string, string> Settings = new();
         internal long RecordEtag;
 
+        /// <summary>The next id of a prefix ("projects/" gives "projects/1" + suffix, then 2 …).</summary>
+        internal string NextId(string prefix, string suffix)
+        {
+            lock (Lock) { Counters.TryGetValue(prefix, out long n); Counters[prefix] = ++n; return prefix + n + suffix; }
+        }
+
         internal SortedDictionary<DateTime, TimeSeriesEntry> GetSeries(string docId, string name, bool create)
         {
             if (!Series.TryGetValue(docId, out var byName)) {

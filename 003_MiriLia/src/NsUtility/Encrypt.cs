@@ -12,7 +12,6 @@ namespace MiriLia.NsUtility
         }
 
         public string? GetDecryptedValue(string key, string? defaultValue) => defaultValue;
-    
 
         // The second argument names the settings subfolder; the file stays unread (see top comment).
         public Encrypt(string path, string subFolder) : this(string.IsNullOrEmpty(subFolder) ? path : Path.Combine(path, subFolder)) { }
