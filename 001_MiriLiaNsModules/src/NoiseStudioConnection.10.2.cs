@@ -1,7 +1,6 @@
 using MiriLia.NsModules.Model;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
-using MiriLia.AnalysisModel;
 using MessagePack;
 using System;
 using System.Buffers;

@@ -11,6 +11,9 @@
 using MiriLia.NsModules.Legacy;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
+using MiriLia.NsModules.Ns1;
+using MiriLia.RavenDb.Entities;
+using File = System.IO.File;
 using log4net;
 using System;
 using System.Collections.Concurrent;

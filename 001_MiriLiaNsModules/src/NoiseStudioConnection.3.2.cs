@@ -1,16 +1,12 @@
 using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;
 using MiriLia.NsModules.Model;
-using MiriLia.NsModules.Model.DB;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
 using MathNet.Numerics.RootFinding;
 using NodaTime;
-using MiriLia.NsModules.Model.Chain;
 using NodaTime.Extensions;
 using NodaTime.Text;
-using static MiriLia.NsModules.Model.Constants;
-using StatusCode = MiriLia.NsModules.Model.StatusCode;
 
 namespace MiriLia.NsModules
 {

@@ -14,6 +14,7 @@ using Newtonsoft.Json;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 
 using Path = System.IO.Path;
+using Config = MiriLia.NsModules.Model.Dl5.Config;
 
 namespace MiriLia.NsModules;
 

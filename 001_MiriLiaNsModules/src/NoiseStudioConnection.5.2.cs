@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 #nullable disable
 namespace MiriLia.NsModules
 {
-  public partial class NoiseStudioConnection : MiriLia.NsUtility.BaseLogged
+  public partial class NoiseStudioConnection : BaseLogged
   {
     /// <summary>
     /// Fetches one measure series window by window and returns the last parsed Dl5, or null if
@@ -178,7 +178,7 @@ namespace MiriLia.NsModules
       {
         // Any failure discards partial results and returns null.
         ret = (Dl5) null;
-        MiriLia.NsUtility.BaseLogged.log.Error((object) "", ex);
+        BaseLogged.log.Error((object) "", ex);
       }
       return ret;
     }

@@ -8,12 +8,12 @@ using System.Threading.Tasks;
 using MiriLia.NsModules.Legacy;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
+using MiriLia.NsModules.Ns1;
+using MiriLia.RavenDb.Entities;
 using GraphQL.Client.Http;
 using MessagePack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Group = MiriLia.NsModules.Model.GraphQLCodeGen.Types.Group;
-using User = MiriLia.NsModules.Model.GraphQLCodeGen.Types.User;
 
 namespace MiriLia.NsModules
 {

@@ -1,6 +1,8 @@
 using MiriLia.NsModules.Legacy;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
+using MiriLia.NsModules.Ns1;
+using MiriLia.RavenDb.Entities;
 using GraphQL;
 using Newtonsoft.Json;
 using System.Linq;

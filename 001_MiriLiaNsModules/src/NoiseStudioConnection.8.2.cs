@@ -1,4 +1,3 @@
-using MiriLia.NsDataBase.Implementations;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
 using log4net;

@@ -1,16 +1,8 @@
 using GraphQL;
-using NsLegacy;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System;
-using Misure;
-using NsLegacy.ConfigurazioneMisura;
 using MiriLia.NsUtility;
-using Responses.Viewer;
-using MethodParam;
-using NoiseStudio;
-using NNs.Api;
-using NsRavenLib;
 using System.Linq;
 using System.Data;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
@@ -20,7 +12,6 @@ using System.IO;
 using Raven.Client.Documents;
 using Newtonsoft.Json.Linq;
 
-using Config = MiriLia.NsModules.Model.GraphQLCodeGen.Types.Config;
 
 
 namespace MiriLia.NsModules

@@ -10,10 +10,12 @@
  */
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
 using MiriLia.NsUtility;
+using MiriLia.NsModules.Ns1;
+using MiriLia.RavenDb.Entities;
+using File = System.IO.File;
 using GraphQL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NsLegacy;
 using NsUtility;
 using System;
 using System.Collections.Concurrent;

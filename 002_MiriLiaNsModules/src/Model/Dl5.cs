@@ -33,6 +33,9 @@ namespace MiriLia.NsModules
         /// <summary>Cloud session id and workspace; empty for a local file.</summary>
         public string? id { get; set; }
         public string? WorkspaceId { get; set; }
+        public string? Workspace { get; set; }
+        /// <summary>IANA zone of the session ("" when the file names none).</summary>
+        public string? timezone { get; set; }
         /// <summary>Name of the session, under which its measures are stored.</summary>
         public string? name { get; set; }
         /// <summary>The file the session was read from.</summary>
@@ -73,6 +76,9 @@ namespace MiriLia.NsModules
         public int size { get; set; }
         public string MeasurementType { get; set; } = string.Empty;
         public string MeasurementStep { get; set; } = string.Empty;
+        /// <summary>Cloud ids of the measure, set when it is downloaded.</summary>
+        public string CloudMeasureId { get; set; } = string.Empty;
+        public string CloudMeasureName { get; set; } = string.Empty;
 
         public void FromJObject(JObject src)
         {
@@ -85,6 +91,23 @@ namespace MiriLia.NsModules
             type = (string?)src[nameof(type)] ?? string.Empty;
             period = (double?)src[nameof(period)] ?? 0;
         }
+    }
+
+    /// <summary>Configs are the same measure when their ids are.</summary>
+    public class SingleMeasureConfigComparer : IEqualityComparer<SingleMeasureConfig>
+    {
+        public bool Equals(SingleMeasureConfig? x, SingleMeasureConfig? y) => x?.measureId == y?.measureId;
+
+        public int GetHashCode(SingleMeasureConfig obj) => obj.measureId.GetHashCode();
+    }
+
+    /// <summary>
+    /// A sampled row of single values: its sample index within the recording instead of a timestamp.
+    /// </summary>
+    public class SingleMeasureSampleValue
+    {
+        public long sample { get; set; }
+        public Dictionary<string, dynamic> data { get; set; } = new();
     }
 
     /// <summary>
@@ -127,6 +150,17 @@ namespace MiriLia.NsModules.Ns1
         FONOMETRO,
         PREAMPLIFICATORE,
         MICROFONO,
+        FonometroOve,
+        Multiplexer,
+        MicrofonoFonometrico,
+        // The names the connection gives the same instruments.
+        Sconosciuto = NC,
+        Fonometro = FONOMETRO,
+        Preamplificatore = PREAMPLIFICATORE,
+        Microfono = MICROFONO,
+        Analyzer = FONOMETRO,
+        Preamplifier = PREAMPLIFICATORE,
+        Capsule = MICROFONO,
     }
 }
 

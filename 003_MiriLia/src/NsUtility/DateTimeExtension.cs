@@ -64,7 +64,7 @@ namespace MiriLia.NsUtility
         /// Kind decides the offset, Unspecified counting as local. A failure is logged and returns
         /// 0, the same value as the epoch itself.
         /// </summary>
-        public static long DateTimeToUnixTimeStamp(DateTime timestamp)
+        public static long DateTimeToUnixTimeStamp(this DateTime timestamp)
         {
             long unixTime = 0;
             BaseLogged Bl = new BaseLogged();
