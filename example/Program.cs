@@ -105,6 +105,16 @@ switch (args[0])
         Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}; running Leq {running.Values[serie.Count - 1][0].ToString("0.0", culture)}");
         break;
     }
+    case "convert":
+    {
+        // convert <folder-or-file> <destination .dl5>: a folder's history.DODL files (one section per folder) or one file into the NS1 .dl5.
+        // Full paths: the parser runs in its own folder.
+        var converter = File.Exists(args[1]) ? null : new Converter(args[1..^1].Select(Path.GetFullPath).ToList(), new List<string>(), Path.GetFullPath(args[^1]), "");
+        int code = converter?.ConvertAll() ?? 0;
+        if (converter == null) new Converter(new List<string>(), new List<string>(), args[2], "").ToDl5(Path.GetFullPath(args[1]), Path.GetFileNameWithoutExtension(args[1]), null)?.Save(args[2]);
+        Console.WriteLine(File.Exists(args[^1]) ? $"{args[^1]}: {new FileInfo(args[^1]).Length} bytes (code {code})" : $"nothing written (code {code})");
+        break;
+    }
     case "views":
         // views <name>...: the project's views cloned and put in alphanumeric order (numbers by value).
         var viste = args.Skip(1).Select(n => (MiriLia.NsModules.Db.Vista)new MiriLia.NsModules.Db.Vista { Name = n }.Clone()).ToList<IAlphaNumericComparer>();

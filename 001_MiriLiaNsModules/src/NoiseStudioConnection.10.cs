@@ -112,7 +112,7 @@ namespace MiriLia.NsModules
             {
                 measures.values[measuresArrayLength + i] = new SingleMeasureValue
                 {
-                    data = tempValues[i].ToDictionary(kvp => kvp.Key, kvp => (kvp.Value == null) ? null : FunzioniMatematiche.PascalToDb((double)kvp.Value, 1)),
+                    data = tempValues[i].ToDictionary(kvp => kvp.Key, kvp => (kvp.Value == null) ? (double?)null : FunzioniMatematiche.PascalToDb((double)kvp.Value, 1)),
                     timestamp = (long)timestamps[i]
                 };
             }

@@ -14,9 +14,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using DataTable = System.Data.DataTable;
 using JsonSerializer = Newtonsoft.Json.JsonSerializer;
-using MiriLia.NsModules.Model.DI;
 using MiriLia.NsModules.Model.GraphQLCodeGen.Types;
-using MiriLia.NsModules.Model.GraphQLCodeGen.Types.Inputs;
 using System;
 using Raven.Client.Documents.Queries.TimeSeries;
 using MiriLia.NsModules.Model.GraphQLCodeGen;
@@ -26,129 +24,16 @@ using System.Collections.Generic;
 using MiriLia.NsUtility;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using MiriLia.NsModules.Model.Config;
 using System.Text.Json.Serialization;
 using Raven.Client.Documents;
 using MessagePack;
 using System.Runtime.ExceptionServices;
-using MiriLia.NsModules.Model.Config.Preferences;
 
 namespace MiriLia.NsModules;
 public partial class NoiseStudioConnection : BaseLogged
 {
 
     #region DeserializeEvent
-
-    /// <summary>
-    /// Creates `dl5.Events` only when it is still null and both the config and the values parse.
-    /// Then every incoming value is appended, with no check for duplicates. The result is the
-    /// `toTimestamp` of the last stored value. If nothing is stored at all, `Last()` throws, and
-    /// the catch returns `DateTime.MinValue`.
-    /// </summary>
-    private DateTime DeserializeEventSingle(string json, Dl5 dl5, string jsonConfig, SoundMeasure measure, long maxMeasureTimeStamp)
-    {
-        log.Debug("Begin");
-        DateTime ret = DateTime.MinValue;
-        try
-        {
-            var config = JsonConvert.DeserializeObject<SoundSingleMeasureEventConfig[]>(jsonConfig);
-            var tempSoundSingleMeasureEvent = JsonConvert.DeserializeObject<SoundSingleMeasureEventValue[]>(json);
-            if (dl5.Events is null && config != null && tempSoundSingleMeasureEvent != null)
-                dl5.Events = new SoundSingleMeasureEvent() { config = config, values = new SoundSingleMeasureEventValue[0] };
-
-            if (dl5.Events?.values != null && tempSoundSingleMeasureEvent != null)
-            {
-                var values = dl5.Events.values;
-                // The arrays are grown by copying: resize a local copy, copy the new values in at
-                // the old length, then store the copy back on the event.
-                Array.Resize(ref values, dl5.Events.values.Length + tempSoundSingleMeasureEvent.Length);
-                tempSoundSingleMeasureEvent.CopyTo(values, dl5.Events.values.Length);
-                dl5.Events.values = values;
-                ret = values.Last().toTimestamp.UnixTimeStampToDateTime(_timeZoneId);
-            }
-        }
-        catch (Exception e)
-        {
-            log.Error(e);
-        }
-        log.Debug("End");
-        return ret;
-    }
-
-    /// <summary>
-    /// Works only when the config holds exactly one entry and at least one value arrived; otherwise
-    /// nothing changes and `DateTime.MinValue` comes back. Its label keys `ThirdOctaveEvents`, so
-    /// every batch with the same label goes into one series.
-    /// </summary>
-    private DateTime DeserializeEventThird(string json, Dl5 dl5, string jsonConfig, SoundMeasure measure, long maxMeasureTimeStamp)
-    {
-        log.Debug("Begin");
-        DateTime ret = DateTime.MinValue;
-        try
-        {
-
-
-            var config = JsonConvert.DeserializeObject<SoundThirdOctaveMeasureEventConfig[]>(jsonConfig);
-            var tempSoundThirdOctaveMeasureEvent = JsonConvert.DeserializeObject<SoundThirdOctaveMeasureEventValue[]>(json);
-
-            if (config != null && config.Length == 1 && tempSoundThirdOctaveMeasureEvent != null && tempSoundThirdOctaveMeasureEvent.Length > 0)
-            {
-                var name = config[0].label;
-                // The config is stored only when the label is first seen; later batches with the
-                // same label keep that first config.
-                if (!dl5.ThirdOctaveEvents.ContainsKey(name))
-                    dl5.ThirdOctaveEvents.Add(name, new SoundThirdOctaveMeasureEvent() { config = config, values = new SoundThirdOctaveMeasureEventValue[0] });
-
-                var values = dl5.ThirdOctaveEvents[name].values;
-                Array.Resize(ref values, dl5.ThirdOctaveEvents[name].values.Length + tempSoundThirdOctaveMeasureEvent.Length);
-                tempSoundThirdOctaveMeasureEvent.CopyTo(values, dl5.ThirdOctaveEvents[name].values.Length);
-                dl5.ThirdOctaveEvents[name].values = values;
-
-                ret = values.Last().toTimestamp.UnixTimeStampToDateTime(_timeZoneId);
-            }
-        }
-        catch (Exception e)
-        {
-            log.Error(e);
-        }
-        log.Debug("End");
-        return ret;
-    }
-
-    /// <summary>
-    /// Follows the same steps as the third-octave merge, keyed by label in `StatisticsEvents`, and
-    /// appends without checking for duplicates.
-    /// </summary>
-    private DateTime DeserializeEventStatistics(string json, Dl5 dl5, string jsonConfig, SoundMeasure measure, long maxMeasureTimeStamp)
-    {
-        log.Debug("Begin");
-        DateTime ret = DateTime.MinValue;
-        try
-        {
-            var config = JsonConvert.DeserializeObject<StatisticsEventConfig[]>(jsonConfig);
-            var tempStatisticsEvent = JsonConvert.DeserializeObject<StatisticsEventValue[]>(json);
-
-            if (config != null && config.Length == 1 && tempStatisticsEvent != null && tempStatisticsEvent.Length > 0)
-            {
-                var name = config[0].label;
-                if (!dl5.StatisticsEvents.ContainsKey(name))
-                    dl5.StatisticsEvents.Add(name, new StatisticsEvent() { config = config, values = new StatisticsEventValue[0] });
-
-                var values = dl5.StatisticsEvents[name].values;
-                Array.Resize(ref values, dl5.StatisticsEvents[name].values.Length + tempStatisticsEvent.Length);
-                tempStatisticsEvent.CopyTo(values, dl5.StatisticsEvents[name].values.Length);
-                dl5.StatisticsEvents[name].values = values;
-
-                ret = values.Last().toTimestamp.UnixTimeStampToDateTime(_timeZoneId);
-            }
-        }
-        catch (Exception e)
-        {
-            log.Error(e);
-        }
-        log.Debug("End");
-        return ret;
-    }
 
     /// <summary>
     /// Unlike the event merges, this drops incoming values whose `Timestamp` is already stored
@@ -265,7 +150,7 @@ public partial class NoiseStudioConnection : BaseLogged
         if (temp.Length > 0)
         {
             ConvertToLocal(temp);
-            NormalizeValues(temp, 0);
+            NormalizeValues(temp);
             ConvertToDB(temp);
 
             if (dl5.FFTMeasures == null)
@@ -401,7 +286,7 @@ public partial class NoiseStudioConnection : BaseLogged
         {
             var measure = list[i];
 
-            List<SingleMeasureConfig> config = this.DeserializeDynamic<List<SingleMeasureConfig>>(measure.config) ?? new List<SingleMeasureConfig>();
+            List<SingleMeasureConfig> config = DeserializeDynamic<List<SingleMeasureConfig>>(measure.config) ?? new List<SingleMeasureConfig>();
 
             if (config.Count == 0)
             {

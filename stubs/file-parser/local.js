@@ -8,8 +8,9 @@
 //   timestamp;LAeq;LAFmax    <- table header: ISO time or unix ms, then one column per measure
 //   2026-12-01T10:00:00Z;55.2;60.1
 // and writes <output>/<input name>.json shaped as the SoundSession2 JSON that
-// NoiseStudioConnection.InitializeDl5 reads (timeSingleMeasures: one entry per column, values
-// {timestamp, value}). A .json input is copied through unchanged.
+// NoiseStudioConnection.InitializeDl5 reads (timeSingleMeasures: one entry per column with its
+// config, values {timestamp, <column>: value}); levels given in dB are written as sound pressure in
+// Pascal (p0 = 20 uPa), the unit the library converts back to dB. A .json input is copied through unchanged.
 const fs = require('fs');
 const path = require('path');
 
@@ -72,7 +73,8 @@ const session = {
     totalValues: data.length,
     minTimestamp: iso(data[0].ts),
     maxTimestamp: iso(data[data.length - 1].ts),
-    values: data.map(d => ({ timestamp: d.ts, value: d.cells[c + 1] === '' ? null : Number(d.cells[c + 1]) })),
+    config: [{ measureId: name, label: name, period, pond: (/^L([ACZ])/.exec(name) || [])[1] || '', parameterClass: '', integration: '', type: '' }],
+    values: data.map(d => ({ timestamp: d.ts, [name]: d.cells[c + 1] === '' ? null : 2e-5 * Math.pow(10, Number(d.cells[c + 1]) / 20) })),
   })),
   timeSeries: [],
 };

@@ -150,10 +150,10 @@ namespace MiriLia.NsModules.Ns1
         FONOMETRO,
         PREAMPLIFICATORE,
         MICROFONO,
-        FonometroOve,
-        Multiplexer,
-        MicrofonoFonometrico,
-        // The names the connection gives the same instruments.
+        // The names the connection's versions give the same places of the chain.
+        FonometroOve = FONOMETRO,
+        Multiplexer = PREAMPLIFICATORE,
+        MicrofonoFonometrico = MICROFONO,
         Sconosciuto = NC,
         Fonometro = FONOMETRO,
         Preamplificatore = PREAMPLIFICATORE,
