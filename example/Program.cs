@@ -8,7 +8,7 @@ var culture = CultureInfo.InvariantCulture;
 AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>...");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>... | convert <folder-or-file>... <destination> | import <measurement file> <project> | import <recording.wav>");
     return 1;
 }
 // The measurement store the Db commands use: its url setting points at this machine (the store runs in-process).
@@ -103,6 +103,24 @@ switch (args[0])
         var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, "LAeq", 1000);
         var running = MiriLia.NsModules.NsAnalysisBase.CalcolaRunningLeq(serie, new List<IntervalloDateTime>());
         Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}; running Leq {running.Values[serie.Count - 1][0].ToString("0.0", culture)}");
+        break;
+    }
+    case "import":
+    {
+        // import <measurement file> <project>: the file read through the local parser, stored in a new project, its first series read back.
+        if (Path.GetExtension(args[1]) == ".wav")
+        {
+            // import <recording.wav>: the recording's format and time range as the parser reads them.
+            var wav = new MiriLia.NsModules.NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsingWav(Path.GetFullPath(args[1]));
+            Console.WriteLine($"{wav.id}: {wav.data.metadata.Codec} {wav.data.metadata.sampleRate} Hz {wav.data.metadata.numberOfChannels} ch {wav.data.metadata.bitsPerSample} bit, {wav.data.metadata.duration.ToString(culture)} s ({wav.data.toTimestamp - wav.data.fromTimestamp} ms)");
+            break;
+        }
+        var dl5s = new MiriLia.NsModules.NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(Path.GetFullPath(args[1]));
+        var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[2] }, dl5s);
+        var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.First();
+        var label = dl5s[0].singleMeasures.config[0].label;
+        var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, label, dl5s[0].singleMeasures.config[0].period);
+        Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(", ", dl5s[0].singleMeasures.config.Select(c => c.label))}; {label} {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}");
         break;
     }
     case "convert":

@@ -47,6 +47,36 @@ public class DbModelTests
         Assert.Equal(new[] { 60.0, 61.0, 62.0 }, th.Values.Select(v => v[0]));
         Assert.Equal(DateTime.UnixEpoch.AddMilliseconds(t0 + 1000), th.Timestamps[1]);
     }
+
+    [Fact]
+    public void LocalParsing_ReadsAnInstrumentFileThroughTheParser_AndTheProjectStoresItsSeries()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "history.DODL");
+        File.WriteAllLines(file, new[] { "reference: HD2110 12345", "", "timestamp;LAeq;LAFp", "1704103200000;50.0;55.5", "1704103200100;60.0;", "1704103200200;70.0;57.5" });
+
+        var dl5 = Assert.Single(new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(file));
+        var slm = dl5.StrumentiMisurazione.Single(s => s.Strumento == MiriLia.NsModules.Ns1.StrumentazioneEnum.FONOMETRO);
+        Assert.Equal(("HD2110", "12345"), (slm.Model, slm.SerialNumber));
+        Assert.Equal(new[] { "LAeq", "LAFp" }, dl5.singleMeasures.config.Select(c => c.label));
+        var measure = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = "import" }, new List<Dl5> { dl5 })).Documents.Single().SingleMeasures.First();
+        Assert.Equal(new[] { 50.0, 60.0, 70.0 }, TimeSerie.GetTimeHistoryByDocId4(measure.Id, "LAeq", 100).Values.Select(v => v[0]));
+    }
+
+    [Fact]
+    public void LocalParsingWav_GivesTheRecordingsFormatAndTimeRange()
+    {
+        // 4000 16-bit mono samples at 8 kHz: half a second
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "rec.wav");
+        var w = new BinaryWriter(File.Create(file));
+        w.Write("RIFF"u8); w.Write(36 + 8000); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+        w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(8000); w.Write(new byte[8000]);
+        w.Dispose();
+
+        var wav = new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsingWav(file);
+        Assert.Equal(("rec", "PCM", 8000, 1, 16, 0.5), (wav.id, wav.data.metadata.Codec, wav.data.metadata.sampleRate, wav.data.metadata.numberOfChannels, wav.data.metadata.bitsPerSample, wav.data.metadata.duration));
+        Assert.Equal(500, wav.data.toTimestamp - wav.data.fromTimestamp);
+        Assert.Null(new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsingWav(file + ".missing"));
+    }
 }
 
 public class RunningLeqTests

@@ -48,3 +48,64 @@ public class Ns1ConverterTests
         Assert.Equal(Errors.InstrumentInfoNotFound, e.Code);
     }
 }
+
+public class Ns1ConvertAllTests
+{
+    // Ten 100 ms rows: LAeq 50 then 60 dB, LAFp rising 50..54 then 60..64 dB (the parser stand-in's text form).
+    static string Folder(string root, string name)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+        var rows = Enumerable.Range(0, 10).Select(i => $"2026-12-01T10:00:00.{i}00Z;{(i < 5 ? 50 : 60)}.0;{(i < 5 ? 50 : 55) + i}.0");
+        File.WriteAllLines(Path.Combine(folder, "history.DODL"), new[] { "reference: HD2110 12345", "", "timestamp;LAeq;LAFp" }.Concat(rows));
+        return folder;
+    }
+
+    static byte[] Convert(params string[] names)
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var dest = Path.Combine(root, "out.dl5");
+        Assert.Equal(0, new Converter(names.Select(n => Folder(root, n)).ToList(), new List<string>(), dest, "").ConvertAll());
+        return File.ReadAllBytes(dest);
+    }
+
+    static int IndexOf(byte[] bytes, byte[] part, int from = 0) =>
+        Enumerable.Range(from, bytes.Length - part.Length + 1 - from).FirstOrDefault(i => bytes.Skip(i).Take(part.Length).SequenceEqual(part), -1);
+
+    [Fact]
+    public void ConvertAll_OneFolder_WritesHeaderAndAMultiSectionOfFiveSampleRecords()
+    {
+        var bytes = Convert("day1");
+
+        Assert.Equal("HD2110       12345", Encoding.ASCII.GetString(bytes, 1, 18));
+        // slm + profile format (0x03), session 1: two measurement records, LAeq mean x10 then 5 profile samples
+        int first = IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x12, 0x03 });
+        Assert.Equal(new byte[] { 0x01, 0xF4 }, bytes.Skip(first + 5).Take(2));
+        Assert.Equal(new byte[] { 5, 0x01, 0xF4, 0x01, 0xFE, 0x02, 0x08, 0x02, 0x12, 0x02, 0x1C, 0x40, 0xFF, 0x03 }, bytes.Skip(first + 15).Take(14));
+        int second = IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x12, 0x03 }, first + 1);
+        Assert.Equal(new byte[] { 0x02, 0x58 }, bytes.Skip(second + 5).Take(2));
+        // the end record carries the folder name padded to 60 characters
+        int fine = IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x42, 0x03 });
+        Assert.Equal("day1".PadRight(60), Encoding.ASCII.GetString(bytes, fine + 5, 60));
+        Assert.Equal(bytes.Length - 2, fine + 65);
+    }
+
+    [Fact]
+    public void ConvertAll_TwoFolders_AppendTwoSectionsToOneFile()
+    {
+        var one = Convert("day1");
+        var two = Convert("day1", "day2");
+
+        Assert.Equal(64 + 2 * (one.Length - 64), two.Length);
+        Assert.Contains("day2".PadRight(60), Encoding.ASCII.GetString(two));
+    }
+
+    [Fact]
+    public void ToDl5_MissingSourceFile_IsReportedAsSourceFileNotFoundAndGivesNoDl5()
+    {
+        var memory = new log4net.Appender.MemoryAppender();
+        log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(Converter).Assembly), memory);
+
+        Assert.Null(new Converter(new List<string>(), new List<string>(), "", "").ToDl5("/nonexistent/history.DODL", "day1", null));
+        Assert.Contains(memory.GetEvents(), e => e.RenderedMessage == new Error(Errors.SourceFileNotFound, "/nonexistent/history.DODL").Message);
+    }
+}

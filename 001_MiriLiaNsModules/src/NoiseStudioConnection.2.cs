@@ -163,7 +163,7 @@ namespace MiriLia.NsModules
                     string runFileLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                     if (!string.IsNullOrEmpty(runFileLocation))
                     {
-                        string loc = Path.Combine(runFileLocation, @"LocalParser\file-parser");
+                        string loc = Path.Combine(runFileLocation, "LocalParser", "file-parser");
                         string tempFolder = Path.GetTempPath();
                         string folderGuid = Guid.NewGuid().ToString();
                         // A fresh GUID folder under the temp path keeps each conversion's output
