@@ -121,6 +121,69 @@ switch (args[0])
         viste.Sort(new AlphaNumericComparer());
         Console.WriteLine(string.Join(" ", viste.Select(v => v.Name)));
         break;
+    case "csv":
+    {
+        // csv <file> <job>: a CSV of 1 s rows (timestamp;band;...) run through runningleq|fasce|logsum|spectra|minsonogram|globals; the weighting curves sit beside the file.
+        var righe = File.ReadAllLines(args[1]).Where(r => r.Trim().Length > 0).Select(r => r.Split(';')).ToList();
+        var bande = righe[0].Skip(1).Select(b => double.Parse(b, culture)).ToList();
+        var th = new TimeHistory(righe.Count - 1) { Period = 1000 };
+        for (int r = 1; r < righe.Count; r++)
+        {
+            th.Timestamps[r - 1] = DateTime.Parse(righe[r][0], culture);
+            th.Values[r - 1] = righe[r].Skip(1).Select(v => double.Parse(v, culture)).ToArray();
+        }
+        var tutto = new IntervalloDateTime(th.Timestamps[0], th.LastTimestamp().AddMilliseconds(th.Period));
+        string Livelli(IEnumerable<double> l) => string.Join(" ", l.Select(v => v.ToString("0.0", culture)));
+        switch (args[2])
+        {
+            case "runningleq":
+                // Running Leq of the band sum, shown at the end of each minute.
+                var leq = MiriLia.NsModules.NsAnalysisBase.CalcolaRunningLeq(th.GetWideBand(bande.ToArray()), new List<IntervalloDateTime>());
+                Console.WriteLine("running Leq: " + string.Join(", ", Enumerable.Range(0, leq.Count).Where(k => k % 60 == 59).Select(k => $"{leq.Timestamps[k]:HH:mm:ss} {leq.Values[k][0].ToString("0.0", culture)}")));
+                break;
+            case "fasce":
+                // Leq of the band sum per minute in the day (06-22) and night (22-06) bands, per day.
+                foreach (var fo in new[] { new FasciaOraria { Name = "giorno", Inizio = TimeSpan.FromHours(6), Fine = TimeSpan.FromHours(22) }, new FasciaOraria { Name = "notte", Inizio = TimeSpan.FromHours(22), Fine = TimeSpan.FromHours(6) } })
+                    foreach (var p in MiriLia.NsModules.NsAnalysisBase.GetLeqPerPeriodo(th.GetWideBand(bande.ToArray()), 60, 60000, th.InteroIntervallo, fo, new List<IntervalloDateTime>()))
+                        Console.WriteLine($"{p.DataEFascia}: " + string.Join(", ", p.TimeHistory.Timestamps.Zip(p.TimeHistory.Values, (t, v) => $"{t:HH:mm:ss} {v[0].ToString("0.0", culture)}")) + $" (max {p.MaxRumore.ToString("0.0", culture)})");
+                break;
+            case "logsum":
+                // Energy sum of each band over the file, as a level.
+                var somme = MiriLia.NsModules.NsAnalysisBase.SommaLogaritmica(th, new List<double>(), bande);
+                Console.WriteLine("energy sum per band: " + Livelli(somme.Select(e => 10 * Math.Log10(e))));
+                break;
+            case "spectra":
+                // Minimum, maximum, arithmetic and energy mean spectra over the file; minimum spectrum of the first minute.
+                var spettri = MiriLia.NsModules.SpettriMedi.GetSpettri(th, new List<IntervalloDateTime> { tutto }, bande, MiriLia.NsModules.UnitàDiMisura.UDM_dB, new List<IntervalloDateTime>());
+                foreach (var sp in spettri)
+                    Console.WriteLine($"{sp.Key}: {Livelli(sp.Value.Select(v => v.Item2))}");
+                var minimo = MiriLia.NsModules.SpettriMedi.GetSpettroMinimo(th, 0, 60, bande, MiriLia.NsModules.UnitàDiMisura.UDM_dB, true, null);
+                Console.WriteLine($"Minimo, first minute: {Livelli(minimo[SpettriMediEnum.Minimo].Select(v => v.Item2))}");
+                break;
+            case "minsonogram":
+                // Minimum over the 10 s from each row (rows where it changes), and that sonogram filtered to the bands standing 10 dB above their neighbours.
+                var sonogramma = MiriLia.NsModules.SpettriMedi.CalcolaSonogrammaDeiMinimi(new MiriLia.NsModules.SpettroDeiMinimiParam
+                {
+                    Serie = th, Intervalli = new List<IntervalloDateTime> { tutto }, Omc = new MiriLia.NsModules.Db.OctaveMeasureDoc { period = 1000, bands = bande },
+                    Durata = TimeSpan.FromSeconds(10), UseAllTimeStamps = true, UnitàDiMisura = MiriLia.NsModules.UnitàDiMisura.UDM_dB,
+                }, new List<IntervalloDateTime>());
+                var filtrato = MiriLia.NsModules.SpettriMedi.FiltraSonogramma(new MiriLia.NsModules.FiltriSonogrammaParam { Serie = sonogramma, ValoreSpicco = 10, Bands = bande });
+                foreach (var k in Enumerable.Range(0, sonogramma.Count).Where(k => k == 0 || !sonogramma.Values[k].SequenceEqual(sonogramma.Values[k - 1])))
+                    Console.WriteLine($"{sonogramma.Timestamps[k]:HH:mm:ss} min {Livelli(sonogramma.Values[k])} filtered {Livelli(filtrato.Values[k])}");
+                break;
+            case "globals":
+                // A, C and Z globals of the energy mean spectrum, through the curve files a-weighting.txt and c-weighting.txt.
+                var media = MiriLia.NsModules.SpettriMedi.GetSpettri(th, new List<IntervalloDateTime> { tutto }, bande, MiriLia.NsModules.UnitàDiMisura.UDM_dB, null)[SpettriMediEnum.MediaInterna].Select(v => v.Item2).ToList();
+                var curve = new[] { "A", "C" }.ToDictionary(c => c, c => new MiriLia.NsModules.Ponderazione(c, Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[1]))!, c.ToLowerInvariant() + "-weighting.txt")));
+                var globali = MiriLia.NsModules.SpettriMedi.CalcolaGlobali(media, bande, curve, new() { ["A"] = true, ["C"] = true, ["Z"] = true, ["User"] = false }, new List<int>(), "Z", MiriLia.NsModules.UnitàDiMisura.UDM_dB, MiriLia.NsModules.Db.ScalaGrafica.Log, false);
+                Console.WriteLine($"spectrum {Livelli(media)}: " + string.Join(" ", globali.ToLabelArray().Zip(globali.ToArray(), (n, v) => $"{n} {v.ToString("0.0", culture)}")));
+                break;
+            default:
+                Console.WriteLine($"unknown job {args[2]}");
+                return 1;
+        }
+        break;
+    }
     case "fascia":
         // The time band (name=start-end hours) holding the instant, and that band's start and end for its day.
         var fasce = args.Skip(2).Select(a => a.Split('=', '-')).Select(p => new FasciaOraria { Name = p[0], Inizio = TimeSpan.FromHours(int.Parse(p[1], culture)), Fine = TimeSpan.FromHours(int.Parse(p[2], culture)) }).ToList();

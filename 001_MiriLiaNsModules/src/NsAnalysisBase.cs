@@ -97,7 +97,7 @@ namespace MiriLia.NsModules
                 else if (intervallo != null && calendar[j] > intervallo.End)
                 {
                     // Esco dal ciclo
-                    t = j - i;
+                    t = j;
                     break;
                 }
 
@@ -146,8 +146,8 @@ namespace MiriLia.NsModules
                     leqMis.Values[index] = new double[] { valAcc };
                 }
             }
-            Array.Resize(ref leqMis.Timestamps, t);
-            Array.Resize(ref leqMis.Values, t);
+            Array.Resize(ref leqMis.Timestamps, t - i);
+            Array.Resize(ref leqMis.Values, t - i);
             return leqMis;
         }
         /// <summary>
@@ -306,10 +306,10 @@ namespace MiriLia.NsModules
         /// <returns>The calculated number of steps.</returns>
         private static int CalculateNumStep(int count, int pointDurata, int pointStep)
         {
-            // With count 650, pointDurata 600 and pointStep 10 this gives (650-600)/10 = 5 steps;
-            // when count is an exact multiple of pointDurata the formula becomes count / pointStep
-            // instead.
-            return (count % pointDurata != 0) ? (((count - pointDurata) / pointStep)) : (count / pointStep);
+            // With count 650, pointDurata 600 and pointStep 10 this gives (650-600)/10 + 1 = 6 full
+            // windows; when count is an exact multiple of pointDurata the formula becomes count /
+            // pointStep instead.
+            return (count % pointDurata != 0) ? (((count - pointDurata) / pointStep) + 1) : (count / pointStep);
         }
 
         /// <summary>

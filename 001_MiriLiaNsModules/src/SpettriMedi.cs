@@ -450,7 +450,7 @@ namespace MiriLia.NsModules
                 else
                 {
                     // Calcolo il minimo dello spettro con il numero di punti del periodo di calcolo
-                    var min = GetSpettroMinimo(param.Serie, index - 1, numPointsPerPeriod, param.Omc.bands, um, param.UseAllTimeStamps, maschere);
+                    var min = GetSpettroMinimo(param.Serie, index, numPointsPerPeriod, param.Omc.bands, um, param.UseAllTimeStamps, maschere);
 
                     // An empty result means Filtra gave no points for this window; the rest of the
                     // interval is then left unchanged.
