@@ -115,6 +115,65 @@ switch (args[0])
         Console.WriteLine(File.Exists(args[^1]) ? $"{args[^1]}: {new FileInfo(args[^1]).Length} bytes (code {code})" : $"nothing written (code {code})");
         break;
     }
+    case "source":
+    {
+        // source <file>: instants and spans in a hand-made source and in an empty one; its intervals clipped to each time band (and all bands joined) and filtered by an interval.
+        var righe = File.ReadAllLines(args[1]).Where(l => l.Length > 0 && l[0] != '#').Select(l => l.Split(' ')).ToList();
+        Func<string, DateTime> ora = s => DateTime.Parse(s, culture);
+        Func<IEnumerable<IntervalloDateTime>, string> elenco = l => string.Join(" ", l.Select(i => $"{i.Start:MM-dd HH:mm}/{i.End:MM-dd HH:mm}"));
+        var sorgente = new MiriLia.NsModules.Db.Sorgente { Intervalli = righe.Where(r => r[0] == "interval").Select(r => new IntervalloDateTime(ora(r[1]), ora(r[2]))).ToList() };
+        var vuota = new MiriLia.NsModules.Db.Sorgente();
+        foreach (var r in righe.Where(r => r[0] == "instant"))
+            Console.WriteLine($"instant {r[1]}: source {(sorgente.Contains(ora(r[1])) ? "in" : "out")}, empty source {(vuota.Contains(ora(r[1])) ? "in" : "out")}");
+        foreach (var r in righe.Where(r => r[0] == "span"))
+            Console.WriteLine($"span {r[1]}/{r[2]}: source {(sorgente.Contains(new IntervalloDateTime(ora(r[1]), ora(r[2]))) ? "in" : "out")}, empty source {(vuota.Contains(new IntervalloDateTime(ora(r[1]), ora(r[2]))) ? "in" : "out")}");
+        var bande = righe.Where(r => r[0] == "band").Select(r => new FasciaOraria { Name = r[1], Inizio = TimeSpan.FromHours(int.Parse(r[2], culture)), Fine = TimeSpan.FromHours(int.Parse(r[3], culture)) }).ToList();
+        foreach (var f in bande)
+        {
+            sorgente.SetDurataComplessiva(f);
+            Console.WriteLine($"band {f.Name}: {elenco(sorgente.GetIntervalliFasce([f]))} ({sorgente.DurataComplessiva.TotalHours.ToString(culture)} h)");
+        }
+        Console.WriteLine($"bands joined: {elenco(sorgente.GetIntervalliFasce(bande, true))}");
+        foreach (var r in righe.Where(r => r[0] == "filter"))
+            Console.WriteLine($"filtered by {r[1]}/{r[2]}: {elenco(sorgente.FiltraIntervalli(new IntervalloDateTime(ora(r[1]), ora(r[2]))))}");
+        break;
+    }
+    case "decay":
+    {
+        // decay <ms:dB>...: the regression line of the decay points, the level 60 dB below its first point and the T60.
+        var punti = args.Skip(1).Select(a => a.Split(':')).Select(p => (ms: double.Parse(p[0], culture), db: double.Parse(p[1], culture))).ToArray();
+        double inizio = new DateTime(2024, 1, 1, 10, 0, 0).ToOADate();
+        double[] ascisse = punti.Select(p => inizio + p.ms / 86400000).ToArray();
+        double livelloT60 = 0;
+        var retta = MiriLia.NsModules.Db.RettaDiDecadimento.Regressione(ascisse, punti.Select(p => p.db).ToArray(), ascisse[0], ref livelloT60);
+        Console.WriteLine($"slope {(retta.Slope / 86400).ToString("0.0", culture)} dB/s, T60 level {livelloT60.ToString("0.0", culture)} dB, T60 {retta.TempoDiRiverbero.ToString("0", culture)} ms, correlation {retta.Correlation.ToString(culture)}");
+        break;
+    }
+    case "bands":
+    {
+        // bands <Hz>...: the third-octave and octave band sets, and the indexes of the octave set and of the given bands in the third-octave list.
+        var terzi = MiriLia.NsModules.Db.OctaveMeasureDoc.GetThirdBands();
+        var ottave = MiriLia.NsModules.Db.OctaveMeasureDoc.GetOctaveBands();
+        var richieste = args.Skip(1).Select(a => double.Parse(a, culture)).ToArray();
+        Console.WriteLine($"third-octave: {terzi.Length} bands {terzi[0].ToString(culture)}-{terzi[^1].ToString(culture)} Hz");
+        Console.WriteLine($"octave: {string.Join(" ", ottave.Select(b => b.ToString(culture)))} at {string.Join(" ", MiriLia.NsModules.Db.OctaveMeasureDoc.IndexOfThirOctaveBands(ottave))}");
+        Console.WriteLine($"{string.Join(" ", richieste.Select(b => b.ToString(culture)))} at {string.Join(" ", MiriLia.NsModules.Db.OctaveMeasureDoc.IndexOfThirOctaveBands(richieste))}");
+        break;
+    }
+    case "report":
+    {
+        // report <template field>...: an environmental-level element's and a table element's available tags and the tag each field selects; a 2x2 table element as its legacy table.
+        var campi = args.Skip(1).ToList();
+        var elementi = new MiriLia.NsModules.Db.ReportElement[] { new MiriLia.NsModules.Db.ReportLivelloAmbientale(), new MiriLia.NsModules.Db.ReportTabella() };
+        foreach (var e in elementi)
+        {
+            e.SetTagsDisponibili(campi);
+            Console.WriteLine($"{e.Prefix}: available [{string.Join(", ", e.TagsDisponibili)}] selected {string.Join(" ", campi.Where(c => MiriLia.NsModules.Legacy.ReportTemplate.GetFieldName(c).StartsWith(e.Prefix)).Select(c => $"{c} -> {e.GetTagSelezionato(c)}"))}");
+        }
+        var legacy = new MiriLia.NsModules.Db.ReportTabella([["A", 1.0], ["B", 2.0]], "Livelli", "Livelli", null).GetLegacyTable();
+        Console.WriteLine($"legacy table: {legacy.ObjTable.Count} rows, columns {string.Join(" ", legacy.Columns.Select(c => $"{c.Name}:{c.Type.Name}"))}");
+        break;
+    }
     case "views":
         // views <name>...: the project's views cloned and put in alphanumeric order (numbers by value).
         var viste = args.Skip(1).Select(n => (MiriLia.NsModules.Db.Vista)new MiriLia.NsModules.Db.Vista { Name = n }.Clone()).ToList<IAlphaNumericComparer>();

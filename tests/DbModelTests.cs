@@ -133,8 +133,23 @@ public class SorgenteTests
         Assert.True(s.Contains(new IntervalloDateTime(d.AddHours(11), d.AddHours(13))));
         Assert.False(s.Contains(new IntervalloDateTime(d.AddHours(9), d.AddHours(13))));
         Assert.True(s.Contains(d.AddHours(22)));
+        Assert.False(s.Contains(d.AddHours(15)));
+        Assert.False(new Sorgente().Contains(d.AddHours(11)));
         var filtrati = s.FiltraIntervalli(new IntervalloDateTime(d.AddHours(11), d.AddHours(22)));
         Assert.Equal(new[] { (d.AddHours(11), d.AddHours(12)), (d.AddHours(21), d.AddHours(22)) }, filtrati.Select(i => (i.Start, i.End)));
+    }
+
+    [Fact]
+    public void IntervalsClippedToDayAndNight_AndJoined_StayInsideTheSourceIntervals()
+    {
+        var d = new DateTime(2024, 1, 1);
+        var s = new Sorgente { Intervalli = [new IntervalloDateTime(d.AddHours(10), d.AddHours(12)), new IntervalloDateTime(d.AddHours(21), d.AddHours(23))] };
+        var giorno = new FasciaOraria { Name = "giorno", Inizio = TimeSpan.FromHours(6), Fine = TimeSpan.FromHours(22) };
+        var notte = new FasciaOraria { Name = "notte", Inizio = TimeSpan.FromHours(22), Fine = TimeSpan.FromHours(6) };
+        s.SetDurataComplessiva(giorno);
+        Assert.Equal(TimeSpan.FromHours(3), s.DurataComplessiva);
+        Assert.Equal(new[] { (d.AddHours(22), d.AddHours(23)) }, s.GetIntervalliFasce([notte]).Select(i => (i.Start, i.End)));
+        Assert.Equal(new[] { (d.AddHours(10), d.AddHours(12)), (d.AddHours(21), d.AddHours(23)) }, s.GetIntervalliFasce([giorno, notte], true).Select(i => (i.Start, i.End)));
     }
 }
 

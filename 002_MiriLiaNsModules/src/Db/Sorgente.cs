@@ -721,7 +721,7 @@ public class Sorgente : ViewModelBase
                         indexDt = CercaEnd(fascia, idt, indexDt, temp);
                         iTs.Add(temp);
                     }
-                    else if (fascia.DayEnd(indexDt) < indexDt && fascia.DayStart(indexDt).AddDays(1) > indexDt && idt.End > fascia.DayEnd(indexDt))
+                    else if (fascia.DayEnd(indexDt) < indexDt && fascia.DayStart(indexDt).AddDays(1) > indexDt && idt.End > fascia.DayStart(indexDt).AddDays(1))
                     {
                         temp.Start = fascia.DayStart(indexDt).AddDays(1);
                         indexDt = CercaEnd(fascia, idt, temp.Start, temp);
