@@ -8,7 +8,7 @@ var culture = CultureInfo.InvariantCulture;
 AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>... | convert <folder-or-file>... <destination> | import <measurement file> <project> | import <recording.wav>");
+    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>... | convert <folder-or-file>... <destination> | import <measurement file> <project> | import <recording.wav> | csv <file> <runningleq|fasce|logsum|spectra|minsonogram|globals> | source <file> | decay <ms:dB>... | bands <Hz>... | report <field>...");
     return 1;
 }
 // The measurement store the Db commands use: its url setting points at this machine (the store runs in-process).
