@@ -116,6 +116,7 @@ switch (args[0])
             break;
         }
         var dl5s = new MiriLia.NsModules.NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(Path.GetFullPath(args[1]));
+        if (dl5s.Count == 0) { Console.WriteLine($"no measures read from {args[1]}"); return 1; }
         var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[2] }, dl5s);
         var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.First();
         var label = dl5s[0].singleMeasures.config[0].label;

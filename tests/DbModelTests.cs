@@ -60,6 +60,10 @@ public class DbModelTests
         Assert.Equal(new[] { "LAeq", "LAFp" }, dl5.singleMeasures.config.Select(c => c.label));
         var measure = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = "import" }, new List<Dl5> { dl5 })).Documents.Single().SingleMeasures.First();
         Assert.Equal(new[] { 50.0, 60.0, 70.0 }, TimeSerie.GetTimeHistoryByDocId4(measure.Id, "LAeq", 100).Values.Select(v => v[0]));
+        // an empty or missing file: the parser writes nothing and no measurement is read
+        File.WriteAllText(file, "");
+        Assert.Empty(new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(file));
+        Assert.Empty(new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(file + ".missing"));
     }
 
     [Fact]
