@@ -8,7 +8,7 @@ var culture = CultureInfo.InvariantCulture;
 AppDomain.CurrentDomain.UnhandledException += (_, e) => { Console.Error.WriteLine(((Exception)e.ExceptionObject).Message); Environment.Exit(1); };
 if (args.Length == 0)
 {
-    Console.WriteLine("commands: pattern <index> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>... | convert <folder-or-file>... <destination> | import <measurement file> <project> | import <recording.wav> | csv <file> <runningleq|fasce|logsum|spectra|minsonogram|globals> | source <file> | decay <ms:dB>... | bands <Hz>... | report <field>...");
+    Console.WriteLine("commands: pattern <index> | sort <search> <values...> | intensity <from> <to> <width> | bytes <value> | percentile <fraction> <values...> | dbsum <dB> <dB> | unixtime <ms> [zone] | colour <png-out> | store <name> | field <tag> | fieldtype <name> | fieldcopy <code> | graphql <url> <query> [token] | fascia <instant> <name=HH-HH>... | certificates <days-to-expiry>... | license <user> [module] | project <name> <dB>... | building <class> | views <name>... | convert <folder-or-file>... <destination> | import <measurement file> <project> | import <recording.wav> | csv <file> <runningleq|fasce|logsum|spectra|minsonogram|globals> | source <file> | decay <ms:dB>... | bands <Hz>... | report <field>...");
     return 1;
 }
 // The measurement store the Db commands use: its url setting points at this machine (the store runs in-process).
@@ -30,6 +30,19 @@ switch (args[0])
         break;
     case "dbsum":
         Console.WriteLine(FunzioniMatematiche.SommaLogaritmica(double.Parse(args[1], culture), double.Parse(args[2], culture)).ToString("0.0", culture));
+        break;
+    case "sort":
+    {
+        // sort <search> <values...>: the values quick-sorted, and the index binarySearch gives for the search value.
+        var sorted = args.Skip(2).Select(v => double.Parse(v, culture)).ToArray();
+        ArrayExtensions.QuickSort(sorted, 0, sorted.Length - 1);
+        Console.WriteLine($"{string.Join(" ", sorted.Select(v => v.ToString(culture)))}; {args[1]} at {ArrayExtensions.binarySearch(sorted, 0, sorted.Length - 1, double.Parse(args[1], culture))}");
+        break;
+    }
+    case "intensity":
+        // intensity <from> <to> <width>: the colour classes of a range (red intensity per class), and the generator's intensities for indices 0..7.
+        var classi = ColorManager.GetIntiensities(new Intervallo<double> { Start = double.Parse(args[1], culture), End = double.Parse(args[2], culture) }, double.Parse(args[3], culture), b => System.Drawing.Color.FromArgb(b, 0, 0));
+        Console.WriteLine(string.Join(" ", classi.Select(c => $"{c.Range.Start.ToString(culture)}-{c.Range.End.ToString(culture)}:{c.Color.R}")) + "; " + string.Join(" ", Enumerable.Range(0, 8).Select(new IntensityGenerator().NextIntensity)));
         break;
     case "license":
     {
