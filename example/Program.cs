@@ -64,7 +64,8 @@ switch (args[0])
             using var filled = Images.ColoraArea(bmp, new System.Drawing.Point(0, 0), colour);
             using var joined = Images.Append(filled, filled);
             joined.Save(args[1]);
-            Console.WriteLine($"{args[1]}: {joined.Width}x{joined.Height}, colour {System.Drawing.ColorTranslator.ToHtml(colour)}, contrast {System.Drawing.ColorTranslator.ToHtml(ColorManager.GetMaxContrast(colour))}");
+            using var tiled = Images.Tile(filled, filled);
+            Console.WriteLine($"{args[1]}: {joined.Width}x{joined.Height} (tiled {tiled.Width}x{tiled.Height}), colour {System.Drawing.ColorTranslator.ToHtml(colour)}, near {System.Drawing.ColorTranslator.ToHtml(new ColorManager(0).NearColour(colour))}, contrast {System.Drawing.ColorTranslator.ToHtml(ColorManager.GetMaxContrast(colour))}");
         }
         break;
     case "store":
