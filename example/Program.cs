@@ -54,6 +54,110 @@ switch (args[0])
             Console.WriteLine($"{args[1]}: {joined.Width}x{joined.Height}, colour {System.Drawing.ColorTranslator.ToHtml(colour)}, contrast {System.Drawing.ColorTranslator.ToHtml(ColorManager.GetMaxContrast(colour))}");
         }
         break;
+    case "projects":
+    {
+        // projects <name> <dB>...: a project with one session (a value a second) saved, duplicated, listed, exported, imported and removed.
+        long p0 = 1704103200000;
+        var sessione = new MiriLia.NsModules.Dl5
+        {
+            name = "misura", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(p0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(p0 + 1000 * (args.Length - 3)),
+            singleMeasures = new MiriLia.NsModules.Singlemeasures
+            {
+                config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
+                values = args.Skip(2).Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = p0 + 1000 * i, data = new() { ["m1"] = double.Parse(v, culture) } }).ToArray(),
+            },
+        };
+        var idP = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[1] }, new List<MiriLia.NsModules.Dl5> { sessione });
+        var progetto = MiriLia.NsModules.ProjectManager.LoadProject(idP);
+        progetto.Descrizione = "salvato";
+        bool salvato = MiriLia.NsModules.ProjectManager.SaveProject(progetto);
+        Console.WriteLine($"created {idP}; saved {salvato}: {MiriLia.NsModules.ProjectManager.LoadProject(idP).Descrizione}");
+        MiriLia.NsModules.ProjectManager.DuplicaProgetto(idP, new MiriLia.NsModules.Db.Project { Name = args[1] + " copia" });
+        string Elenco(bool abilitato) => string.Join(", ", MiriLia.NsModules.ProjectManager.GetAllProjects(abilitato).Select(p => $"{p.Id} {p.Name}").OrderBy(n => n));
+        Console.WriteLine($"listed: {Elenco(true)}; demo only: [{Elenco(false)}]");
+        string esportato = MiriLia.NsModules.ProjectManager.ExportProject(MiriLia.NsModules.ProjectManager.LoadProject(idP));
+        string cartella = Path.GetDirectoryName(esportato);
+        Console.WriteLine($"exported: {string.Join(" ", Directory.GetFiles(cartella).Select(Path.GetFileName).OrderBy(n => n))}");
+        string importato = MiriLia.NsModules.ProjectManager.ImportProject(cartella);
+        Directory.Delete(cartella, true);
+        var nuovo = MiriLia.NsModules.ProjectManager.GetAllProjects(true).Single(p => p.Name == importato);
+        var misuraImportata = MiriLia.NsModules.ProjectManager.LoadProject(nuovo.Id).Documents.Single().SingleMeasures.Single();
+        var serieImportata = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misuraImportata.Id, "LAeq", 1000);
+        Console.WriteLine($"imported: {nuovo.Id} {importato}, {misuraImportata.Id}: {string.Join(" ", serieImportata.Values.Select(v => string.Join("/", v.Select(x => x.ToString(culture)))))}");
+        MiriLia.NsModules.ProjectManager.RemoveProject(MiriLia.NsModules.ProjectManager.LoadProject(idP));
+        Console.WriteLine($"removed {idP}: {Elenco(true)}");
+        break;
+    }
+    case "series":
+    {
+        // series <period ms> <dB>...: a session's LAeq series (and the levels as the bins of one FFT spectrum, 5 Hz apart) stored, then read back whole, from its ends, by range and as an FFT.
+        long s0 = 1704103200000;
+        int passo = int.Parse(args[1], culture);
+        var livelli = args.Skip(2).Select(v => double.Parse(v, culture)).ToList();
+        var misurazione = new MiriLia.NsModules.Dl5
+        {
+            name = "serie", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(s0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(s0 + passo * (livelli.Count - 1)),
+            singleMeasures = new MiriLia.NsModules.Singlemeasures
+            {
+                config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = passo } },
+                values = livelli.Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = s0 + passo * i, data = new() { ["m1"] = v } }).ToArray(),
+            },
+            FFTMeasures = new MiriLia.NsModules.FFTmeasures
+            {
+                config = new[] { new MiriLia.NsModules.OctaveMeasureConfig { measureId = "f1", period = passo, bands = new[] { "5" } } },
+                values = new[] { new MiriLia.NsModules.OctaveMeasureValue { timestamp = s0, data = new() { ["f1"] = livelli.Select(v => (double?)v).ToList() } } },
+            },
+        };
+        var idS = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = "serie" }, new List<MiriLia.NsModules.Dl5> { misurazione });
+        var docS = MiriLia.NsModules.ProjectManager.LoadProject(idS).Documents.Single();
+        string idMisura = docS.SingleMeasures.Single().Id;
+        string Righe(MiriLia.NsUtility.TimeHistory th) => string.Join(" ", Enumerable.Range(0, th.Count).Select(i => $"{th.Timestamps[i]:HH:mm:ss.fff}={string.Join("/", th.Values[i].Select(x => x.ToString(culture)))}"));
+        var intera = new TimeSerieService().GetTimeHistoryByDocId4(idMisura, "LAeq", passo);
+        var primo = MiriLia.NsModules.Db.TimeSerie.FirstTimeStamp(idMisura, "LAeq");
+        var ultimo = MiriLia.NsModules.Db.TimeSerie.LastTimeStamp(idMisura, "LAeq");
+        var sessioneDb = (Raven.Client.Documents.Session.IDocumentSession)MiriLia.NsModules.Db.TimeSerie.OpenSession();
+        var periodo = MiriLia.NsModules.Db.TimeSerie.GetPeriodo(sessioneDb, idMisura, "LAeq[0]", "MeasureDocs");
+        MiriLia.NsModules.Db.TimeSerie.CloseSession(sessioneDb);
+        var tratto = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId5(idMisura, "LAeq", new[] { new IntervalloDateTime(primo.AddMilliseconds(passo), ultimo) });
+        var md = MiriLia.NsModules.ProjectManager.GetMeasureDoc<MiriLia.NsModules.Db.MeasureDoc>(idMisura);
+        var analisi = MiriLia.NsModules.NsAnalysisBase.GetTimeHistory(idMisura, "LAeq", md, MiriLia.NsModules.UnitàDiMisura.UDM_dB);
+        var fftDoc = docS.FFTMeasures.Single().Id;
+        var fft = MiriLia.NsModules.Db.TimeSerie.GetFFTByDocId(fftDoc, "f1");
+        Console.WriteLine($"{idMisura} whole: {Righe(intera)}");
+        Console.WriteLine($"first {primo:HH:mm:ss.fff} last {ultimo:HH:mm:ss.fff} period {periodo.TotalMilliseconds} ms; from {primo.AddMilliseconds(passo):HH:mm:ss.fff}: {Righe(tratto)} (period {tratto.Period}); analysis reads {analisi.Count} rows");
+        Console.WriteLine($"{fftDoc} FFT: {string.Join(" ", fft.Select(e => $"{e.Timestamp:HH:mm:ss.fff}={string.Join("/", e.Values.Select(x => x.ToString(culture)))}"))}");
+        break;
+    }
+    case "attachment":
+    {
+        // attachment <file>: the file stored on a new project as an attachment, read back, downloaded to a temporary folder and removed.
+        var idA = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = "allegati" }, null);
+        string nomeAllegato = Path.GetFileName(args[1]);
+        MiriLia.NsModules.Db.TimeSerie.AddAllegato(idA, nomeAllegato, args[1]);
+        byte[] letto = MiriLia.NsModules.Db.TimeSerie.GetAttachment(idA, nomeAllegato);
+        string scaricati = Directory.CreateTempSubdirectory("allegati").FullName;
+        var file = new Dictionary<string, string>();
+        MiriLia.NsModules.Db.TimeSerie.DownloadAllAttachment(idA, scaricati, file);
+        Console.WriteLine($"{idA} {nomeAllegato}: read back {letto.Length} bytes, same as the file: {letto.SequenceEqual(File.ReadAllBytes(args[1]))}");
+        Console.WriteLine(string.Join(" ", file.Select(f => $"downloaded {f.Key}: {Path.GetFileName(f.Value)} {new FileInfo(f.Value).Length} bytes")));
+        Directory.Delete(scaricati, true);
+        MiriLia.NsModules.Db.TimeSerie.RemoveAllegato(idA, nomeAllegato);
+        Console.WriteLine($"removed: {MiriLia.NsModules.Db.TimeSerie.GetAttachment(idA, nomeAllegato).Length} bytes left");
+        break;
+    }
+    case "notify":
+    {
+        // notify <type>=<message>...: notifications stored a minute apart (the last newest), read back newest first, then those of the last 90 seconds.
+        var adesso = DateTime.Now;
+        for (int i = 1; i < args.Length; i++)
+        {
+            var parti = args[i].Split('=', 2);
+            MiriLia.NsModules.Db.Notifications.AddNotification(new MiriLia.NsModules.Db.NotificationEntry(parti[1], adesso.AddMinutes(i - args.Length + 1), Enum.Parse<MiriLia.NsModules.Db.NotificationType>(parti[0])));
+        }
+        Console.WriteLine("all: " + string.Join(", ", MiriLia.NsModules.Db.Notifications.GetAll().Select(n => $"{n.Type} {n.Message}")));
+        Console.WriteLine("last 90 s: " + string.Join(", ", MiriLia.NsModules.Db.Notifications.GetAll(adesso.AddSeconds(-90), adesso).Select(n => $"{n.Type} {n.Message}")));
+        break;
+    }
     case "store":
         // In-process document store; the url setting points at this machine.
         var store = MiriLia.NsModules.DocumentStoreHolder.CreateStore(Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080");

@@ -155,7 +155,7 @@ namespace MiriLia.NsModules.Db
         {
             // The folder name carries a timestamp down to the second, so two exports of the same
             // project in the same second would share a folder.
-            string rootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + @"\Downloads", $"{project.Name}_{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")}");
+            string rootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", $"{project.Name}_{DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")}");
             Directory.CreateDirectory(rootFolder);
             // Each measure type gets its file prefix: MD for single and report measures, OMD for
             // octave and third-octave ones; ImportProject dispatches on these prefixes, so they
@@ -168,7 +168,7 @@ namespace MiriLia.NsModules.Db
                 }
                 foreach (var m in d.ReportMeasures)
                 {
-                    ExportMisura2<MeasureDoc>(m, "RD", project.Name, rootFolder);
+                    ExportMisura2<MeasureDoc>(m, "MD", project.Name, rootFolder);
                 }
                 foreach (var m in d.octaveMeasures)
                 {
@@ -566,10 +566,8 @@ namespace MiriLia.NsModules.Db
 
             byte[] attach = GetAttachment(docId, name);
 
-            // GetAttachment returns an empty array rather than null when nothing is found, which
-            // this check does not catch; RestoreFFTData then fails reading the record count from
-            // zero bytes.
-            if (attach != null) {
+            // GetAttachment returns an empty array when nothing is found.
+            if (attach?.Length > 0) {
                 var valori = RestoreFFTData(attach);
 
                 if (valori?.Count > 0)

@@ -4,10 +4,10 @@ namespace MiriLia.NsUtility
     public partial class TimeHistory
     {
         /// <summary>
-        /// Second value block of each row (e.g. the spectral values of a stored series file); as long as
-        /// Timestamps when set.
+        /// The values of each row as a stored series file (.ts.json, written from Values) gives them back on import.
         /// </summary>
-        public double[][] Values2;
+        [Newtonsoft.Json.JsonIgnore]
+        public double[][] Values2 => Values;
 
         /// <summary>Every row as (timestamp, values), a NaN value given as null.</summary>
         public List<(DateTime, double?[])> SelectAllValues() =>

@@ -1,0 +1,146 @@
+using MiriLia.NsModules;
+using MiriLia.NsModules.Db;
+using MiriLia.NsUtility;
+using Raven.Client.Documents.Session;
+using Xunit;
+
+public class DbJobsTests
+{
+    static DbJobsTests()
+    {
+        // Store url setting: this machine only (the store runs in-process).
+        SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+        SessionBase.DbName ??= "MiriLiaTests";
+    }
+
+    static readonly long T0 = new DateTimeOffset(2024, 1, 1, 10, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
+    static DateTime At(int ms) => DateTime.UnixEpoch.AddMilliseconds(T0 + ms);
+
+    // A session of one LAeq value every periodMs; report levels, when given, as a second measure.
+    static Dl5 Session(string name, int periodMs, double[] levels, double[] report = null) => new Dl5
+    {
+        name = name, minTimestamp = At(0), maxTimestamp = At(periodMs * (levels.Length - 1)),
+        singleMeasures = new Singlemeasures
+        {
+            config = new[] { new SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = periodMs } },
+            values = levels.Select((v, i) => new SingleMeasureValue { timestamp = T0 + periodMs * i, data = new() { ["m1"] = v } }).ToArray(),
+        },
+        reportMeasures = report == null ? null : new Singlemeasures
+        {
+            config = new[] { new SingleMeasureConfig { measureId = "r1", label = "LAeqR", pond = "A", period = 60000 } },
+            values = report.Select((v, i) => new SingleMeasureValue { timestamp = T0 + 60000 * i, data = new() { ["r1"] = v } }).ToArray(),
+        },
+    };
+
+    static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
+
+    static double[] Levels(string measureId) => TimeSerie.GetTimeHistoryByDocId4(measureId, "LAeq", 0).Values.Select(v => v[0]).ToArray();
+
+    [Fact]
+    public void Project_Saved_Duplicated_Listed_Removed()
+    {
+        string name = Unique("prj");
+        string id = ProjectManager.NewProject(new Project { Name = name }, new List<Dl5> { Session("m", 1000, new[] { 50.0 }) });
+        var p = ProjectManager.LoadProject(id);
+        p.Descrizione = "rilievo";
+        Assert.True(ProjectManager.SaveProject(p));
+        Assert.Equal("rilievo", ProjectManager.LoadProject(id).Descrizione);
+
+        Assert.True(ProjectManager.DuplicaProgetto(id, new Project { Name = name + " copia" }));
+        var listed = ProjectManager.GetAllProjects(true).Where(x => x.Name.StartsWith(name)).Select(x => x.Name).OrderBy(n => n);
+        Assert.Equal(new[] { name, name + " copia" }, listed);
+        Assert.DoesNotContain(ProjectManager.GetAllProjects(false), x => x.Name.StartsWith(name)); // not demo projects
+
+        string measureId = p.Documents.Single().SingleMeasures.Single().Id;
+        ProjectManager.RemoveProject(ProjectManager.LoadProject(id));
+        Assert.Null(ProjectManager.LoadProject(id));
+        Assert.Null(ProjectManager.GetMeasureDoc<MeasureDoc>(measureId));
+        Assert.Single(ProjectManager.GetAllProjects(true), x => x.Name.StartsWith(name));
+    }
+
+    [Fact]
+    public void Export_ThenImport_GivesANewProjectWithTheMeasuresAndTheirSeries()
+    {
+        string name = Unique("exp");
+        string id = ProjectManager.NewProject(new Project { Name = name }, new List<Dl5> { Session("m", 1000, new[] { 60.0, 70.0 }, new[] { 65.0 }) });
+        string folder = Path.GetDirectoryName(ProjectManager.ExportProject(ProjectManager.LoadProject(id)));
+        try
+        {
+            Assert.Equal(name + " 1", ProjectManager.ImportProject(folder));
+            var imported = ProjectManager.GetAllProjects(true).Single(x => x.Name == name + " 1");
+            var doc = ProjectManager.LoadProject(imported.Id).Documents.Single();
+            var original = ProjectManager.LoadProject(id).Documents.Single();
+            Assert.NotEqual(original.SingleMeasures.Single().Id, doc.SingleMeasures.Single().Id);
+            Assert.Equal(new[] { 60.0, 70.0 }, Levels(doc.SingleMeasures.Single().Id));
+            Assert.NotEqual(original.ReportMeasures.Single().Id, doc.ReportMeasures.Single().Id);
+            Assert.Equal(new[] { 65.0 }, Levels(doc.ReportMeasures.Single().Id));
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void Series_FirstAndLastTimestamp_Period_AndARangeRead()
+    {
+        string id = ProjectManager.NewProject(new Project { Name = Unique("ser") }, new List<Dl5> { Session("s", 500, new[] { 60.0, 70.0, 65.0, 62.0 }) });
+        string m = ProjectManager.LoadProject(id).Documents.Single().SingleMeasures.Single().Id;
+        Assert.Equal(At(0), TimeSerie.FirstTimeStamp(m, "LAeq"));
+        Assert.Equal(At(1500), TimeSerie.LastTimeStamp(m, "LAeq"));
+        var s = (IDocumentSession)TimeSerie.OpenSession();
+        Assert.Equal(TimeSpan.FromMilliseconds(500), TimeSerie.GetPeriodo(s, m, "LAeq[0]", "MeasureDocs"));
+        Assert.Equal(TimeSpan.Zero, TimeSerie.GetPeriodo(s, m, "LAeq[0]", "OctaveMeasureDocs"));
+        TimeSerie.CloseSession(s);
+
+        var range = TimeSerie.GetTimeHistoryByDocId5(m, "LAeq", new[] { new IntervalloDateTime(At(500), At(1500)) });
+        Assert.Equal(new[] { 70.0, 65.0, 62.0 }, range.Values.Select(v => v[0]));
+        Assert.Equal(500, range.Period);
+    }
+
+    [Fact]
+    public void Fft_StoredAsAttachmentOfItsMeasure_ReadBack_AndAMeasureWithoutOneGivesNoRows()
+    {
+        var dl5 = Session("f", 1000, new[] { 40.0 });
+        dl5.FFTMeasures = new FFTmeasures
+        {
+            config = new[] { new OctaveMeasureConfig { measureId = "f1", period = 1000, bands = new[] { "5" } } },
+            values = new[] { new OctaveMeasureValue { timestamp = T0, data = new() { ["f1"] = new List<double?> { 30, null, 25 } } } },
+        };
+        var doc = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = Unique("fft") }, new List<Dl5> { dl5 })).Documents.Single();
+        var fft = Assert.Single(TimeSerie.GetFFTByDocId(doc.FFTMeasures.Single().Id, "f1"));
+        Assert.Equal(At(0), fft.Timestamp);
+        Assert.Equal(new[] { 30, double.NaN, 25 }, fft.Values);
+        Assert.Empty(TimeSerie.GetFFTByDocId(doc.SingleMeasures.Single().Id, "f1"));
+    }
+
+    [Fact]
+    public void Attachment_Stored_ReadBack_Downloaded_Removed()
+    {
+        string id = ProjectManager.NewProject(new Project { Name = Unique("att") }, null);
+        string file = Path.GetTempFileName();
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            TimeSerie.AddAllegato(id, "nota", file);
+            Assert.Equal(new byte[] { 1, 2, 3 }, TimeSerie.GetAttachment(id, "nota"));
+            var files = new Dictionary<string, string>();
+            TimeSerie.DownloadAllAttachment(id, folder, files);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(files[id + "_nota"]));
+            TimeSerie.RemoveAllegato(id, "nota");
+            Assert.Empty(TimeSerie.GetAttachment(id, "nota"));
+        }
+        finally { File.Delete(file); Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void Notifications_ReadNewestFirst_WithinTheRange()
+    {
+        string tag = Unique("n");
+        var t = new DateTime(2001, 1, 1, 12, 0, 0);
+        Notifications.AddNotification(new NotificationEntry(tag + "a", t, NotificationType.Info));
+        Notifications.AddNotification(new NotificationEntry(tag + "b", t.AddMinutes(2), NotificationType.Error));
+        Notifications.AddNotification(new NotificationEntry(tag + "c", t.AddMinutes(1), NotificationType.Warning));
+        var read = Notifications.GetAll(t.AddSeconds(1), t.AddMinutes(2)).Where(n => n.Message.StartsWith(tag)).ToList();
+        Assert.Equal(new[] { tag + "b", tag + "c" }, read.Select(n => n.Message));
+        Assert.Equal(new[] { NotificationType.Error, NotificationType.Warning }, read.Select(n => n.Type));
+    }
+}
