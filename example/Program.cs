@@ -128,6 +128,28 @@ switch (args[0])
         var fascia = FasciaOraria.GetFasciaOraria(istante, fasce);
         Console.WriteLine(fascia == null ? "no band" : $"{fascia.Name}: {fascia.DayStart(istante):s} - {fascia.DayEnd(istante):s}");
         break;
+    case "reverb":
+    {
+        // reverb <dB/s> <floor dB>: T20/T30/EDT per band of a made decay (90 dB for 1 s, falling at dB/s to the floor, 10 ms rows) and the Lundeby limit
+        double pendenza = double.Parse(args[1], culture), fondo = double.Parse(args[2], culture);
+        var t0 = new DateTime(2024, 1, 1, 10, 0, 0);
+        int nDec = (int)Math.Round((90 - fondo) / pendenza * 100);
+        var livelli = Enumerable.Repeat(fondo, 100).Concat(Enumerable.Repeat(90.0, 100)).Concat(Enumerable.Range(0, nDec).Select(i => 90 - pendenza * i / 100)).Concat(Enumerable.Repeat(fondo, 100)).ToArray();
+        var bande = new List<double> { 500, 1000 };
+        var th = new TimeHistory(livelli.Length) { Period = 10, Name = "rev" };
+        for (int i = 0; i < livelli.Length; i++) { th.Timestamps[i] = t0.AddMilliseconds(10 * i); th.Values[i] = [livelli[i], livelli[i]]; }
+        var rev = new MiriLia.NsModules.Reverberation(5);
+        var impostazioni = new MiriLia.NsModules.ReverberationSettings();
+        foreach (var settore in new[] { MiriLia.NsModules.Db.SettoriDecadimento.T20, MiriLia.NsModules.Db.SettoriDecadimento.T30, MiriLia.NsModules.Db.SettoriDecadimento.EDT })
+        {
+            var dec = rev.GetDecayIntervals(th, bande, MiriLia.NsModules.Db.DecayType.Source, 0, impostazioni, settore);
+            Console.WriteLine($"{settore}: " + string.Join(" ", dec.Select((d, b) => $"{bande[b]} Hz {(d.DecayLine.TryGetValue(bande[b], out var retta) ? retta.TempoDiRiverbero.ToString("0.###", culture) + " ms" : "-")}")) + $" ({dec.FirstOrDefault()?.DecayType})");
+        }
+        // The steady part is masked out, so the backward integration runs on the background and the decay.
+        var limite = rev.GetBackwardIntegrationLimit(th, 0, [new IntervalloDateTime(t0.AddSeconds(1), t0.AddSeconds(1.99))]);
+        Console.WriteLine($"Lundeby limit: row {limite.iLimiteFondo} ({(limite.iLimiteFondo >= 0 ? (th.Timestamps[limite.iLimiteFondo] - t0).TotalSeconds.ToString(culture) : "-")} s), floor {limite.residuoCumulato.ToString("0.0", culture)} dB; decay meets the floor at row {200 + nDec}");
+        break;
+    }
     case "building":
         // Indexes to review for the partition of an apartment of building class args[1], under a standard with
         // limits for classes A and B: the measured DnT (51.5 dB) checked against that class's limits.

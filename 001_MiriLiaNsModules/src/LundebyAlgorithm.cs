@@ -299,9 +299,9 @@ namespace MiriLia.NsModules
                     Next();
                 if (!double.IsNaN(_crossPoint))
                 {
-                    // Subtracting the ticks of OA day zero turns the OLE Automation value into
-                    // ticks counted from DateTime.MinValue, the form passed to IndexOf here.
-                    DateTime crospPointTimestamp = DateTime.FromOADate(_crossPoint).AddTicks(-DateTime.FromOADate(0.0).Ticks);
+                    // The cross point is an OLE Automation date, turned back into the timestamp
+                    // passed to IndexOf here.
+                    DateTime crospPointTimestamp = DateTime.FromOADate(_crossPoint);
                     ret = (_thSource.IndexOf(crospPointTimestamp), _noiseLevel);
                 }
                 return ret;
@@ -364,14 +364,14 @@ namespace MiriLia.NsModules
             {
                 // twoBkgEstimatePosition
                 var y = rd.Y(startPoint);
-                tenPerc = th.IndexOf(DateTime.FromOADate(_crossPoint).AddTicks(-DateTime.FromOADate(0.0).Ticks));
+                tenPerc = th.IndexOf(DateTime.FromOADate(_crossPoint));
                 // The window end is tried from 10 dB down to 5 dB below the line value at
                 // startPoint. The first one more than ten percent of the samples past the cross
                 // point is kept.
                 for (int i = 10; i >= 5; i--)
                 {
                     var x = rd.X(y - i);
-                    limitIndex = th.IndexOf(DateTime.FromOADate(x).AddTicks(-DateTime.FromOADate(0.0).Ticks), false);
+                    limitIndex = th.IndexOf(DateTime.FromOADate(x), false);
                     if ((limitIndex - tenPerc) > minSamples)
                         break;
                 }
