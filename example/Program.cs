@@ -130,7 +130,7 @@ switch (args[0])
         break;
     case "reverb":
     {
-        // reverb <dB/s> <floor dB>: T20/T30/EDT per band of a made decay (90 dB for 1 s, falling at dB/s to the floor, 10 ms rows) and the Lundeby limit
+        // reverb <dB/s> <floor dB>: T20/T30/EDT per band of a made decay (90 dB for 1 s, falling at dB/s to the floor, 10 ms rows) and the Lundeby limit; floor 90: no decay
         double pendenza = double.Parse(args[1], culture), fondo = double.Parse(args[2], culture);
         var t0 = new DateTime(2024, 1, 1, 10, 0, 0);
         int nDec = (int)Math.Round((90 - fondo) / pendenza * 100);
@@ -143,11 +143,32 @@ switch (args[0])
         foreach (var settore in new[] { MiriLia.NsModules.Db.SettoriDecadimento.T20, MiriLia.NsModules.Db.SettoriDecadimento.T30, MiriLia.NsModules.Db.SettoriDecadimento.EDT })
         {
             var dec = rev.GetDecayIntervals(th, bande, MiriLia.NsModules.Db.DecayType.Source, 0, impostazioni, settore);
-            Console.WriteLine($"{settore}: " + string.Join(" ", dec.Select((d, b) => $"{bande[b]} Hz {(d.DecayLine.TryGetValue(bande[b], out var retta) ? retta.TempoDiRiverbero.ToString("0.###", culture) + " ms" : "-")}")) + $" ({dec.FirstOrDefault()?.DecayType})");
+            Console.WriteLine($"{settore}: " + (dec.Count == 0 ? "no decay" : "") + string.Join(" ", dec.Select((d, b) => $"{bande[b]} Hz {(d.DecayLine.TryGetValue(bande[b], out var retta) ? retta.TempoDiRiverbero.ToString("0.###", culture) + " ms" : "-")}")) + (dec.Count > 0 ? $" ({dec[0].DecayType})" : ""));
         }
         // The steady part is masked out, so the backward integration runs on the background and the decay.
         var limite = rev.GetBackwardIntegrationLimit(th, 0, [new IntervalloDateTime(t0.AddSeconds(1), t0.AddSeconds(1.99))]);
-        Console.WriteLine($"Lundeby limit: row {limite.iLimiteFondo} ({(limite.iLimiteFondo >= 0 ? (th.Timestamps[limite.iLimiteFondo] - t0).TotalSeconds.ToString(culture) : "-")} s), floor {limite.residuoCumulato.ToString("0.0", culture)} dB; decay meets the floor at row {200 + nDec}");
+        Console.WriteLine($"Lundeby limit: row {limite.iLimiteFondo} ({(limite.iLimiteFondo >= 0 ? (th.Timestamps[limite.iLimiteFondo] - t0).TotalSeconds.ToString(culture) : "-")} s), floor {limite.residuoCumulato.ToString("0.0", culture)} dB{(nDec > 0 ? $"; decay meets the floor at row {200 + nDec}" : "")}");
+        break;
+    }
+    case "impulse":
+    {
+        // impulse <dB/s> <floor dB>: T20/T30/EDT of a made impulse response (floor for 0.5 s, then 90 dB falling at dB/s to the floor, 10 ms rows)
+        double pendenza = double.Parse(args[1], culture), fondo = double.Parse(args[2], culture);
+        var t0 = new DateTime(2024, 1, 1, 10, 0, 0);
+        int nDec = (int)Math.Round((90 - fondo) / pendenza * 100);
+        var livelli = Enumerable.Repeat(fondo, 50).Concat(Enumerable.Range(0, nDec).Select(i => 90 - pendenza * i / 100)).Concat(Enumerable.Repeat(fondo, 50)).ToArray();
+        var th = new TimeHistory(livelli.Length) { Period = 10, Name = "ir" };
+        for (int i = 0; i < livelli.Length; i++) { th.Timestamps[i] = t0.AddMilliseconds(10 * i); th.Values[i] = [livelli[i]]; }
+        var rev = new MiriLia.NsModules.Reverberation(5);
+        var trovato = rev.GetSingleDecayIntervals(th, MiriLia.NsModules.Db.DecayType.Impulse);
+        var dec = rev.GetSingleDecayIntervalsImpulse(th, trovato);
+        Console.WriteLine($"{dec.DecayType} decay {(dec.Intervallo.Start - t0).TotalSeconds.ToString(culture)}-{(dec.Intervallo.End - t0).TotalSeconds.ToString(culture)} s, max {dec.Valori.Max.ToString(culture)} dB");
+        foreach (var settore in new[] { MiriLia.NsModules.Db.SettoriDecadimento.T20, MiriLia.NsModules.Db.SettoriDecadimento.T30, MiriLia.NsModules.Db.SettoriDecadimento.EDT })
+        {
+            var tratto = th.Filtra(dec.Valori.Settori[settore], false, false);
+            rev.CalcolaTempiDiRiverbero(dec, 1000, dec.DecayType, settore, tratto.Timestamps.Select(ts => ts.ToOADate()).ToArray(), tratto.FirstValues.ToArray());
+            Console.WriteLine($"{settore}: {dec.DecayLine[1000].TempoDiRiverbero.ToString("0.###", culture)} ms");
+        }
         break;
     }
     case "building":
