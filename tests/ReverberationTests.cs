@@ -1,0 +1,71 @@
+using MiriLia.NsModules;
+using MiriLia.NsModules.Db;
+using MiriLia.NsUtility;
+using Xunit;
+
+namespace MiriLia.Tests;
+
+public class ReverberationTests
+{
+    static readonly DateTime T0 = new(2024, 1, 1, 10, 0, 0);
+
+    // 10 ms rows, the same level in every band.
+    static TimeHistory Storia(IEnumerable<double> livelli, int bande)
+    {
+        var v = livelli.ToArray();
+        var th = new TimeHistory(v.Length) { Period = 10, Name = "th" };
+        for (int i = 0; i < v.Length; i++) { th.Timestamps[i] = T0.AddMilliseconds(10 * i); th.Values[i] = Enumerable.Repeat(v[i], bande).ToArray(); }
+        return th;
+    }
+
+    // 1 s of 30 dB floor, 1 s of 90 dB, 60 dB/s down to the floor (rows 200-299), 1 s of floor.
+    static readonly double[] Sorgente = Enumerable.Repeat(30.0, 100).Concat(Enumerable.Repeat(90.0, 100))
+        .Concat(Enumerable.Range(0, 100).Select(i => 90 - 0.6 * i)).Concat(Enumerable.Repeat(30.0, 100)).ToArray();
+
+    [Fact]
+    public void SourceDecayOf60dBPerSecond_GivesT20T30EdtOf1s_AndLundebyLimitWhereTheDecayMeetsTheFloor()
+    {
+        var th = Storia(Sorgente, 2);
+        var rev = new Reverberation(5);
+        foreach (var settore in new[] { SettoriDecadimento.T20, SettoriDecadimento.T30, SettoriDecadimento.EDT })
+        {
+            var dec = rev.GetDecayIntervals(th, [500, 1000], DecayType.Source, 0, new ReverberationSettings(), settore);
+            Assert.Equal(2, dec.Count);
+            Assert.All(dec, d => Assert.Equal(DecayType.Source, d.DecayType));
+            // 60 dB at 60 dB/s: 1000 ms, the line read to the millisecond.
+            Assert.InRange(dec[0].DecayLine[500].TempoDiRiverbero, 999.5, 1000.5);
+            Assert.InRange(dec[1].DecayLine[1000].TempoDiRiverbero, 999.5, 1000.5);
+        }
+        // Steady part masked out: the decay line crosses the 30 dB floor at row 300 (within the averaging windows).
+        var (limite, fondo) = rev.GetBackwardIntegrationLimit(th, 0, [new IntervalloDateTime(T0.AddSeconds(1), T0.AddSeconds(1.99))]);
+        Assert.InRange(limite, 300, 304);
+        Assert.Equal(30, fondo, 1);
+    }
+
+    [Fact]
+    public void ImpulseResponseDecay_StartsScartoBelowTheSourceDecayStart_AndGivesT30Of1s()
+    {
+        // 0.5 s of floor, then 90 dB falling at 60 dB/s (0.6 dB a row) to 30 dB, 0.5 s of floor.
+        var th = Storia(Enumerable.Repeat(30.0, 50).Concat(Enumerable.Range(0, 100).Select(i => 90 - 0.6 * i)).Concat(Enumerable.Repeat(30.0, 50)), 1);
+        var rev = new Reverberation(5);
+        var dec = rev.GetSingleDecayIntervalsImpulse(th, rev.GetSingleDecayIntervals(th, DecayType.Impulse));
+        Assert.Equal(DecayType.Impulse, dec.DecayType);
+        // The source decay starts at row 60 (84 dB); the impulse decay at the first row below 84 - 5 (row 69), up to the last row.
+        Assert.Equal(84, dec.Valori.Max, 6);
+        Assert.Equal(T0.AddMilliseconds(690), dec.Intervallo.Start);
+        Assert.Equal(T0.AddMilliseconds(1990), dec.Intervallo.End);
+        var tratto = th.Filtra(dec.Valori.Settori[SettoriDecadimento.T30], false, false);
+        rev.CalcolaTempiDiRiverbero(dec, 1000, DecayType.Impulse, SettoriDecadimento.T30, tratto.Timestamps.Select(t => t.ToOADate()).ToArray(), tratto.FirstValues.ToArray());
+        Assert.InRange(dec.DecayLine[1000].TempoDiRiverbero, 999.5, 1000.5);
+    }
+
+    [Fact]
+    public void HistoryWithoutDecay_GivesNoDecaysAndTheLastRowAsLundebyLimit()
+    {
+        var th = Storia(Enumerable.Repeat(90.0, 300), 2);
+        var rev = new Reverberation(5);
+        Assert.Empty(rev.GetDecayIntervals(th, [500, 1000], DecayType.Source, 0, new ReverberationSettings(), SettoriDecadimento.T20));
+        Assert.Null(rev.GetSingleDecayIntervals(th.GetSingleValueTimehistory(0), DecayType.Source).Intervallo);
+        Assert.Equal((299, 0.0), rev.GetBackwardIntegrationLimit(th, 0, null));
+    }
+}
