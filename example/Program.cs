@@ -171,6 +171,23 @@ switch (args[0])
         }
         break;
     }
+    case "insulation":
+    {
+        // insulation <file>: single-number DnT,w and L'nT,w of a partition from third-octave rows "band DnT L'nT airborne-ref impact-ref" (reference curve shift by a stand-in)
+        var righe = File.ReadLines(args[1]).Where(r => r.Length > 0 && r[0] != '#').Select(r => r.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => double.Parse(x, culture)).ToArray()).ToArray();
+        var bande = righe.Select(r => r[0]).ToArray();
+        var divisorio = new MiriLia.NsModules.IndexesContainerBase();
+        divisorio.Indexes.Bands = bande;
+        divisorio.Indexes.AddValue(IndexEnum.DNT, righe.Select(r => r[1]).ToArray());
+        divisorio.Indexes.AddValue(IndexEnum.LprimoNT, righe.Select(r => r[2]).ToArray());
+        var valori = MiriLia.NsModules.InsulationIndexes.GetIndexValues(System.Reflection.DispatchProxy.Create<MiriLia.NsModules.Interfaces.IAnalysisInsulation, AnalisiIsolamento>(),
+            righe.ToDictionary(r => r[0], r => new MiriLia.NsModules.InsulationReferenceValues { Third = r[3] }), righe.ToDictionary(r => r[0], r => new MiriLia.NsModules.InsulationReferenceValues { Third = r[4] }), divisorio, bande);
+        foreach (var (indice, v) in valori)
+        {
+            Console.WriteLine($"{indice},w: {v.valueC[0].ToString(culture)} dB (reference shifted by {(v.valueC[0] - righe.First(r => r[0] == 500)[indice == IndexEnum.DNT ? 3 : 4]).ToString("+0;-0;0", culture)} dB, unfavourable deviations {v.neqC.ToString(culture)} dB)");
+        }
+        break;
+    }
     case "building":
         // Indexes to review for the partition of an apartment of building class args[1], under a standard with
         // limits for classes A and B: the measured DnT (51.5 dB) checked against that class's limits.
