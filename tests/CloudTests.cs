@@ -7,6 +7,7 @@ using MiriLia.NsUtility;
 using NsUtility;
 using Xunit;
 
+[Collection("Cloud")]
 public class CloudTests
 {
     /// <summary>Loopback endpoint standing in for the cloud: answers each request from the test's function.</summary>
