@@ -80,6 +80,38 @@ switch (args[0])
         copy.CopyPropertiesFrom(source);
         Console.WriteLine($"copy code: {copy.Code} result: {copy.Result}");
         break;
+    case "login":
+    {
+        // login <user> <password>: signs in at the cloud (MIRILIA_CLOUD_URL) and prints the user the token names, or the refusal.
+        var user = new NsUtility.NoiseStudioUser();
+        user.LoginSilent(0, args[1], args[2]);
+        Console.WriteLine(user.Token != "" ? $"signed in: {user.LoginName} <{user.EMail}> {user.Initials}, modules enabled: {user.License.EnabledModules.Ens || user.License.EnabledModules.Sis}" : $"not signed in: {user.Esito}");
+        break;
+    }
+    case "upload":
+    case "jobs":
+    {
+        // upload <user> <password> <workspace> <file>: the file sent to the workspace and its jobId. jobs <user> <password> <workspace>: the workspace's jobs.
+        var user = new NsUtility.NoiseStudioUser();
+        user.LoginSilent(0, args[1], args[2]);
+        var conn = new MiriLia.NsModules.NoiseStudioConnection(user);
+        if (args[0] == "upload")
+            Console.WriteLine($"jobId: {conn.UploadFile(Path.GetFullPath(args[4]), args[3], user.Token)}");
+        else
+            foreach (var job in await conn.GetWorkspaceJobs(args[3]))
+                Console.WriteLine($"{job.id} {job.originalFilename} {job.kind}");
+        break;
+    }
+    case "activate":
+    {
+        // activate <user> <password> <licence code>: the activation's outcome and enabled modules, then deactivates.
+        var user = new NsUtility.NoiseStudioUser();
+        user.LoginSilent(0, args[1], args[2]);
+        var payload = user.ActivateLicense(args[3], MachineIdentification.GetMachineIdentifier());
+        Console.WriteLine($"{(payload == null ? "refused" : "activated")}: {user.Esito}, Ens {user.License.EnabledModules.Ens}, Sis {user.License.EnabledModules.Sis}");
+        user.Deactivate();
+        break;
+    }
     case "graphql":
         // Sends the query with the library's GraphQL helper and prints the response data as JSON.
         var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
