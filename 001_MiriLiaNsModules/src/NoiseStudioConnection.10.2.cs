@@ -23,7 +23,7 @@ namespace MiriLia.NsModules
             {
                 string requestquery = "{viewer{workspace(id:\"" + EscapeGraphQLString(workspaceId) + "\"){soundSession(id:\"" + EscapeGraphQLString(sessionId) + "\") " +
                     $"{{soundTimeSeries{{id name values {{from to attachments {{name metadata url}}}}}}}}}}}}}}";
-                var queryresponse = await requestquery.SendGraphQLQuery<Query>(endpoint: LoggedUser?.Client.Url, token: LoggedUser?.Token);
+                var queryresponse = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(requestquery, LoggedUser?.Client.Url, LoggedUser?.Token);
                 // On a missing path this yields null. Duplicate series ids make ToDictionary
                 // throw, which the catch logs.
                 soundTimeSeries = queryresponse?.Data?.viewer?.workspace?.soundSession?.soundTimeSeries?.ToDictionary(sts => sts.id, sts => sts.values);

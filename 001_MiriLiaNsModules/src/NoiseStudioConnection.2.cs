@@ -211,11 +211,9 @@ namespace MiriLia.NsModules
                     hours = 1;
                 }
 
-                Task.Run(() =>
-                {
-                }).ContinueWith(t =>
-                {
-                });
+                // The hourly chunks run on a background task (NoiseStudioConnection.10.2.cs);
+                // SoundSessionDownloaded is set when they end.
+                DonwloadMeasure(category, soundMeasure, pointlimit, sessionId, selectedSession, DateStart, DateEnd, categoryIndex, misuraId);
             }
             catch (Exception ex)
             {
