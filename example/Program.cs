@@ -72,15 +72,7 @@ switch (args[0])
     {
         // projects <name> <dB>...: a project with one session (a value a second) saved, duplicated, listed, exported, imported and removed.
         long p0 = 1704103200000;
-        var sessione = new MiriLia.NsModules.Dl5
-        {
-            name = "misura", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(p0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(p0 + 1000 * (args.Length - 3)),
-            singleMeasures = new MiriLia.NsModules.Singlemeasures
-            {
-                config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
-                values = args.Skip(2).Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = p0 + 1000 * i, data = new() { ["m1"] = double.Parse(v, culture) } }).ToArray(),
-            },
-        };
+        var sessione = Sessione(p0, args[2..]);
         var idP = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[1] }, new List<MiriLia.NsModules.Dl5> { sessione });
         var progetto = MiriLia.NsModules.ProjectManager.LoadProject(idP);
         progetto.Descrizione = "salvato";
@@ -239,15 +231,7 @@ switch (args[0])
     {
         // project <name> <LAeq dB>...: a session of one value a second stored in a new project, then read back.
         long t0 = 1704103200000;
-        var sessione = new MiriLia.NsModules.Dl5
-        {
-            name = "misura", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0 + 1000 * (args.Length - 3)),
-            singleMeasures = new MiriLia.NsModules.Singlemeasures
-            {
-                config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
-                values = args.Skip(2).Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = t0 + 1000 * i, data = new() { ["m1"] = double.Parse(v, culture) } }).ToArray(),
-            },
-        };
+        var sessione = Sessione(t0, args[2..]);
         var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[1] }, new List<MiriLia.NsModules.Dl5> { sessione });
         var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();
         var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, "LAeq", 1000);
@@ -508,3 +492,14 @@ switch (args[0])
         return 1;
 }
 return 0;
+
+// A session named "misura" of one LAeq value (dB, as text) a second from t0.
+MiriLia.NsModules.Dl5 Sessione(long t0, string[] dB) => new MiriLia.NsModules.Dl5
+{
+    name = "misura", minTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0), maxTimestamp = DateTime.UnixEpoch.AddMilliseconds(t0 + 1000 * (dB.Length - 1)),
+    singleMeasures = new MiriLia.NsModules.Singlemeasures
+    {
+        config = new[] { new MiriLia.NsModules.SingleMeasureConfig { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } },
+        values = dB.Select((v, i) => new MiriLia.NsModules.SingleMeasureValue { timestamp = t0 + 1000 * i, data = new() { ["m1"] = double.Parse(v, culture) } }).ToArray(),
+    },
+};

@@ -69,30 +69,6 @@ public class ReverberationTests
         Assert.Equal((299, 0.0), rev.GetBackwardIntegrationLimit(th, 0, null));
     }
 
-    // The reference curve shift is done by the analysis module, which the sources hold only as the
-    // IAnalysisInsulation interface: this stand-in shifts the curve in 1 dB steps as far as the
-    // unfavourable deviations stay within maxScostamento (C1/C2 left at 0).
-    public class Analisi : System.Reflection.DispatchProxy
-    {
-        protected override object Invoke(System.Reflection.MethodInfo m, object[] a)
-        {
-            switch (m.Name)
-            {
-                case "get_ReferenceFrequency": return 500.0;
-                case "C1": case "C2": return 0;
-                case "ReferencePlot":
-                    var misura = (Dictionary<double, double>)a[1];
-                    var rif = ((Dictionary<double, InsulationReferenceValues>)a[2]).Where(r => misura.ContainsKey(r.Key)).ToDictionary(r => r.Key, r => r.Value.Third);
-                    bool impatto = (bool)a[5];
-                    double Sfavorevoli(int s) => rif.Sum(r => Math.Max(0, impatto ? misura[r.Key] - r.Value - s : r.Value + s - misura[r.Key]));
-                    int shift = impatto ? Enumerable.Range(-60, 121).First(s => Sfavorevoli(s) <= (double)a[4]) : Enumerable.Range(-60, 121).Last(s => Sfavorevoli(s) <= (double)a[4]);
-                    a[0] = Sfavorevoli(shift);
-                    return rif.ToDictionary(r => r.Key, r => r.Value + shift);
-                default: throw new NotSupportedException(m.Name);
-            }
-        }
-    }
-
     static readonly double[] Bande = [100, 125, 160, 200, 250, 315, 400, 500, 630, 800, 1000, 1250, 1600, 2000, 2500, 3150];
     static readonly double[] Aereo = [33, 36, 39, 42, 45, 48, 51, 52, 53, 54, 55, 56, 56, 56, 56, 56];
     static readonly double[] Calpestio = [62, 62, 62, 62, 62, 62, 61, 60, 59, 58, 57, 54, 51, 48, 45, 42];
@@ -100,7 +76,7 @@ public class ReverberationTests
     [Fact]
     public void GetIndexValues_ShiftsTheAirborneCurveForDnTAndTheImpactCurveForLprimoNT()
     {
-        var analisi = System.Reflection.DispatchProxy.Create<MiriLia.NsModules.Interfaces.IAnalysisInsulation, Analisi>();
+        var analisi = System.Reflection.DispatchProxy.Create<MiriLia.NsModules.Interfaces.IAnalysisInsulation, AnalisiIsolamento>();
         var parete = new IndexesContainerBase();
         parete.Indexes.Bands = Bande;
         // DnT on the airborne curve but 10 dB under it at 2000-3150 Hz: 3 x 10 = 30 dB unfavourable at no shift,
