@@ -4,6 +4,11 @@ using System.Net.Sockets;
 using MiriLia.NsModules;
 using MiriLia.NsUtility;
 using NsUtility;
+using MessagePack;
+using Newtonsoft.Json;
+using SoundSession = MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundSession;
+using SoundTimeMeasure = MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundTimeMeasure;
+using Workspace = MiriLia.NsModules.Model.GraphQLCodeGen.Types.Workspace;
 using Xunit;
 
 /// <summary>Starts stubs/cloud/server.js (node) on a free loopback port with an empty data folder.</summary>
@@ -80,5 +85,36 @@ public class CloudJobsTests(CloudServerFixture cloud)
         Assert.False(user.License.EnabledModules.Ens || user.License.EnabledModules.Sis);
         user.Deactivate();
         Assert.Equal("", user.ActivateToken);
+    }
+    [Fact]
+    public void Download_MeasureIntoStore_TimeHistoryReadBack()
+    {
+        // Three LAeq values a second, in Pascal as the cloud sends them: 0.02 Pa = 60 dB, 0.2 Pa = 80 dB, 2 Pa = 100 dB.
+        long t0 = 1704103200000; // 2024-01-01 10:00:00 UTC
+        var values = MessagePackSerializer.Serialize(new[] { 0.02, 0.2, 2.0 }.Select((pa, i) => new Dictionary<string, object> { ["timestamp"] = t0 + 1000 * i, ["data"] = new Dictionary<string, double> { ["m1"] = pa } }).ToArray());
+        var measure = new { id = "m1", kind = NoiseStudioConnection.SoundTimeSingleMeasure, config = new[] { new { measureId = "m1", label = "LAeq", pond = "A", period = 1000 } }, pointLimit = 1000, totalValues = 3, values = Convert.ToBase64String(values) };
+        Directory.CreateDirectory(Path.Combine(cloud.Data, "ws-dl", "sessions"));
+        File.WriteAllText(Path.Combine(cloud.Data, "ws-dl", "sessions", "s1.json"), JsonConvert.SerializeObject(new { id = "s1", name = "misura", attachments = new object[0], timeSingleMeasures = new[] { measure } }));
+
+        var user = cloud.User();
+        user.LoginSilent(0, "mario", "pw");
+        var start = DateTime.UnixEpoch.AddMilliseconds(t0);
+        var session = new SoundSession { id = "s1", name = "misura" };
+        var conn = new NoiseStudioConnection(user)
+        {
+            SelectedWorkspace = new Workspace { id = "ws-dl", name = "ws-dl" }, SelectedSession = session,
+            DateStart = start, DateEnd = start.AddSeconds(3), DurataComplessiva = TimeSpan.FromSeconds(3), FirstMeasureTs = start,
+        };
+        var category = JsonConvert.DeserializeObject<SoundTimeMeasure>(JsonConvert.SerializeObject(measure))!;
+        Assert.True(conn.DownloadMisura(category, 0, session));
+        Assert.True(conn.SoundSessionDownloaded.WaitOne(TimeSpan.FromSeconds(30)));
+
+        MiriLia.NsModules.Db.SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
+        MiriLia.NsModules.Db.SessionBase.DbName ??= "MiriLiaTests";
+        var dl5 = conn.Misurazioni.Values.Single();
+        var idProgetto = ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = "cloud" }, new List<Dl5> { dl5 });
+        var misura = ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();
+        var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, "LAeq", 1000);
+        Assert.Equal(new[] { 60.0, 80.0, 100.0 }, serie.Values.Select(v => Math.Round(v[0], 1)));
     }
 }
