@@ -230,6 +230,29 @@ switch (args[0])
         user.Deactivate();
         break;
     }
+    case "download":
+    {
+        // download <user> <password> <workspace> <session> <measure>: the measure downloaded from the cloud into a new project, its time history read back (session as in example/data/cloud/<session>.json).
+        var user = new NsUtility.NoiseStudioUser();
+        user.LoginSilent(0, args[1], args[2]);
+        var sessione = Newtonsoft.Json.JsonConvert.DeserializeObject<MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundSession>(File.ReadAllText(Path.Combine("example", "data", "cloud", args[4] + ".json")))!;
+        var categoria = sessione.timeSingleMeasures.Single(m => m.id == args[5]);
+        var conn = new MiriLia.NsModules.NoiseStudioConnection(user)
+        {
+            SelectedWorkspace = new MiriLia.NsModules.Model.GraphQLCodeGen.Types.Workspace { id = args[3], name = args[3] }, SelectedSession = sessione,
+            DateStart = categoria.minTimestamp, DateEnd = categoria.maxTimestamp, DurataComplessiva = categoria.maxTimestamp - categoria.minTimestamp, FirstMeasureTs = categoria.minTimestamp,
+        };
+        conn.DownloadMisura(categoria, 0, sessione);
+        conn.SoundSessionDownloaded.WaitOne(TimeSpan.FromSeconds(30));
+        if (conn.Misurazioni.IsEmpty) { Console.WriteLine($"nothing downloaded for {args[3]}/{args[4]}/{args[5]}"); return 1; }
+        var dl5 = conn.Misurazioni.Values.Single();
+        var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[4] }, new List<MiriLia.NsModules.Dl5> { dl5 });
+        var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();
+        var config = dl5.singleMeasures.config[0];
+        var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, config.label, config.period);
+        Console.WriteLine($"{idProgetto} {misura.Id}: {config.label} {string.Join(" ", serie.Timestamps.Zip(serie.Values, (t, v) => $"{t:HH:mm:ss} {v[0].ToString("0.0", culture)}"))}");
+        break;
+    }
     case "graphql":
         // Sends the query with the library's GraphQL helper and prints the response data as JSON.
         var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
