@@ -109,8 +109,6 @@ public class CloudJobsTests(CloudServerFixture cloud)
         Assert.True(conn.DownloadMisura(category, 0, session));
         Assert.True(conn.SoundSessionDownloaded.WaitOne(TimeSpan.FromSeconds(30)));
 
-        MiriLia.NsModules.Db.SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        MiriLia.NsModules.Db.SessionBase.DbName ??= "MiriLiaTests";
         var dl5 = conn.Misurazioni.Values.Single();
         var idProgetto = ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = "cloud" }, new List<Dl5> { dl5 });
         var misura = ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();

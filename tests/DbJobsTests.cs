@@ -6,13 +6,6 @@ using Xunit;
 
 public class DbJobsTests
 {
-    static DbJobsTests()
-    {
-        // Store url setting: this machine only (the store runs in-process).
-        SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        SessionBase.DbName ??= "MiriLiaTests";
-    }
-
     static readonly long T0 = new DateTimeOffset(2024, 1, 1, 10, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
     static DateTime At(int ms) => DateTime.UnixEpoch.AddMilliseconds(T0 + ms);
 

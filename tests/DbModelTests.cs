@@ -5,13 +5,6 @@ using Xunit;
 
 public class DbModelTests
 {
-    static DbModelTests()
-    {
-        // Store url setting: this machine only (the store runs in-process).
-        SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        SessionBase.DbName ??= "MiriLiaTests";
-    }
-
     [Fact]
     public void Regressione_DecayOf120dBPerSecond_GivesT60Of500ms()
     {

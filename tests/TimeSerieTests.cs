@@ -8,13 +8,6 @@ using Xunit;
 
 public class TimeSerieTests
 {
-    static TimeSerieTests()
-    {
-        // Store url setting: this machine only (the store runs in-process).
-        SessionBase.DbUrl ??= Environment.GetEnvironmentVariable("MIRILIA_DB_URL") ?? "http://127.0.0.1:8080";
-        SessionBase.DbName ??= "MiriLiaTests";
-    }
-
     static List<JObject> LicenceRecords(string user)
     {
         using var s = DocumentStoreHolder.Store.OpenSession(new SessionOptions { Database = SessionBase.DbName });
