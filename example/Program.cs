@@ -246,8 +246,9 @@ switch (args[0])
         break;
     }
     case "graphql":
-        // Sends the query with the library's GraphQL helper and prints the response data as JSON.
+        // Sends the query with the library's GraphQL helper and prints the response data as JSON (its errors when it holds no data).
         var gql = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<object>(args[2], args[1], args.Length > 3 ? args[3] : "");
+        if (gql.Data == null) { foreach (var e in gql.Errors ?? []) Console.WriteLine("error: " + e.Message); return 1; }
         Console.WriteLine(gql.Data);
         break;
     case "project":
@@ -258,6 +259,7 @@ switch (args[0])
         var idProgetto = MiriLia.NsModules.ProjectManager.NewProject(new MiriLia.NsModules.Db.Project { Name = args[1] }, new List<MiriLia.NsModules.Dl5> { sessione });
         var misura = MiriLia.NsModules.ProjectManager.LoadProject(idProgetto).Documents.Single().SingleMeasures.Single();
         var serie = MiriLia.NsModules.Db.TimeSerie.GetTimeHistoryByDocId4(misura.Id, "LAeq", 1000);
+        if (serie.Count == 0) { Console.WriteLine($"{idProgetto} {misura.Id}: the project holds no levels"); return 1; }
         var running = MiriLia.NsModules.NsAnalysisBase.CalcolaRunningLeq(serie, new List<IntervalloDateTime>());
         Console.WriteLine($"{idProgetto} {misura.Id}: {string.Join(" ", serie.Values.Select(v => v[0].ToString(culture)))}; running Leq {running.Values[serie.Count - 1][0].ToString("0.0", culture)}");
         break;
@@ -269,6 +271,7 @@ switch (args[0])
         {
             // import <recording.wav>: the recording's format and time range as the parser reads them.
             var wav = new MiriLia.NsModules.NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsingWav(Path.GetFullPath(args[1]));
+            if (wav == null) { Console.WriteLine($"no recording read from {args[1]}"); return 1; }
             Console.WriteLine($"{wav.id}: {wav.data.metadata.Codec} {wav.data.metadata.sampleRate} Hz {wav.data.metadata.numberOfChannels} ch {wav.data.metadata.bitsPerSample} bit, {wav.data.metadata.duration.ToString(culture)} s ({wav.data.toTimestamp - wav.data.fromTimestamp} ms)");
             break;
         }
@@ -379,8 +382,8 @@ switch (args[0])
             case "fasce":
                 // Leq of the band sum per minute in the day (06-22) and night (22-06) bands, per day.
                 foreach (var fo in new[] { new FasciaOraria { Name = "giorno", Inizio = TimeSpan.FromHours(6), Fine = TimeSpan.FromHours(22) }, new FasciaOraria { Name = "notte", Inizio = TimeSpan.FromHours(22), Fine = TimeSpan.FromHours(6) } })
-                    foreach (var p in MiriLia.NsModules.NsAnalysisBase.GetLeqPerPeriodo(th.GetWideBand(bande.ToArray()), 60, 60000, th.InteroIntervallo, fo, new List<IntervalloDateTime>()))
-                        Console.WriteLine($"{p.DataEFascia}: " + string.Join(", ", p.TimeHistory.Timestamps.Zip(p.TimeHistory.Values, (t, v) => $"{t:HH:mm:ss} {v[0].ToString("0.0", culture)}")) + $" (max {p.MaxRumore.ToString("0.0", culture)})");
+                    foreach (var p in MiriLia.NsModules.NsAnalysisBase.GetLeqPerPeriodo(th.GetWideBand(bande.ToArray()), 60, 60000, tutto, fo, new List<IntervalloDateTime>()))
+                        Console.WriteLine(p == null ? $"{fo.Name}: no full window" : $"{p.DataEFascia}: " + string.Join(", ", p.TimeHistory.Timestamps.Zip(p.TimeHistory.Values, (t, v) => $"{t:HH:mm:ss} {v[0].ToString("0.0", culture)}")) + $" (max {p.MaxRumore.ToString("0.0", culture)})");
                 break;
             case "logsum":
                 // Energy sum of each band over the file, as a level.

@@ -16,10 +16,17 @@ namespace GraphQL
         }
     }
 
-    /// <summary>Response body: the "data" member read into T.</summary>
+    /// <summary>Response body: the "data" member read into T, and the "errors" member.</summary>
     public class GraphQLResponse<T>
     {
         public T Data { get; set; }
+        public GraphQLError[] Errors { get; set; }
+    }
+
+    /// <summary>One entry of a response's "errors".</summary>
+    public class GraphQLError
+    {
+        public string Message { get; set; }
     }
 }
 
