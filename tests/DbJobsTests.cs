@@ -88,6 +88,30 @@ public class DbJobsTests
         Assert.Equal(500, range.Period);
     }
 
+    // Octave and third-octave measures, loaded as MeasureDoc by SaveProject, keep their bands and series.
+    [Fact]
+    public void Project_SavedTwice_OctaveMeasuresKeepBandsAndSeries_AndTheDbIsListed()
+    {
+        var dl5 = Session("b", 250, new[] { 60.0, 61, 62, 63 });
+        Octavemeasures Spectra(string m, int n) => new()
+        {
+            config = new[] { new OctaveMeasureConfig { measureId = m, period = 250, bands = Enumerable.Range(0, n).Select(i => (125 * (i + 1)).ToString()).ToArray() } },
+            values = Enumerable.Range(0, 4).Select(i => new OctaveMeasureValue { timestamp = T0 + 250 * i, data = new() { [m] = Enumerable.Repeat((double?)50 + i, n).ToList() } }).ToArray(),
+        };
+        (dl5.octaveMeasures, dl5.thirdOctaveMeasures) = (Spectra("o1", 4), Spectra("t1", 34));
+        string id = ProjectManager.NewProject(new Project { Name = Unique("oct") }, new List<Dl5> { dl5 });
+        for (int i = 0; i < 2; i++) Assert.True(ProjectManager.SaveProject(ProjectManager.LoadProject(id)));
+        var doc = ProjectManager.LoadProject(id).Documents.Single();
+        foreach (var (m, n) in new[] { (doc.octaveMeasures.Single(), 4), (doc.thirdOctaveMeasures.Single(), 34) })
+        {
+            Assert.Equal(n, TimeSerie.GetDocMisura<OctaveMeasureDoc>(m.Id).bands.Count);
+            Assert.Equal(At(0), TimeSerie.FirstTimeStamp(m.Id, m.Name, true));
+            Assert.Equal(4, TimeSerie.GetTimeHistoryByDocId4(m.Id, m.Name, 250, octave: true).Count);
+        }
+        Assert.Equal(new[] { 60.0, 61, 62, 63 }, Levels(doc.SingleMeasures.Single().Id));
+        Assert.Contains(SessionBase.DbName, TimeSerie.GetDbNames(SessionBase.DbUrl, null));
+    }
+
     [Fact]
     public void Fft_StoredAsAttachmentOfItsMeasure_ReadBack_AndAMeasureWithoutOneGivesNoRows()
     {

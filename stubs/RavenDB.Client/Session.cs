@@ -1,5 +1,7 @@
 // In-process stand-in for the RavenDB 5 client: sessions with identity map, Store/Load/Delete,
-// SaveChanges, LINQ queries over stored documents, time series, attachments and raw RQL queries.
+// SaveChanges (a loaded document keeps its collection and the stored properties its type lacks,
+// and is written only when changed), LINQ queries over stored documents, time series,
+// attachments and raw RQL queries.
 using System.Collections;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
@@ -97,6 +99,7 @@ namespace Raven.Client.Documents.Session
         private readonly Dictionary<string, object> byId = new(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<object, string> ids = new(ReferenceEqualityComparer.Instance);
         private readonly HashSet<string> deletes = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<object, (string Collection, string Json)> loaded = new(ReferenceEqualityComparer.Instance);
         private readonly List<Action> pending = new();
         private int requests;
 
@@ -141,10 +144,10 @@ namespace Raven.Client.Documents.Session
             if (string.IsNullOrEmpty(id) || deletes.Contains(id)) return default;
             if (byId.TryGetValue(id, out var e)) return (T)e;
             Request();
-            string json;
-            lock (db.Lock) { if (!db.Docs.TryGetValue(id, out var d)) return default; json = d.Json; }
-            var obj = JsonConvert.DeserializeObject<T>(json, Json);
-            if (obj != null) { byId[id] = obj; ids[obj] = id; }
+            (string Collection, string Json) d;
+            lock (db.Lock) { if (!db.Docs.TryGetValue(id, out d)) return default; }
+            var obj = JsonConvert.DeserializeObject<T>(d.Json, Json);
+            if (obj != null) { byId[id] = obj; ids[obj] = id; loaded[obj] = d; }
             return obj;
         }
 
@@ -188,28 +191,40 @@ namespace Raven.Client.Documents.Session
             Request();
             lock (db.Lock) {
                 foreach (var id in deletes) { db.Docs.Remove(id); db.Series.Remove(id); db.Attachments.Remove(id); }
-                foreach (var kv in byId)
-                    db.Docs[kv.Key] = (kv.Value is Newtonsoft.Json.Linq.JObject && db.Docs.TryGetValue(kv.Key, out var old) ? old.Collection
-                        : DocumentConventions.DefaultGetCollectionName(kv.Value.GetType()), JsonConvert.SerializeObject(kv.Value, Json));
+                foreach (var kv in byId) {
+                    string json = JsonConvert.SerializeObject(kv.Value, Json);
+                    if (!loaded.TryGetValue(kv.Value, out var was)) {
+                        db.Docs[kv.Key] = (kv.Value is Newtonsoft.Json.Linq.JObject && db.Docs.TryGetValue(kv.Key, out var old) ? old.Collection
+                            : DocumentConventions.DefaultGetCollectionName(kv.Value.GetType()), json);
+                        continue;
+                    }
+                    // A loaded document keeps its collection and the stored properties its type lacks; written only when changed.
+                    var merged = Parse(was.Json);
+                    foreach (var p in Parse(json)) merged[p.Key] = p.Value;
+                    if (!Newtonsoft.Json.Linq.JToken.DeepEquals(merged, Parse(was.Json)))
+                        db.Docs[kv.Key] = loaded[kv.Value] = (was.Collection, merged.ToString(Formatting.None));
+                }
                 foreach (var a in pending) a();
             }
             deletes.Clear();
             pending.Clear();
         }
 
+        private static Newtonsoft.Json.Linq.JObject Parse(string json) =>
+            JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
         public IQueryable<T> Query<T>(string indexName = null, string collectionName = null, bool isMapReduce = false)
         {
             Request();
             string coll = collectionName ?? DocumentConventions.DefaultGetCollectionName(typeof(T));
-            List<KeyValuePair<string, string>> docs;
-            lock (db.Lock) docs = db.Docs.Where(d => d.Value.Collection.Equals(coll, StringComparison.OrdinalIgnoreCase))
-                .Select(d => new KeyValuePair<string, string>(d.Key, d.Value.Json)).ToList();
+            List<KeyValuePair<string, (string Collection, string Json)>> docs;
+            lock (db.Lock) docs = db.Docs.Where(d => d.Value.Collection.Equals(coll, StringComparison.OrdinalIgnoreCase)).ToList();
             var list = new List<T>();
             foreach (var d in docs) {
                 if (deletes.Contains(d.Key)) continue;
                 if (byId.TryGetValue(d.Key, out var e)) { list.Add((T)e); continue; }
-                var obj = JsonConvert.DeserializeObject<T>(d.Value, Json);
-                byId[d.Key] = obj; ids[obj] = d.Key; list.Add(obj);
+                var obj = JsonConvert.DeserializeObject<T>(d.Value.Json, Json);
+                byId[d.Key] = obj; ids[obj] = d.Key; loaded[obj] = d.Value; list.Add(obj);
             }
             return list.AsQueryable();
         }

@@ -1,5 +1,6 @@
-// In-process stand-in for the RavenDB 5 client: a document store kept in memory, documents held
-// as JSON by id per collection (loads return copies), time series and attachments per document.
+// In-process stand-in for the RavenDB 5 client: a document store kept in memory, databases shared
+// by the stores of one url, documents held as JSON by id per collection (loads return copies),
+// time series and attachments per document.
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -105,7 +106,8 @@ namespace Raven.Client.Documents
 
     public partial class DocumentStore : IDocumentStore
     {
-        private readonly Dictionary<string, MemoryDatabase> databases = new(StringComparer.OrdinalIgnoreCase);
+        // Databases belong to the server a url names: stores opened on the same url share them.
+        private static readonly Dictionary<string, Dictionary<string, MemoryDatabase>> servers = new(StringComparer.OrdinalIgnoreCase);
         private bool initialized;
 
         public string[] Urls { get; set; } = Array.Empty<string>();
@@ -128,13 +130,21 @@ namespace Raven.Client.Documents
         {
             if (!initialized) throw new InvalidOperationException("You cannot open a session or access the database commands before initializing the document store.");
             name ??= Database ?? "";
-            lock (databases) {
-                if (!databases.TryGetValue(name, out var db)) databases[name] = db = new MemoryDatabase();
+            lock (servers) {
+                if (!Databases.TryGetValue(name, out var db)) Databases[name] = db = new MemoryDatabase();
                 return db;
             }
         }
 
-        internal IEnumerable<string> DatabaseNames { get { lock (databases) return databases.Keys.ToList(); } }
+        private Dictionary<string, MemoryDatabase> Databases
+        {
+            get {
+                string url = (Urls?.FirstOrDefault() ?? "").TrimEnd('/');
+                lock (servers) return servers.TryGetValue(url, out var d) ? d : servers[url] = new(StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        internal IEnumerable<string> DatabaseNames { get { lock (servers) return Databases.Keys.ToList(); } }
 
         public IDocumentSession OpenSession() => OpenSession(new SessionOptions());
         public IDocumentSession OpenSession(string database) => OpenSession(new SessionOptions { Database = database });
