@@ -83,4 +83,15 @@ public class BuildingTests
 
         Assert.Equal(IndexEnum.LprimoNT, Assert.Single(position.IndexesReview).Id);
     }
+
+    [Fact]
+    public void SourcePositionMarkedModifiedReadsBackModified()
+    {
+        var position = new SourcePosition("P1", new BuildingPartition());
+        position.Misure[1].Misure.Add(new MiriLia.NsModules.Db.OctaveMeasureDoc { Id = "m1" });
+
+        position.SetMisuraActive(false, "m1", 1);
+
+        Assert.Equal(ModifyStatus.Modified, position.Status);
+    }
 }

@@ -97,4 +97,42 @@ public class ReverberationTests
         parete.Indexes.SetGlobalValues(IndexEnum.DNT, valori);
         Assert.Equal(52, parete.Indexes.Values[IndexEnum.DNT].Value);
     }
+
+    [Fact]
+    public void SetGlobalValues_TakesTheUnfavourableDeviationsOfItsOwnIndex()
+    {
+        var indici = new IndexesValues(new IndexesParameters()) { Bands = Bande };
+        indici.AddValue(IndexEnum.DNT, Aereo);
+        indici.SetGlobalValues(IndexEnum.DNT, new() { [IndexEnum.DNT] = (new double[9], new() { [500] = 52 }, 30) });
+        Assert.Equal(30, indici.Values[IndexEnum.DNT].SommaSfavorevoli);
+    }
+
+    // The stand-in, with DnT and L'nT per band from the tests' curves and no values for the other indexes.
+    public class AnalisiDaCurve : AnalisiIsolamento
+    {
+        protected override object Invoke(System.Reflection.MethodInfo m, object[] a) => m.Name switch
+        {
+            "DnT" => Aereo,
+            "Lprimo_nT" => Calpestio.Select(v => v + 4).ToArray(),
+            _ when m.ReturnType == typeof(double[]) => Bande.Select(_ => double.NaN).ToArray(),
+            _ when m.Name.StartsWith("set_") => null,
+            _ => base.Invoke(m, a),
+        };
+    }
+
+    [Fact]
+    public void InitIndexes_SetsTheSingleNumberLprimoNT()
+    {
+        var analisi = System.Reflection.DispatchProxy.Create<MiriLia.NsModules.Interfaces.IAnalysisInsulation, AnalisiDaCurve>();
+        var parete = new BuildingPartition { Area = 10 };
+        var livelli = Bande.Select(_ => 50.0).ToArray();
+        var rifAereo = Bande.Select((b, i) => (b, i)).ToDictionary(x => x.b, x => new InsulationReferenceValues { Third = Aereo[x.i] });
+        var rifCalpestio = Bande.Select((b, i) => (b, i)).ToDictionary(x => x.b, x => new InsulationReferenceValues { Third = Calpestio[x.i] });
+
+        InsulationIndexes.InitIndexes(analisi, parete, livelli, livelli, livelli, livelli, Bande, new Room { Volume = 50, Area = 20 }, new Room(), parete,
+            rifAereo, rifCalpestio, new IndexesParameters { ReferenceFrequency = 500, A0Lvalue = 10, A0Dvalue = 10, T0Dvalue = 0.5 });
+
+        // 4 dB over the impact curve everywhere: L'nT,w = 60 + 2.
+        Assert.Equal(62, parete.Indexes.Values[IndexEnum.LprimoNT].Value);
+    }
 }

@@ -73,6 +73,21 @@ public class SpectraTests
     }
 
     [Fact]
+    public void CalcolaGlobali_InPascal_WeightsEachBandByTheCurveAsALinearRatio()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "125\t-16,1\n1000\t0\n");
+        var curve = new Dictionary<string, Ponderazione> { ["A"] = new("A", file), ["C"] = new("C", ["125\t-6", "1000\t0"]) };
+        File.Delete(file);
+
+        var globali = SpettriMedi.CalcolaGlobali([0.02, 0.02], [125, 1000], curve, new() { ["A"] = true, ["C"] = true, ["Z"] = true, ["User"] = false },
+            [], "Z", UnitàDiMisura.UDM_Pa, ScalaGrafica.Log, false);
+
+        // A: 0.02·(0.156 + 1); C: 0.02·(0.501 + 1); Z: 0.02 + 0.02.
+        Assert.Equal(new[] { 0.02313, 0.03002, 0.04 }, globali.ToArray().Select(v => Math.Round(v, 5)));
+    }
+
+    [Fact]
     public void CalcolaRunningLeq_OverAnInterval_HoldsOnlyItsPoints()
     {
         var th = Serie([60], [70], [60], [90]);
@@ -80,6 +95,18 @@ public class SpectraTests
         // 70; 10·log10((10^7 + 10^6) / 2); 10·log10((10^7 + 10^6 + 10^9) / 3)
         Assert.Equal(new[] { 70.0, 67.40, 85.28 }, leq.Values.Select(v => Math.Round(v[0], 2)));
         Assert.Equal(T0.AddSeconds(3), leq.LastTimestamp());
+    }
+
+    [Fact]
+    public void CalcolaRunningLeq_AcrossAGap_CountsOnlyTheRealPoints()
+    {
+        var th = Serie([60], [60], [60], [70], [70]);
+        th.Timestamps[3] = T0.AddSeconds(5);
+        th.Timestamps[4] = T0.AddSeconds(6);
+        th.HolesIndex = [3];
+        var leq = NsAnalysisBase.CalcolaRunningLeq(th, []);
+        // The gap rows at 3-4 s hold 60; then 10·log10((3·10^6 + 10^7) / 4) and 10·log10((3·10^6 + 2·10^7) / 5).
+        Assert.Equal(new[] { 60.0, 60.0, 60.0, 60.0, 60.0, 65.12, 66.63 }, leq.Values.Select(v => Math.Round(v[0], 2)));
     }
 
     [Fact]

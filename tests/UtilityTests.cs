@@ -23,4 +23,24 @@ public class UtilityTests
         Assert.Equal(new byte[] { 0, 0, 0, 0x02, 0x8D, 0 }, buffer);
         Assert.Throws<OverflowException>(() => Utility.Set2ByteValue(4000, buffer, 0));
     }
+
+    [Fact]
+    public void PondBIsTheBCurveZeroAt1kHz()
+    {
+        Assert.Equal(new[] { -17.1, -4.2, 0.0, -0.7 }, new[] { 31.5, 125, 1000, 4000 }.Select(f => Math.Round(FunzioniMatematiche.Pond(f, 'B', false), 1)));
+    }
+
+    [Fact]
+    public void YearsToDaysCountsEveryLeapDayInTheSpan()
+    {
+        Assert.Equal(731, new DateTime(2023, 6, 1).YearsToDays(2));
+        Assert.Equal(2192, new DateTime(2019, 6, 1).YearsToDays(6));
+    }
+
+    [Fact]
+    public void ToUtcSubtractsTheZoneOffset()
+    {
+        Assert.Equal(new DateTime(2024, 7, 1, 10, 0, 0), new DateTime(2024, 7, 1, 12, 0, 0).ToUtc("Europe/Rome"));
+        Assert.Equal(new DateTime(2024, 1, 1, 11, 0, 0), new DateTime(2024, 1, 1, 12, 0, 0).ToUtc("Europe/Rome"));
+    }
 }

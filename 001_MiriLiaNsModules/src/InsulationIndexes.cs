@@ -81,6 +81,7 @@ namespace MiriLia.NsModules
                     container.Indexes.SetGlobalValues(IndexEnum.DNT, values);
                     container.Indexes.SetGlobalValues(IndexEnum.LN, values);
                     container.Indexes.SetGlobalValues(IndexEnum.LprimoN, values);
+                    container.Indexes.SetGlobalValues(IndexEnum.LprimoNT, values);
                     container.Indexes.SetGlobalValues(IndexEnum.RPrimo45, values);
                     container.Indexes.SetGlobalValues(IndexEnum.RPrimoTRS, values);
                 }

@@ -132,13 +132,17 @@ namespace MiriLia.NsModules
                         if (interaMisura.Values[j][0] != -1) // Valore mancante
                         {
                             firstFittizio = true;
-                            int intValAcc = index - contaFittizi - currentFittiziCorrect;
+                            int intValAcc = index - contaFittizi - currentFittiziCorrect - numeroValoriMancanti;
                             // Energy average of the running level and the new sample, weighted by
                             // the count of real points. Example: running 60 dB over 1 point plus a
                             // new 70 dB gives (10^6·1 + 10^7)/2 = 5.5·10^6, which is about 67.4
                             // dB.
                             valAcc = ((FunzioniMatematiche.InverseLog10(leqMis.Values[index - 1][0] / 10.0) * intValAcc) + FunzioniMatematiche.InverseLog10(interaMisura.Values[j][0] / 10.0)) / (intValAcc + 1);
                             valAcc = 10.0 * Math.Log10(valAcc);
+                        }
+                        else
+                        {
+                            numeroValoriMancanti++;
                         }
                     }
 

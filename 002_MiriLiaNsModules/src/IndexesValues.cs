@@ -180,7 +180,7 @@ public class IndexesValues(IndexesParameters parameters) : IComparable<IndexesVa
             Values[index].ValueCtr_50_5000 = FiniteOrNull(values?.GetValue(6) as double?);
             Values[index].ValueC_100_5000 = FiniteOrNull(values?.GetValue(7) as double?);
             Values[index].ValueCtr_100_5000 = FiniteOrNull(values?.GetValue(8) as double?);
-            Values[index].SommaSfavorevoli = indexGlobals.GetValueOrDefault(IndexEnum.Ld).Item3;
+            Values[index].SommaSfavorevoli = indexGlobals.GetValueOrDefault(index).Item3;
             // A band with no key in the reference dictionary leaves a null slot. Keys match by
             // exact double equality, so 125 and 125.0001 differ.
             Values[index].Reference = new ValuePerBand[Bands.Length];

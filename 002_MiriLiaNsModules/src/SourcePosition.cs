@@ -196,7 +196,7 @@ public class SourcePosition : IndexesContainerBase, IBuildingElementStringId
     [JsonIgnore]
     public override MiriLia.NsUtility.ModifyStatus Status
     {
-        get => _status;
+        get => base.Status;
         set
         {
             // The value is passed to the base and to the partition, so marking a position modified

@@ -51,7 +51,7 @@ namespace MiriLia.NsUtility
             KeyValuePair<string, string> mapValue = Ext.TimeZones.TzdbDateTimeZoneSource.Default.TzdbToWindowsIds.FirstOrDefault(a => a.Key == timeZoneId);
             if (mapValue.Key != null)
             {
-                TimeZoneInfo timeZone = System.TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(z => z.Id == mapValue.Value);
+                System.TimeZoneInfo.TryFindSystemTimeZoneById(mapValue.Value, out TimeZoneInfo timeZone);
                 if (timeZone != null)
                 {
                     res = src.Add(-timeZone.GetUtcOffset(src));
@@ -197,7 +197,7 @@ namespace MiriLia.NsUtility
                         result++;
                     }
                 }
-                for (int i = 1; i < numYears - 1; i++)
+                for (int i = 1; i < numYears; i++)
                 {
                     if (DateTime.IsLeapYear(data.AddYears(i).Year))
                     {

@@ -511,12 +511,10 @@ namespace MiriLia.NsUtility
             #endregion
 
             #region Filtro B
-            //(12194^2x f ^ 3) / ( ( f ^ 1 +20.6 ^ 2 ) x SQR(f ^ 2 +158.5 ^ 2) x ( f ^ 2 +12194 ^ 2 ) )
+            //(12194^2x f ^ 3) / ( ( f ^ 2 +20.6 ^ 2 ) x SQR(f ^ 2 +158.5 ^ 2) x ( f ^ 2 +12194 ^ 2 ) )
             if (pond == 'B')
             {
-                // f is raised only to the first power in the first factor, matching the comment's
-                // formula as written.
-                retProvv = 20 * Math.Log10(( Math.Pow( c , 2) * Math.Pow( f , 3)) / ((Math.Pow( f , 1) + aq) * (Math.Sqrt(Math.Pow( f , 2) + Math.Pow(158.5, 2) )) * (Math.Pow( f , 2) + cq))) + 0.17;
+                retProvv = 20 * Math.Log10(( Math.Pow( c , 2) * Math.Pow( f , 3)) / ((Math.Pow( f , 2) + aq) * (Math.Sqrt(Math.Pow( f , 2) + Math.Pow(158.5, 2) )) * (Math.Pow( f , 2) + cq))) + 0.17;
             }
             #endregion
 
