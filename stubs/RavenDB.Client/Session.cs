@@ -199,9 +199,10 @@ namespace Raven.Client.Documents.Session
                         continue;
                     }
                     // A loaded document keeps its collection and the stored properties its type lacks; written only when changed.
-                    var merged = Parse(was.Json);
+                    var stored = Parse(was.Json);
+                    var merged = (Newtonsoft.Json.Linq.JObject)stored.DeepClone();
                     foreach (var p in Parse(json)) merged[p.Key] = p.Value;
-                    if (!Newtonsoft.Json.Linq.JToken.DeepEquals(merged, Parse(was.Json)))
+                    if (!Newtonsoft.Json.Linq.JToken.DeepEquals(merged, stored))
                         db.Docs[kv.Key] = loaded[kv.Value] = (was.Collection, merged.ToString(Formatting.None));
                 }
                 foreach (var a in pending) a();
