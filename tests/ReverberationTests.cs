@@ -43,6 +43,15 @@ public class ReverberationTests
     }
 
     [Fact]
+    public void ShortFloorAfterTheDecay_LundebyRefinesTheFloorToItsLevel()
+    {
+        // As Sorgente, but only 0.17 s of the 30 dB floor after the decay: the refined noise window past the cross point finds 30 dB.
+        var th = Storia(Sorgente.Take(317), 2);
+        var (_, fondo) = new Reverberation(5).GetBackwardIntegrationLimit(th, 0, [new IntervalloDateTime(T0.AddSeconds(1), T0.AddSeconds(1.99))]);
+        Assert.Equal(30, fondo, 1);
+    }
+
+    [Fact]
     public void ImpulseResponseDecay_StartsScartoBelowTheSourceDecayStart_AndGivesT30Of1s()
     {
         // 0.5 s of floor, then 90 dB falling at 60 dB/s (0.6 dB a row) to 30 dB, 0.5 s of floor.

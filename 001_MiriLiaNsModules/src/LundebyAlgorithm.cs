@@ -148,6 +148,8 @@ namespace MiriLia.NsModules
                         // A decay line that never reaches the noise level gives a NaN cross point,
                         // so the sequence jumps to the end and skips the refinement steps.
                         _status = double.IsNaN(_crossPoint)? STATUS_END: STATUS_PRELIMINARYDECAYLINE;
+                        if (_status == STATUS_END)
+                            CanNext = false;
                         break;
                     case STATUS_PRELIMINARYDECAYLINE:
                         DefinitiveAvgSquared();
@@ -239,7 +241,7 @@ namespace MiriLia.NsModules
                         // numero timestamp sufficienti controllo la media e imposto fine intervallo
                         ret.Item2 = numTimestamp[0];
                         ret.Item1.Start = signal.Timestamps[ret.Item2];
-                        double avgTimestamp = FunzioniMatematiche.MediadB(signal.Values.Skip(i - (numTimestampCount + 1)).Take(numTimestampCount).Select(v => v[0]).ToArray());
+                        double avgTimestamp = FunzioniMatematiche.MediadB(numTimestamp.Select(n => signal.Values[n][0]).ToArray());
                         // A run is accepted only if its mean is 5 dB above the threshold, which is
                         // 10 dB above the measured tail level; otherwise the search restarts.
                         if (fondoVal + 5.0 <= avgTimestamp)
@@ -367,13 +369,22 @@ namespace MiriLia.NsModules
                 tenPerc = th.IndexOf(DateTime.FromOADate(_crossPoint));
                 // The window end is tried from 10 dB down to 5 dB below the line value at
                 // startPoint. The first one more than ten percent of the samples past the cross
-                // point is kept.
+                // point is kept; a point past the last sample ends the window at the last sample.
                 for (int i = 10; i >= 5; i--)
                 {
                     var x = rd.X(y - i);
                     limitIndex = th.IndexOf(DateTime.FromOADate(x), false);
+                    if (limitIndex < 0)
+                        limitIndex = th.Count - 1;
                     if ((limitIndex - tenPerc) > minSamples)
                         break;
+                }
+                // A cross point at or past the window end leaves no refined window, so the last
+                // ten percent is used as at first.
+                if (tenPerc >= limitIndex)
+                {
+                    tenPerc = (int)Math.Floor(th.Count * 0.9);
+                    limitIndex = th.Count - 1;
                 }
             }
             var ret = (0.0, limitIndex);
@@ -418,7 +429,7 @@ namespace MiriLia.NsModules
         {
             if (_avgSquared?.Count > 0 && _rd != null)
             {
-                var noiseLevel = EstimateNoiseLevel(_avgSquared, 0, _rd);
+                var noiseLevel = EstimateNoiseLevel(_avgSquared, _crossPoint, _rd);
                 _noiseLevel = noiseLevel.noiseLevel;
                 _plot?.AddNoiseLevel(_noiseLevel);
                 var fv = _avgSquared.GetFirstTimestampFromValue(_noiseLevel + 5.0);
