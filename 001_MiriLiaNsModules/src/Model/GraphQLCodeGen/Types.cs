@@ -783,7 +783,7 @@ namespace MiriLia.NsModules.Model.GraphQLCodeGen
 					// The period is read from config as text and parsed, so both numeric and
 					// string JSON values are accepted. When the text does not parse as a number,
 					// the result is 0.
-					string period = this.config["period"]?.ToString();
+					string period = this.config?["period"]?.ToString();
 					// double.TryParse uses the current culture, so the decimal separator that is
 					// accepted depends on the machine.
 					return double.TryParse(period, out double value) ? value : 0d;
@@ -797,7 +797,7 @@ namespace MiriLia.NsModules.Model.GraphQLCodeGen
 				{
 					// A missing or null source_position becomes an empty string, so callers can
 					// index it after checking its length.
-					return this.config["source_position"]?.ToString() ?? string.Empty;
+					return this.config?["source_position"]?.ToString() ?? string.Empty;
 				}
 			}
 
