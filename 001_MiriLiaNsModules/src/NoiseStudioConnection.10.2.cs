@@ -111,15 +111,19 @@ namespace MiriLia.NsModules
                 }
             });
 
-            // The continuation runs whether the hourly task finishes or faults, so EndDownload,
-            // MeasureDownloaded and SoundSessionDownloaded.Set always follow the loop.
+            // The continuation runs whether the hourly task finishes or faults, so EndDownload
+            // and SoundSessionDownloaded.Set always follow the loop; MeasureDownloaded fires only
+            // when the loop completed without a fault.
             await t.ContinueWith((task) =>
             {
                 Trace.WriteLine(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss,fff") + " end 0");
+                if (task.IsFaulted)
+                    log.Error(task.Exception);
                 EndDownload?.Invoke();
 
                 Trace.WriteLine(sessionId + " - " + misuraId);
-                MeasureDownloaded?.Invoke(lastDatetime, DateEnd, categoryIndex, misuraId, sessionId);
+                if (!task.IsFaulted)
+                    MeasureDownloaded?.Invoke(lastDatetime, DateEnd, categoryIndex, misuraId, sessionId);
                 SoundSessionDownloaded.Set();
             });
         }
