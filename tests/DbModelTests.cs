@@ -60,6 +60,18 @@ public class DbModelTests
     }
 
     [Fact]
+    public void LocalParsing_MissingReadingsStayNull_AndEachHoleIsRepairedOrDroppedInPlace()
+    {
+        // period 100 ms: the hole at 50 ms would take 100 ms, which the next row holds, so it is dropped; the hole at 200 ms is filled from its neighbours
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "holes.DODL");
+        File.WriteAllLines(file, new[] { "reference: HD2110 12345", "period: 100", "", "timestamp;LAeq;LAFp", "1704103200000;50.0;55.0", "1704103200050;;", "1704103200100;60.0;", "1704103200200;;", "1704103200300;70.0;57.0" });
+
+        var values = Assert.Single(new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null).LocalParsing(file)).singleMeasures.values;
+        Assert.Equal(new double?[] { 50, 60, 65, 70 }, values.Select(v => v.data["LAeq"]));
+        Assert.Equal(new double?[] { 55, null, 57, 57 }, values.Select(v => v.data["LAFp"]));
+    }
+
+    [Fact]
     public void LocalParsingWav_GivesTheRecordingsFormatAndTimeRange()
     {
         // 4000 16-bit mono samples at 8 kHz: half a second

@@ -151,15 +151,14 @@ namespace MiriLia.NsModules
             {
                 // A row counts as a hole only when every reading in it is null; these indices are
                 // what ManageHoles repairs.
-                if (tempValues[i].All(v => v.Value == null)) timestampsWithAllValuesNull.Add(i);
+                if (tempValues[i].All(v => v.Value == null)) timestampsWithAllValuesNull.Add(measuresArrayLength + i);
                 if (tempValues[i].Any(v => v.Value == null)) timestampsWithSomeValuesNull.Add(i);
-                // Null readings are converted from double.MinValue rather than kept null, so a
-                // hole row still carries every key. ManageHoles fills only keys already present in
-                // the hole's dictionary, and it either replaces each of these placeholders or
-                // removes the row.
+                // Null readings stay null under their key, so a hole row still carries every key.
+                // ManageHoles fills only keys already present in the hole's dictionary, and it
+                // either replaces each of these nulls or removes the row.
                 measures.values[measuresArrayLength + i] = new SingleMeasureValue
                 {
-                    data = tempValues[i].ToDictionary(kvp => kvp.Key, kvp => (double?)FunzioniMatematiche.PascalToDb(kvp.Value ?? double.MinValue, 1)),
+                    data = tempValues[i].ToDictionary(kvp => kvp.Key, kvp => (kvp.Value == null) ? (double?)null : FunzioniMatematiche.PascalToDb((double)kvp.Value, 1)),
                     timestamp = (long)timestamps[i]
                 };
             }
@@ -209,6 +208,7 @@ namespace MiriLia.NsModules
             }
             // Holes are visited in list order, which SetDl5SingleMeasureStd builds in ascending
             // order.
+            var removedHoles = new List<int>();
             foreach (var hole in holes)
             {
                 // Neighbour searches skip other holes, so with holes at rows 4 and 5 both look
@@ -284,11 +284,12 @@ namespace MiriLia.NsModules
                 }
                 else
                 {
-                    // A hole with no usable timestamp is dropped by building a new array without
-                    // that index, so the series becomes one row shorter.
-                    measures.values = measures.values.Where((v, index) => index != hole).ToArray();
+                    // A hole with no usable timestamp is marked here and dropped after the loop by
+                    // building a new array without that index, so the series becomes one row shorter.
+                    removedHoles.Add(hole);
                 }
             }
+            measures.values = measures.values.Where((v, index) => !removedHoles.Contains(index)).ToArray();
         }
 
         /// <summary>
@@ -347,6 +348,7 @@ namespace MiriLia.NsModules
             {
                 throw new Exception("Error on holes management: too many values are holes");
             }
+            var removedHoles = new List<int>();
             foreach (var hole in holes)
             {
                 int nextValidTimestampIndex = GetNextValidTimestampIndex(holes, hole + 1, measures.values.Length);
@@ -421,9 +423,10 @@ namespace MiriLia.NsModules
                 }
                 else
                 {
-                    measures.values = measures.values.Where((v, index) => index != hole).ToArray();
+                    removedHoles.Add(hole);
                 }
             }
+            measures.values = measures.values.Where((v, index) => !removedHoles.Contains(index)).ToArray();
         }
     }
 }
