@@ -105,7 +105,7 @@ namespace MiriLia.NsModules
                     JsonObject m = item.values[vi] as JsonObject;
                     // A sample is kept only if it is a JSON object with a timestamp and a value
                     // under the series' measureId, and that value is an array.
-                    if (m != null && m["timestamp"] != null && m[ret.thirdOctaveMeasures.config[i].measureId] != null)
+                    if (m != null && m["timestamp"] != null && ret.thirdOctaveMeasures.config[i]?.measureId != null && m[ret.thirdOctaveMeasures.config[i].measureId] != null)
                     {
                         JsonArray val = m[ret.thirdOctaveMeasures.config[i].measureId] as JsonArray;
                         
@@ -126,7 +126,7 @@ namespace MiriLia.NsModules
                             // these.
                             if (ret.thirdOctaveMeasures.values[misurazioni + vi].data[k].All(v => v == null || !double.IsNormal(v.Value)))
                             {
-                                elimina.Add(vi);
+                                elimina.Add(misurazioni + vi);
                             }
                         }
                     }
@@ -356,12 +356,19 @@ namespace MiriLia.NsModules
         private void ParseTimeSingleMeasure(Dl5 dl5, int i, GraphQLResponse<Newtonsoft.Json.Linq.JObject> slice, SoundSession selectedSession)
         {
             Singlemeasures timeSingleMeasures = DeserializeMeasure2<Singlemeasures, SingleMeasureConfig, SingleMeasureValue>(slice.Data["viewer"]["workspace"]["soundSession"]["timeSingleMeasures"]);
-            if (timeSingleMeasures != null)
+            if (timeSingleMeasures != null && timeSingleMeasures.values != null)
             {
                 Singlemeasures temp = timeSingleMeasures;
 
                 if (SelectedWorkspace != null)
                 {
+                    //tutto ciò che viene prodotto da separateMeasures è a fuso orario locale
+                    IMeasureValue[] temp1 = temp.values;
+                    // The local-time shift runs before the dB conversion, and both run over this
+                    // slice's values only, before they are merged and sorted with the earlier
+                    // slices.
+                    ConvertToLocal(temp1);
+                    ConvertToDB(temp.values);
                     if (i == 0)
                     {
                         dl5.singleMeasures = temp;
@@ -374,12 +381,6 @@ namespace MiriLia.NsModules
                         dl5.singleMeasures.values = a1.ToArray();
                     }
 
-                    //tutto ciò che viene prodotto da separateMeasures è a fuso orario locale
-                    IMeasureValue[] temp1 = dl5.singleMeasures.values;
-                    // The local-time shift runs before the dB conversion, and both run over the
-                    // whole merged array.
-                    ConvertToLocal(temp1);
-                    ConvertToDB(dl5.singleMeasures.values);
                     // Min and max are taken from the first and last entries, which relies on the
                     // array being sorted by timestamp.
                     int last = dl5.singleMeasures.values.Length - 1;

@@ -211,7 +211,7 @@ namespace MiriLia.NsModules
         {
             Singlemeasures? singlemeasures = DeserializeMeasure2< Singlemeasures, SingleMeasureConfig, SingleMeasureValue > (slice.Data["viewer"]["workspace"]["soundSession"]["timeSingleMeasures"]);
 
-            if (singlemeasures is not null)
+            if (singlemeasures is not null && singlemeasures.values is not null)
             {
                 Singlemeasures p = singlemeasures;
 
