@@ -50,7 +50,9 @@ namespace MiriLia.NsModules
             log.Debug("Begin");
             // Both measure types carry base64-encoded MessagePack in values; only the first
             // MessagePack structure in the stream is read.
-            ReadOnlySequence<byte>? sequence = await new MessagePackStreamReader(new System.IO.MemoryStream((misura is MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundTimeMeasure) ? Convert.FromBase64String(((MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundTimeMeasure)misura).values.ToString()) : Convert.FromBase64String(((MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundSampleMeasure)misura).values.ToString()))).ReadAsync(default(CancellationToken));
+            using System.IO.MemoryStream stream = new System.IO.MemoryStream((misura is MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundTimeMeasure) ? Convert.FromBase64String(((MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundTimeMeasure)misura).values.ToString()) : Convert.FromBase64String(((MiriLia.NsModules.Model.GraphQLCodeGen.Types.SoundSampleMeasure)misura).values.ToString()));
+            using MessagePackStreamReader reader = new MessagePackStreamReader(stream);
+            ReadOnlySequence<byte>? sequence = await reader.ReadAsync(default(CancellationToken));
             string json = MessagePackSerializer.ConvertToJson(sequence.GetValueOrDefault());
             long lastTimestamp = 0;
             // DateTime.MinValue means there is no previous measure, so lastTimestamp stays 0.

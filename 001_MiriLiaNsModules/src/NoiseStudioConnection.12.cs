@@ -30,7 +30,9 @@ namespace MiriLia.NsModules
 
             // Any measure that is not a SoundTimeMeasure is cast to SoundSampleMeasure. Only the
             // first MessagePack structure in the stream is read.
-            ReadOnlySequence<byte>? read_so_far = await new MessagePackStreamReader(new MemoryStream(misura is SoundTimeMeasure ? Convert.FromBase64String(((SoundTimeMeasure)misura).values.ToString()) : Convert.FromBase64String(((SoundSampleMeasure)misura).values.ToString()))).ReadAsync(CancellationToken.None);
+            using MemoryStream msgStream = new MemoryStream(misura is SoundTimeMeasure ? Convert.FromBase64String(((SoundTimeMeasure)misura).values.ToString()) : Convert.FromBase64String(((SoundSampleMeasure)misura).values.ToString()));
+            using MessagePackStreamReader msgReader = new MessagePackStreamReader(msgStream);
+            ReadOnlySequence<byte>? read_so_far = await msgReader.ReadAsync(CancellationToken.None);
 
             string myJsonString = MessagePackSerializer.ConvertToJson(read_so_far.GetValueOrDefault(), null, CancellationToken.None);
             long temp = 0;
