@@ -37,7 +37,7 @@ namespace MiriLia.NsModules
                     var misuraPeriod = misura.config[0]["period"];
                     // While no timestamps were passed in, ret still holds the empty array, so the
                     // first measure returning data is picked whatever its period.
-                    if ((misuraPeriod < period) || ret.MaxTimeStamp.Length == 0)
+                    if ((misuraPeriod < period && (ret.Index == 0 || misuraPeriod < ret.Index)) || ret.MaxTimeStamp.Length == 0)
                     {
                         ret.Index = (int)misuraPeriod;
                         ret.MeasureIndex = i;
