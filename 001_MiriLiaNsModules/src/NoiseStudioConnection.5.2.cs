@@ -52,7 +52,6 @@ namespace MiriLia.NsModules
           if (!this._execQuery.Contains(query))
           {
             this._execQuery.Add(query);
-            MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(query, this.LoggedUser?.Client.Url, this.LoggedUser?.Token).RunSynchronously();
             GraphQL.GraphQLResponse<Query> response = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(query, this.LoggedUser?.Client.Url, this.LoggedUser?.Token);
             if (response?.Data?.viewer?.workspace?.soundSession != null)
             {
@@ -67,7 +66,7 @@ namespace MiriLia.NsModules
                 {
                   SoundTimeMeasure m = sound.timeSingleMeasures[i];
                   InitDl5Response initDL5Response = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
-                  if (initDL5Response != null)
+                  if (initDL5Response?.Dl5 != null)
                   {
                     ret = initDL5Response.Dl5;
                     maxTimeStamps[i] = initDL5Response.MaxTimeStamp;
@@ -90,7 +89,7 @@ namespace MiriLia.NsModules
                 {
                   SoundSampleMeasure m = sound.sampleSingleMeasures[i];
                   InitDl5Response initDl5 = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
-                  if (initDl5 != null)
+                  if (initDl5?.Dl5 != null)
                   {
                     ret = initDl5.Dl5;
                     maxTimeStamps[i] = initDl5.MaxTimeStamp;
@@ -112,7 +111,7 @@ namespace MiriLia.NsModules
                   SoundTimeMeasure m = sound.timeOctaveMeasures[i];
                   dynamic tempPeriod = (m.config as dynamic)[0]["period"];
                   InitDl5Response it = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
-                  if (it != null)
+                  if (it?.Dl5 != null)
                   {
                     ret = it.Dl5;
                     maxTimeStamps[i] = it.MaxTimeStamp;
@@ -133,7 +132,7 @@ namespace MiriLia.NsModules
                   SoundTimeMeasure m = sound.timeThirdOctaveMeasures[i];
                   dynamic tempPeriod = (m.config as dynamic)[0]["period"];
                   InitDl5Response initDl5 = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
-                  if (initDl5 != null)
+                  if (initDl5?.Dl5 != null)
                   {
                     ret = initDl5.Dl5;
                     if (tempPeriod < period)
@@ -171,6 +170,8 @@ namespace MiriLia.NsModules
             // Counts only queries actually sent.
             ++chunk;
           }
+          else
+            break;
         }
         while (ret != null && ret != null && lastTimestamp + (long) period < end);
       }
