@@ -39,6 +39,7 @@ namespace MiriLia.NsModules
         // Both stay at MaxValue until a parsed time-based chunk sets them.
         long lastTimestamp = long.MaxValue;
         int period = int.MaxValue;
+        int indexMinPeriod = 0;
         int chunk = 0;
         long initial = start;
         do
@@ -55,7 +56,6 @@ namespace MiriLia.NsModules
             GraphQL.GraphQLResponse<Query> response = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(query, this.LoggedUser?.Client.Url, this.LoggedUser?.Token);
             if (response?.Data?.viewer?.workspace?.soundSession != null)
             {
-              int indexMinPeriod = 0;
               SoundSession sound = response.Data.viewer.workspace.soundSession;
               int i;
               if (sound.timeSingleMeasures?.Count > 0)

@@ -39,6 +39,7 @@ namespace MiriLia.NsModules {
 				// lastTimestamp is only updated for time measures.
 				var lastTimestamp = long.MaxValue;
 				var period = int.MaxValue;
+				var indexMinPeriod = 0;
 				var chunk = 0;
 				var initial = start;
 				do {
@@ -59,10 +60,8 @@ namespace MiriLia.NsModules {
 					// not sent again, and chunk only advances when a query is sent.
 					if (!_execQuery.Contains(query)) {
 						_execQuery.Add(query);
-						MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(query, LoggedUser?.Client.Url, LoggedUser?.Token).RunSynchronously();
 						var response = await MiriLia.NsUtility.GraphQL.SendGraphQLQuery<Query>(query, LoggedUser?.Client.Url, LoggedUser?.Token);
 						if (response?.Data?.viewer?.workspace?.soundSession != null) {
-							var indexMinPeriod = 0;
 							var sound = response.Data.viewer.workspace.soundSession;
 							if (sound.timeSingleMeasures?.Count > 0) {
 								// The array is sized by the first non-empty series list and then
@@ -170,6 +169,9 @@ namespace MiriLia.NsModules {
 						}
 
 						chunk++;
+					}
+					else {
+						break;
 					}
 				} while (ret != null && ret != null && lastTimestamp + period < end);
 			}
