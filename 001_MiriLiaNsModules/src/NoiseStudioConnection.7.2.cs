@@ -103,6 +103,7 @@ namespace MiriLia.NsModules
                 ConvertToLocal(temp);
                 NormalizeValues(temp);
                 ConvertToDB(temp);
+                lock (lockMeasureAdd)
                 if (dl5.thirdOctaveMeasures == null)
                     dl5.thirdOctaveMeasures = new Thirdoctavemeasures
                     {
@@ -166,6 +167,7 @@ namespace MiriLia.NsModules
                 ConvertToLocal(temp);
                 NormalizeValues(temp);
                 ConvertToDB(temp);
+                lock (lockMeasureAdd)
                 if (dl5.octaveMeasures == null)
                     dl5.octaveMeasures = new Octavemeasures
                     {
@@ -206,6 +208,8 @@ namespace MiriLia.NsModules
                     for (int i = 0; i < tempConfig.Length; i++)
                         tempConfig[i].useTimestempAsSpan = true;
                 }
+                else
+                    return minMeasureTimeStamp;
                 var tempValue = new OctaveMeasureValue[temp.Length];
                 for (int i = 0; i < tempValue.Length; i++)
                 {
@@ -231,6 +235,8 @@ namespace MiriLia.NsModules
             if (temp != null && temp.Length != 0)
             {
                 var tempConfig = serializer.Deserialize<OctaveMeasureConfig[]>(new JsonTextReader(readerConfig));
+                if (tempConfig == null || tempConfig.Length == 0)
+                    return minMeasureTimeStamp;
                 for (int i = 0; i < tempConfig.Length; i++)
                     tempConfig[i].useTimestempAsSpan = true;
                 var tempValue = new ThirdOctaveMeasureValue[temp.Length];
