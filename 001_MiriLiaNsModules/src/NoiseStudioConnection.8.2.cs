@@ -157,7 +157,7 @@ namespace MiriLia.NsModules
             if (config?.Length > 0)
             {
                 ////sicuramente ci sono singleMeasures da salvare
-                SingleMeasureValue[] singlesToSet = singles.Where(t => config.Any(tt => tt.label == tt.CloudMeasureName)).ToArray();
+                SingleMeasureValue[] singlesToSet = singles.Where(t => config.Any(tt => t.data?.ContainsKey(tt.measureId) ?? false)).ToArray();
                 retGlobal = SetDl5SingleMeasure(singlesToSet, config, ref retInstantaneus);
             }
 
