@@ -320,16 +320,9 @@ namespace MiriLia.NsModules
                 try
                 {
 
-                    if (!Misurazioni.ContainsKey(sessionId))
-                    {
-                        Misurazioni.TryAdd(sessionId, dl5.Dl5);                        
-                    }
-                    else
-                    {
-                        // The cached record replaces the one just built, so the time series built
-                        // above are used only for the first measure of a session.
-                        dl5.Dl5 = Misurazioni[sessionId];
-                    }
+                    // The cached record replaces the one just built, so the time series built
+                    // above are used only for the first measure of a session.
+                    dl5.Dl5 = Misurazioni.GetOrAdd(sessionId, dl5.Dl5);
 
                     dl5.Dl5.id = TempIdToSessionId(sessionId);
                     InitStrumentazione(dl5.Dl5);

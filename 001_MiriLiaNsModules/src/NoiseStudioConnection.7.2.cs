@@ -62,9 +62,10 @@ namespace MiriLia.NsModules
         private void InitStrumentazione(Dl5 dl5)
         {
 
-            // The session reference is recorded as the instrument model; when it is empty, no
-            // instrument is added.
-            if (!string.IsNullOrEmpty(SelectedSession?.reference))
+            // The session reference is recorded as the instrument model; when it is empty or
+            // already recorded, no instrument is added.
+            if (!string.IsNullOrEmpty(SelectedSession?.reference)
+                && !dl5.StrumentiMisurazione.Any(s => s.Strumento == StrumentazioneEnum.NC && s.Model == SelectedSession.reference))
             {
                 dl5.StrumentiMisurazione.Add(new StrumentoMisurazione()
                 {

@@ -117,6 +117,7 @@ namespace MiriLia.NsModules
             
                 // The first batch is stored whole, with no maxMeasureTimeStamp filter. Later
                 // batches keep only values strictly newer than it.
+                lock (lockMeasureAdd)
                 if (dl5.FFTMeasures == null)
                     dl5.FFTMeasures = new FFTmeasures() { config = tempConfig, values = temp };
                 else
@@ -180,6 +181,7 @@ namespace MiriLia.NsModules
                 tempConfig = new SingleMeasureConfig[0];
 
             // The first batch keeps the caller's array itself rather than a copy.
+            lock (lockMeasureAdd)
             if (measures == null)
                 measures = new Singlemeasures() { config = tempConfig, values = temp };
             else

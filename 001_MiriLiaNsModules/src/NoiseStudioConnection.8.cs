@@ -53,10 +53,7 @@ public partial class NoiseStudioConnection : BaseLogged
                 // The first download for a session id caches the new object; later downloads reuse
                 // the cached one so measures accumulate on it, and the time series just built for
                 // the new object are then not attached.
-                if (!Misurazioni.ContainsKey(sessionId))
-                    Misurazioni.TryAdd(sessionId, response.Dl5);
-                else
-                    response.Dl5 = Misurazioni[sessionId];
+                response.Dl5 = Misurazioni.GetOrAdd(sessionId, response.Dl5);
 
                 response.Dl5.id = TempIdToSessionId(sessionId);
                 InitStrumentazione(response.Dl5);
@@ -224,7 +221,9 @@ public partial class NoiseStudioConnection : BaseLogged
     /// </summary>
     private void InitStrumentazione(Dl5 dl5)
     {
-        if (!string.IsNullOrEmpty(SelectedSession?.reference))
+        if (!string.IsNullOrEmpty(SelectedSession?.reference)
+            && !dl5.StrumentiMisurazione.Any(s => s.Strumento == StrumentazioneEnum.Sconosciuto
+                                                  && s.Model == SelectedSession.reference))
             dl5.StrumentiMisurazione.Add(new StrumentoMisurazione
             {
                 Strumento = StrumentazioneEnum.Sconosciuto,
@@ -271,10 +270,10 @@ public partial class NoiseStudioConnection : BaseLogged
             NormalizeValues(temp, removed);
             ConvertToDB(temp);
 
-            if (dl5.thirdOctaveMeasures == null)
-                dl5.thirdOctaveMeasures = new Octavemeasures { config = tempConfig, values = temp };
-            else
-                lock (lockMeasureAdd)
+            lock (lockMeasureAdd)
+                if (dl5.thirdOctaveMeasures == null)
+                    dl5.thirdOctaveMeasures = new Octavemeasures { config = tempConfig, values = temp };
+                else
                 {
                     var addedValues = temp.Where(v => v.timestamp > maxMeasureTimeStamp).ToArray();
                     if (addedValues.Length > 0)

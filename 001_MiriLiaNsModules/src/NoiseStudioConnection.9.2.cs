@@ -255,11 +255,7 @@ namespace MiriLia.NsModules
                     // A new session stores the whole dl5. A known session only has its
                     // single-measure block replaced, and its other fields keep their earlier
                     // values.
-                    if (!Misurazioni.ContainsKey(sessionId))
-                    {
-                        Misurazioni.TryAdd(sessionId, dl5);
-                    }
-                    else
+                    if (!Misurazioni.TryAdd(sessionId, dl5))
                     {
                         Misurazioni[sessionId].singleMeasures = dl5.singleMeasures;
                     }
@@ -367,11 +363,7 @@ namespace MiriLia.NsModules
 
                     var sessionId = selectedSession.id;
                     // For a session already present, only the third-octave block is swapped in.
-                    if (!Misurazioni.ContainsKey(sessionId))
-                    {
-                        Misurazioni.TryAdd(sessionId, dl5);
-                    }
-                    else
+                    if (!Misurazioni.TryAdd(sessionId, dl5))
                     {
                         Misurazioni[sessionId].thirdOctaveMeasures = dl5.thirdOctaveMeasures;
                     }
@@ -425,11 +417,7 @@ namespace MiriLia.NsModules
 
                     var sessionId = selectedSession.id;
                     // For a session already present, only the octave block is swapped in.
-                    if (!Misurazioni.ContainsKey(sessionId))
-                    {
-                        Misurazioni.TryAdd(sessionId, dl5);
-                    }
-                    else
+                    if (!Misurazioni.TryAdd(sessionId, dl5))
                     {
                         Misurazioni[sessionId].octaveMeasures = dl5.octaveMeasures;
                     }

@@ -153,6 +153,7 @@ public partial class NoiseStudioConnection : BaseLogged
             NormalizeValues(temp);
             ConvertToDB(temp);
 
+            lock (lockMeasureAdd)
             if (dl5.FFTMeasures == null)
             {
                 dl5.FFTMeasures = new FFTmeasures() { config = tempConfig, values = temp };
@@ -250,6 +251,7 @@ public partial class NoiseStudioConnection : BaseLogged
     {
         tempConfig ??= new SingleMeasureConfig[0];
 
+        lock (lockMeasureAdd)
         if (measures == null)
         {
             measures = new Singlemeasures { config = tempConfig, values = temp };
