@@ -40,11 +40,11 @@ namespace MiriLia.NsModules
                 catch (Exception ex) { Log.Error(ex); }
 
                 // If the config could not be read as a single object, it is read as an array, and
-                // that array replaces the whole config array rather than filling slot i.
+                // the first element of that array fills slot i.
                 if (ret.thirdOctaveMeasures.config[i] is null)
                 {
                     var values = single.config.ToObject<OctaveMeasureConfig[]>();
-                    ret.thirdOctaveMeasures.config = values;
+                    ret.thirdOctaveMeasures.config[i] = values?.FirstOrDefault();
                 }
 
                 for (var j = 0; j < single.values.Count; j++)
@@ -217,6 +217,13 @@ namespace MiriLia.NsModules
 
                 if (this.SelectedWorkspace is not null)
                 {
+                    // adjust    ..... with timezone
+                    IMeasureValue[] temp = p.values;
+                    ConvertToLocal(temp);
+
+                    //Adjust db prepare pascal to db
+                    ConvertToDB(p.values);
+
                     // Chunk 0 replaces the stored single measures. Later chunks are appended and
                     // re-sorted by timestamp so the first and last elements give the time range.
                     if (i == 0)
@@ -233,13 +240,6 @@ namespace MiriLia.NsModules
                         });
                         dl5.singleMeasures.values = v.ToArray();
                     }
-
-                    // adjust    ..... with timezone
-                    IMeasureValue[] temp = dl5.singleMeasures.values;
-                    ConvertToLocal(temp);
-
-                    //Adjust db prepare pascal to db
-                    ConvertToDB(dl5.singleMeasures.values);
 
                     var end = dl5.singleMeasures.values.Length - 1;
                     dl5.minTimestamp = dl5.singleMeasures.values[0].timestamp.UnixTimeStampToDateTime();
@@ -344,10 +344,10 @@ namespace MiriLia.NsModules
                     }
 
                     // adjust    ..... with timezone
-                    IMeasureValue[] temp = dl5.thirdOctaveMeasures.values;
+                    IMeasureValue[] temp = p.values;
                     ConvertToLocal(temp);
 
-                    IMeasureMultipleValue[] temp2 = dl5.thirdOctaveMeasures.values;
+                    IMeasureMultipleValue[] temp2 = p.values;
                     ConvertToDB(temp2);
 
                     var end = dl5.thirdOctaveMeasures.values.Length - 1;
@@ -398,10 +398,10 @@ namespace MiriLia.NsModules
                     }
 
                     // adjust    ..... with timezone
-                    IMeasureValue[] temp = dl5.octaveMeasures.values;
+                    IMeasureValue[] temp = p.values;
                     ConvertToLocal(temp);
 
-                    IMeasureMultipleValue[] temp2 = dl5.octaveMeasures.values;
+                    IMeasureMultipleValue[] temp2 = p.values;
                     ConvertToDB(temp2);
 
                     var end = dl5.octaveMeasures.values.Length - 1;
