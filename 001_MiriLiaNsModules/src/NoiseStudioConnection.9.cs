@@ -200,7 +200,8 @@ public partial class NoiseStudioConnection : BaseLogged
         if (config?.Length > 0)
         {
             var templSingles = singles.Where(t => config.Any(config => t.data.ContainsKey(config.measureId))).ToArray();
-            retGlobal = SetDl5SingleMeasure(templSingles, config, ref ret);
+            var last = SetDl5SingleMeasure(templSingles, config, ref ret);
+            if (templSingles.Length > 0) retGlobal = last;
         }
 
         return ret; 
