@@ -60,6 +60,18 @@ public class DbModelTests
     }
 
     [Fact]
+    public void LocalParsing_ANegativeOffsetZone_MovesTheTimestampsBack()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "history.DODL");
+        File.WriteAllLines(file, new[] { "reference: HD2110 12345", "timezone: -05:00", "", "timestamp;LAeq", "1704103200000;50.0", "1704103200100;60.0" });
+
+        var conn = new NoiseStudioConnection((NsUtility.NoiseStudioUser?)null);
+        var dl5 = Assert.Single(conn.LocalParsing(file));
+        Assert.Equal(TimeSpan.FromHours(-5), conn.TimeZone.GetUtcOffset(DateTime.UtcNow));
+        Assert.True(dl5.singleMeasures.values[0].timestamp < 1704103200000);
+    }
+
+    [Fact]
     public void LocalParsing_MissingReadingsStayNull_AndEachHoleIsRepairedOrDroppedInPlace()
     {
         // period 100 ms: the hole at 50 ms would take 100 ms, which the next row holds, so it is dropped; the hole at 200 ms is filled from its neighbours

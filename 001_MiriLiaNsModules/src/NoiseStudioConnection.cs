@@ -21,6 +21,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -120,7 +121,8 @@ namespace MiriLia.NsModules
                         var sign = _timeZoneId[0];
                         TimeZone = TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(tzi =>
                             tzi.GetUtcOffset(DateTime.UtcNow) ==
-                            TimeSpan.ParseExact(_timeZoneId, "\\" + sign + @"hh\:mm", null));
+                            TimeSpan.ParseExact(_timeZoneId, "\\" + sign + @"hh\:mm", null,
+                                sign == '-' ? TimeSpanStyles.AssumeNegative : TimeSpanStyles.None));
                     }
                     // Runs for IANA names and also when no offset match was found; an id that is
                     // absent from the table makes the indexer throw, which lands in the catch.
@@ -143,7 +145,7 @@ namespace MiriLia.NsModules
                             // daylight saving, instead of the current offset; if nothing matches,
                             // the local zone is used.
                             TimeZone = TimeZoneInfo.GetSystemTimeZones().FirstOrDefault(tzi =>
-                                    tzi.BaseUtcOffset == TimeSpan.Parse(_timeZoneId)) ??
+                                    tzi.BaseUtcOffset == TimeSpan.Parse(_timeZoneId.TrimStart('+'))) ??
                                 TimeZoneInfo.Local;
                         }
                         else
