@@ -39,10 +39,10 @@ namespace MiriLia.NsModules
             foreach (var line in lines)
             {
                 var tmp = line.Split('\t');
-                // This overload parses with the current culture, not Italian, so the same text can
-                // read differently from the file constructor.
-                var freq = Convert.ToDouble(tmp[0]);
-                var pDb = Convert.ToDouble(tmp[1]);
+                // This overload parses with Italian culture too, so the same text reads the same
+                // as in the file constructor.
+                var freq = Convert.ToDouble(tmp[0], CultureInfo.GetCultureInfo("it"));
+                var pDb = Convert.ToDouble(tmp[1], CultureInfo.GetCultureInfo("it"));
                 this.Curve.Add(freq, pDb);
                 this.CurvePa.Add(freq, FunzioniMatematiche.dBToPascal(pDb, 15) / 2e-05);
             }
