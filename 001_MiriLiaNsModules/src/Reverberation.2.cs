@@ -567,8 +567,8 @@ namespace MiriLia.NsModules
                     var th = ssr.Rank == 1 ? ssr : ssr.GetSingleValueTimehistory(band);
                     double[] valoriPerCorrelazione = th.FirstValues.ToArray();
                     dinamicaMassima.Correlazione = Math.Abs(FunzioniMatematiche.Correlation(tsPerCorrelazione, valoriPerCorrelazione));
-                    // DinamicaMax here is the last level in the window, not a difference in dB.
-                    dinamicaMassima.DinamicaMax = ssr.Values.LastOrDefault()?.First() ?? 0;
+                    // DinamicaMax here is the drop in dB from the peak to the last level in the window.
+                    dinamicaMassima.DinamicaMax = max - (ssr.Values.LastOrDefault()?.First() ?? max);
                     dinamicaMassima.Intervallo = decIntervalloConTolleranza;
                 }
             }
