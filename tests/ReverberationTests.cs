@@ -43,6 +43,15 @@ public class ReverberationTests
     }
 
     [Fact]
+    public void DinamicaMaxStrategy_GivesTheDropBelowTheDecayStart()
+    {
+        // The window runs from 90 dB down to the 30 dB floor; the dynamic range is the drop from the fitted start (about 88.5 dB) to 30 dB.
+        var dec = new Reverberation(5).GetDecayIntervals(Storia(Sorgente, 2), [500, 1000], DecayType.Source, 0,
+            new ReverberationSettings { IdentificazioneDinamicaMax = AlgoritmoIdentificazioneDinamicaMassima.DinamicaMax }, SettoriDecadimento.T20);
+        Assert.InRange(dec[0].Valori.DinamicaMax, 55, 60);
+    }
+
+    [Fact]
     public void ShortFloorAfterTheDecay_LundebyRefinesTheFloorToItsLevel()
     {
         // As Sorgente, but only 0.17 s of the 30 dB floor after the decay: the refined noise window past the cross point finds 30 dB.

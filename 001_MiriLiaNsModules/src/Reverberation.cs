@@ -777,9 +777,9 @@ namespace MiriLia.NsModules
                     // near 1.
                     res.correlation = Math.Abs(FunzioniMatematiche.Correlation(timestamps, values));
 
-                    // massimo is the level of the last sample in the window, or 0 if that row has
-                    // no value.
-                    double massimo = thSelect.Values.LastOrDefault()?.First() ?? 0;
+                    // massimo is the drop from the decay maximum to the level of the last sample
+                    // in the window.
+                    double massimo = max - values.Last();
                     res.massimo = massimo;
                     res.intervallo = decIntervalloConTolleranza;
                 }
