@@ -451,12 +451,12 @@ public class SpettriMedi : BaseLogged
     {
         for(int idx = 0; idx < bands.Count; idx++)
         {
-            // A band missing from the curve gets 0 dB, which still adds 10^0 = 1 to the energy
-            // sum.
-            double pa = ponderazioni["A"].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni["A"].Curve[bands[idx]] : 0;
+            // A band missing from the curve gets negative infinity, so it adds 10^-inf = 0 to the
+            // energy sum.
+            double pa = ponderazioni["A"].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni["A"].Curve[bands[idx]] : double.NegativeInfinity;
             ret.A += Math.Pow(10, pa / 10);
 
-            double pc = ponderazioni["C"].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni["C"].Curve[bands[idx]] : 0;
+            double pc = ponderazioni["C"].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni["C"].Curve[bands[idx]] : double.NegativeInfinity;
             ret.C += Math.Pow(10, pc / 10);
 
             ret.Z += Math.Pow(10, valoriSingoli[idx] / 10);
@@ -466,7 +466,7 @@ public class SpettriMedi : BaseLogged
             {
                 if (frequenzeUser[0] <= idx && idx <= frequenzeUser[1])
                 {
-                    double pUser = pondUser == "Z" ? valoriSingoli[idx] : ponderazioni[pondUser].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni[pondUser].Curve[bands[idx]] : 0;
+                    double pUser = pondUser == "Z" ? valoriSingoli[idx] : ponderazioni[pondUser].Curve.ContainsKey(bands[idx]) ? valoriSingoli[idx] + ponderazioni[pondUser].Curve[bands[idx]] : double.NegativeInfinity;
                     ret.User += Math.Pow(10, pUser / 10);
                 }
             }

@@ -504,17 +504,17 @@ namespace MiriLia.NsModules
         /// Energy summation: each band level, plus the curve correction for A, C or the user
         /// weighting, becomes 10^(L/10) and is added up, and each positive sum is turned back with
         /// 10·log10. Example: two unweighted bands at 60 dB give 2·10^6, so Z is 63.0 dB. A band
-        /// absent from a curve counts as 0 dB and still adds 1 to that sum. ponderazioni must
-        /// contain A and C, and pondUser too unless it is Z.
+        /// absent from a curve counts as negative infinity and adds nothing to that sum.
+        /// ponderazioni must contain A and C, and pondUser too unless it is Z.
         /// </summary>
         private static GlobaliPonderati CalcolaGlobalidB(List<double> valoriSingoli, List<double> bands, Dictionary<string, Ponderazione> ponderazioni, List<int> frequenzeUser, string pondUser, GlobaliPonderati ret)
         {
             for (int i = 0; i < bands.Count; i++)
             {
-                double valA = ponderazioni["A"].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni["A"].Curve[bands[i]] : 0.0;
+                double valA = ponderazioni["A"].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni["A"].Curve[bands[i]] : double.NegativeInfinity;
                 ret.A += new[] { Math.Pow(10.0, valA / 10.0) }.Sum();
 
-                double valC = ponderazioni["C"].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni["C"].Curve[bands[i]] : 0.0;
+                double valC = ponderazioni["C"].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni["C"].Curve[bands[i]] : double.NegativeInfinity;
                 ret.C += new[] { Math.Pow(10.0, valC / 10.0) }.Sum();
 
                 double valZ = valoriSingoli[i];
@@ -525,7 +525,7 @@ namespace MiriLia.NsModules
                 // otherwise User stays 0. The bounds are positions in bands, not frequencies.
                 if (frequenzeUser.Where(fu => fu >= 0).Count() == 2 && frequenzeUser[0] <= i && i <= frequenzeUser[1])
                 {
-                    double valUser = pondUser == "Z" ? valoriSingoli[i] : ponderazioni[pondUser].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni[pondUser].Curve[bands[i]] : 0.0;
+                    double valUser = pondUser == "Z" ? valoriSingoli[i] : ponderazioni[pondUser].Curve.ContainsKey(bands[i]) ? valoriSingoli[i] + ponderazioni[pondUser].Curve[bands[i]] : double.NegativeInfinity;
                     ret.User += new[] { Math.Pow(10.0, valUser / 10.0) }.Sum();
                 }
             }
