@@ -102,6 +102,11 @@ namespace MiriLia.NsModules.Db
                 SorgentiAssociate = SorgentiAssociate.ToList(),
                 SpectreVertical = SpectreVertical,
                 UnitàDiMisura = UnitàDiMisura,
+                IntervalloVisualizzato = IntervalloVisualizzato == null ? null : new IntervalloDateTime()
+                {
+                    Start = IntervalloVisualizzato.Start,
+                    End = IntervalloVisualizzato.End,
+                },
                 
             };
         }
