@@ -27,13 +27,14 @@ namespace MiriLia.NsModules.Db
 		}
 
 		/// <summary>
-		/// visible is not applied, so Visible stays true.
+		/// visible is applied to Visible.
 		/// </summary>
 		public CursorPosition(string name, double value, bool visible, int sortOrder = -1)
 		{
 			ParameterName = name;
 			ParameterValue = value;
 			SortOrder = sortOrder;
+			Visible = visible;
 		}
 
 		public string ParameterName
@@ -79,15 +80,15 @@ namespace MiriLia.NsModules.Db
 		}
 
 		/// <summary>
-		/// Compares names parsed as numbers, truncating the difference: "10.0" against "9.6" gives
-		/// (int)0.4 = 0. A name that does not parse, or a null other, yields 0.
+		/// Compares names parsed as numbers.
+		/// A name that does not parse, or a null other, yields 0.
 		/// </summary>
 		public int CompareTo(CursorPosition? other)
 		{
 			var ret = 0;
 			try
 			{
-				ret = (int) (double.Parse(ParameterName)-double.Parse(other.ParameterName));
+				ret = double.Parse(ParameterName).CompareTo(double.Parse(other.ParameterName));
 			}
 			catch (Exception)
 			{
