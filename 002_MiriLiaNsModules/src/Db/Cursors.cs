@@ -322,11 +322,11 @@ namespace MiriLia.NsModules.Db
 				{
 					string? val = value;
 					// eg. 12/12/2001 12:12:00,....-12/12/2001 12:22:22,...
-					if (val.Contains('-'))
+					if (val.IndexOf('-', 1) > 0)
 					{
 						// For a range label only the start is kept, as the statistics label shows
 						// "start - end".
-						val = val.Split('-')[0].Trim();
+						val = val.Substring(0, val.IndexOf('-', 1)).Trim();
 					}
 					this.PositionX = this.IsDate
 						 ? DateTime.ParseExact(val, "dd/MM/yyyy HH:mm:ss,fff", null)
@@ -375,6 +375,11 @@ namespace MiriLia.NsModules.Db
 				{
 					string? val = value;
 					// eg. 12/12/2001 12:12:00,....-12/12/2001 12:22:22,...
+					if (this.IsDate && val.Contains(Environment.NewLine))
+					{
+						this.PositionX = DateTime.Parse(val.Split(Environment.NewLine)[0].Trim()).Add(_classWidth / 2.0);
+						return;
+					}
 					if (val.Contains('-'))
 					{
 						// Splitting on '-' also cuts a negative number or a dash-separated date.
