@@ -39,6 +39,7 @@ namespace MiriLia.NsModules.Db
         public Decadimento(Decadimento src)
         {
             DecayType = src.DecayType;
+            FromAttachment = src.FromAttachment;
             Valori = new ValoriDecadimento(src.Valori.Scarto)
             {
                 DinamicaMax = src.Valori.DinamicaMax,
