@@ -32,8 +32,8 @@ namespace MiriLia.NsModules.Db
 			return Id.GetHashCode();
 		}
 		/// <summary>
-		/// Equal when reference-equal or when obj is a Vista with the same Id; a GraphicLabel with
-		/// the same Id does not match, although GetHashCode uses Id.
+		/// Equal when reference-equal or when obj is a Vista or a GraphicLabel with the same Id,
+		/// consistent with GetHashCode using Id.
 		/// </summary>
 		public override bool Equals(object obj)
 		{
@@ -44,6 +44,10 @@ namespace MiriLia.NsModules.Db
 				if (obj is Vista v)
 				{
 					b = v.Id == Id;
+				}
+				else if (obj is GraphicLabel g)
+				{
+					b = g.Id == Id;
 				}
 			}
 			return b;
@@ -137,9 +141,9 @@ namespace MiriLia.NsModules.Db
 			get
 			{
 
-				// Uses only the milliseconds component, 0 to 999, so 1.2 s gives 200; a zero or
+				// Uses the total duration in milliseconds, so 1.2 s gives 1200; a zero or
 				// negative result is reported as 1000 ms.
-				var ret = Convert.ToInt32((Intervallo.End - Intervallo.Start).Milliseconds);
+				var ret = Convert.ToInt32((Intervallo.End - Intervallo.Start).TotalMilliseconds);
 				if (ret <= 0)
 				{
 					ret = 1000;
