@@ -223,8 +223,8 @@ public class OctaveMeasureDoc : MeasureDoc
 	/// <summary>
 	/// Requires a non-empty MainMeasureId on this document, a case-insensitive MainMeasureId match,
 	/// equal IntervalloMisura and equal UseAllTimeStamps. Then each interval of omd is compared
-	/// with each interval of this document, and any pair with a differing Start or End clears the
-	/// result. If either list is empty, this second check passes.
+	/// with the interval at the same position in this document, and any pair with a differing
+	/// Start or End clears the result. If either list is empty, this second check passes.
 	/// </summary>
 	public bool CompareSpettroMinimi(OctaveMeasureDoc omd)
 	{
@@ -239,9 +239,10 @@ public class OctaveMeasureDoc : MeasureDoc
 
 		if (result)
 		{
+			var index = 0;
 			foreach (var iIntervallo in omd.Intervalli)
 			{
-				foreach (var iIntervallo2 in Intervalli)
+				foreach (var iIntervallo2 in Intervalli.Skip(index++).Take(1))
 				{
 					if (iIntervallo.Start != iIntervallo2.Start || iIntervallo.End != iIntervallo2.End)
 					{
@@ -539,6 +540,7 @@ public class CursorPosition : ViewModelBase, IComparable<CursorPosition>, IEquat
 	{
 		ParameterName = name;
 		ParameterValue = value;
+		Visible = visible;
 		SortOrder = sortOrder;
 	}
 
@@ -967,7 +969,7 @@ public class CursorStatistic : CursorBase
 			}
 			else
 			{
-				PositionX = IsDate ? DateTime.MinValue : 0;
+				PositionX = IsDate ? DateTime.MinValue : 0d;
 			}
 		}
 	}
@@ -1176,7 +1178,7 @@ public class GraphicLabel
 	}
 
 	/// <summary>
-	/// Hashes by Id; Equals is true for the same instance, or for a Vista with the same Id.
+	/// Hashes by Id; Equals is true for the same instance, or for a GraphicLabel with the same Id.
 	/// </summary>
 	public override int GetHashCode()
 	{
@@ -1188,7 +1190,7 @@ public class GraphicLabel
 		var isEqual = base.Equals(obj);
 		if (!isEqual)
 		{
-			if (obj is Vista vista)
+			if (obj is GraphicLabel vista)
 			{
 				isEqual = vista.Id == Id;
 			}
