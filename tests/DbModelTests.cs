@@ -202,6 +202,7 @@ public class SorgenteTests
         Assert.Equal(new[] { (d.AddHours(22), d.AddHours(23)) }, s.GetIntervalliFasce([notte]).Select(i => (i.Start, i.End)));
         Assert.Equal(new[] { (d.AddHours(10), d.AddHours(12)), (d.AddHours(21), d.AddHours(23)) }, s.GetIntervalliFasce([giorno, notte], true).Select(i => (i.Start, i.End)));
     }
+
 }
 
 public class OctaveMeasureDocTests
@@ -211,6 +212,7 @@ public class OctaveMeasureDocTests
     {
         Assert.Equal(new[] { 3, 6, -1 }, OctaveMeasureDoc.IndexOfThirOctaveBands([31.5, 63, 64]));
         Assert.All(OctaveMeasureDoc.IndexOfThirOctaveBands(OctaveMeasureDoc.GetOctaveBands()), i => Assert.True(i >= 0));
+        Assert.Equal(Enumerable.Range(0, 32), OctaveMeasureDoc.IndexOfThirOctaveBands(OctaveMeasureDoc.GetThirdBands()));
         Assert.Equal("LATOeq,T", OctaveMeasureDoc.SetLabel("A", true, "LIN", "AVG"));
         Assert.Equal("LZOFp,Mx", OctaveMeasureDoc.SetLabel("Z", false, "FAST", "MAX"));
         Assert.Equal("2k  125ms", new OctaveMeasureDoc { period = 125 }.GetLabel("2000"));

@@ -94,7 +94,7 @@ public class OctaveMeasureDoc : MeasureDoc
 	}
 
 	/// <summary>
-	/// The band count picks third-octave (more than 8 bands) or octave, and the average type and
+	/// The band count picks third-octave (more than 11 bands) or octave, and the average type and
 	/// weight go into the base type and integration fields. measureId and name become the measure
 	/// kind plus the period, e.g. 32 bands with period 125 give THIRD_OCTAVE_125. The bands list is
 	/// kept by reference, not copied.
@@ -103,7 +103,7 @@ public class OctaveMeasureDoc : MeasureDoc
 	{
 
 
-		var third = bands.Count > 8;
+		var third = bands.Count > GetOctaveBands().Length;
 
 		spectreType = type = spectreAverageType;
 		spectreAverageWeight = integration = spectreAverageWeight;
@@ -190,14 +190,14 @@ public class OctaveMeasureDoc : MeasureDoc
 
 	/// <summary>
 	/// Maps each band frequency to its position in GetThirdBands by exact double equality, e.g.
-	/// {31.5, 63} gives {3, 6}, and a value missing from the table gives -1. When 32 or more bands
+	/// {31.5, 63} gives {3, 6}, and a value missing from the table gives -1. When more than 32 bands
 	/// are passed the loop is skipped and every index stays 0.
 	/// </summary>
 	public static int[] IndexOfThirOctaveBands(double[] bands) 
 	{
 		var indxs = new int[bands.Length];
 		var thirdBands = GetThirdBands().ToList();
-		if (bands.Length < 32) 
+		if (bands.Length <= 32) 
 		{
 			for (var i = 0; i < bands.Length; i++) 
 			{

@@ -741,9 +741,9 @@ namespace MiriLia.NsModules.Db
 
         public OctaveMeasureDoc(string label, string ponderation, double period, string spectreAverageType, string spectreAverageWeight, List<double> bands, string nameDoc)
         {
-            // More than 8 bands is taken to mean a third-octave spectrum. The octave table has 11
-            // bands and the third-octave table has 32.
-            bool isThird = bands.Count > 8;
+            // More bands than the octave table holds is taken to mean a third-octave spectrum. The
+            // octave table has 11 bands and the third-octave table has 32.
+            bool isThird = bands.Count > GetOctaveBands().Length;
             // Both the type and the integration of the base class are set through the chained
             // assignments, since the spectre properties alias them.
             spectreType = type = spectreAverageType;
@@ -811,11 +811,11 @@ namespace MiriLia.NsModules.Db
         }
         public static int[] IndexOfThirOctaveBands(double[] bands)
         {
-            // A band that is not in the third-octave table gets -1. With 32 or more bands nothing
+            // A band that is not in the third-octave table gets -1. With more than 32 bands nothing
             // is looked up, and every index stays 0.
             int[] res = new int[bands.Length];
             List<double> lbands = GetThirdBands().ToList();
-            if (bands.Length < 32)
+            if (bands.Length <= 32)
             {
                 for (int i = 0; i < bands.Length; i++)
                     res[i] = lbands.IndexOf(bands[i]);
@@ -883,22 +883,18 @@ namespace MiriLia.NsModules.Db
 
             if (ret)
             {
-                // Every interval of omd must equal every interval of this instance, so a match
-                // needs all intervals to be identical. The counts are not compared, and an empty
-                // list on either side passes.
-                foreach (IntervalloDateTime idt in omd.Intervalli)
+                // Each interval of omd must equal the interval at the same position in this
+                // instance. The counts are not compared, and an empty list on either side passes.
+                int count = Math.Min(omd.Intervalli.Count, Intervalli.Count);
+                for (int k = 0; k < count; k++)
                 {
-
-                    foreach (IntervalloDateTime idt1 in Intervalli)
+                    IntervalloDateTime idt = omd.Intervalli[k];
+                    IntervalloDateTime idt1 = Intervalli[k];
+                    if (idt.Start != idt1.Start || idt.End != idt1.End)
                     {
-                        if (idt.Start != idt1.Start || idt.End != idt1.End)
-                        {
-                            ret = false;
-                            break;
-                        }
-                    }
-                    if (!ret)
+                        ret = false;
                         break;
+                    }
                 }
             }
 
