@@ -14,8 +14,9 @@ public class ReportTests
         List<List<object>> righe = [["A", 1.0], ["B", 2.0]];
         var legacy = new ReportTabella(righe, "Livelli", "Livelli", null).GetLegacyTable();
         Assert.Same(righe, legacy!.ObjTable);
-        // Columns come from the properties of the first row's type, List<object>.
-        Assert.Equal(["Capacity", "Count", "Item"], legacy.Columns.Select(c => c.Name));
+        // Columns come from the cells of the first row, one per cell, named by index.
+        Assert.Equal(["0", "1"], legacy.Columns.Select(c => c.Name));
+        Assert.Equal([typeof(string), typeof(double)], legacy.Columns.Select(c => c.Type));
         Assert.Null(new ReportTabella().GetLegacyTable());
     }
 }

@@ -289,8 +289,8 @@ namespace MiriLia.NsModules.Db
         public string TypeName { get; set; }
 
         /// <summary>
-        /// Columns are taken from the properties of the first row's runtime type, which is a
-        /// List&lt;object&gt;, not from the cell values. An empty or null table gives null.
+        /// Columns are taken from the cell values of the first row, one per cell, named by index.
+        /// An empty or null table gives null.
         /// </summary>
         public LegacyReportTabella? GetLegacyTable()
         {
@@ -300,9 +300,10 @@ namespace MiriLia.NsModules.Db
                 toRet = new LegacyReportTabella();
                 toRet.ObjTable = ObjTable;
                 toRet.Columns = new List<LegacyReportTabellaColumn>();
-                foreach (var prop in ObjTable[0].GetType().GetProperties())
+                for (int i = 0; i < ObjTable[0].Count; i++)
                 {
-                    LegacyReportTabellaColumn column = new LegacyReportTabellaColumn(prop.Name, prop.PropertyType);
+                    var cell = ObjTable[0][i];
+                    LegacyReportTabellaColumn column = new LegacyReportTabellaColumn(i.ToString(), cell?.GetType() ?? typeof(object));
                     toRet.Columns.Add(column);
                 }
             }
