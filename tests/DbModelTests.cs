@@ -203,6 +203,14 @@ public class SorgenteTests
         Assert.Equal(new[] { (d.AddHours(10), d.AddHours(12)), (d.AddHours(21), d.AddHours(23)) }, s.GetIntervalliFasce([giorno, notte], true).Select(i => (i.Start, i.End)));
     }
 
+    [Fact]
+    public void DayBand_KeepsTheMorningOfAnOvernightInterval_AndTheIntervalsAfterIt()
+    {
+        var d = new DateTime(2024, 1, 1);
+        var s = new Sorgente { Intervalli = [new IntervalloDateTime(d.AddHours(23), d.AddHours(32)), new IntervalloDateTime(d.AddHours(34), d.AddHours(35))] };
+        var giorno = new FasciaOraria { Name = "giorno", Inizio = TimeSpan.FromHours(6), Fine = TimeSpan.FromHours(22) };
+        Assert.Equal(new[] { (d.AddHours(30), d.AddHours(32)), (d.AddHours(34), d.AddHours(35)) }, s.GetIntervalliFasce([giorno]).Select(i => (i.Start, i.End)));
+    }
 }
 
 public class OctaveMeasureDocTests

@@ -90,13 +90,14 @@ public class Sorgente : ViewModelBase
 
             Parameters = new SourceParameters(src.Parameters);
 
-            // Assigning through the property subscribes this instance to change events of the new
-            // copies, so editing a copied interval recomputes start, end and duration here and not
-            // in src.
+            // This instance subscribes to change events of each new copy, so editing a copied
+            // interval recomputes start, end and duration here and not in src.
             Intervalli = new List<IntervalloDateTime>();
             foreach (IntervalloDateTime ii in src.Intervalli)
             {
-                Intervalli.Add(new IntervalloDateTime(ii));
+                IntervalloDateTime ci = new IntervalloDateTime(ii);
+                ci.PropertyChanged += OnIntervalloChanged;
+                Intervalli.Add(ci);
             }
 
             foreach (Sorgente ss in src.SorgentiComponenti)
@@ -637,6 +638,8 @@ public class Sorgente : ViewModelBase
                     Parent = this,
                     DurataPeriodo = periodoEffettivo.Durata
                 });
+                ns.Id = $"{this.Id}[{count}]";
+                ns.Name = $"{this.Name}[{count}]";
 
                 if (intervalloAllargato)
                 {
@@ -699,16 +702,16 @@ public class Sorgente : ViewModelBase
             {
                 DateTime indexDt = idt.Start;
 
-                // Assumes intervals are in time order: an interval that starts at or after the
-                // band's end for its day stops the scan for all the intervals that follow.
+                // An interval that starts at or after the band's end for its day and ends before
+                // the next day's band start is skipped.
                 if (idt.End <= fascia.DayStart(indexDt))
                 {
                     continue;               // salta se l'iDT è prima dell'inizio fascia
                 }
 
-                if (indexDt >= fascia.DayEnd(indexDt))
+                if (indexDt >= fascia.DayEnd(indexDt) && idt.End <= fascia.DayStart(indexDt).AddDays(1))
                 {
-                    break;
+                    continue;
                 }
 
                 do
