@@ -40,7 +40,7 @@ namespace MiriLia.NsModules.Db
                     }
                 }
                 FiltroDurata = src.FiltroDurata;
-                SoglieAttivazione = src.SoglieAttivazione.Copy();
+                SoglieAttivazione = src.SoglieAttivazione?.Copy();
                 MisuraPrincipale = src.MisuraPrincipale;
                 // The dictionary instance is shared with the source, not duplicated.
                 if (src.MisureDisponibili != null)
