@@ -25,9 +25,9 @@ public class StatisticParameters
         MisuraSpettroId = src.MisuraSpettroId;
         NomeMisura = src.NomeMisura;
         NomeParametro = src.NomeParametro;
-        // Throws if the source's Percentili is null, since the parameterless constructor never
+        // Stays null if the source's Percentili is null, since the parameterless constructor never
         // sets it.
-        Percentili = src.Percentili.ToList();
+        Percentili = src.Percentili?.ToList()!;
         TimeHistories = src.TimeHistories;
         TimeRange = src.TimeRange;
     }
