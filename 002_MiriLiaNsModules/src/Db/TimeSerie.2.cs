@@ -110,7 +110,7 @@ namespace MiriLia.NsModules.Db
 			using (var session = SessionBase.Store.OpenSession(SessionBase.Options))
 			{
 				var proj = session.Load<Project>(projectId);
-				var attach = session.Advanced.Attachments.GetRange(proj, id, start, end);
+				using (var attach = session.Advanced.Attachments.GetRange(proj, id, start, end))
 				if (attach != null)
 				{
 					// Not disposed here: ownership passes to the caller with the returned stream.
@@ -229,7 +229,7 @@ namespace MiriLia.NsModules.Db
 					{
 						// The target series is named prefix[j], where j is the position of the
 						// matched name in the document's list of series names, e.g. "noise[2]".
-						var timeSerieAto = session.TimeSeriesFor(docId, GetTimeSerieName(nameSerie, j));
+						var timeSerieAto = session.TimeSeriesFor(docId, GetTimeSerieName(newName, j));
 						if (timeSerieAto != null)
 						{
 							// elimino quella esistente perchè se da errore non voglio mischiare le cose
@@ -462,6 +462,9 @@ namespace MiriLia.NsModules.Db
 					session.Delete(mr.Id);
 
 				session.Delete(document.metadata.id);
+
+				if (iDispose)
+					session.SaveChanges();
 
 			}
 			finally
@@ -696,11 +699,11 @@ namespace MiriLia.NsModules.Db
 						var fileName = CombineInFolder(tempPath, attach.FileName);
 						File.WriteAllBytes(fileName, attach.Attachment);
 
-						// A new group starts when merging is disabled, or when a group is pending
-						// and the clip begins more than 1 ms after the previous end. E.g. A
+						// A new group starts when a group is pending and either merging is disabled
+						// or the clip begins more than 1 ms after the previous end. E.g. A
 						// 10:00–10:01 and B starting 0.5 ms later merge, while C starting 5 s
 						// after B flushes A+B and opens a new group.
-						if (!mergeAudioFile || lastEnd != DateTime.MinValue && val.From - lastEnd > TimeSpan.FromMilliseconds(1) && listToMerge.Count > 0)
+						if ((!mergeAudioFile || lastEnd != DateTime.MinValue && val.From - lastEnd > TimeSpan.FromMilliseconds(1)) && listToMerge.Count > 0)
 						{
 							SaveWave(attachementOrdered, newValues, ref lastEnd, ref firstVal, listToMerge, newIndexes, i, val, fileName);
 
@@ -771,7 +774,7 @@ namespace MiriLia.NsModules.Db
 			listToMerge.Add(fileName);
 
 			// rinomino il file con il nome del wav.
-			attachments[i].FileName = Path.GetFileName(resultTmp);
+			attachments[newIndexes.Last()].FileName = Path.GetFileName(resultTmp);
 			// The merged audio bytes are read back from disk, while name, url and metadata come
 			// from the group's first value's first attachment.
 			newValues.Add(new Dl5SoundTimeSerieValue

@@ -1618,15 +1618,14 @@ namespace MiriLia.NsModules.Db
                 for (int i = 0; i < list.Count; i++)
                 {
                     // Prefix match: a series called "LA" also matches "LAeq[0]"; the destination
-                    // name uses the loop index i.
+                    // name is newName with the loop index i.
                     if (list[i].StartsWith(nameSerie))
                     {
-                        var dest = session.TimeSeriesFor(docId, GetTimeSerieName(nameSerie, i));
+                        var dest = session.TimeSeriesFor(docId, GetTimeSerieName(newName, i));
                         if (dest != null)
                         {
                             // Cloning into the same name deletes the series first, so the appended
-                            // values replace it; newName is used only for this check and never as
-                            // the destination name.
+                            // values replace it.
                             if (nameSerie == newName)
                             {
                                 dest.Delete();
