@@ -129,7 +129,7 @@ namespace MiriLia.NsModules.Db
                             if (ret.args.Length == 2)
                             {
                                 SaveFile(ret.args[0].ToString(), ret.args[1].ToString(), ret.fileCont, "text/plain");
-                                saveFileTcs.SetResult(true);
+                                saveFileTcs.TrySetResult(true);
                             }
                         }
                         catch (Exception e)
@@ -492,9 +492,9 @@ namespace MiriLia.NsModules.Db
                     // For example, series "S1", value index 2 and file "a.wav" give
                     // "S1[2][a.wav]"; this id also names the saved file.
                     string id = $"{sts.id}[{i}][{wav.name}]";
-                    // An interval whose Start and End already exist in the marker is not added
-                    // again and its file is not downloaded.
-                    if (!mk.Intervalli.Any(iv => (iv.Start == sts.values[i].From) && (iv.End == sts.values[i].To)))
+                    // An interval whose Start, End and file name already exist in the marker is
+                    // not added again and its file is not downloaded.
+                    if (!mk.Intervalli.Any(iv => (iv.Start == sts.values[i].From) && (iv.End == sts.values[i].To) && (iv.Name == wav.name)))
                     {
                         mk.Intervalli.Add(new MiriLia.NsUtility.IntervalloDateTime
                         {
