@@ -139,7 +139,7 @@ namespace MiriLia.NsModules.Db
         {
             log.Debug("Begin");
             int count = (int)Math.Ceiling((double)smValues[0].Item2.Length / (double)MAX_VALUES);
-            smValues.IndexOf(smValues.FirstOrDefault(v => double.IsNaN(v.Item2[0].Value)));
+            smValues.IndexOf(smValues.FirstOrDefault(v => v.Item2[0] is double first && double.IsNaN(first)));
             for (int j = 0; j < count; j++)
             {
                 string namePart = $"{name}[{j}]";
@@ -204,6 +204,7 @@ namespace MiriLia.NsModules.Db
                 hole.Item1 = next.Item1.AddMilliseconds(-period * (iend - index));
                 hole.Item2 = next.Item2.Select((v, i) => hole.Item2[i].HasValue && double.IsNormal(hole.Item2[i].Value) ? (double?)hole.Item2[i].Value : next.Item2[i].Value).ToArray();
             }
+            Array.Copy(hole.Item2, smValues[index].Item2, Math.Min(hole.Item2.Length, smValues[index].Item2.Length));
         }
 
         /// <summary>
