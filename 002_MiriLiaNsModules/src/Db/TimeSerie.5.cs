@@ -310,7 +310,9 @@ namespace MiriLia.NsModules.Db
                     // When an attachment named id already exists, nothing is stored and the name
                     // is still returned. With i = -1 the stored name equals id, so an existing
                     // screenshot is kept unless it was deleted first.
-                    if (session.Advanced.Attachments.Get(projectId, id) == null)
+                    var existing = session.Advanced.Attachments.Get(projectId, id);
+                    existing?.Dispose();
+                    if (existing == null)
                     {
                         session.Advanced.Attachments.Store(projectId, ret, stream, "image/bmp");
                         session.SaveChanges();

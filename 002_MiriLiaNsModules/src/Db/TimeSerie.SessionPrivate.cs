@@ -1541,7 +1541,9 @@ namespace MiriLia.NsModules.Db
                 using (var session = Store.OpenSession(Options))
                 {
                     // Checks the name without the suffix but stores the name with it.
-                    if (session.Advanced.Attachments.Get(projectId, id) == null)
+                    var existing = session.Advanced.Attachments.Get(projectId, id);
+                    existing?.Dispose();
+                    if (existing == null)
                     {
                         session.Advanced.Attachments.Store(projectId, ret, ms, "image/bmp");
                         session.SaveChanges();
