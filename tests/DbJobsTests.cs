@@ -71,6 +71,39 @@ public class DbJobsTests
         finally { Directory.Delete(folder, true); }
     }
 
+    // A configured measure without samples stores no series, and the import goes on with the others.
+    [Fact]
+    public void Import_AMeasureWithoutSamples_TheOtherMeasuresKeepTheirSeries()
+    {
+        var dl5 = Session("e", 1000, new[] { 50.0, 55.0 });
+        dl5.singleMeasures.config = new[] { new SingleMeasureConfig { measureId = "m0", label = "LAmax", pond = "A", period = 1000 }, dl5.singleMeasures.config[0] };
+        var doc = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = Unique("emp") }, new List<Dl5> { dl5 })).Documents.Single();
+        Assert.Equal(new[] { 50.0, 55.0 }, Levels(doc.SingleMeasures[1].Id));
+    }
+
+    // A third-octave of 34 bands is stored in two parts, t1[0] and t1[1]; the import writes them back as they were.
+    [Fact]
+    public void Export_ThenImport_ASpectrumInTwoPartsKeepsItsBands()
+    {
+        var dl5 = Session("t", 250, new[] { 60.0 });
+        dl5.thirdOctaveMeasures = new Octavemeasures
+        {
+            config = new[] { new OctaveMeasureConfig { measureId = "t1", period = 250, bands = Enumerable.Range(0, 34).Select(i => (125 * (i + 1)).ToString()).ToArray() } },
+            values = new[] { new OctaveMeasureValue { timestamp = T0, data = new() { ["t1"] = Enumerable.Range(0, 34).Select(i => (double?)i).ToList() } } },
+        };
+        string name = Unique("spc");
+        string folder = Path.GetDirectoryName(ProjectManager.ExportProject(ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = name }, new List<Dl5> { dl5 }))));
+        try
+        {
+            Assert.Equal(name + " 1", ProjectManager.ImportProject(folder));
+            var imported = ProjectManager.GetAllProjects(true).Single(x => x.Name == name + " 1");
+            var m = ProjectManager.LoadProject(imported.Id).Documents.Single().thirdOctaveMeasures.Single();
+            var row = Assert.Single(TimeSerie.GetTimeHistoryByDocId4(m.Id, m.Name, 250, octave: true).Values);
+            Assert.Equal(Enumerable.Range(0, 34).Select(i => (double)i), row);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
     [Fact]
     public void Series_FirstAndLastTimestamp_Period_AndARangeRead()
     {

@@ -79,6 +79,10 @@ namespace MiriLia.NsModules.Db
         /// database.
         /// </summary>
         private static ManualResetEvent _docInsertedEvent = new ManualResetEvent(false);
+        /// <summary>
+        /// Events of imports that failed; tasks released by one of them end without saving.
+        /// </summary>
+        private static readonly ConditionalWeakTable<ManualResetEvent, object> _failedDocEvents = new ConditionalWeakTable<ManualResetEvent, object>();
         private static object _populateDbLock = new object();
 
         #region General FUNCTIONALITIES
@@ -174,9 +178,21 @@ namespace MiriLia.NsModules.Db
                 {
                     session.Delete(mes.Id);
                 }
-                // The document id is deleted along with the measure ids; FFT and per-period
-                // measures are not in these lists.
+                foreach (var mes in document.FFTMeasures)
+                {
+                    session.Delete(mes.Id);
+                }
+                foreach (var mes in document.MisurePerPeriodo)
+                {
+                    session.Delete(mes.Id);
+                }
+                // The document id is deleted along with the measure ids, FFT and per-period
+                // measures included.
                 session.Delete(document.metadata.id);
+                if (opened)
+                {
+                    session.SaveChanges();
+                }
             }
             finally
             {
@@ -201,7 +217,7 @@ namespace MiriLia.NsModules.Db
                 {
                     // Background attachment tasks started below wait on this event until the
                     // document is committed.
-                    _docInsertedEvent.Reset();
+                    _docInsertedEvent = new ManualResetEvent(false);
 
                     // Joins back-to-back WAV recordings before the document copies the attachment
                     // list.
@@ -272,8 +288,8 @@ namespace MiriLia.NsModules.Db
 
                         session.SaveChanges();
 
-                        // Set only after SaveChanges succeeds; if an earlier step throws, waiting
-                        // attachment tasks stay blocked until a later import sets it.
+                        // Set here after SaveChanges succeeds; if an earlier step throws, the
+                        // catch marks it as failed and sets it, so waiting tasks end without saving.
                         _docInsertedEvent.Set();
 
                     }
@@ -282,6 +298,8 @@ namespace MiriLia.NsModules.Db
                 }
                 catch (Exception ex)
                 {
+                    _failedDocEvents.AddOrUpdate(_docInsertedEvent, new object());
+                    _docInsertedEvent.Set();
                     BaseLogged.log.Error(ex);
                     throw;
                 }
@@ -422,9 +440,8 @@ namespace MiriLia.NsModules.Db
 
             listToMerge.Clear();
             listToMerge.Add(fileName);
-            // Index i is where the next group starts, not the group being written; when called
-            // from the final flush, i is the last index.
-            attachments[i].FileName = Path.GetFileName(savedMergeFile);
+            // The last entry of newIndexes is where the group being written started.
+            attachments[newIndexes[newIndexes.Count - 1]].FileName = Path.GetFileName(savedMergeFile);
 
             Dl5SoundTimeSerieValue secondValue = new Dl5SoundTimeSerieValue()
             {
@@ -532,6 +549,10 @@ namespace MiriLia.NsModules.Db
                     {
                         // Waits until the document exists; blocks a pool thread until then.
                         docInsertedEvent.WaitOne();
+                        if (_failedDocEvents.TryGetValue(docInsertedEvent, out _))
+                        {
+                            return;
+                        }
                         // The state array carries the project id and file name through the task.
                         if (task.Result.Item2.Length == 2)
                         {
@@ -839,10 +860,9 @@ namespace MiriLia.NsModules.Db
                     }
 
                     string id = $"{sts.id}[{i}][{wav.name}]";
-                    // An interval that is already there is skipped, which also skips its file
-                    // download and its count; AttachmentsStored then waits on a count that never
-                    // arrives.
-                    if (!sr.Intervalli.Any(iv => iv.Start == sts.values[i].From && iv.End == sts.values[i].To))
+                    // An interval is skipped only when one with the same id is there, so every
+                    // file is downloaded and counted.
+                    if (!sr.Intervalli.Any(iv => iv.Id == id))
                     {
                         sr.Intervalli.Add(new IntervalloDateTime() { Id = id, Name = wav.name, Start = sts.values[i].From, End = sts.values[i].To });
                         sr.AudioSignal.Add(wav);
@@ -851,6 +871,10 @@ namespace MiriLia.NsModules.Db
                             docInsertedEvent.WaitOne();
                             try
                             {
+                                if (_failedDocEvents.TryGetValue(docInsertedEvent, out _))
+                                {
+                                    return;
+                                }
                                 if (task.IsFaulted)
                                 {
                                     BaseLogged.log.Error(task.Exception);
@@ -865,9 +889,8 @@ namespace MiriLia.NsModules.Db
                             }
                             finally
                             {
-                                // Counted even on failure, so the waiter in AddMarkers can finish;
-                                // the increment is not atomic.
-                                _numAudioFilesStored++;
+                                // Counted even on failure, so the waiter in AddMarkers can finish.
+                                Interlocked.Increment(ref _numAudioFilesStored);
                             }
                         });
                     }
@@ -1018,7 +1041,11 @@ namespace MiriLia.NsModules.Db
         {
             // Number of parts is the first row's width divided by 32, rounded up, e.g. 40 values
             // give 2 parts; every row is assumed to be as wide as the first, and an empty list
-            // throws.
+            // writes nothing.
+            if (smValues.Count == 0)
+            {
+                return;
+            }
             var max = (int)Math.Ceiling(smValues[0].Item2.Length / (double)MAX_VALUES);
             // Missing or NaN values are replaced by the smallest first-column value, or 0 when
             // there is none.
@@ -1779,8 +1806,19 @@ namespace MiriLia.NsModules.Db
                 int start = pathName.Length + 1;
                 int stop = tsFile.Length - ".ts.json".Length;
 
-                // The part index stays in the name, e.g. "LAeq[0]" becomes "LAeq[0][0]".
+                // A trailing part index is split off, e.g. "LAeq[0]" is written back as
+                // "LAeq[0]". Every part file holds the whole rows, because the export reads all
+                // parts joined, so only part 0 is imported and split again.
                 var id = tsFile.Substring(start, stop - start);
+                var idMatch = Regex.Match(id, @"^(.*)\[(\d+)\]$");
+                if (idMatch.Success)
+                {
+                    if (int.Parse(idMatch.Groups[2].Value) > 0)
+                    {
+                        return;
+                    }
+                    id = idMatch.Groups[1].Value;
+                }
 
                 var lenValues = th.Timestamps.Length;
                 var lenSpectralValues = th.Values2[0].Length;
@@ -1865,9 +1903,9 @@ namespace MiriLia.NsModules.Db
         private static string GetFreeProjectName(string name, IDocumentSession session)
         {
             string ret = name;
-            // The name is used unescaped as a regex, and the pattern also matches longer names
-            // that merely start with it.
-            string pattern = name + @"\s?(\d*)";
+            // The name is escaped and the pattern is anchored, so only the name itself or the
+            // name followed by a number matches.
+            string pattern = "^" + Regex.Escape(name) + @"\s?(\d*)$";
             Regex re = new Regex(pattern);
 
             var prjs = session
