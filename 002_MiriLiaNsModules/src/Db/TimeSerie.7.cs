@@ -1122,7 +1122,7 @@ namespace MiriLia.NsModules.Db
                     {
                         // Converted back to OLE Automation dates, the inverse of
                         // InsertNewStatistica.
-                        ret = session.TimeSeriesFor(analisi.Id, idStatistica).Get().Select(e => (e.Timestamp.ToOADate(), e.Value)).ToList();
+                        ret = session.TimeSeriesFor(analisi.Id, idStatistica).Get()?.Select(e => (e.Timestamp.ToOADate(), e.Value)).ToList() ?? ret;
                     }
                 }
             }
@@ -1218,9 +1218,10 @@ namespace MiriLia.NsModules.Db
                             {
                                 if (attach != null)
                                 {
-                                    // Image.FromStream keeps reading from its stream, and the
-                                    // stream is disposed when the using ends.
-                                    ret.Add((Bitmap)Image.FromStream(attach.Stream));
+                                    // Copied into a new bitmap, because Image.FromStream keeps
+                                    // reading from its stream, which the using disposes.
+                                    using (var img = Image.FromStream(attach.Stream))
+                                        ret.Add(new Bitmap(img));
                                 }
                             }
                         }
@@ -1240,7 +1241,8 @@ namespace MiriLia.NsModules.Db
                 {
                     if (attach != null)
                     {
-                        ret = (Bitmap)Image.FromStream(attach.Stream);
+                        using (var img = Image.FromStream(attach.Stream))
+                            ret = new Bitmap(img);
                     }
                 }
             }
@@ -1436,7 +1438,7 @@ namespace MiriLia.NsModules.Db
             {
                 foreach (var fft in dl5.FFTMeasures.config)
                 {
-                    var fftValues = dl5.FFTMeasures.values.Where(v => v.data.ContainsKey(fft.measureId)).Select(
+                    var fftValues = dl5.FFTMeasures.values.Where(v => v?.data != null && v.data.ContainsKey(fft.measureId)).Select(
                         v => (v.timestamp.UnixTimeStampToDateTime(),
                                v.data[fft.measureId])
                                )?.ToList();

@@ -285,7 +285,7 @@ public partial class TimeSerie:SessionBase
 					// Automation double paired with its value. Without a usable session the empty
 					// list is returned.
 					results = session.TimeSeriesFor(analisi.Id, idStatistica).Get()
-						.Select(e => (e.Timestamp.ToOADate(), e.Value)).ToList();
+						?.Select(e => (e.Timestamp.ToOADate(), e.Value)).ToList() ?? results;
 				}
 			}
 		}
@@ -402,7 +402,8 @@ public partial class TimeSerie:SessionBase
 				{
 					// The result stays null when the project has no attachment with exactly this
 					// name.
-					file = (Bitmap)(Image.FromStream(attch.Stream));
+					using (var img = Image.FromStream(attch.Stream))
+						file = new Bitmap(img);
 				}
 			}
 		}
@@ -604,7 +605,7 @@ public partial class TimeSerie:SessionBase
 			foreach (var tom in dl5.FFTMeasures.config)
 			{
 				var values = dl5.FFTMeasures
-					.values.Where(v=>v.data.ContainsKey(tom.measureId))
+					.values.Where(v=>v?.data != null && v.data.ContainsKey(tom.measureId))
 					.Select(v => (DateTimeExtension.UnixTimeStampToDateTime(v.timestamp),
 						v.data[tom.measureId]))
 					.ToList();
