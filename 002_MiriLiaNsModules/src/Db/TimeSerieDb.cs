@@ -176,7 +176,7 @@ namespace MiriLia.NsModules.Db {
                         // and every remaining file is kept as an attachment.
                         if (!fullname.ToLower().EndsWith(".ts.json"))
                         {
-                            if (Path.GetFileName(fullname).StartsWith("MD_")) {
+                            if (Path.GetFileName(fullname).StartsWith("MD_") || Path.GetFileName(fullname).StartsWith("RD_")) {
                                 // oldNewIds and timeSerieTempFiles are shared by every
                                 // ImportEntity2 call, so the project import later sees whatever
                                 // the measure imports recorded in them.
