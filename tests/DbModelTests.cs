@@ -168,6 +168,8 @@ public class VistaTests
         copia.RangeAmplitude.End = 100;
         Assert.Single(vista.Labels);
         Assert.Equal(90, vista.RangeAmplitude.End);
+        vista.IntervalloVisualizzato = new IntervalloDateTime(new DateTime(2024, 1, 1, 10, 0, 0), new DateTime(2024, 1, 1, 11, 0, 0));
+        Assert.Equal(new DateTime(2024, 1, 1, 11, 0, 0), vista.GetDbVista().IntervalloVisualizzato.End);
         var viste = new List<IAlphaNumericComparer> { vista, new Vista { Name = "Vista 9" }, new Vista { Name = "Panoramica" } };
         viste.Sort(new AlphaNumericComparer());
         Assert.Equal(["Panoramica", "Vista 9", "Vista 10"], viste.Select(v => v.Name));

@@ -26,8 +26,8 @@ namespace MiriLia.NsModules.Db
             // Cursors and measure references are rebuilt through their constructors, Labels and
             // SorgentiAssociate are copied into new lists, and both ranges are cloned. Adding or
             // removing items on the copy therefore leaves the original's lists unchanged.
-            // ScreenShots is the same list object in both. IntervalloVisualizzato is not assigned,
-            // so the copy keeps its default new interval.
+            // ScreenShots is the same list object in both. IntervalloVisualizzato is copied into a
+            // new interval.
             return new Vista()
             {
                 Id = Id,
@@ -48,7 +48,12 @@ namespace MiriLia.NsModules.Db
                 SizeX = SizeX,
                 SorgentiAssociate = SorgentiAssociate.ToList(),
                 SpectreVertical = SpectreVertical,
-                UnitàDiMisura = this.UnitàDiMisura
+                UnitàDiMisura = this.UnitàDiMisura,
+                IntervalloVisualizzato = IntervalloVisualizzato == null ? null : new IntervalloDateTime()
+                {
+                    Start = IntervalloVisualizzato.Start,
+                    End = IntervalloVisualizzato.End,
+                }
             };
         }
         #endregion
