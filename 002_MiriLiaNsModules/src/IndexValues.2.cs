@@ -164,7 +164,10 @@ public class IndexValues: BaseLogged
             {
                 using (MemoryStream? ms = new MemoryStream(Convert.FromBase64String(PlotBase64)))
                 {
-                    plot = new Bitmap(ms);
+                    using (Bitmap decoded = new Bitmap(ms))
+                    {
+                        plot = new Bitmap(decoded);
+                    }
                 }
             }
         }
