@@ -144,7 +144,7 @@ public class IndexValues : BaseLogged
         {
             if (!string.IsNullOrEmpty(PlotBase64))
             {
-                using MemoryStream ms = new(Convert.FromBase64String(PlotBase64));
+                MemoryStream ms = new(Convert.FromBase64String(PlotBase64));
                 result = new Bitmap(ms);
             }
         }
