@@ -245,7 +245,7 @@ namespace MiriLia.NsModules
             for (int i = 0; i < Bands.Length; i++)
             {
                 double band = Bands[i];
-                if (reference.ContainsKey(band))
+                if (reference != null && reference.ContainsKey(band))
                 {
                     Values[index].Reference[i] = new ValuePerBand(band, reference[band]);
                 }
