@@ -126,7 +126,7 @@ namespace MiriLia.NsModules.Model
         }
 
         /// <summary>
-        /// Inverse mapping: e.g. relative 10..-50 with estremi end 100 gives End 110, Start 50.
+        /// Inverse mapping: e.g. relative 10..-50 with estremi end 100 gives End 110, Start 60.
         /// </summary>
         public void OnAmpiezzadbRelativaChanged(Intervallo<double> value, Intervallo<double> estremi)
         {
@@ -134,7 +134,7 @@ namespace MiriLia.NsModules.Model
             {
                 _ondBRelativeChange= true;
                 AmpiezzadB.End = value.Start + estremi.End;
-                AmpiezzadB.Start = value.End + estremi.End;
+                AmpiezzadB.Start = value.Start + value.End + estremi.End;
                 _ondBRelativeChange = false;
             }
         }
