@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 
@@ -17,8 +18,10 @@ namespace MiriLia.NsModules
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            object? value = reader?.Value;
-            Dictionary<string, double>? dictionary = reader?.Value as Dictionary<string, double>;
+            object? value = reader?.TokenType == JsonToken.StartObject
+                ? JObject.Load(reader).ToObject<Dictionary<string, double>>()
+                : reader?.Value;
+            Dictionary<string, double>? dictionary = value as Dictionary<string, double>;
 
             if ( dictionary != null )
             {
