@@ -71,7 +71,7 @@ namespace MiriLia.NsModules
 
         [JsonIgnore]
         [Newtonsoft.Json.JsonIgnore]
-        public string FullDisplay => Id == ID_EXTERN_ROOM ? Display : Parent?.Display + " - " + Display;
+        public string FullDisplay => Id == ID_EXTERN_ROOM || Parent == null ? Display : Parent.Display + " - " + Display;
 
         [JsonIgnore]
         [Newtonsoft.Json.JsonIgnore]
