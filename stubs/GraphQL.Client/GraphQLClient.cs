@@ -52,10 +52,11 @@ namespace GraphQL.Client.Http
         public Uri EndPoint { get; set; }
     }
 
-    public class GraphQLHttpClient
+    public class GraphQLHttpClient : IDisposable
     {
         private readonly GraphQLHttpClientOptions options;
         private readonly IGraphQLJsonSerializer serializer;
+        private readonly bool ownsHttpClient;
 
         public HttpClient HttpClient { get; }
 
@@ -67,7 +68,14 @@ namespace GraphQL.Client.Http
         }
 
         public GraphQLHttpClient(string endPoint, IGraphQLJsonSerializer serializer)
-            : this(new GraphQLHttpClientOptions { EndPoint = new Uri(endPoint) }, serializer, new HttpClient()) { }
+            : this(new GraphQLHttpClientOptions { EndPoint = new Uri(endPoint) }, serializer, new HttpClient()) { ownsHttpClient = true; }
+
+        /// <summary>Disposes the HttpClient only when this client created it.</summary>
+        public void Dispose()
+        {
+            if (ownsHttpClient)
+                HttpClient.Dispose();
+        }
 
         public Task<GraphQLResponse<T>> SendQueryAsync<T>(GraphQLRequest request, CancellationToken cancellationToken = default)
             => SendAsync<T>(request, cancellationToken);

@@ -27,15 +27,15 @@ namespace MiriLia.NsUtility
             // No variables are sent, so the query text must be complete as given.
             GraphQLHttpRequest req = new GraphQLHttpRequest(query, varString);
 
-            var handler = new HttpClientHandler();
+            using var handler = new HttpClientHandler();
 
-            // A new HttpClient is created for each call and never disposed.
-            var httpClient = new HttpClient(handler);
+            // A new HttpClient is created for each call and disposed when the call ends.
+            using var httpClient = new HttpClient(handler);
 
             GraphQLHttpClientOptions opts = new GraphQLHttpClientOptions();
             opts.EndPoint = new Uri(endPoint);
 
-            var graphQLClient = new GraphQLHttpClient(opts, new NewtonsoftJsonSerializer(), httpClient);
+            using var graphQLClient = new GraphQLHttpClient(opts, new NewtonsoftJsonSerializer(), httpClient);
             // Bearer authorization goes on the client's default headers, so every request from
             // this client carries it.
             graphQLClient.HttpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
@@ -94,7 +94,7 @@ namespace MiriLia.NsUtility
                 }
                 req["variables"] = $"{req["variables"]?.ToString()}}}";
             }
-            var graphQLClient = new GraphQLHttpClient(endPoint, new NewtonsoftJsonSerializer());
+            using var graphQLClient = new GraphQLHttpClient(endPoint, new NewtonsoftJsonSerializer());
             graphQLClient.HttpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
             return await graphQLClient.SendMutationAsync<T>(req);
         }
@@ -105,11 +105,11 @@ namespace MiriLia.NsUtility
             // The introspection query on __type lists the fields of the named type, with their
             // kind and the kind of the wrapped type.
             var res = (await SendGraphQLQuery<object>("{__type(name:\"" + typeName + "\"){fields{name" + Environment.NewLine + "type{kind" + Environment.NewLine + "ofType{kind}}}}}", endPoint, token)).Data as JObject;
-            // Data is cast to JObject, so an unknown type leaves __type null, and indexing
-            // "fields" would then throw.
-            if (res != null)
+            // Data is cast to JObject, so an unknown type leaves __type null, and then no
+            // fields are listed.
+            if (res?["__type"] is JObject typeObj && typeObj["fields"] is JArray fields)
             {
-                foreach (var prop in res["__type"]["fields"])
+                foreach (var prop in fields)
                 {
                     if (prop["type"]["kind"].ToString().ToUpper() == "OBJECT") continue;
                     if (prop["type"]["kind"].ToString().ToUpper() == "LIST") continue;
