@@ -152,11 +152,17 @@ public class NoiseStudioUser : BaseLogged
                             if (dynModules is not JArray) throw new Exception("Modules not found");
                         }
                     }
+                    else
+                    {
+                        Token = string.Empty;
+                        Esito = EsitoLogin.Error;
+                        log.Error(response.Content);
+                    }
                 }
                 else
                 {
                     Esito = EsitoLogin.OffLIne;
-                    LoginName = login;
+                    LoginName = UserName;
                 }
             }
         }
