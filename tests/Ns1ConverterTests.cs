@@ -100,6 +100,18 @@ public class Ns1ConvertAllTests
     }
 
     [Fact]
+    public void ConvertAll_SameNameFailingInALaterFolder_KeepsTheEarlierSection()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var day2 = Directory.CreateDirectory(Path.Combine(root, "day2")).FullName;
+        File.WriteAllLines(Path.Combine(day2, "history.DODL"), new[] { "reference: HD2110 12345", "", "timestamp;LAeq;LAFp" }); // no rows: the parser fails
+        var dest = Path.Combine(root, "out.dl5");
+        Assert.Equal(0, new Converter(new List<string> { Folder(root, "day1"), day2 }, new List<string>(), dest, "").ConvertAll());
+
+        Assert.Equal(Convert("day1"), File.ReadAllBytes(dest));
+    }
+
+    [Fact]
     public void ToDl5_MissingSourceFile_IsReportedAsSourceFileNotFoundAndGivesNoDl5()
     {
         var memory = new log4net.Appender.MemoryAppender();

@@ -66,9 +66,9 @@ namespace Galdetix.Ns1.Dodl2Dl5
                         string fileNameNoExt = Path.GetFileNameWithoutExtension(fileName).ToLower();
                         Log.Info($"Converting file {fileName}");
                         // Files sharing a name across folders accumulate into one Ns1Dl5 as
-                        // successive sections. A failed conversion stores null, so a later file
-                        // with that name starts a new Ns1Dl5 and earlier sections are lost.
-                        dl5s[fileNameNoExt] = ToDl5(fileName, dodl.folderName, dl5s.GetValueOrDefault(fileNameNoExt));
+                        // successive sections. A failed conversion keeps the sections accumulated
+                        // so far for that name.
+                        dl5s[fileNameNoExt] = ToDl5(fileName, dodl.folderName, dl5s.GetValueOrDefault(fileNameNoExt)) ?? dl5s.GetValueOrDefault(fileNameNoExt);
                     }
                 }
 
@@ -161,9 +161,10 @@ namespace Galdetix.Ns1.Dodl2Dl5
         {
             Log.Debug("Begin");
             Ns1Dl5? ret = existingDl5;
+            string newFolderPath = string.Empty;
             try
             {
-                var jsonFiles = ParseLocalFile(srcFileName, out string newFolderPath);
+                var jsonFiles = ParseLocalFile(srcFileName, out newFolderPath);
                 if (jsonFiles.Length == 0)
                 {
                     throw new Error(Errors.LocalParsingFailed, srcFileName);
@@ -187,6 +188,20 @@ namespace Galdetix.Ns1.Dodl2Dl5
             {
                 Log.Error(ex);
                 throw;
+            }
+            finally
+            {
+                try
+                {
+                    if (!string.IsNullOrEmpty(newFolderPath) && Directory.Exists(newFolderPath))
+                    {
+                        Directory.Delete(newFolderPath, true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Warn(ex.Message);
+                }
             }
 
             return ret;
