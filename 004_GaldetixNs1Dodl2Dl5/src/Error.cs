@@ -6,8 +6,8 @@ public class Error : Exception
 {
     public Errors Code { get; set; }
     /// <summary>
-    /// Hides Exception.Message, so reading Message through an Exception reference gives the base
-    /// text, not this one.
+    /// Hides Exception.Message; the base text holds the same coded description unless this one is
+    /// set later.
     /// </summary>
     public string Message { get; set; } = string.Empty;
 
@@ -15,9 +15,15 @@ public class Error : Exception
     /// Message is chosen by code; codes that format a parameter throw IndexOutOfRange if none is
     /// passed.
     /// </summary>
-    public Error(Errors code, params string[] parameters)
+    public Error(Errors code, params string[] parameters) : base(Describe(code, parameters))
     {
         Code = code;
+        Message = base.Message;
+    }
+
+    private static string Describe(Errors code, string[] parameters)
+    {
+        string Message = string.Empty;
         switch (code)
         {
             case Errors.SourceFileNotFound:
@@ -50,6 +56,7 @@ public class Error : Exception
                 Message = $"Instrument info not found";
                 break;
         }
+        return Message;
     }
 
     public Error() : base() { }
