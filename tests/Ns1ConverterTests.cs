@@ -90,6 +90,16 @@ public class Ns1ConvertAllTests
     }
 
     [Fact]
+    public void ConvertAll_OneSecond_WritesItsReportRightAfterTheRecordEndingThatSecond()
+    {
+        var bytes = Convert("day1");
+
+        // a measurement record every 0.5 s (29 bytes each), a report (0x13, format 0x01: no profile) every second
+        int second = IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x12, 0x03 }, IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x12, 0x03 }) + 1);
+        Assert.Equal(second + 29, IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x13, 0x01 }));
+    }
+
+    [Fact]
     public void ConvertAll_TwoFolders_AppendTwoSectionsToOneFile()
     {
         var one = Convert("day1");

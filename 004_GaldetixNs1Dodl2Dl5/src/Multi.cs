@@ -99,16 +99,16 @@ namespace Galdetix.Ns1.Dodl2Dl5
             if (SetupReport != null)
                 SetupReport.Save(fs);
             // One report is interleaved after every indice measurement records; e.g. 120 records
-            // and 2 reports give indice 60, so report 0 follows record 60 and report 1 would
-            // follow record 120, which is never reached.
+            // and 2 reports give indice 60, so report 0 follows record 60 and report 1
+            // follows record 120.
             var indice = Reports.Count > 0 ? Misure.Count / Reports.Count : 0;
             for (int i = 0; i < Misure.Count; i++)
             {
                 Misure[i].Save(fs);
-                // Index 0 is skipped and the bound check keeps leftover records from indexing past
+                // The bound check keeps leftover records from indexing past
                 // the report list.
-                if (indice > 0 && i % indice == 0 && i > 0 && (i / indice) - 1 < Reports.Count)
-                    Reports[(i / indice) - 1].Save(fs);
+                if (indice > 0 && (i + 1) % indice == 0 && ((i + 1) / indice) - 1 < Reports.Count)
+                    Reports[((i + 1) / indice) - 1].Save(fs);
             }
             Fine.Save(fs);
         }
@@ -136,8 +136,8 @@ namespace Galdetix.Ns1.Dodl2Dl5
             for (int i = 0; i < slm!.values.Length; i++)
             {
                 // A record is built at the last sample of each full group of rate samples; e.g.
-                // rate 5 gives i = 4, 9, 14. The i != 0 test only matters when rate is 1.
-                if ((i + 1) % rate == 0 && i != 0)
+                // rate 5 gives i = 4, 9, 14.
+                if ((i + 1) % rate == 0)
                 {
                     var misura = new MisureMulti(_formatoRecord, _sessionIdByte, dl5, slm, prof, rate, i);
                     Misure.Add(misura);
