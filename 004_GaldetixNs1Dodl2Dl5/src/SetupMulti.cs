@@ -36,7 +36,7 @@ namespace Galdetix.Ns1.Dodl2Dl5
             // At most five parameters are taken, each at an even offset; odd bytes stay untouched.
             for (int i = 0; i < parameters.Count && i < 5; i++)
             {
-                Parte2[i * 2] = (byte)parameters[i];
+                SLM[i * 2] = (byte)parameters[i];
             }
         }
 
