@@ -211,7 +211,7 @@ namespace MiriLia.NsModules
                     hours = 1;
                 }
 
-                // The hourly chunks run on a background task (NoiseStudioConnection.10.2.cs);
+                // The hourly chunks run on a background task (NoiseStudioConnection.MeasureDownload.cs);
                 // SoundSessionDownloaded is set when they end.
                 DonwloadMeasure(category, soundMeasure, pointlimit, sessionId, selectedSession, DateStart, DateEnd, categoryIndex, misuraId);
             }
