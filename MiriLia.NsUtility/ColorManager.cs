@@ -175,8 +175,8 @@ namespace MiriLia.NsUtility
         {
             int red = c.R > 128 ? 0 : 255;
             int green = c.G > 128 ? 0 : 255;
-            int black = c.B > 128 ? 0 : 255;
-            return Color.FromArgb(red, green, black);
+            int blue = c.B > 128 ? 0 : 255;
+            return Color.FromArgb(red, green, blue);
         }
 
         public static IList<ColorIntensity> GetIntiensities(Intervallo<double> intervalloComplessivo, double ampiezzaClassi, Func<byte, Color> GetIntensityColorFunc)
