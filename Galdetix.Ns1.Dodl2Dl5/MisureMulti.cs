@@ -34,15 +34,15 @@ namespace Galdetix.Ns1.Dodl2Dl5
             // If the spectrum series is shorter than the index, the bands stay zero.
             if (octaveValues.Length > timestampIndex)
             {
-                var valX1 = octaveValues[timestampIndex].data.FirstOrDefault();
+                var firstEntry = octaveValues[timestampIndex].data.FirstOrDefault();
                 // Only the first data entry per sample is read, capped at numBands.
-                for (int i = 0; i < valX1.Value.Count && i < numBands; i++)
+                for (int i = 0; i < firstEntry.Value.Count && i < numBands; i++)
                 {
-                    var valX1Perc = new double[rate];
+                    var bandSamples = new double[rate];
                     for (int j = 0; j < rate; j++)
-                        valX1Perc[j] = octaveValues[timestampIndex - j].data.First().Value.ElementAt(i) ?? 0;
+                        bandSamples[j] = octaveValues[timestampIndex - j].data.First().Value.ElementAt(i) ?? 0;
 
-                    Utility.Set2ByteValue(valX1Perc.Average(), misuraOctave, i, 0);
+                    Utility.Set2ByteValue(bandSamples.Average(), misuraOctave, i, 0);
                 }
             }
         }
@@ -70,12 +70,12 @@ namespace Galdetix.Ns1.Dodl2Dl5
             Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], 0x12, _formatoRecord };
             for (int i = 0; i < slm.config.Length; i++)
             {
-                var valX1 = new double[rate];
+                var samples = new double[rate];
                 for (int j = 0; j < rate; j++)
-                    valX1[j] = slm.values[timestampIndex - j].data?.Values.ElementAtOrDefault(i) ?? 0;
+                    samples[j] = slm.values[timestampIndex - j].data?.Values.ElementAtOrDefault(i) ?? 0;
                 // MAX parameters keep the peak over the group; others use a plain arithmetic mean.
                 // Setting a sixth SLM value would overflow the ten-byte buffer.
-                Utility.Set2ByteValue(slm.config[i].type == "MAX" ? valX1.Max() : valX1.Average(), SLM, i, 0);
+                Utility.Set2ByteValue(slm.config[i].type == "MAX" ? samples.Max() : samples.Average(), SLM, i, 0);
             }
             // Layout: a sample count, then two bytes per sample; e.g. rate 5 gives 11 bytes.
             Profile = new byte[rate * 2 + 1];

@@ -26,12 +26,12 @@ namespace Galdetix.Ns1.Dodl2Dl5
             Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], 0x13, _formatoRecord };
             for (int i = 0; i < reports.config.Length; i++)
             {
-                var valX1 = new double[rate];
+                var samples = new double[rate];
                 for (int j = 0; j < rate; j++)
-                    valX1[j] = reports.values[timestampIndex - j].data?.Values.ElementAtOrDefault(i) ?? 0;
+                    samples[j] = reports.values[timestampIndex - j].data?.Values.ElementAtOrDefault(i) ?? 0;
                 // MAX and peak parameters take the maximum; others are averaged in decibels by
                 // MediadB rather than arithmetically. Missing samples count as 0 dB.
-                Utility.Set2ByteValue(reports.config[i].type == "MAX" || reports.config[i].parameterClass.Equals("LXpk", StringComparison.InvariantCultureIgnoreCase) ? valX1.Max() : FunzioniMatematiche.MediadB(valX1), Report, i, 0);
+                Utility.Set2ByteValue(reports.config[i].type == "MAX" || reports.config[i].parameterClass.Equals("LXpk", StringComparison.InvariantCultureIgnoreCase) ? samples.Max() : FunzioniMatematiche.MediadB(samples), Report, i, 0);
             }
 
             SetSpectralMeasurements(dl5, timestampIndex, rate);
