@@ -17,8 +17,7 @@ namespace Galdetix.Ns1.Dodl2Dl5
 
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = configPath };
             var customConfig = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
-            var localParserFolder = customConfig.AppSettings.Settings[key]?.Value;
-            return localParserFolder;
+            return customConfig.AppSettings.Settings[key]?.Value;
         }
     }
 }

@@ -70,8 +70,7 @@ namespace MiriLia.NsUtility
             BaseLogged Bl = new BaseLogged();
             try
             {
-                var dateto = new DateTimeOffset(timestamp);
-                unixTime = dateto.ToUnixTimeMilliseconds();
+                unixTime = new DateTimeOffset(timestamp).ToUnixTimeMilliseconds();
             }
             catch (Exception e)
             {

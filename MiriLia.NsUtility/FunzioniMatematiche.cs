@@ -316,8 +316,7 @@ namespace MiriLia.NsUtility
         {
             // The absolute value discards the sign, so anti-correlated series score as high as
             // correlated ones. The result is rounded to 5 decimals.
-            var corr = Precision.Round(Math.Abs(MathNet.Numerics.Statistics.Correlation.Pearson((IEnumerable<double>)s1, (IEnumerable<double>)s2)), 5);
-            return corr;
+            return Precision.Round(Math.Abs(MathNet.Numerics.Statistics.Correlation.Pearson((IEnumerable<double>)s1, (IEnumerable<double>)s2)), 5);
         }
         /// <summary>
         /// Effettua l`integrazione Schroeder di un serie. 
@@ -346,9 +345,8 @@ namespace MiriLia.NsUtility
                 }
                 else
                 {
-                    var nube = Schroeder(s, t, dt);
                     // The square root brings the integrated energy back to a pressure scale.
-                    ret[t] = Math.Sqrt(nube);
+                    ret[t] = Math.Sqrt(Schroeder(s, t, dt));
                 }
             }
             return ret;
@@ -535,9 +533,7 @@ namespace MiriLia.NsUtility
 
                 // The constant scales f * H(f) into the level formula given above.
                 double lDiretta = f / (6.8966888496476 * Math.Pow(10, -5)) * hf;
-                double lDinversa = 20 * Math.Log10(lDiretta);
-
-                retProvv = lDinversa;
+                retProvv = 20 * Math.Log10(lDiretta);
             }
             #endregion
 
@@ -582,8 +578,7 @@ namespace MiriLia.NsUtility
             }
             // h = 1 / frequenza di campionamento del fonometro
             // q = sum * (h/3)
-            double ret = sum * (h / 3);
-            return ret;
+            return sum * (h / 3);
         }
 
         public static double RoundToNearestDivisor(double value)
