@@ -48,8 +48,8 @@ namespace Galdetix.Ns1.Dodl2Dl5
         }
 
         public byte[] Preambolo { get; set; } = new byte[5];
-        public byte[] Octave { get; set; } = new byte[11 * 2];
-        public byte[] TOctave { get; set; } = new byte[32 * 2];
+        public byte[] Octave { get; set; } = new byte[OCTAVE_BANDS * 2];
+        public byte[] TOctave { get; set; } = new byte[TOCTAVE_BANDS * 2];
         public byte[] Wb { get; set; } = new byte[2];
     }
     public class MisureMulti : MisureMultiBase
@@ -66,8 +66,7 @@ namespace Galdetix.Ns1.Dodl2Dl5
             int timestampIndex)
         {
             _formatoRecord = formatoRecord;
-            // 0x12 matches RECORD_TYPE.
-            Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], 0x12, _formatoRecord };
+            Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], RECORD_TYPE, _formatoRecord };
             for (int i = 0; i < slm.config.Length; i++)
             {
                 var samples = new double[rate];

@@ -22,8 +22,7 @@ namespace Galdetix.Ns1.Dodl2Dl5
             int timestampIndex)
         {
             _formatoRecord = formatoRecord;
-            // 0x13 matches RECORD_TYPE.
-            Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], 0x13, _formatoRecord };
+            Preambolo = new byte[] { 0x02, sessionIdByte[0], sessionIdByte[1], RECORD_TYPE, _formatoRecord };
             for (int i = 0; i < reports.config.Length; i++)
             {
                 var samples = new double[rate];
