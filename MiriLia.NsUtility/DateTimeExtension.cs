@@ -169,7 +169,7 @@ namespace MiriLia.NsUtility
         {
             // period is in milliseconds; 250 rounds to the nearest quarter second, 2,500,000
             // ticks. Kind is dropped here as well.
-            double factoring = 10000 * period;
+            double factoring = TimeSpan.TicksPerMillisecond * period;
             return DateTime.MinValue + TimeSpan.FromTicks(Convert.ToInt64(Math.Round(data.Ticks / factoring) * factoring));
         }
 
