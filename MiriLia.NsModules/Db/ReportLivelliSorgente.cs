@@ -43,7 +43,7 @@ public class ReportLivelliSorgente : ReportElement, IReportComponent
 
     public override void SetTagsDisponibili(List<string> fields)
     {
-        var currentDa = this.TagSelezionato;
+        var curSelection = this.TagSelezionato;
         base.SetTagsDisponibili(fields);
         for (int i = 0; i < TagsDisponibili.Count; i++)
         {
@@ -52,8 +52,8 @@ public class ReportLivelliSorgente : ReportElement, IReportComponent
             TagsDisponibili[i] = LegacySorgenteLivelli.GetKeyFromTag(TagsDisponibili[i]);
         }
         TagsDisponibili = new ObservableCollection<string>(TagsDisponibili.Distinct());
-        if (!string.IsNullOrEmpty(currentDa) && string.IsNullOrEmpty(TagSelezionato))
-            TagSelezionato = currentDa;
+        if (!string.IsNullOrEmpty(curSelection) && string.IsNullOrEmpty(TagSelezionato))
+            TagSelezionato = curSelection;
     }
 
 

@@ -23,7 +23,7 @@ public class ReportStatistica : ReportElement, IReportComponent
 
     public override void SetTagsDisponibili(List<string> fields)
     {
-        var currentDa = this.TagSelezionato;
+        var curSelection = this.TagSelezionato;
         base.SetTagsDisponibili(fields);
         for (int i = 0; i < TagsDisponibili.Count; i++)
         {
@@ -36,8 +36,8 @@ public class ReportStatistica : ReportElement, IReportComponent
         TagsDisponibili = new ObservableCollection<string>(TagsDisponibili.Distinct());
         // The base call can clear the selection; the previous tag is put back only when it was set
         // and nothing replaced it.
-        if (!string.IsNullOrEmpty(currentDa) && string.IsNullOrEmpty(TagSelezionato))
-            TagSelezionato = currentDa;
+        if (!string.IsNullOrEmpty(curSelection) && string.IsNullOrEmpty(TagSelezionato))
+            TagSelezionato = curSelection;
     }
 
     [JsonIgnore]

@@ -385,14 +385,14 @@ namespace MiriLia.NsModules.Db
                     // Every series of the document is read, whatever nameSerie says; the split
                     // parts named name[0], name[1], ... are joined back by MergeTimeSeries.
                     List<string> serie = session.Advanced.GetTimeSeriesFor(md);
-                    var sine = new List<Raven.Client.Documents.Session.TimeSeries.TimeSeriesEntry[]>(serie.Count);
+                    var seriesParts = new List<Raven.Client.Documents.Session.TimeSeries.TimeSeriesEntry[]>(serie.Count);
                     for (int i = 0; i < serie.Count; i++)
                     {
-                        sine.Add(GetTimeSerie(docId, timeStart, timeEnd, maschere, session, serie[i]));
+                        seriesParts.Add(GetTimeSerie(docId, timeStart, timeEnd, maschere, session, serie[i]));
                     }
                     // The parts are merged by index: entry i takes its timestamp from the first
                     // part and appends the values of every part in turn.
-                    ret = MergeTimeSeries(ref ret, sine);
+                    ret = MergeTimeSeries(ref ret, seriesParts);
                 }
             }
             

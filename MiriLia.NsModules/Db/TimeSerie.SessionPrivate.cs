@@ -443,7 +443,7 @@ namespace MiriLia.NsModules.Db
             // The last entry of newIndexes is where the group being written started.
             attachments[newIndexes[newIndexes.Count - 1]].FileName = Path.GetFileName(savedMergeFile);
 
-            Dl5SoundTimeSerieValue secondValue = new Dl5SoundTimeSerieValue()
+            Dl5SoundTimeSerieValue mergedValue = new Dl5SoundTimeSerieValue()
             {
                 attachments = [
                     new Dl5SoundTimeSerieValueAttachment()
@@ -458,7 +458,7 @@ namespace MiriLia.NsModules.Db
                 To = lastEnd
             };
 
-            newValues.Add(secondValue);
+            newValues.Add(mergedValue);
 
             if (val != null)
             {
@@ -646,22 +646,22 @@ namespace MiriLia.NsModules.Db
             {
                 if (events.ContainsKey(id))
                 {
-                    var tomeConfig = events[id].config;
-                    if (tomeConfig.Length == 1 && !doc.StatisticsEvents.ContainsKey(id))
+                    var config = events[id].config;
+                    if (config.Length == 1 && !doc.StatisticsEvents.ContainsKey(id))
                     {
                         doc.StatisticsEvents.Add(id,
                             new StatisticsMeasureDoc
                             {
-                                classe = tomeConfig[0].parameterClass,
-                                CloudLabel = tomeConfig[0].label,
-                                CloudMeasureId = tomeConfig[0].measureId,
-                                type = tomeConfig[0].type,
-                                integration = tomeConfig[0].integration,
-                                Id = tomeConfig[0].id,
-                                name = tomeConfig[0].label,
-                                measureId = tomeConfig[0].measureId,
-                                period = tomeConfig[0].period,
-                                Classes = tomeConfig[0].classes.ToArray()
+                                classe = config[0].parameterClass,
+                                CloudLabel = config[0].label,
+                                CloudMeasureId = config[0].measureId,
+                                type = config[0].type,
+                                integration = config[0].integration,
+                                Id = config[0].id,
+                                name = config[0].label,
+                                measureId = config[0].measureId,
+                                period = config[0].period,
+                                Classes = config[0].classes.ToArray()
                             }
                          );
 
@@ -684,22 +684,22 @@ namespace MiriLia.NsModules.Db
             {
                 if (statistics.ContainsKey(id))
                 {
-                    var tomeConfig = statistics[id].config;
-                    if (tomeConfig.Length == 1 && !doc.StatisticsTime.ContainsKey(id))
+                    var config = statistics[id].config;
+                    if (config.Length == 1 && !doc.StatisticsTime.ContainsKey(id))
                     {
                         doc.StatisticsTime.Add(id,
                             new StatisticsTimeMeasureDoc
                             {
-                                classe = tomeConfig[0].parameterClass,
-                                CloudLabel = tomeConfig[0].label,
-                                CloudMeasureId = tomeConfig[0].measureId,
-                                type = tomeConfig[0].type,
-                                integration = tomeConfig[0].integration,
-                                Id = tomeConfig[0].id,
-                                name = tomeConfig[0].label,
-                                measureId = tomeConfig[0].measureId,
-                                period = tomeConfig[0].period,
-                                Classes = tomeConfig[0].classes.ToArray()
+                                classe = config[0].parameterClass,
+                                CloudLabel = config[0].label,
+                                CloudMeasureId = config[0].measureId,
+                                type = config[0].type,
+                                integration = config[0].integration,
+                                Id = config[0].id,
+                                name = config[0].label,
+                                measureId = config[0].measureId,
+                                period = config[0].period,
+                                Classes = config[0].classes.ToArray()
                             }
                          );
 
