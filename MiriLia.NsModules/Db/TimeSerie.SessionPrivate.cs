@@ -1261,7 +1261,7 @@ namespace MiriLia.NsModules.Db
 
                 foreach (var vista in project.Viste)
                 {
-                    var maref = vista.MisureAssociate.FirstOrDefault((Func<MeasureRef, bool>)(maref => maref.Id == oldId));
+                    var maref = vista.MisureAssociate.FirstOrDefault(maref => maref.Id == oldId);
                     if (maref != null)
                     {
                         maref.Id = mr.Id;
