@@ -183,9 +183,7 @@ public class OctaveMeasureDoc : MeasureDoc
 	/// </summary>
 	public static double[] GetThirdBands()
 	{
-		var bands = new[] { 16, 20, 25, 31.5, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500, 630, 800, 1000, 1250, 1600, 2000, 2500, 3150, 4000, 5000, 6300, 8000, 10000, 12500, 16000, 20000 };
-
-		return bands;
+		return new[] { 16, 20, 25, 31.5, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500, 630, 800, 1000, 1250, 1600, 2000, 2500, 3150, 4000, 5000, 6300, 8000, 10000, 12500, 16000, 20000 };
 	}
 
 	/// <summary>
@@ -214,9 +212,7 @@ public class OctaveMeasureDoc : MeasureDoc
 	/// </summary>
 	public static double[] GetOctaveBands()
 	{
-		var bands = new[] { 16, 31.5, 63, 125, 250, 500, 1000, 2000, 4000, 8000, 16000 };
-
-		return bands;
+		return new[] { 16, 31.5, 63, 125, 250, 500, 1000, 2000, 4000, 8000, 16000 };
 	}
 
 
@@ -268,8 +264,7 @@ public class OctaveMeasureDoc : MeasureDoc
 	public string GetLabel(string band)
 	{
 		band = Facility.GetKilo(band);
-		var res = $"{band}  {period}ms";
-		return res;
+		return $"{band}  {period}ms";
 	}
 
 	/// <summary>

@@ -442,10 +442,9 @@ namespace MiriLia.NsModules.Db
                             })
                           ).ToArray();
 
-                var tasks = slices;
                 // WaitAll rethrows a slice failure as an AggregateException, which is logged and
                 // rethrown.
-                Task.WaitAll(tasks);
+                Task.WaitAll(slices);
 
                 return slices.SelectMany(t => t.Result.Entries).ToArray();
             }
@@ -1582,8 +1581,7 @@ namespace MiriLia.NsModules.Db
             using (var ms = new MemoryStream())
             {
                 attach.GetMemoryStream(ms);
-                byte[] _buffer = ms.ToArray();
-                SaveAttachment(projectId, folder, files, name, _buffer);
+                SaveAttachment(projectId, folder, files, name, ms.ToArray());
             }
         }
 
