@@ -64,7 +64,7 @@ namespace MiriLia.NsModules.Db
 
         /// <summary>
         /// Maximum number of values per stored series part; wider rows are split into name[0],
-        /// name[1], ...; ImportTimeSerie uses 32 directly and must stay in step.
+        /// name[1], ...
         /// </summary>
         public static int MAX_VALUES = 32;
 
@@ -1823,7 +1823,7 @@ namespace MiriLia.NsModules.Db
                 var lenValues = th.Timestamps.Length;
                 var lenSpectralValues = th.Values2[0].Length;
                 // Parts of 32 values, as in MAX_VALUES, e.g. 70 values give 3.
-                var parts = (lenSpectralValues / 32) + (lenSpectralValues % 32 != 0 ? 1 : 0);
+                var parts = (lenSpectralValues / MAX_VALUES) + (lenSpectralValues % MAX_VALUES != 0 ? 1 : 0);
                 var series = new List<Raven.Client.Documents.Session.ISessionDocumentTimeSeries>();
                 for (int i = 0; i < parts; i++)
                 {
@@ -1834,7 +1834,7 @@ namespace MiriLia.NsModules.Db
                 {
                     for(int ll=0; ll < parts; ll++)
                     {
-                        var partialValues = th.Values2[l].Skip(32 * ll).Take(32);
+                        var partialValues = th.Values2[l].Skip(MAX_VALUES * ll).Take(MAX_VALUES);
                         series[ll].Append(th.Timestamps[l], partialValues);
                     }
                 }
