@@ -120,7 +120,7 @@ public partial class NoiseStudioConnection : BaseLogged
     }
 
         
-    private Dl5.Dl5? ChunkMeasureAsync(SoundMeasure category, string soundMeasure, int pointlimit, string sessionId,
+    private Dl5.Dl5? ChunkMeasure(SoundMeasure category, string soundMeasure, int pointlimit, string sessionId,
         SoundSession selectedSession, long start, long end)
     {
         log.Debug("Begin");

@@ -4,7 +4,7 @@
  * JSON file, builds the record with three instrument entries, then passes it through the Set…
  * helpers for each data section present. ParseLocalFile supplies those JSON files: JSON input
  * passes straight through, and other files go through an npm parser into a new temp folder that is
- * recorded for deletion. ChunkMeasureAsync fetches a measure in windows of points, advancing the
+ * recorded for deletion. ChunkMeasure fetches a measure in windows of points, advancing the
  * window after each parsed response. The query methods share state: _execQuery remembers every
  * request text already sent, and DateStart, DateEnd and FirstMeasureTs give the window bounds.
  */
@@ -374,11 +374,11 @@ namespace MiriLia.NsModules
         }
 
         /// <summary>
-        /// Despite the name, this runs synchronously and blocks on the GraphQL task. It returns the
+        /// This runs synchronously and blocks on the GraphQL task. It returns the
         /// last parsed record, or null when nothing was parsed, a request repeated, or an exception
         /// occurred.
         /// </summary>
-        private Dl5 ChunkMeasureAsync(SoundMeasure category, string soundMeasure, int pointlimit, string sessionId, SoundSession selectedSession, long start, long end)
+        private Dl5 ChunkMeasure(SoundMeasure category, string soundMeasure, int pointlimit, string sessionId, SoundSession selectedSession, long start, long end)
         {
             BaseLogged.log.Debug($"Begin");
             Thread.CurrentThread.Name = $"{soundMeasure}_{start.UnixTimeStampToDateTime("").ToString($"dd/MM/yyyy HH:mm:ss,fff")}_{end.UnixTimeStampToDateTime("").ToString($"dd/MM/yyyy HH:mm:ss,fff")}";

@@ -95,7 +95,7 @@ namespace MiriLia.NsModules
 
                     GetTimestampsStartEnd(category, hour1, hour2, microPuntiPerTick, out startTimestamp, out long endTimestamp);
 
-                    Dl5 dl5Max = ChunkMeasureAsync(category, soundMeasure, pointlimit, sessionId, selectedSession, startTimestamp, endTimestamp);
+                    Dl5 dl5Max = ChunkMeasure(category, soundMeasure, pointlimit, sessionId, selectedSession, startTimestamp, endTimestamp);
                     if (dl5Max != null)
                     {
                         dl5Max.createdAt = selectedSession.recordDate;
