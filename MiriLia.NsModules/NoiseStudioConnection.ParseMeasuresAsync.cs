@@ -16,7 +16,7 @@ namespace MiriLia.NsModules
         private async Task<(Dl5?, int, int, DateTime[])> ParseMeasures2<T>(DateTime[] maxTimeStamps, SoundMeasure category, string sessionId, SoundSession selectedSession, int period, List<T> lista) where T : SoundMeasure
         {
             log.Debug("Begin");
-            (Dl5? Dl5, int Index, int MeasureIndex, DateTime[] MaxTimeStamp) ret = (null, 0, 0, maxTimeStamps);
+            (Dl5? Dl5, int Period, int MeasureIndex, DateTime[] MaxTimeStamp) ret = (null, 0, 0, maxTimeStamps);
             // A non-empty array needs one slot per measure; an empty one starts every measure at
             // DateTime.MinValue.
             if (maxTimeStamps.Length == 0)
@@ -37,9 +37,9 @@ namespace MiriLia.NsModules
                     var misuraPeriod = misura.config[0]["period"];
                     // While no timestamps were passed in, ret still holds the empty array, so the
                     // first measure returning data is picked whatever its period.
-                    if ((misuraPeriod < period && (ret.Index == 0 || misuraPeriod < ret.Index)) || ret.MaxTimeStamp.Length == 0)
+                    if ((misuraPeriod < period && (ret.Period == 0 || misuraPeriod < ret.Period)) || ret.MaxTimeStamp.Length == 0)
                     {
-                        ret.Index = (int)misuraPeriod;
+                        ret.Period = (int)misuraPeriod;
                         ret.MeasureIndex = i;
                         ret.MaxTimeStamp = maxTimeStamps;
                     }
