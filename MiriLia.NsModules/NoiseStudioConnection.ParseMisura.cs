@@ -173,9 +173,9 @@ namespace MiriLia.NsModules
                     {
                         values = Convert.FromBase64String(eventMeasure.values.ToString());
                     }
-                    else if (misura is SoundSampleMeasure eventSample)
+                    else if (misura is SoundSampleMeasure soundSampleMeasure)
                     {
-                        values = Convert.FromBase64String(eventSample.values.ToString());
+                        values = Convert.FromBase64String(soundSampleMeasure.values.ToString());
                     }
 
                     if (values != null && values.Length > 0)
