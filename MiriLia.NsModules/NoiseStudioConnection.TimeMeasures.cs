@@ -159,9 +159,9 @@ namespace MiriLia.NsModules
                 // milliseconds is added in place to every element. A one-hour offset adds
                 // 3,600,000 to each timestamp. A change of offset inside the range is not
                 // followed.
-                var timestamp = Convert.ToInt64(TimeZone.GetUtcOffset(temp[0].timestamp.UnixTimeStampToDateTime()).TotalMilliseconds);
+                var offset = Convert.ToInt64(TimeZone.GetUtcOffset(temp[0].timestamp.UnixTimeStampToDateTime()).TotalMilliseconds);
                 for (var i = 0; i < temp.Length; i++)
-                    temp[i].timestamp += timestamp;
+                    temp[i].timestamp += offset;
             }
         }
 
