@@ -43,18 +43,18 @@ namespace MiriLia.NsModules
                 // the first element of that array fills slot i.
                 if (ret.thirdOctaveMeasures.config[i] is null)
                 {
-                    var values = single.config.ToObject<OctaveMeasureConfig[]>();
-                    ret.thirdOctaveMeasures.config[i] = values?.FirstOrDefault();
+                    var configs = single.config.ToObject<OctaveMeasureConfig[]>();
+                    ret.thirdOctaveMeasures.config[i] = configs?.FirstOrDefault();
                 }
 
                 for (var j = 0; j < single.values.Count; j++)
                 {
-                    JObject? k = single.values[j] as JObject;
+                    JObject? row = single.values[j] as JObject;
                     // Rows without a timestamp or without the band key for this config leave their
                     // slot null, so the flat array can hold gaps.
-                    if (k is not null && k["timestamp"]!= null && k[ret.thirdOctaveMeasures.config[i].measureId] != null)
+                    if (row is not null && row["timestamp"]!= null && row[ret.thirdOctaveMeasures.config[i].measureId] != null)
                     {
-                        var oldValues = k[ret.thirdOctaveMeasures.config[i].measureId];
+                        var oldValues = row[ret.thirdOctaveMeasures.config[i].measureId];
 
                         ret.thirdOctaveMeasures.values[index + j] = new ThirdOctaveMeasureValue
                         {
@@ -68,7 +68,7 @@ namespace MiriLia.NsModules
                                         }), 1)
                                 }
                             },
-                            timestamp = long.Parse(k["timestamp"].ToString())
+                            timestamp = long.Parse(row["timestamp"].ToString())
                         };
                     }
                 }
@@ -96,10 +96,10 @@ namespace MiriLia.NsModules
                 ret.octaveMeasures.values = new OctaveMeasureValue[single.values.Count];
                 for (var j = 0; j < single.values.Count; j++)
                 {
-                    JObject? k = single.values[j] as JObject;
-                    if (k is not null && k["timestamp"] != null && k[ret.octaveMeasures.config[0].measureId] != null)
+                    JObject? row = single.values[j] as JObject;
+                    if (row is not null && row["timestamp"] != null && row[ret.octaveMeasures.config[0].measureId] != null)
                     {
-                        JToken? oldValues = k[ret.octaveMeasures.config[0].measureId];
+                        JToken? oldValues = row[ret.octaveMeasures.config[0].measureId];
                         if (oldValues is not null)
                         {
                             ret.octaveMeasures.values[j] = new OctaveMeasureValue
@@ -114,7 +114,7 @@ namespace MiriLia.NsModules
                                                         }), 1)
                                                 }
                                 },
-                                timestamp = long.Parse(k["timestamp"].ToString())
+                                timestamp = long.Parse(row["timestamp"].ToString())
                             };
                         }
                     }
