@@ -125,23 +125,23 @@ namespace MiriLia.NsModules
 
         private DateTime DeserializeSingleSampleMeasure(Dl5 dl5, JsonSerializer serializer, StringReader reader, StringReader readerConfig, SoundMeasure measure)
         {
-            SingleMeasureSampleValue[] v = serializer.Deserialize<SingleMeasureSampleValue[]>(new JsonTextReader(reader));
+            SingleMeasureSampleValue[] sampleValues = serializer.Deserialize<SingleMeasureSampleValue[]>(new JsonTextReader(reader));
 
             // DateTime.MinValue is returned when the sample array is null or empty, and in that
             // case the config is not read at all.
             DateTime ret = DateTime.MinValue;
 
-            if (v is not null && v.Length != 0)
+            if (sampleValues is not null && sampleValues.Length != 0)
             {
                 SingleMeasureConfig[]? config = serializer.Deserialize<SingleMeasureConfig[]>(new JsonTextReader(readerConfig));
-                SingleMeasureValue[] values = new SingleMeasureValue[v.Length];
+                SingleMeasureValue[] values = new SingleMeasureValue[sampleValues.Length];
                 for (int i = 0; i < values.Length; i++)
                 {
-                    SingleMeasureSampleValue j = v[i];
+                    SingleMeasureSampleValue sampleValue = sampleValues[i];
                     SingleMeasureValue k = new SingleMeasureValue
                     {
-                        data = ((Dictionary<string, dynamic>)j.data).Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => (double?)pair.Value),
-                        timestamp = DateStart.AddMilliseconds(config[0].period * j.sample).DateTimeToUnixTimeStamp(),
+                        data = ((Dictionary<string, dynamic>)sampleValue.data).Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => (double?)pair.Value),
+                        timestamp = DateStart.AddMilliseconds(config[0].period * sampleValue.sample).DateTimeToUnixTimeStamp(),
 
                     };
                     values[i] = k;
