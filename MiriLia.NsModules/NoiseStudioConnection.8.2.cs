@@ -150,16 +150,16 @@ namespace MiriLia.NsModules
         }
 
 
-        private Singlemeasures GetSingleMeasuresCategorized(Dl5 dl5, SingleMeasureValue[] singles, SingleMeasureConfig[] config, ref DateTime retGlobal, Singlemeasures old)
+        private Singlemeasures GetSingleMeasuresCategorized(Dl5 dl5, SingleMeasureValue[] singles, SingleMeasureConfig[] config, ref DateTime lastTimestamp, Singlemeasures old)
         {
             Singlemeasures retInstantaneus = old;
 
-            // Null or empty config leaves old and retGlobal untouched.
+            // Null or empty config leaves old and lastTimestamp untouched.
             if (config?.Length > 0)
             {
                 ////sicuramente ci sono singleMeasures da salvare
                 SingleMeasureValue[] singlesToSet = singles.Where(t => config.Any(tt => t.data?.ContainsKey(tt.measureId) ?? false)).ToArray();
-                retGlobal = SetDl5SingleMeasure(singlesToSet, config, ref retInstantaneus);
+                lastTimestamp = SetDl5SingleMeasure(singlesToSet, config, ref retInstantaneus);
             }
 
             return retInstantaneus;

@@ -106,20 +106,20 @@ public partial class NoiseStudioConnection : BaseLogged
                 // drops repeated config entries.
                 var singles = config.Except(config.Where(config => IsGlobal(config, temp))).ToArray();
                 singles = singles.Except(reports).ToArray();
-                var retDummy = DateTime.MinValue;
-                // All three calls share `retDummy`. A call with an empty category leaves it
+                var lastTimestamp = DateTime.MinValue;
+                // All three calls share `lastTimestamp`. A call with an empty category leaves it
                 // unchanged, so it ends up holding the timestamp from the last non-empty category,
                 // in the order globals, reports, singles.
-                dl5.globalMeasures = GetSingleMeasuresCategorized(dl5, temp, config.Where(config => IsGlobal(config, temp)).ToArray(), ref retDummy,
+                dl5.globalMeasures = GetSingleMeasuresCategorized(dl5, temp, config.Where(config => IsGlobal(config, temp)).ToArray(), ref lastTimestamp,
                     dl5.globalMeasures);
                 dl5.reportMeasures = GetSingleMeasuresCategorized(dl5, temp, reports,
-                    ref retDummy,
+                    ref lastTimestamp,
                     dl5.reportMeasures);
                 dl5.singleMeasures = GetSingleMeasuresCategorized(dl5, temp, singles,
-                    ref retDummy,
+                    ref lastTimestamp,
                     dl5.singleMeasures);
-                // Since `ret` is still `MinValue` here, this always takes `retDummy`.
-                ret = (ret > retDummy ? ret : retDummy);
+                // Since `ret` is still `MinValue` here, this always takes `lastTimestamp`.
+                ret = (ret > lastTimestamp ? ret : lastTimestamp);
             }
         }
 
@@ -190,18 +190,18 @@ public partial class NoiseStudioConnection : BaseLogged
     }
     /// <summary>
     /// Keeps only the rows that contain at least one of the category's measure ids, then merges
-    /// them into `old`. With a null or empty config, `old` is returned unchanged and `retGlobal` is
+    /// them into `old`. With a null or empty config, `old` is returned unchanged and `lastTimestamp` is
     /// not touched.
     /// </summary>
     private Singlemeasures GetSingleMeasuresCategorized(Dl5 dl5, SingleMeasureValue[] singles, SingleMeasureConfig[] config,
-        ref DateTime retGlobal,  Singlemeasures old)
+        ref DateTime lastTimestamp,  Singlemeasures old)
     {
         var ret = old;
         if (config?.Length > 0)
         {
             var templSingles = singles.Where(t => config.Any(config => t.data.ContainsKey(config.measureId))).ToArray();
             var last = SetDl5SingleMeasure(templSingles, config, ref ret);
-            if (templSingles.Length > 0) retGlobal = last;
+            if (templSingles.Length > 0) lastTimestamp = last;
         }
 
         return ret; 
