@@ -110,11 +110,11 @@ namespace MiriLia.NsModules
                 {
                   SoundTimeMeasure m = sound.timeOctaveMeasures[i];
                   dynamic tempPeriod = (m.config as dynamic)[0]["period"];
-                  InitDl5Response it = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
-                  if (it?.Dl5 != null)
+                  InitDl5Response initDl5 = await this.ParseMisura2(category, sessionId, selectedSession, m, maxTimeStamps[i]);
+                  if (initDl5?.Dl5 != null)
                   {
-                    ret = it.Dl5;
-                    maxTimeStamps[i] = it.MaxTimeStamp;
+                    ret = initDl5.Dl5;
+                    maxTimeStamps[i] = initDl5.MaxTimeStamp;
                     if (tempPeriod < period)
                     {
                       period = (int) tempPeriod;
