@@ -35,7 +35,7 @@ namespace MiriLia.NsModules
       Dl5 ret;
       try
       {
-        ret = (Dl5) null;
+        ret = null;
         // Both stay at MaxValue until a parsed time-based chunk sets them.
         long lastTimestamp = long.MaxValue;
         int period = int.MaxValue;
@@ -178,8 +178,8 @@ namespace MiriLia.NsModules
       catch (Exception ex)
       {
         // Any failure discards partial results and returns null.
-        ret = (Dl5) null;
-        BaseLogged.log.Error((object) "", ex);
+        ret = null;
+        BaseLogged.log.Error("", ex);
       }
       return ret;
     }

@@ -140,7 +140,7 @@ namespace MiriLia.NsModules
                     SingleMeasureSampleValue sampleValue = sampleValues[i];
                     SingleMeasureValue k = new SingleMeasureValue
                     {
-                        data = ((Dictionary<string, dynamic>)sampleValue.data).Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => (double?)pair.Value),
+                        data = sampleValue.data.Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => (double?)pair.Value),
                         timestamp = DateStart.AddMilliseconds(config[0].period * sampleValue.sample).DateTimeToUnixTimeStamp(),
 
                     };
@@ -247,8 +247,8 @@ namespace MiriLia.NsModules
                     dl5.name = selectedSession.name;
                     dl5.timezone = selectedSession.timezone;
                     dl5.File = selectedSession.source;
-                    dl5.Workspace = (string)SelectedWorkspace.name;
-                    dl5.WorkspaceId = (string)SelectedWorkspace.id;
+                    dl5.Workspace = SelectedWorkspace.name;
+                    dl5.WorkspaceId = SelectedWorkspace.id;
                     dl5.createdAt = selectedSession.createdAt;
 
                     var sessionId = selectedSession.id;
@@ -356,8 +356,8 @@ namespace MiriLia.NsModules
                     dl5.name = selectedSession.name;
                     dl5.timezone = selectedSession.timezone;
                     dl5.File = selectedSession.source;
-                    dl5.Workspace = (string)SelectedWorkspace.name;
-                    dl5.WorkspaceId = (string)SelectedWorkspace.id;
+                    dl5.Workspace = SelectedWorkspace.name;
+                    dl5.WorkspaceId = SelectedWorkspace.id;
 
                     dl5.createdAt = selectedSession.createdAt;
 
@@ -410,8 +410,8 @@ namespace MiriLia.NsModules
                     dl5.name = selectedSession.name;
                     dl5.timezone = selectedSession.timezone;
                     dl5.File = selectedSession.source;
-                    dl5.Workspace = (string)SelectedWorkspace.name;
-                    dl5.WorkspaceId = (string)SelectedWorkspace.id;
+                    dl5.Workspace = SelectedWorkspace.name;
+                    dl5.WorkspaceId = SelectedWorkspace.id;
 
                     dl5.createdAt = selectedSession.createdAt;
 
