@@ -44,10 +44,9 @@ namespace MiriLia.NsModules
         long initial = start;
         do
         {
-          string str = "values ";
           // A time measure with start 0 is sent without a filter, so the service picks the first
           // window. Otherwise from/to/count bound the window.
-          string query = "{viewer{workspace(id:\"" + this.SelectedWorkspace?.id + "\"){soundSession(id:\"" + selectedSession.id + "\"){timezone " + soundMeasure + "{config pointLimit totalValues " + str + ((category is SoundTimeMeasure && start == 0L ? "" : "(filter:{" + $"from:{start}, " + $"to:{end}, " + $"count:{pointlimit}" + "})") ?? "") + "}}}}}";
+          string query = "{viewer{workspace(id:\"" + this.SelectedWorkspace?.id + "\"){soundSession(id:\"" + selectedSession.id + "\"){timezone " + soundMeasure + "{config pointLimit totalValues values " + ((category is SoundTimeMeasure && start == 0L ? "" : "(filter:{" + $"from:{start}, " + $"to:{end}, " + $"count:{pointlimit}" + "})") ?? "") + "}}}}}";
           // Identical query text is only ever sent once per collection, so a window that did not
           // move is not fetched again.
           if (!this._execQuery.Contains(query))
@@ -150,8 +149,7 @@ namespace MiriLia.NsModules
                 {
                   // indexMinPeriod is a position within whichever list last lowered the period,
                   // read from the shared array.
-                  DateTime maxTimeStamp = maxTimeStamps[indexMinPeriod];
-                  DateTime end1 = new DateTime(maxTimeStamp.Ticks, DateTimeKind.Unspecified);
+                  DateTime end1 = new DateTime(maxTimeStamps[indexMinPeriod].Ticks, DateTimeKind.Unspecified);
                   lastTimestamp = end1.DateTimeToUnixTimeStamp();
                   // Starting just past the latest timestamp keeps the last point from being
                   // fetched again.

@@ -218,12 +218,11 @@ namespace MiriLia.NsModules
                     // Samples carry an index instead of a time: timestamp = DateStart + period *
                     // sample ms, so period 1000 and sample 5 give DateStart + 5 s. The status,
                     // marker and overload keys are dropped from data.
-                    var r = new OctaveMeasureValue
+                    tempValue[i] = new OctaveMeasureValue
                     {
                         data = s.data.Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => pair.Value),
                         timestamp = DateStart.AddMilliseconds(tempConfig[0].period * s.sample).DateTimeToUnixTimeStamp()
                     };
-                    tempValue[i] = r;
                 }
                 minMeasureTimeStamp = PrepareDl5OctaveMeasure(dl5, tempConfig, tempValue);
             }
@@ -244,12 +243,11 @@ namespace MiriLia.NsModules
                 for (int i = 0; i < tempValue.Length; i++)
                 {
                     var s = temp[i];
-                    var r = new ThirdOctaveMeasureValue()
+                    tempValue[i] = new ThirdOctaveMeasureValue()
                     {
                         data = s.data.Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => pair.Value),
                         timestamp = DateStart.AddMilliseconds(tempConfig[0].period * s.sample).DateTimeToUnixTimeStamp(),
                     };
-                    tempValue[i] = r;
                 }
                 // maxMeasureTimeStamp is passed on, so on a merge only samples newer than it are
                 // kept; the octave sample path appends them all.

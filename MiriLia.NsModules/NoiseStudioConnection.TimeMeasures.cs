@@ -138,13 +138,12 @@ namespace MiriLia.NsModules
                 for (int i = 0; i < values.Length; i++)
                 {
                     SingleMeasureSampleValue sampleValue = sampleValues[i];
-                    SingleMeasureValue k = new SingleMeasureValue
+                    values[i] = new SingleMeasureValue
                     {
                         data = sampleValue.data.Where(pair => pair.Key != "status" && pair.Key != "marker" && pair.Key != "overload").ToDictionary(pair => pair.Key, pair => (double?)pair.Value),
                         timestamp = DateStart.AddMilliseconds(config[0].period * sampleValue.sample).DateTimeToUnixTimeStamp(),
 
                     };
-                    values[i] = k;
                 }
                 ret = PrepareDl5SingleMeasure(dl5, serializer, reader, measure, values, config);
             }
@@ -218,8 +217,7 @@ namespace MiriLia.NsModules
                 if (this.SelectedWorkspace is not null)
                 {
                     // adjust    ..... with timezone
-                    IMeasureValue[] temp = p.values;
-                    ConvertToLocal(temp);
+                    ConvertToLocal(p.values);
 
                     //Adjust db prepare pascal to db
                     ConvertToDB(p.values);
@@ -344,11 +342,9 @@ namespace MiriLia.NsModules
                     }
 
                     // adjust    ..... with timezone
-                    IMeasureValue[] temp = p.values;
-                    ConvertToLocal(temp);
+                    ConvertToLocal(p.values);
 
-                    IMeasureMultipleValue[] temp2 = p.values;
-                    ConvertToDB(temp2);
+                    ConvertToDB(p.values);
 
                     var end = dl5.thirdOctaveMeasures.values.Length - 1;
                     dl5.minTimestamp = dl5.thirdOctaveMeasures.values[0].timestamp.UnixTimeStampToDateTime();
@@ -398,11 +394,9 @@ namespace MiriLia.NsModules
                     }
 
                     // adjust    ..... with timezone
-                    IMeasureValue[] temp = p.values;
-                    ConvertToLocal(temp);
+                    ConvertToLocal(p.values);
 
-                    IMeasureMultipleValue[] temp2 = p.values;
-                    ConvertToDB(temp2);
+                    ConvertToDB(p.values);
 
                     var end = dl5.octaveMeasures.values.Length - 1;
                     dl5.minTimestamp = dl5.octaveMeasures.values[0].timestamp.UnixTimeStampToDateTime();
