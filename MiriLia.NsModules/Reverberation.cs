@@ -291,7 +291,7 @@ namespace MiriLia.NsModules
                     {
                         // Position of the source decay start in this series; the loop below finds
                         // the last sample with a positive level.
-                        var dinamica = signal.IndexOf(source.Intervallo.Start, false);
+                        var startIndex = signal.IndexOf(source.Intervallo.Start, false);
                         var fine = -1;
                         for (int i = signal.Count - 1; i >= 0; i--)
                         {
@@ -303,7 +303,7 @@ namespace MiriLia.NsModules
                         }
                         // The start must lie before the last positive sample; otherwise the result
                         // is null.
-                        if(0 <= dinamica && dinamica < fine)
+                        if(0 <= startIndex && startIndex < fine)
                         {
                             res = new Decadimento(Scarto);
                             res.DecayType = DecayType.Impulse;
@@ -318,7 +318,7 @@ namespace MiriLia.NsModules
                             }
                             // The upper bound of FindMax is exclusive, so passing fine + 1
                             // includes the last positive sample.
-                            var maxData = FindMax(signal, dinamica, fine + 1);
+                            var maxData = FindMax(signal, startIndex, fine + 1);
 
                             res.Valori.Max = maxData.value;
                             var inizio = DateTime.MinValue;
@@ -571,14 +571,14 @@ namespace MiriLia.NsModules
                 // The decay is always computed afresh here, and only results with an interval are
                 // stored.
                 res = GetSingleDecayIntervals(signal, decayType);
-                var par = decayType == DecayType.Impulse ? DecadimentiPerThPerDinamicaImpulse : DecadimentiPerThPerDinamica;
+                var cache = decayType == DecayType.Impulse ? DecadimentiPerThPerDinamicaImpulse : DecadimentiPerThPerDinamica;
                 if (res?.Intervallo != null)
                 {
                     // Entries are keyed by signal.Name, so two series with the same name share one
                     // slot; an existing entry for the same sector is overwritten.
-                    if (par.ContainsKey(signal.Name))
+                    if (cache.ContainsKey(signal.Name))
                     {
-                        var sector = par[signal.Name];
+                        var sector = cache[signal.Name];
                         if (sector.ContainsKey(dinamica))
                         {
                             sector[dinamica] = res;
@@ -590,7 +590,7 @@ namespace MiriLia.NsModules
                     }
                     else
                     {
-                        par.Add(signal.Name, new Dictionary<SettoriDecadimento, Decadimento> { { dinamica, res } });
+                        cache.Add(signal.Name, new Dictionary<SettoriDecadimento, Decadimento> { { dinamica, res } });
                     }
                 }
             }
@@ -799,7 +799,7 @@ namespace MiriLia.NsModules
 
             // Inseriamo un oggetto per il caso problematico di sotto soglia
             var sotLimitRes = (massimo: 0.0, intervallo: decIntervalloConTolleranza, correlation: 0.0);
-            const int writeStuffThresholdCount = 5;
+            const int minWindowPoints = 5;
 
             try
             {
@@ -846,7 +846,7 @@ namespace MiriLia.NsModules
                         var correlation = Math.Abs(FunzioniMatematiche.Correlation(timestamps, values));
                         // Windows with fewer than 5 points are kept only as a fallback candidate,
                         // so a few samples cannot win with a spurious high correlation.
-                        if(values.Length<writeStuffThresholdCount && correlation >= sotLimitRes.correlation)
+                        if(values.Length<minWindowPoints && correlation >= sotLimitRes.correlation)
                         {
                             sotLimitRes.correlation = correlation;
                             sotLimitRes.massimo = extensionStep;
@@ -856,7 +856,7 @@ namespace MiriLia.NsModules
                         // Ties go to the wider band because of >=. The result's massimo is the
                         // band width in dB, and its end is the last sample of that window.
                         // Reaching the series' last sample stops the search.
-                        if (values.Length >= writeStuffThresholdCount && correlation >= res.correlation)
+                        if (values.Length >= minWindowPoints && correlation >= res.correlation)
                         {
                             res.correlation = correlation;
                             res.massimo = extensionStep;
