@@ -81,14 +81,14 @@ public class IndexValues : BaseLogged
         for (int i = 0; i < bands.Length; i++)
         {
             var band = bands[i];
-            var tmp = values.FirstOrDefault(v => v.Band == band);
-            if (tmp is not null)
+            var bandValue = values.FirstOrDefault(v => v.Band == band);
+            if (bandValue is not null)
             {
-                Values[i] = new ValuePerBand(bands[i], tmp.Value);
-                var tmp1 = shiftedReference?.FirstOrDefault(v => v.Band == band);
-                if (tmp1 is not null)
+                Values[i] = new ValuePerBand(bands[i], bandValue.Value);
+                var shiftedReferenceBand = shiftedReference?.FirstOrDefault(v => v.Band == band);
+                if (shiftedReferenceBand is not null)
                 {
-                    ShiftedReference[i] = new ValuePerBand(band, tmp1.Value);
+                    ShiftedReference[i] = new ValuePerBand(band, shiftedReferenceBand.Value);
                     if (reference.ContainsKey(band))
                     {
                         Reference[i] = new ValuePerBand(bands[i], reference[bands[i]]);

@@ -143,9 +143,9 @@ public class IndexesValues(IndexesParameters parameters) : IComparable<IndexesVa
 
 
             //ordinamento in base alle bande di ottava
-            var v0 = indexes.Where(index => other.Values.ContainsKey(index)).Sum(index => other.Values[index].ValuesPerBand?.Sum() ?? 0);
-            var v1 = indexes.Where(index => Values.ContainsKey(index)).Sum(index => Values[index].ValuesPerBand?.Sum() ?? 0);
-            result = v1.CompareTo(v0);
+            var otherSum = indexes.Where(index => other.Values.ContainsKey(index)).Sum(index => other.Values[index].ValuesPerBand?.Sum() ?? 0);
+            var thisSum = indexes.Where(index => Values.ContainsKey(index)).Sum(index => Values[index].ValuesPerBand?.Sum() ?? 0);
+            result = thisSum.CompareTo(otherSum);
         }
 
         return result;
@@ -164,9 +164,9 @@ public class IndexesValues(IndexesParameters parameters) : IComparable<IndexesVa
     /// </summary>
     public void SetGlobalValues(IndexEnum index, Dictionary<IndexEnum, (double[] Values, Dictionary<double, double>, double)> indexGlobals)
     {
-        var referenceAirborne = indexGlobals.GetValueOrDefault(index).Item2;
+        var reference = indexGlobals.GetValueOrDefault(index).Item2;
 
-        if (referenceAirborne is not null)
+        if (reference is not null)
         {
             // NaN, infinities or a missing array become 0 here, whereas the ranged terms below
             // become null.
@@ -187,9 +187,9 @@ public class IndexesValues(IndexesParameters parameters) : IComparable<IndexesVa
             for (int i = 0; i < Bands.Length; i++)
             {
                 var band = Bands[i];
-                if (referenceAirborne.ContainsKey(band))
+                if (reference.ContainsKey(band))
                 {
-                    Values[index].Reference[i] = new ValuePerBand(band, referenceAirborne[band]);
+                    Values[index].Reference[i] = new ValuePerBand(band, reference[band]);
                 }
             }
         }
