@@ -123,15 +123,15 @@ namespace MiriLia.NsModules
                     // Impact indexes are fitted against the impact reference, all others against
                     // the airborne one.
                     var reference = index.ToNoiseType() == NoiseType.IMPACT ? configReferenceImpact : configReferenceAirborne;
-                    bool octave = bands.Length > 5, exact = false, WithFrequencyRange = false, isImpatto = index.ToNoiseType() == NoiseType.IMPACT;
+                    bool isThird = bands.Length > 5, exact = false, WithFrequencyRange = false, isImpatto = index.ToNoiseType() == NoiseType.IMPACT;
 
                     double neqC = 0;
-                    var referenceCurve = analisi.ReferencePlot(out neqC, Rw_C, reference, octave, 32, isImpatto);
+                    var referenceCurve = analisi.ReferencePlot(out neqC, Rw_C, reference, isThird, 32, isImpatto);
                     // The single-number value is the fitted curve read at ReferenceFrequency. That
                     // frequency must be a key of the curve, or the lookup throws.
                     var C = referenceCurve[analisi.ReferenceFrequency];
-                    var c1 = analisi.C1(C, Rw_C, reference, octave, WithFrequencyRange, exact);
-                    var c2 = analisi.C2(C, Rw_C, reference, octave, WithFrequencyRange, exact);
+                    var c1 = analisi.C1(C, Rw_C, reference, isThird, WithFrequencyRange, exact);
+                    var c2 = analisi.C2(C, Rw_C, reference, isThird, WithFrequencyRange, exact);
 
                     double c1_50_3150 = double.NaN;
                     double c2_50_3150 = double.NaN;
@@ -139,24 +139,24 @@ namespace MiriLia.NsModules
                     // Hz and 5000 Hz bands are present. The other two stay NaN.
                     if (Rw_C.ContainsKey(50) && !Rw_C.ContainsKey(5000))
                     {
-                        c1_50_3150 = analisi.C1(C, Rw_C, reference, octave, true, exact);
-                        c2_50_3150 = analisi.C2(C, Rw_C, reference, octave, true, exact);
+                        c1_50_3150 = analisi.C1(C, Rw_C, reference, isThird, true, exact);
+                        c2_50_3150 = analisi.C2(C, Rw_C, reference, isThird, true, exact);
                     }
 
                     double c1_50_5000 = double.NaN;
                     double c2_50_5000 = double.NaN;
                     if (Rw_C.ContainsKey(50) && Rw_C.ContainsKey(5000))
                     {
-                        c1_50_5000 = analisi.C1(C, Rw_C, reference, octave, true, true);
-                        c2_50_5000 = analisi.C2(C, Rw_C, reference, octave, true, true);
+                        c1_50_5000 = analisi.C1(C, Rw_C, reference, isThird, true, true);
+                        c2_50_5000 = analisi.C2(C, Rw_C, reference, isThird, true, true);
                     }
 
                     double c1_5000 = double.NaN;
                     double c2_5000 = double.NaN;
                     if (!Rw_C.ContainsKey(50) && Rw_C.ContainsKey(5000))
                     {
-                        c1_5000 = analisi.C1(C, Rw_C, reference, octave, false, true);
-                        c2_5000 = analisi.C2(C, Rw_C, reference, octave, false, true);
+                        c1_5000 = analisi.C1(C, Rw_C, reference, isThird, false, true);
+                        c2_5000 = analisi.C2(C, Rw_C, reference, isThird, false, true);
                     }
 
 
