@@ -85,7 +85,7 @@ namespace MiriLia.NsModules
             bool firstFittizio = true;
             for (int j = 0; j < t; j++)
             {
-                DateTime cergo = calendar[j];
+                DateTime timestamp = calendar[j];
                 // Points before the interval only advance i, so index j - i counts from zero at
                 // the first point inside the interval.
                 if (intervallo != null && calendar[j] < intervallo.Start)
@@ -105,7 +105,7 @@ namespace MiriLia.NsModules
                 {
                     // Primo dato
                     leqMis.Values[0] = interaMisura.Values[j];
-                    leqMis.Timestamps[0] = cergo;
+                    leqMis.Timestamps[0] = timestamp;
                 }
                 else
                 {
@@ -146,7 +146,7 @@ namespace MiriLia.NsModules
                         }
                     }
 
-                    leqMis.Timestamps[index] = cergo;
+                    leqMis.Timestamps[index] = timestamp;
                     leqMis.Values[index] = new double[] { valAcc };
                 }
             }
@@ -230,11 +230,11 @@ namespace MiriLia.NsModules
                     // The last window is clipped to the final timestamp, so its stated span can be
                     // shorter than durata.
                     tempIntervallo.End = tempIntervallo.Start + durata < last ? (tempIntervallo.Start + durata) : last;
-                    var (sommatoria, numPoints) = CalculateSommatoria(misuraFiltrata, maschere, currentPoint, pointStep, pointDurata, ref lastSommatoria, ref lastNumPoints);
+                    var (energiaMedia, numPoints) = CalculateSommatoria(misuraFiltrata, maschere, currentPoint, pointStep, pointDurata, ref lastSommatoria, ref lastNumPoints);
 
-                    // The sum is already a mean energy, so 10·log10 turns it into Leq; an empty or
-                    // fully masked window gives 0.
-                    var media = sommatoria > 0 ? 10.0 * Math.Log10(sommatoria) : 0;
+                    // The value is the window's mean energy, so 10·log10 turns it into Leq; an
+                    // empty or fully masked window gives 0.
+                    var media = energiaMedia > 0 ? 10.0 * Math.Log10(energiaMedia) : 0;
 
                     // Each value is stamped with its window end, not its start.
                     times[currentPoint] = tempIntervallo.End;
@@ -326,8 +326,8 @@ namespace MiriLia.NsModules
         /// <param name="pointDurata">The duration of each point.</param>
         /// <param name="lastSommatoria">The last calculated sommatoria value.</param>
         /// <param name="lastNumPoints">The number of points in the last calculation.</param>
-        /// <returns>The calculated sommatoria value.</returns>
-        private static (double sommatoria, int numPoints) CalculateSommatoria(TimeHistory interaMisura, List<IntervalloDateTime> maschere, int currentPoint, int pointStep, int pointDurata, ref double lastSommatoria, ref int lastNumPoints)
+        /// <returns>The mean energy of the window and its number of points.</returns>
+        private static (double media, int numPoints) CalculateSommatoria(TimeHistory interaMisura, List<IntervalloDateTime> maschere, int currentPoint, int pointStep, int pointDurata, ref double lastSommatoria, ref int lastNumPoints)
         {
             double media = 0;
             int numPoints = 0;
@@ -337,20 +337,19 @@ namespace MiriLia.NsModules
             // step recomputes the first window again instead of sliding.
             if (lastSommatoria == 0)
             {
-                (sommatoria, media, numPoints) = CalculateInitialSommatoria(interaMisura, maschere, pointDurata);
-                // The mean energy, not the raw sum, is stored as lastSommatoria; tuple names are
-                // swapped, since the initial function returns (media, sommatoria, ...) and this
-                // call assigns the first to sommatoria.
-                lastSommatoria = media;
+                (media, sommatoria, numPoints) = CalculateInitialSommatoria(interaMisura, maschere, pointDurata);
+                // The raw energy sum, not the mean, is carried in lastSommatoria; the mean is
+                // returned.
+                lastSommatoria = sommatoria;
                 lastNumPoints = numPoints;
             }
             else
             {
-                (sommatoria, numPoints) = CalculateSubsequentSommatoria(interaMisura, maschere, currentPoint, pointStep, pointDurata, ref lastSommatoria, lastNumPoints);
+                (media, numPoints) = CalculateSubsequentSommatoria(interaMisura, maschere, currentPoint, pointStep, pointDurata, ref lastSommatoria, lastNumPoints);
                 lastNumPoints = numPoints;
             }
 
-            return (sommatoria, numPoints);
+            return (media, numPoints);
         }
 
         /// <summary>
@@ -393,8 +392,8 @@ namespace MiriLia.NsModules
         /// <param name="pointDurata">The duration of each point.</param>
         /// <param name="lastSommatoria">The last calculated sommatoria value.</param>
         /// <param name="lastNumPoints">The number of points in the last calculation.</param>
-        /// <returns>A tuple containing the calculated sommatoria value and the number of points.</returns>
-        private static (double sommatoria, int numPoints) CalculateSubsequentSommatoria(TimeHistory interaMisura, List<IntervalloDateTime> maschere, int currentPoint, int pointStep, int pointDurata, ref double lastSommatoria, int lastNumPoints)
+        /// <returns>A tuple containing the mean energy of the window and the number of points.</returns>
+        private static (double media, int numPoints) CalculateSubsequentSommatoria(TimeHistory interaMisura, List<IntervalloDateTime> maschere, int currentPoint, int pointStep, int pointDurata, ref double lastSommatoria, int lastNumPoints)
         {
             double sommatoriaDiSotto = 0;
             int numPointsDiSotto = 0;
