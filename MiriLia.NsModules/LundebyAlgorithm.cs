@@ -335,8 +335,7 @@ namespace MiriLia.NsModules
         {
             if (_avgSquared != null)
             {
-                var est = EstimateNoiseLevel(_avgSquared);
-                _noiseLevel = est.noiseLevel;
+                _noiseLevel = EstimateNoiseLevel(_avgSquared).noiseLevel;
                 _plot?.AddNoiseLevel(_noiseLevel);
             }
         }
@@ -429,8 +428,7 @@ namespace MiriLia.NsModules
         {
             if (_avgSquared?.Count > 0 && _rd != null)
             {
-                var noiseLevel = EstimateNoiseLevel(_avgSquared, _crossPoint, _rd);
-                _noiseLevel = noiseLevel.noiseLevel;
+                _noiseLevel = EstimateNoiseLevel(_avgSquared, _crossPoint, _rd).noiseLevel;
                 _plot?.AddNoiseLevel(_noiseLevel);
                 var fv = _avgSquared.GetFirstTimestampFromValue(_noiseLevel + 5.0);
                 // The line stays anchored at the first averaged sample. Its second point is where

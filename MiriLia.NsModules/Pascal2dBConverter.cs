@@ -23,10 +23,8 @@ namespace MiriLia.NsModules
 
             if ( value is double )
             {
-                double i = (double)value;
-
                 // The second argument is passed unchanged as 1 by both converters.
-                retVal = NsUtility.FunzioniMatematiche.PascalToDb(i, 1);
+                retVal = NsUtility.FunzioniMatematiche.PascalToDb((double)value, 1);
             }
 
             return retVal;

@@ -779,8 +779,7 @@ namespace MiriLia.NsModules
 
                     // massimo is the drop from the decay maximum to the level of the last sample
                     // in the window.
-                    double massimo = max - values.Last();
-                    res.massimo = massimo;
+                    res.massimo = max - values.Last();
                     res.intervallo = decIntervalloConTolleranza;
                 }
             }

@@ -189,8 +189,7 @@ namespace MiriLia.NsModules
 
                         if (um == UnitàDiMisura.UDM_dB)
                         {
-                            double medInt = (MedInternal / NumeroEffettivo);
-                            OutputInternalMed.Add((DateTime.MinValue, 10.0 * Math.Log10(medInt), -1));
+                            OutputInternalMed.Add((DateTime.MinValue, 10.0 * Math.Log10(MedInternal / NumeroEffettivo), -1));
                         }
                     }
                 }

@@ -305,8 +305,7 @@ public class Building : IBuildingElementStringId
                     {
                         // SourcePosition's copy constructor decides which position data reaches
                         // the stored copy.
-                        var bosp = new SourcePosition(pos);
-                        bp.Posizioni.Add(bosp);
+                        bp.Posizioni.Add(new SourcePosition(pos));
                     }
 
                     r.Partitions.Add(bp);
