@@ -28,7 +28,7 @@ namespace MiriLia.NsModules
                 // A repeated frequency throws on Add and stops the load.
                 this.Curve.Add(freq, pDb);
                 // CurvePa keeps the dB weight as a linear ratio against the 20 µPa reference.
-                this.CurvePa.Add(freq, FunzioniMatematiche.dBToPascal(pDb, 15) / 2e-05);
+                this.CurvePa.Add(freq, FunzioniMatematiche.dBToPascal(pDb, 15) / FunzioniMatematiche.P0);
             }
         }
 
@@ -44,7 +44,7 @@ namespace MiriLia.NsModules
                 var freq = Convert.ToDouble(tmp[0], CultureInfo.GetCultureInfo("it"));
                 var pDb = Convert.ToDouble(tmp[1], CultureInfo.GetCultureInfo("it"));
                 this.Curve.Add(freq, pDb);
-                this.CurvePa.Add(freq, FunzioniMatematiche.dBToPascal(pDb, 15) / 2e-05);
+                this.CurvePa.Add(freq, FunzioniMatematiche.dBToPascal(pDb, 15) / FunzioniMatematiche.P0);
             }
         }
 
