@@ -33,18 +33,18 @@ namespace MiriLia.NsModules
             set {
                 _id = value;
                 Icon = _id switch {
-                    0 => "/MiriLia.ResourceDictionaries;component/Images/Emitting.png",
-                    1 => "/MiriLia.ResourceDictionaries;component/Images/Receiving.png",
-                    2 => "/MiriLia.ResourceDictionaries;component/Images/Background.png",
-                    3 => "/MiriLia.ResourceDictionaries;component/Images/Reverberation.png",
+                    SourcePosition.IDX_TEMPDL5_SOURCE => "/MiriLia.ResourceDictionaries;component/Images/Emitting.png",
+                    SourcePosition.IDX_TEMPDL5_RECEIVE => "/MiriLia.ResourceDictionaries;component/Images/Receiving.png",
+                    SourcePosition.IDX_TEMPDL5_BACKGROUND => "/MiriLia.ResourceDictionaries;component/Images/Background.png",
+                    SourcePosition.IDX_TEMPDL5_REVERBERATION => "/MiriLia.ResourceDictionaries;component/Images/Reverberation.png",
 
                     _ => "",
                 };
                 MeasureType = _id switch {
-                    0 => MeasureType.Impulse,
-                    1 => MeasureType.Receiving,
-                    2 => MeasureType.Background,
-                    3 => MeasureType.Reverberation,
+                    SourcePosition.IDX_TEMPDL5_SOURCE => MeasureType.Impulse,
+                    SourcePosition.IDX_TEMPDL5_RECEIVE => MeasureType.Receiving,
+                    SourcePosition.IDX_TEMPDL5_BACKGROUND => MeasureType.Background,
+                    SourcePosition.IDX_TEMPDL5_REVERBERATION => MeasureType.Reverberation,
                     _ => MeasureType.Unknown,
                 };
             }
@@ -137,7 +137,7 @@ namespace MiriLia.NsModules
             Position = pos;
             // Only the source position (id 0) can start hidden, and only when the partition's
             // noise type is Pressure; a null partition leaves it visible.
-            IsHidden = pos.Partition?.NoiseType == NoiseType.Pressure && id == 0;
+            IsHidden = pos.Partition?.NoiseType == NoiseType.Pressure && id == SourcePosition.IDX_TEMPDL5_SOURCE;
         }
 
         public void AddOctave(OctaveMeasureDoc o)

@@ -259,11 +259,11 @@ public class SourcePosition : IndexesContainerBase, IBuildingElementStringId
     {
         if (Misure.Length > 0)
         {
-            if (Misure[0] != null)
+            if (Misure[IDX_TEMPDL5_SOURCE] != null)
             {
                 // The source group is hidden only for the FAC noise type; any other type, or null,
                 // shows it again.
-                Misure[0].IsHidden = (type == MiriLia.NsUtility.NoiseType.FAC);
+                Misure[IDX_TEMPDL5_SOURCE].IsHidden = (type == MiriLia.NsUtility.NoiseType.FAC);
             }
         }
     }
@@ -460,11 +460,11 @@ public class SourcePosition : IndexesContainerBase, IBuildingElementStringId
     {
         // Decays are kept only in group 3, in separate dictionaries for impulse and source, keyed
         // by measure id and then by band.
-        var dicDecadimento = impulse ? Misure[3].DecadimentiImpulse : Misure[3].DecadimentiSource;
+        var dicDecadimento = impulse ? Misure[IDX_TEMPDL5_REVERBERATION].DecadimentiImpulse : Misure[IDX_TEMPDL5_REVERBERATION].DecadimentiSource;
         // An index past the reference list is ignored without error.
-        if (Misure[3].MisureRef.Count > misuraIndex)
+        if (Misure[IDX_TEMPDL5_REVERBERATION].MisureRef.Count > misuraIndex)
         {
-            var id = Misure[3].MisureRef[misuraIndex].Id;
+            var id = Misure[IDX_TEMPDL5_REVERBERATION].MisureRef[misuraIndex].Id;
             if (!dicDecadimento.ContainsKey(id))
             {
                 dicDecadimento.Add(id, new System.Collections.Generic.Dictionary<double, MiriLia.NsModules.Db.Decadimento>());
@@ -483,8 +483,8 @@ public class SourcePosition : IndexesContainerBase, IBuildingElementStringId
     public System.Collections.Generic.Dictionary<double, MiriLia.NsModules.Db.Decadimento>? GetDecadimenti(bool impulse, string misuraId)
     {
         // Returns null when no decay was stored for this measure id.
-        return impulse ? Misure[3].DecadimentiImpulse.GetValueOrDefault(misuraId)
-            : Misure[3].DecadimentiSource.GetValueOrDefault(misuraId);
+        return impulse ? Misure[IDX_TEMPDL5_REVERBERATION].DecadimentiImpulse.GetValueOrDefault(misuraId)
+            : Misure[IDX_TEMPDL5_REVERBERATION].DecadimentiSource.GetValueOrDefault(misuraId);
     }
 
     void IBuildingElement.OnPropertyChanged(string propname)

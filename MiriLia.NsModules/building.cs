@@ -338,7 +338,7 @@ public class Building : IBuildingElementStringId
                     {
                         // The inner loop does not use i, so each position's measures are scanned
                         // four times; duplicates are filtered by the id check.
-                        for (int i = 0; i < 4; i++)
+                        for (int i = 0; i < SourcePosition.NUM_GROUPS_MEASUREMENTS; i++)
                         {
                             foreach (var m in pos.Misure)
                             {
@@ -375,7 +375,7 @@ public class Building : IBuildingElementStringId
                 {
                     foreach (var pos in p.Posizioni)
                     {
-                        for (int i = 0; i < 4; i++)
+                        for (int i = 0; i < SourcePosition.NUM_GROUPS_MEASUREMENTS; i++)
                         {
                             foreach (var d in documents)
                             {
