@@ -235,20 +235,11 @@ public class OctaveMeasureDoc : MeasureDoc
 
 		if (result)
 		{
-			var index = 0;
-			foreach (var iIntervallo in omd.Intervalli)
+			foreach (var (iIntervallo, iIntervallo2) in omd.Intervalli.Zip(Intervalli))
 			{
-				foreach (var iIntervallo2 in Intervalli.Skip(index++).Take(1))
+				if (iIntervallo.Start != iIntervallo2.Start || iIntervallo.End != iIntervallo2.End)
 				{
-					if (iIntervallo.Start != iIntervallo2.Start || iIntervallo.End != iIntervallo2.End)
-					{
-						result = false;
-						break;
-					}
-				}
-
-				if (!result)
-				{
+					result = false;
 					break;
 				}
 			}
