@@ -1806,9 +1806,9 @@ namespace MiriLia.NsModules.Db
                 int start = pathName.Length + 1;
                 int stop = tsFile.Length - ".ts.json".Length;
 
-                // A trailing part index is split off, e.g. "LAeq[0]" is written back as
-                // "LAeq[0]". Every part file holds the whole rows, because the export reads all
-                // parts joined, so only part 0 is imported and split again.
+                // Every part file holds the whole rows, because the export reads all parts
+                // joined, so only the file of part 0 is imported: "t1[0]" is read as "t1" and
+                // split again into t1[0], t1[1], ...
                 var id = tsFile.Substring(start, stop - start);
                 var idMatch = Regex.Match(id, @"^(.*)\[(\d+)\]$");
                 if (idMatch.Success)
