@@ -55,17 +55,17 @@ namespace MiriLia.NsModules
 
             if (scadenza < DateTime.Now)
             {
-                // Notifies when there has never been a notification, or while now is still before
-                // the last notification plus ReNotificationPeriod days. Setting LastNotification
-                // to now keeps later instruments in the same run inside that window.
+                // Notifies when there has never been a notification, or once ReNotificationPeriod
+                // days have passed since the last one. Setting LastNotification to now makes later
+                // expired instruments wait for the next period.
                 if (settings.LastNotification == DateTime.MinValue
-                    || nextLastNotification > DateTime.Now)
+                    || nextLastNotification < DateTime.Now)
                 {
                     show = true;
                     settings.LastNotification = DateTime.Now;
                 }
             }
-            else if (scadenza < DateTime.Now)
+            else if (scadenza > DateTime.Now)
             {
                 settings.LastNotification = DateTime.MinValue;
             }
@@ -89,7 +89,7 @@ namespace MiriLia.NsModules
                 // Same rule as the expiry check, using the early timestamps and
                 // EarlyReNotificationPeriod.
                 if (settings.LastEarlyNotification == DateTime.MinValue
-                    || nextLastNotification > DateTime.Now)
+                    || nextLastNotification < DateTime.Now)
                 {
                     show = true;
                     settings.LastEarlyNotification = DateTime.Now;

@@ -59,5 +59,21 @@ public class AnalysisTests
         var (vuoto1, vuoto2) = Certificates.CheckCertificateExpiration(new NotificationsSettings(), new List<SistemiDiMisura>());
         Assert.Empty(vuoto1);
         Assert.Empty(vuoto2);
+
+        // Inside a re-notification period nothing is notified again; once it has passed, it is.
+        List<SistemiDiMisura> Solo(StrumentoMisurazione s) => new() { new() { StrumentiMisurazione = new() { s } } };
+        settings.EarlyReNotificationPeriod = 7;
+        settings.LastNotification = DateTime.Now.AddDays(-1);
+        Assert.Empty(Certificates.CheckCertificateExpiration(settings, Solo(scaduto)).expired);
+        settings.LastNotification = DateTime.Now.AddDays(-8);
+        Assert.Equal(new[] { scaduto }, Certificates.CheckCertificateExpiration(settings, Solo(scaduto)).expired);
+        settings.LastEarlyNotification = DateTime.Now.AddDays(-1);
+        Assert.Empty(Certificates.CheckCertificateExpiration(settings, Solo(inScadenza)).finalExpired);
+        settings.LastEarlyNotification = DateTime.Now.AddDays(-8);
+        Assert.Equal(new[] { inScadenza }, Certificates.CheckCertificateExpiration(settings, Solo(inScadenza)).finalExpired);
+        // A certificate not yet expired clears the last expiry notice.
+        settings.LastNotification = DateTime.Now;
+        Certificates.CheckCertificateExpiration(settings, Solo(Strumento("C3", 200)));
+        Assert.Equal(DateTime.MinValue, settings.LastNotification);
     }
 }
