@@ -120,10 +120,10 @@ namespace MiriLia.NsUtility
         {
             string periodo = string.Empty;
             TimeSpan period = TimeSpan.FromMilliseconds(milliseconds);
-            // Days appear only above one whole day, as a possibly fractional TotalDays in the
+            // Days appear from one whole day on, as a possibly fractional TotalDays in the
             // current culture, e.g. 129600000 gives "1.5[d]"; below one second the result is
             // empty.
-            if (period.TotalDays > 1)
+            if (period.TotalDays >= 1)
             {
                 periodo += $"{ period.TotalDays }[d]";
             }
@@ -131,7 +131,7 @@ namespace MiriLia.NsUtility
             {
                 periodo += (period.ToString(@"hh" + (@"\[\h\]")));
             }
-            else if (period.Minutes > 0)
+            if (period.TotalDays < 1 && period.Minutes > 0)
             {
                 periodo += (period.ToString(@"mm" + (@"\[\m\]")));
             }
@@ -204,7 +204,7 @@ namespace MiriLia.NsUtility
                     }
                 }
             }
-            else
+            else if (numYears < 0)
             {
                 if (DateTime.IsLeapYear(data.Year))
                 {

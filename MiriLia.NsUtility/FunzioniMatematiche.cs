@@ -196,11 +196,10 @@ namespace MiriLia.NsUtility
         {
             //ret=10*Math.LOG10(10^(XX/10) + 10^(YY/10))
 
-            double val1 = InverseLog10(log1 / 10);
+            // The linear values are not rounded, so low and negative levels keep their energy.
+            double val1 = InverseLog10(log1 / 10, -1);
 
-            // The default rounding to 1 decimal applies to the linear values. This makes sums of
-            // low levels coarse; 0 dB, for instance, becomes 1.0.
-            double val2 = InverseLog10(log2 / 10);
+            double val2 = InverseLog10(log2 / 10, -1);
 
             return 10 * Math.Log10(val1 + val2);
 
@@ -432,10 +431,10 @@ namespace MiriLia.NsUtility
                     msInterval = thSource.Period * numCampionamento;
                 }
 
-                // For example, 10 s at 300 ms gives 34 windows. chunksize is the sample count
-                // divided by that number, rounded down.
+                // For example, 10 s at 300 ms gives 34 windows. chunksize is the number of samples
+                // in one window, 3 for 300 ms at 100 ms.
                 int newCount = (int)Math.Ceiling(thSource.InteroIntervallo.Durata.TotalMilliseconds / msInterval);
-                int chunksize = (int)Math.Floor((double)thSource.Count / newCount);
+                int chunksize = (int)Math.Round(msInterval / thSource.Period);
 
                 ret = new TimeHistory(newCount) { Period = msInterval, Name = thSource.Name };
                 for (int i = 0; i < newCount; i++)
@@ -469,8 +468,7 @@ namespace MiriLia.NsUtility
 
         /// <summary>
         /// pond selects the curve: 'A', 'B', 'C' or 'D'. Any other character returns f itself. With
-        /// pascal true, the dB weighting is converted through dBToPascal, which rounds to 4
-        /// decimals.
+        /// pascal true, the dB weighting is given as its linear pressure factor, 10^(dB/20).
         /// </summary>
         public static double Pond(double f, char pond, bool pascal)
         {
@@ -539,7 +537,7 @@ namespace MiriLia.NsUtility
 
 
             if (pascal)
-                return dBToPascal(retProvv);
+                return InverseLog10(retProvv / 20, -1);
 
             return retProvv;
         }

@@ -44,6 +44,7 @@ public class NsUtilityTests
         Assert.Equal(4.6, FunzioniMatematiche.Percentile(new double[] { 5, 1, 4, 2, 3 }, 0.9), 6);
         Assert.Equal(1, FunzioniMatematiche.Percentile(new double[] { 3, 1 }, 0));
         Assert.Equal(93.0, FunzioniMatematiche.SommaLogaritmica(90, 90), 1);
+        Assert.Equal(-17.0, FunzioniMatematiche.SommaLogaritmica(-20, -20), 1);
         Assert.Equal(97.4, FunzioniMatematiche.MediadB(new double[] { 90, 100 }), 1);
         Assert.Equal(0, FunzioniMatematiche.MediadB(new double[0]));
     }
@@ -93,6 +94,18 @@ public class NsUtilityTests
         Assert.Equal(300, rms.Period);
         Assert.Equal(serie.Timestamps[3], rms.Timestamps[0]);
         Assert.Equal(Math.Sqrt(5.0 / 3), rms.Values[0][0], 9);
+
+        // 10 s at 100 ms: 34 windows of 3 samples, the last one holding sample 99.
+        var dieci = new TimeHistory(101) { Period = 100 };
+        for (int i = 0; i < 101; i++)
+        {
+            dieci.Timestamps[i] = t0.AddMilliseconds(100 * i);
+            dieci.Values[i] = new[] { (double)i };
+        }
+        rms = FunzioniMatematiche.AvgSquared(dieci);
+        Assert.Equal(34, rms.Count);
+        Assert.Equal(dieci.Timestamps[6], rms.Timestamps[1]);
+        Assert.Equal((dieci.Timestamps[100], 99.0), (rms.Timestamps[33], rms.Values[33][0]));
     }
 
     [Fact]

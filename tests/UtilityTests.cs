@@ -28,6 +28,8 @@ public class UtilityTests
     public void PondBIsTheBCurveZeroAt1kHz()
     {
         Assert.Equal(new[] { -17.1, -4.2, 0.0, -0.7 }, new[] { 31.5, 125, 1000, 4000 }.Select(f => Math.Round(FunzioniMatematiche.Pond(f, 'B', false), 1)));
+        // As a linear factor: 10^(-17.1/20) and 10^(0/20).
+        Assert.Equal(new[] { 0.14, 1.0 }, new[] { 31.5, 1000 }.Select(f => Math.Round(FunzioniMatematiche.Pond(f, 'B', true), 2)));
     }
 
     [Fact]
@@ -35,6 +37,15 @@ public class UtilityTests
     {
         Assert.Equal(731, new DateTime(2023, 6, 1).YearsToDays(2));
         Assert.Equal(2192, new DateTime(2019, 6, 1).YearsToDays(6));
+        Assert.Equal(0, new DateTime(2024, 6, 1).YearsToDays(0));
+    }
+
+    [Fact]
+    public void GetPeriodoName_ShowsHoursWithTheirMinutes_AndAWholeDay()
+    {
+        Assert.Equal("01[h]30[m]", DateTimeExtension.GetPeriodoName(5400000));
+        Assert.Equal("1[d]", DateTimeExtension.GetPeriodoName(86400000));
+        Assert.Equal("01m30s", DateTimeExtension.GetPeriodoName(90000, false));
     }
 
     [Fact]
