@@ -275,14 +275,14 @@ namespace MiriLia.NsModules
                     {
                         // Single-band energies are summed, not averaged; timestampAccettati is
                         // counted but not returned.
-                        sommatoria[0] += FunzioniMatematiche.InverseLog10(valore[0] / 10);
+                        sommatoria[0] += FunzioniMatematiche.InverseLog10(valore[0] / 10, -1);
                         timestampAccettati++;
                     }
                     else
                     {
                         for (int j = 0; j < bands.Count; j++)
                         {
-                            var s = FunzioniMatematiche.InverseLog10(valore[j] / 10);
+                            var s = FunzioniMatematiche.InverseLog10(valore[j] / 10, -1);
                             // The list grows on the first accepted row when it has fewer bands, so
                             // an empty list can be passed in.
                             if (sommatoria.Count <= j)
@@ -333,9 +333,8 @@ namespace MiriLia.NsModules
             int numPoints = 0;
             double sommatoria = 0;
 
-            // Zero doubles as "not yet started": if the first window is fully masked, the next
-            // step recomputes the first window again instead of sliding.
-            if (lastSommatoria == 0)
+            // The first window is summed whole; every later one slides from it.
+            if (currentPoint == 0)
             {
                 (media, sommatoria, numPoints) = CalculateInitialSommatoria(interaMisura, maschere, pointDurata);
                 // The raw energy sum, not the mean, is carried in lastSommatoria; the mean is
@@ -427,11 +426,10 @@ namespace MiriLia.NsModules
             var numPoints = lastNumPoints - numPointsDiSotto + numPointsDiSopra;
             double media = 0;
 
+            // lastSommatoria follows the window even when it becomes empty; an empty window gives 0.
+            lastSommatoria = lastSommatoria + (sommatoriaDiSopra - sommatoriaDiSotto);
             if (numPoints > 0)
             {
-                // lastSommatoria is updated only when points remain; if the window becomes empty
-                // the carried value stays unchanged and 0 is returned.
-                lastSommatoria = lastSommatoria + (sommatoriaDiSopra - sommatoriaDiSotto);
                 media = lastSommatoria / numPoints;
             }
 

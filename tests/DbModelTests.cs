@@ -244,5 +244,7 @@ public class LeqPerPeriodoTests
         Assert.Equal(70, perPeriodo.MaxRumore, 2);
         var somma = NsAnalysisBase.SommaLogaritmica(th, new List<double>(), [500, 1000], [new IntervalloDateTime(t0.AddHours(1), t0.AddHours(4))]);
         Assert.Equal(new[] { 60 * 1e6, 60 * 1e5 }, somma.Select(s => Math.Round(s)));
+        th.Values[0] = new[] { -20.0, -20.0 };
+        Assert.Equal(0.01, NsAnalysisBase.SommaLogaritmica(th, new List<double>(), [500], [new IntervalloDateTime(t0.AddMinutes(1), t0.AddHours(4))])[0], 6);
     }
 }

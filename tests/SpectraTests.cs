@@ -117,4 +117,15 @@ public class SpectraTests
         var perPeriodo = Assert.Single(NsAnalysisBase.GetLeqPerPeriodo(th, 2, 2000, new IntervalloDateTime(T0, T0.AddSeconds(5)), null, []));
         Assert.Equal(new[] { 60.0, 70.0 }, perPeriodo.TimeHistory.Values.Select(v => Math.Round(v[0], 2)));
     }
+
+    [Fact]
+    public void GetLeqPerPeriodo_AFullyMaskedWindow_GivesZeroAndTheNextWindowsTheirOwnLeq()
+    {
+        var th = Serie([60], [60], [70], [70], [80], [80]);
+        var perPeriodo = Assert.Single(NsAnalysisBase.GetLeqPerPeriodo(th, 2, 2000, new IntervalloDateTime(T0, T0.AddSeconds(6)), null, [new IntervalloDateTime(T0.AddSeconds(2), T0.AddSeconds(3))]));
+        Assert.Equal(new[] { 60.0, 0, 80.0 }, perPeriodo.TimeHistory.Values.Select(v => Math.Round(v[0], 2)));
+        // The first window masked: the next ones still slide on.
+        perPeriodo = Assert.Single(NsAnalysisBase.GetLeqPerPeriodo(th, 2, 2000, new IntervalloDateTime(T0, T0.AddSeconds(6)), null, [new IntervalloDateTime(T0, T0.AddSeconds(1))]));
+        Assert.Equal(new[] { 0, 70.0, 80.0 }, perPeriodo.TimeHistory.Values.Select(v => Math.Round(v[0], 2)));
+    }
 }
