@@ -69,7 +69,7 @@ namespace Galdetix.Ns1.Dodl2Dl5
 
             SetMisure(slm, prof, dl5);
             if (reports != null)
-                SetReports(reports, dl5, prof.config[0].period, _formatoRecordReport);
+                SetReports(reports, dl5, (prof.config.FirstOrDefault() ?? dl5.singleMeasures.config[0]).period, _formatoRecordReport);
 
             Fine.Preambolo = new byte[] { 0x02, _sessionIdByte[0], _sessionIdByte[1], 0x42, _formatoRecord };
             // The name is space-padded to 60 characters; a longer name is not truncated, and
@@ -131,8 +131,9 @@ namespace Galdetix.Ns1.Dodl2Dl5
         private void SetMisure(Singlemeasures slm, Singlemeasures prof, Dl5 dl5)
         {
             // Number of profile samples per measurement record; e.g. a 100 ms profile gives
-            // 500/100 = 5. A period above 500 ms gives 0 and the modulo below throws.
-            byte rate = (byte)(PERIODO_SLM / prof.config[0].period);
+            // 500/100 = 5, and a 1000 ms one a record per sample. Without a profile the period of
+            // the single-measure rows is used.
+            byte rate = (byte)Math.Max(1, PERIODO_SLM / (prof.config.FirstOrDefault() ?? dl5.singleMeasures.config[0]).period);
             for (int i = 0; i < slm!.values.Length; i++)
             {
                 // A record is built at the last sample of each full group of rate samples; e.g.

@@ -438,10 +438,10 @@ public class SourcePosition : IndexesContainerBase, IBuildingElementStringId
     {
         var occ = string.Empty;
         // The first character of Name is skipped and the rest parsed; "P2" gives 2 and the result
-        // is "67". Non-numeric names give an empty string, and an empty Name throws.
+        // is "C". Non-numeric names give an empty string, and an empty Name throws.
         if (int.TryParse(Name[1..], out int idx))
         {
-            occ = (65 + idx).ToString();
+            occ = ((char)(65 + idx)).ToString();
         }
 
         return occ;

@@ -85,6 +85,12 @@ public class BuildingTests
     }
 
     [Fact]
+    public void SourcePositionOrdinalName_IsTheLetterOfItsNumber()
+    {
+        Assert.Equal("C", new SourcePosition("P2", new BuildingPartition()).GetOrdinalName());
+    }
+
+    [Fact]
     public void SourcePositionMarkedModifiedReadsBackModified()
     {
         var position = new SourcePosition("P1", new BuildingPartition());

@@ -99,6 +99,20 @@ public class Ns1ConvertAllTests
         Assert.Equal(second + 29, IndexOf(bytes, new byte[] { 0x02, 0x00, 0x01, 0x13, 0x01 }));
     }
 
+    [Theory]
+    [InlineData("LAFp", 1000, 0x03)] // a 1000 ms profile: a record for each row
+    [InlineData("LCFp", 100, 0x01)]  // no A-weighted profile: records without one
+    public void ConvertAll_ProfileOf1000ms_OrNoAProfile_StillWritesTheMeasurementRecords(string profilo, int ms, int formato)
+    {
+        var day = Directory.CreateDirectory(Path.Combine(Directory.CreateTempSubdirectory().FullName, "day")).FullName;
+        var rows = Enumerable.Range(0, 10).Select(i => $"{new DateTime(2026, 12, 1, 10, 0, 0).AddMilliseconds(i * ms):yyyy-MM-ddTHH:mm:ss.fff}Z;50.0;50.0");
+        File.WriteAllLines(Path.Combine(day, "history.DODL"), new[] { "reference: HD2110 12345", "", "timestamp;LAeq;" + profilo }.Concat(rows));
+        var dest = Path.Combine(day, "out.dl5");
+        Assert.Equal(0, new Converter(new List<string> { day }, new List<string>(), dest, "").ConvertAll());
+
+        Assert.True(IndexOf(File.ReadAllBytes(dest), new byte[] { 0x02, 0x00, 0x01, 0x12, (byte)formato }) > 0);
+    }
+
     [Fact]
     public void ConvertAll_TwoFolders_AppendTwoSectionsToOneFile()
     {
