@@ -47,8 +47,11 @@ public class DbJobsTests
         string measureId = p.Documents.Single().SingleMeasures.Single().Id;
         ProjectManager.RemoveProject(ProjectManager.LoadProject(id));
         Assert.Null(ProjectManager.LoadProject(id));
+        // The copy still lists the measure; it goes with the copy.
+        Assert.NotNull(ProjectManager.GetMeasureDoc<MeasureDoc>(measureId));
+        var copia = Assert.Single(ProjectManager.GetAllProjects(true), x => x.Name.StartsWith(name));
+        ProjectManager.RemoveProject(ProjectManager.LoadProject(copia.Id));
         Assert.Null(ProjectManager.GetMeasureDoc<MeasureDoc>(measureId));
-        Assert.Single(ProjectManager.GetAllProjects(true), x => x.Name.StartsWith(name));
     }
 
     [Fact]
@@ -151,10 +154,15 @@ public class DbJobsTests
         var dl5 = Session("f", 1000, new[] { 40.0 });
         dl5.FFTMeasures = new FFTmeasures
         {
-            config = new[] { new OctaveMeasureConfig { measureId = "f1", period = 1000, bands = new[] { "5" } } },
+            config = new[] { new OctaveMeasureConfig { measureId = "f1", period = 1000, bands = new[] { "2.5" } } },
             values = new[] { new OctaveMeasureValue { timestamp = T0, data = new() { ["f1"] = new List<double?> { 30, null, 25 } } } },
         };
-        var doc = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = Unique("fft") }, new List<Dl5> { dl5 })).Documents.Single();
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("it-IT"); // a decimal comma
+        Document doc;
+        try { doc = ProjectManager.LoadProject(ProjectManager.NewProject(new Project { Name = Unique("fft") }, new List<Dl5> { dl5 })).Documents.Single(); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = cultura; }
+        Assert.Equal(2.5, ProjectManager.GetMeasureDoc<OctaveMeasureDoc>(doc.FFTMeasures.Single().Id).band_step);
         var fft = Assert.Single(TimeSerie.GetFFTByDocId(doc.FFTMeasures.Single().Id, "f1"));
         Assert.Equal(At(0), fft.Timestamp);
         Assert.Equal(new[] { 30, double.NaN, 25 }, fft.Values);

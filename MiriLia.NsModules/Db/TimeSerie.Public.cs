@@ -707,6 +707,9 @@ namespace MiriLia.NsModules.Db
             }
         }
 
+        // The ids of a document's measures, which a duplicated project (DuplicaProgetto) shares.
+        private static IEnumerable<string> IdMisure(Document d) => d.SingleMeasures.Concat(d.ReportMeasures).Concat(d.octaveMeasures).Concat(d.thirdOctaveMeasures).Concat(d.FFTMeasures).Select(m => m.Id);
+
         /// <summary>
         /// Eliminazione di un progetto
         /// </summary>
@@ -716,7 +719,9 @@ namespace MiriLia.NsModules.Db
         {
             using (IDocumentSession session = Store.OpenSession(Options))
             {
-                foreach (var d in project.Documents)
+                // A document whose measures another project (a duplicate) still lists stays.
+                var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+                foreach (var d in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains)))
                 {
                     RemoveDocument(session, d);
                 }
@@ -739,8 +744,10 @@ namespace MiriLia.NsModules.Db
                 if (project != null)
                 {
                     // Each measure list has its own try, so a null list or a failed delete in one
-                    // does not stop the others; the project is deleted either way.
-                    foreach (var d in project.Documents)
+                    // does not stop the others; the project is deleted either way. A document whose
+                    // measures another project (a duplicate) still lists stays.
+                    var altrove = session.Query<Project>().ToList().Where(p => p.Id != idProject).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+                    foreach (var d in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains)))
                     {
                         try
                         {
@@ -1033,8 +1040,8 @@ namespace MiriLia.NsModules.Db
                 Project ret = StoreNewProject(project, session);
                 Project old = session.Load<Project>(projectId);
                 // The new project reuses the old one's documents, which point to the same measure
-                // ids, so both projects share the measures; removing one project deletes measures
-                // the other still uses.
+                // ids, so both projects share the measures; RemoveProject keeps those that the
+                // other project still lists.
                 ret.Documents = old.Documents;
                 ret.Reports = new List<Report>();
                 ret.Config = old.Config;
@@ -1447,7 +1454,7 @@ namespace MiriLia.NsModules.Db
                     fft.band_number = fft.bands.Length;
                     if (fft.bands.Length > 0)
                     {
-                        fft.band_step = Convert.ToDouble(fft.bands[0]);
+                        fft.band_step = Convert.ToDouble(fft.bands[0], CultureInfo.InvariantCulture);
                     }
                     // GENERIC marks the measure for PopulateDb to store its values as a binary
                     // attachment rather than a time series.

@@ -612,7 +612,7 @@ public partial class TimeSerie:SessionBase
 				tom.band_number = tom.bands.Length;
 				if (tom.bands.Length > 0)
 				{
-					tom.band_step = Convert.ToDouble(tom.bands[0]);
+					tom.band_step = Convert.ToDouble(tom.bands[0], System.Globalization.CultureInfo.InvariantCulture);
 				}
 
 				// Both type fields are set to FFT before the config goes to InsertNewOctave, which

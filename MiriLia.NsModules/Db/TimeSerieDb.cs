@@ -562,15 +562,19 @@ namespace MiriLia.NsModules.Db {
                 }
             }
         }
+        // The ids of a document's measures, which a duplicated project (DuplicaProgetto) shares.
+        private static IEnumerable<string> IdMisure(Document d) => d.SingleMeasures.Concat(d.ReportMeasures).Concat(d.octaveMeasures).Concat(d.thirdOctaveMeasures).Concat(d.FFTMeasures).Select(m => m.Id);
         /// <summary>
         /// Works from the Project passed in, not a freshly loaded copy. Its Documents list decides
         /// what RemoveDocument removes before the project id is deleted, and everything is
-        /// committed in one SaveChanges.
+        /// committed in one SaveChanges. A document whose measures another project (a duplicate)
+        /// still lists stays.
         /// </summary>
         public static void RemoveProject(Project project)
         {
             using (IDocumentSession session = Store.OpenSession(Options)) {
-                foreach (var doc in project.Documents) {
+                var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+                foreach (var doc in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains))) {
                     RemoveDocument(session, doc);
                 }
                 session.Delete(project.Id);
@@ -589,7 +593,9 @@ namespace MiriLia.NsModules.Db {
             using (IDocumentSession session = Store.OpenSession(Options)) {
                 Project project = session.Load<Project>(idProject);
                 if (project != null) {
-                    foreach (var doc in project.Documents) {
+                    // A document whose measures another project (a duplicate) still lists stays.
+                    var altrove = session.Query<Project>().ToList().Where(p => p.Id != idProject).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+                    foreach (var doc in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains))) {
                         // Each measure category has its own try, so a failure in one, such as a
                         // null list throwing when enumerated, is logged and the remaining
                         // categories are still queued.
