@@ -431,10 +431,10 @@ namespace MiriLia.NsUtility
                     msInterval = thSource.Period * numCampionamento;
                 }
 
-                // For example, 10 s at 300 ms gives 34 windows. chunksize is the number of samples
-                // in one window, 3 for 300 ms at 100 ms.
+                // For example, 10 s at 300 ms gives 34 windows. chunksize is the number of whole
+                // samples in one window, 3 for 300 ms at 100 ms, so no window starts past the data.
                 int newCount = (int)Math.Ceiling(thSource.InteroIntervallo.Durata.TotalMilliseconds / msInterval);
-                int chunksize = (int)Math.Round(msInterval / thSource.Period);
+                int chunksize = (int)Math.Floor(msInterval / thSource.Period);
 
                 ret = new TimeHistory(newCount) { Period = msInterval, Name = thSource.Name };
                 for (int i = 0; i < newCount; i++)
