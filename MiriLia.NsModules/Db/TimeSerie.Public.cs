@@ -710,6 +710,13 @@ namespace MiriLia.NsModules.Db
         // The ids of a document's measures, which a duplicated project (DuplicaProgetto) shares.
         private static IEnumerable<string> IdMisure(Document d) => d.SingleMeasures.Concat(d.ReportMeasures).Concat(d.octaveMeasures).Concat(d.thirdOctaveMeasures).Concat(d.FFTMeasures).Select(m => m.Id);
 
+        // The project's documents whose measures no other project (a duplicate) lists.
+        private static IEnumerable<Document> DocumentiPropri(IDocumentSession session, Project project)
+        {
+            var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+            return project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains));
+        }
+
         /// <summary>
         /// Eliminazione di un progetto
         /// </summary>
@@ -720,8 +727,7 @@ namespace MiriLia.NsModules.Db
             using (IDocumentSession session = Store.OpenSession(Options))
             {
                 // A document whose measures another project (a duplicate) still lists stays.
-                var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
-                foreach (var d in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains)))
+                foreach (var d in DocumentiPropri(session, project))
                 {
                     RemoveDocument(session, d);
                 }
@@ -746,8 +752,7 @@ namespace MiriLia.NsModules.Db
                     // Each measure list has its own try, so a null list or a failed delete in one
                     // does not stop the others; the project is deleted either way. A document whose
                     // measures another project (a duplicate) still lists stays.
-                    var altrove = session.Query<Project>().ToList().Where(p => p.Id != idProject).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
-                    foreach (var d in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains)))
+                    foreach (var d in DocumentiPropri(session, project))
                     {
                         try
                         {

@@ -564,6 +564,13 @@ namespace MiriLia.NsModules.Db {
         }
         // The ids of a document's measures, which a duplicated project (DuplicaProgetto) shares.
         private static IEnumerable<string> IdMisure(Document d) => d.SingleMeasures.Concat(d.ReportMeasures).Concat(d.octaveMeasures).Concat(d.thirdOctaveMeasures).Concat(d.FFTMeasures).Select(m => m.Id);
+
+        // The project's documents whose measures no other project (a duplicate) lists.
+        private static IEnumerable<Document> DocumentiPropri(IDocumentSession session, Project project)
+        {
+            var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
+            return project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains));
+        }
         /// <summary>
         /// Works from the Project passed in, not a freshly loaded copy. Its Documents list decides
         /// what RemoveDocument removes before the project id is deleted, and everything is
@@ -573,8 +580,7 @@ namespace MiriLia.NsModules.Db {
         public static void RemoveProject(Project project)
         {
             using (IDocumentSession session = Store.OpenSession(Options)) {
-                var altrove = session.Query<Project>().ToList().Where(p => p.Id != project.Id).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
-                foreach (var doc in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains))) {
+                foreach (var doc in DocumentiPropri(session, project)) {
                     RemoveDocument(session, doc);
                 }
                 session.Delete(project.Id);
@@ -594,8 +600,7 @@ namespace MiriLia.NsModules.Db {
                 Project project = session.Load<Project>(idProject);
                 if (project != null) {
                     // A document whose measures another project (a duplicate) still lists stays.
-                    var altrove = session.Query<Project>().ToList().Where(p => p.Id != idProject).SelectMany(p => p.Documents).SelectMany(IdMisure).ToHashSet();
-                    foreach (var doc in project.Documents.Where(d => !IdMisure(d).Any(altrove.Contains))) {
+                    foreach (var doc in DocumentiPropri(session, project)) {
                         // Each measure category has its own try, so a failure in one, such as a
                         // null list throwing when enumerated, is logged and the remaining
                         // categories are still queued.
